@@ -1,0 +1,650 @@
+/*
+ * Builds the accounting view and runs accounting operations for the shared App state. AccPublic
+ * assembles a snapshot of cash boxes, bank accounts, customer, supplier and employee balances,
+ * current-month profit figures, a seven-day payment calendar, recent moves and documents, and
+ * integration settings in which secret values show only whether they are set. HandleAcc69 accepts
+ * only POST requests under /api/acc/ from a logged-in admin session that is not a terminal
+ * capture, and passes the rest of the path to InvokeAcc69 as an operation name. InvokeAcc69 sends
+ * integration namespaces to their own invokers and everything else through a switch over the Acc69
+ * store, then saves and returns the result with a fresh AccPublic snapshot. When an integration
+ * call fails, the error is written into that integration's settings and saved before it is
+ * rethrown.
+ */
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Belrevex.Core;
+using U = Belrevex.Core.U;
+
+namespace Belrevex.Engine
+{
+    public sealed partial class App : IDisposable
+    {
+        /// <summary>
+        /// The ordinal comparer makes keys case-sensitive, so two tokens that differ only in case
+        /// are separate entries.
+        /// </summary>
+        public readonly Dictionary<string, string> Sessions = new Dictionary<string, string>(StringComparer.Ordinal);
+
+        public JObj State
+        {
+            get { return _state; }
+            // Assigning State clears the cached _f31Prices and, for a non-null value, rebuilds the
+            // F31 price log. Any exception from that rebuild is swallowed, so the assignment
+            // itself never fails because of it.
+            set
+            {
+                _state = value;
+                _f31Prices = null;
+                if (value != null) { try { UpdateF31PriceLog(); } catch { } }
+            }
+        }
+
+        public string AppBuild = "24.84";
+
+        public bool Running = true;
+
+        public string F31User = "";
+
+        /// <summary>
+        /// Defaults to an empty delegate, so callers can invoke Log without a null check before a
+        /// real sink is attached.
+        /// </summary>
+        public Action<string> Log = delegate (string a) { };
+
+        private DateTime _lastDailyBackup = DateTime.MinValue;
+
+        private readonly List<Handler> _preSession = new List<Handler>();
+
+        private readonly List<Handler> _handlers = new List<Handler>();
+
+        private DateTime _tidyNext = DateTime.MinValue;
+
+        private string _f35Day = "";
+
+        public string F35LastError = "";
+
+        private readonly List<DateTime> _f29Fails = new List<DateTime>();
+
+        private readonly ConcurrentQueue<EaJob106> _eaDone106 = new ConcurrentQueue<EaJob106>();
+
+        private string _k16OffSession = "";
+
+        private DateTime _k16OffNextTry = DateTime.MinValue;
+
+        private readonly List<KasaInvite37> _kasaInvites37 = new List<KasaInvite37>();
+
+        private readonly Dictionary<string, string> _kasaSeen37 = new Dictionary<string, string>(StringComparer.Ordinal);
+
+        private string _kasaLastError37 = "";
+
+        private string _kasaServerVersion37 = "";
+
+        /// <summary>
+        /// Mobile session keys compare case-insensitively, unlike the ordinal Sessions map.
+        /// </summary>
+        private readonly Dictionary<string, MobileSession> _mobileSessions = new Dictionary<string, MobileSession>(StringComparer.OrdinalIgnoreCase);
+
+        private readonly Dictionary<string, string> _mobileSeen = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        private List<MobileInvite> _mobileInvites = new List<MobileInvite>();
+
+        private DateTime _qrHostAt = DateTime.MinValue;
+
+        private readonly Dictionary<string, OkcJob39> _okcJobs39 = new Dictionary<string, OkcJob39>(StringComparer.Ordinal);
+
+        private string _okcPrevHw79 = "";
+
+        /// <summary>
+        /// Read-only snapshot for the accounting screen. Balances come from the Acc* helpers,
+        /// totals are summed while the lists are built, and stored records are either copied field
+        /// by field or deep-copied, so the caller can alter the result without touching stored
+        /// state.
+        /// </summary>
+        private JObj AccPublic()
+        {
+            // objA is the Acc69 store (cash boxes, employees, moves, docs, integrations). objB is
+            // the F26 store, which holds the bank accounts.
+            JObj objA = this.Acc69();
+            JObj objB = this.InitializeF26();
+            // Its return value is unused. The call runs before the customer and supplier loops
+            // below read state.
+            this.InitializeOperationsState();
+            JArr jArr = new JArr();
+            double num = 0.0;
+            foreach (JObj item in objA.Arr("cashboxes").Objs())
+            {
+                double num2 = this.AccCashBalance(objA, item.Str("id"));
+                num += num2;
+                // A cash box without an "active" field is reported as active.
+                jArr.Add(U.O("id", item["id"], "name", item["name"], "opening", item.Num("opening"), "balance", num2, "active", item["active"] == null || item.Bool("active")));
+            }
+            JArr jArr2 = new JArr();
+            double num3 = 0.0;
+            // ArrOrNew lets a store without a banks array yield an empty list instead of failing.
+            foreach (JObj item2 in objB.ArrOrNew("banks").Objs())
+            {
+                double num4 = this.AccBankBalance(objB, item2.Str("id"));
+                num3 += num4;
+                jArr2.Add(U.O("id", item2["id"], "name", item2["name"], "bank", item2["bank"], "iban", item2["iban"], "opening", item2.Num("opening"), "balance", num4));
+            }
+            JArr jArr3 = new JArr();
+            double num5 = 0.0, num6 = 0.0;
+            // Customer balances come from the stored "balance" field. A positive balance is
+            // receivable and a negative one is credit held for the customer. For example, balances
+            // 150, -40 and 0 give receivable 150 and customerCredit 40, and the zero adds nothing
+            // to either.
+            foreach (JObj item3 in this.Arr("customers").Objs())
+            {
+                double num7 = item3.Num("balance");
+                if (num7 > 0.0) num5 += num7; else num6 += -num7;
+                jArr3.Add(U.O("id", item3["id"], "name", item3["name"], "phone", item3["phone"], "balance", AccR(num7), "limit", item3.Num("limit")));
+            }
+            JArr jArr4 = new JArr();
+            double num8 = 0.0;
+            foreach (JObj item4 in this.Arr("suppliers").Objs())
+            {
+                // Only positive supplier balances count toward payable. A negative balance is
+                // still listed with its sign but is left out of the total.
+                double num9 = this.AccSupplierBalance(item4.Str("id"));
+                if (num9 > 0.0) num8 += num9;
+                jArr4.Add(U.O("id", item4["id"], "name", item4["name"], "phone", item4["phone"], "balance", num9));
+            }
+            JArr jArr5 = new JArr();
+            double num10 = 0.0;
+            foreach (JObj item5 in objA.Arr("employees").Objs())
+            {
+                double num11 = this.AccEmployeeBalance(objA, item5.Str("id"));
+                if (num11 > 0.0) num10 += num11;
+                // The employee is deep-copied through a JSON write and parse, so setting "balance"
+                // on the copy leaves the stored employee record without that field.
+                JObj jObj = (JObj)Json.Parse(Json.Write(item5));
+                jObj.Set("balance", num11);
+                jArr5.Add(jObj);
+            }
+            // The first day of the current month in invariant culture, so the profit figures run
+            // from that day through AccToday.
+            string text = DateTime.Now.ToString("yyyy-MM-01", U.Inv);
+            string text2 = this.AccToday();
+            JObj objC = this.AccProfitLoss(text, text2);
+            JArr jArr6 = this.AccCalendar(7);
+            double num12 = 0.0, num13 = 0.0, num14 = 0.0, num15 = 0.0;
+            // Entries of kind "info" are skipped. Every other kind except "in" counts as outgoing,
+            // and each amount is split between overdue and upcoming by the "overdue" flag.
+            foreach (JObj item6 in jArr6.Objs())
+            {
+                if (!(item6.Str("kind") == "info"))
+                {
+                    bool flag = item6.Bool("overdue");
+                    if (item6.Str("kind") == "in")
+                    {
+                        if (flag) num12 += item6.Num("amount");
+                        else num14 += item6.Num("amount");
+                    }
+                    else if (flag) num13 += item6.Num("amount");
+                    else num15 += item6.Num("amount");
+                }
+            }
+            // The newest 1500 moves, sorted by date and then by createdAt. The ordinal comparison
+            // gives chronological order only as long as these strings share a fixed-width,
+            // year-first format.
+            List<JObj> list = objA.Arr("moves").Objs()
+                .OrderByDescending(x => x.Str("date"), StringComparer.Ordinal)
+                .ThenByDescending(x => x.Str("createdAt"), StringComparer.Ordinal)
+                .Take(1500).ToList();
+            List<JObj> list2 = objA.Arr("docs").Objs()
+                .OrderByDescending(x => x.Str("createdAt"), StringComparer.Ordinal)
+                .Take(800).ToList();
+            // Integration settings are copied with filtering. Non-object entries and keys starting
+            // with "_" are dropped. A key listed in Secret99Keys is replaced by key+"Set", which
+            // is true when the value is non-empty, so a secret "k" holding any text appears as
+            // "kSet": true. The bulk lists (imported, statements, shipments, links) are omitted,
+            // and nested JSON values are deep-copied.
+            JObj objD = objA.ObjOrNew("integrations");
+            JObj objE = new JObj();
+            foreach (KeyValuePair<string, object> item7 in objD)
+            {
+                if (!(item7.Value is JObj jObj2))
+                    continue;
+                JObj jObj3 = new JObj();
+                foreach (KeyValuePair<string, object> item8 in jObj2)
+                {
+                    if (item8.Key.StartsWith("_", StringComparison.Ordinal))
+                        continue;
+                    if (U.In(item8.Key, Secret99Keys))
+                        jObj3.Set(item8.Key + "Set", Json.ToStr(item8.Value).Length > 0);
+                    else if (!U.In(item8.Key, new[] { "imported", "statements", "shipments", "links" }))
+                        jObj3.Set(item8.Key, item8.Value is JNode ? Json.Parse(Json.Write(item8.Value)) : item8.Value);
+                }
+                objE.Set(item7.Key, jObj3);
+            }
+            return U.O(
+                "cashboxes", jArr,
+                "banks", jArr2,
+                "customers", jArr3,
+                "suppliers", jArr4,
+                "employees", jArr5,
+                "cats", objA.Arr("cats"),
+                "recurring", objA.Arr("recurring"),
+                "accruals", new JArr(objA.Arr("accruals").Objs().OrderByDescending(x => x.Str("month"), StringComparer.Ordinal).Take(400).Cast<object>()),
+                "moves", ArrOf(list),
+                "docs", ArrOf(list2),
+                "rates", objA.Obj("rates"),
+                "integrations", objE,
+                "summary", U.O(
+                    "cash", AccR(num), "bank", AccR(num3), "receivable", AccR(num5), "customerCredit", AccR(num6), "payable", AccR(num8),
+                    "employeeOwed", AccR(num10), "monthSales", objC.Num("salesGross"), "monthRevenue", objC.Num("revenue"),
+                    "monthExpenses", AccR(objC.Num("expenses") + objC.Num("salaries")), "monthNet", objC.Num("netProfit"),
+                    "overdueIn", AccR(num12), "overdueOut", AccR(num13), "weekIn", AccR(num14), "weekOut", AccR(num15)),
+                "calendar", jArr6);
+        }
+
+        /// <summary>
+        /// Dispatcher for accounting operations. The checks run in this order: the admin-only list,
+        /// the e-document namespace, the marketplace invoice op, marketplace and online-order
+        /// namespaces, Int106 namespaces, and then the switch. Each integration branch returns from
+        /// inside its own block. A null user gets a default display name and is treated as a
+        /// non-admin.
+        /// </summary>
+        private JObj InvokeAcc69(string op, JObj b, JObj user)
+        {
+            JObj objA = this.Acc69();
+            string user2 = user != null ? user.Str("displayName") : "Yönetici";
+            bool isAdmin = user != null && user.Str("role") == "Yönetici";
+            if (U.In(op, Acc69AdminOps) && !isAdmin)
+                throw new UserError("Bu işlem için yönetici yetkisi gereklidir.");
+            object result = null;
+            bool save = true;
+            // The namespace is the text before the first '/'. "trendyol/import" gives "trendyol",
+            // while "state" or a leading slash gives "" and goes straight to the switch.
+            int num = op.IndexOf('/');
+            string namespaceName = num > 0 ? op.Substring(0, num) : "";
+            if (namespaceName == "efatura")
+            {
+                // A read-only readiness check that never saves. It is ready only when the provider
+                // matches the expected name under U.Eq and an apiKey is stored.
+                if (op == "efatura/ready")
+                {
+                    JObj jObj = this.MpConf("efatura");
+                    save = false;
+                    return U.O("ok", true, "result", U.O("ready", U.Eq(jObj.Str("provider"), "Nilvera") && jObj.Str("apiKey").Length > 0, "test", jObj.Bool("test")));
+                }
+                // These three e-document ops need admin rights on top of the Acc69AdminOps list.
+                if (!isAdmin && U.In(op, new[] { "efatura/test", "efatura/cancel", "efatura/answer" }))
+                    throw new UserError("Bu işlem için yönetici yetkisi gereklidir.");
+                object result2;
+                try { result2 = this.InvokeEDoc99(op, b, user2); }
+                catch (UserError ue)
+                {
+                    if (op == "efatura/test")
+                    {
+                        this.MpConf("efatura").Set("lastError", ue.Message).Set("lastTestOk", false);
+                        this.Save();
+                    }
+                    throw;
+                }
+                if (op == "efatura/test") this.MpConf("efatura").Set("lastError", "").Set("lastTestOk", true);
+                this.Save();
+                // These fetch-only ops return just the result and skip rebuilding the AccPublic
+                // and F26Public snapshots.
+                if (U.In(op, new[] { "efatura/incoming", "efatura/incomingXml", "efatura/incomingHtml", "efatura/html", "efatura/despatchHtml" }))
+                    return U.O("ok", true, "result", result2);
+                return U.O("ok", true, "result", result2, "acc", this.AccPublic(), "f26", this.F26Public());
+            }
+            // Marketplace invoicing is matched before the general marketplace branch, so an
+            // invoice error propagates without being written to lastError.
+            if (U.In(namespaceName, new[] { "trendyol", "hepsiburada", "n11" }) && op == namespaceName + "/invoice")
+            {
+                object invRes = this.MpInvoice99(namespaceName, b, user2);
+                this.Save();
+                return U.O("ok", true, "result", invRes, "acc", this.AccPublic());
+            }
+            if (U.In(namespaceName, new[] { "trendyol", "hepsiburada", "n11" }) || OnlinePlatforms99.Contains(namespaceName))
+            {
+                // Non-admins may reach only the online-order platforms, not the three
+                // marketplaces.
+                if (!isAdmin && !OnlinePlatforms99.Contains(namespaceName))
+                    throw new UserError("Bu işlem için yönetici yetkisi gereklidir.");
+                // && binds tighter than ||, so this reads as a non-admin calling either a /map or
+                // a /prices op.
+                if (!isAdmin && op.EndsWith("/map", StringComparison.Ordinal) || !isAdmin && op.EndsWith("/prices", StringComparison.Ordinal))
+                    throw new UserError("Bu işlem için yönetici yetkisi gereklidir.");
+                try
+                {
+                    result = namespaceName == "trendyol" ? this.InvokeTrendyol(op, b, user2) : namespaceName == "n11" ? this.InvokeN11(op, b, user2) : namespaceName == "hepsiburada" ? this.InvokeHepsiburada(op, b, user2) : this.InvokeOnline99(namespaceName, op, b, user2);
+                }
+                catch (UserError err)
+                {
+                    this.MpConf(namespaceName).Set("lastError", err.Message).Set("lastErrorAt", U.NowIso()).Set("lastTestOk", false);
+                    this.Save();
+                    throw;
+                }
+                // After a successful marketplace import with autoInvoice on, the imported id is
+                // invoiced. A failure there is appended to the message with warning=true, and the
+                // import still counts as successful.
+                if (op == namespaceName + "/import" && U.In(namespaceName, new[] { "trendyol", "hepsiburada", "n11" }) && this.MpConf(namespaceName).Bool("autoInvoice") && result is JObj alJ)
+                {
+                    try { alJ.Set("message", alJ.Str("message") + " " + (string)this.MpInvoice99(namespaceName, U.O("id", b.Str("id")), user2)); }
+                    catch (UserError e2) { alJ.Set("message", alJ.Str("message") + " e-Fatura / platforma yükleme yapılamadı: " + e2.Message).Set("warning", true); }
+                }
+                // Any success clears the stored error and marks the last test as passed.
+                this.MpConf(namespaceName).Set("lastError", "").Set("lastTestOk", true);
+                this.Save();
+                return U.O("ok", true, "result", result, "acc", this.AccPublic());
+            }
+            // A namespace's own "/save" op skips this branch and falls through to the switch.
+            if (U.In(namespaceName, Int106Keys) && op != namespaceName + "/save")
+            {
+                try { result = this.InvokeInt106(namespaceName, op, b, user2); }
+                catch (UserError err) { this.MpConf(namespaceName).Set("lastError", err.Message).Set("lastErrorAt", U.NowIso()).Set("lastTestOk", false); this.Save(); throw; }
+                // Only market entries and explicit tests clear lastError. Other successful ops
+                // leave an earlier error in place.
+                if (Int106Markets.Contains(namespaceName) || op == namespaceName + "/test") this.MpConf(namespaceName).Set("lastError", "").Set("lastTestOk", true);
+                this.Save();
+                return U.O("ok", true, "result", result, "acc", this.AccPublic());
+            }
+            switch (op)
+            {
+                case "state":
+                    // Runs due recurring payments and saves only when at least one was applied.
+                    bool changed = this.AccRunRecurring(user2) > 0;
+                    save = changed;
+                    break;
+                case "cashbox/save":
+                {
+                    JObj existing = U.B(b["id"]) ? objA.Arr("cashboxes").FindByIdCi(b.Str("id")) : null;
+                    // The name is required and capped at 60 characters. The opening balance must
+                    // lie within ±1e9 and is rounded by AccR. When editing, only name and opening
+                    // are copied onto the existing record, which keeps its id and active flag.
+                    JObj jObj = U.O("id", existing != null ? existing["id"] : U.NewId(), "name", this.ReadRestaurantText(b["name"], 60, true), "opening", AccR(this.F26Number(b["opening"], -1000000000.0, 1000000000.0, "Açılış bakiyesi", 0.0)), "active", true);
+                    if (existing != null)
+                    {
+                        existing.Set("name", jObj["name"]).Set("opening", jObj["opening"]);
+                        result = existing;
+                    }
+                    else
+                    {
+                        objA.Arr("cashboxes").Add(jObj);
+                        result = jObj;
+                    }
+                    break;
+                }
+                case "cashbox/delete":
+                {
+                    string text = b.Str("id");
+                    // A cash box referenced by any move can never be deleted. This check runs
+                    // before the rule that at least one cash box must remain.
+                    if (objA.Arr("moves").Objs().Any(x => U.Eq(x.Str("cashboxId"), text)))
+                        throw new UserError("Hareketi olan kasa silinemez.");
+                    if (objA.Arr("cashboxes").Count <= 1)
+                        throw new UserError("En az bir kasa kalmalı.");
+                    this.RemoveById(objA.Arr("cashboxes"), text);
+                    break;
+                }
+                case "move/save":
+                    result = this.AccSaveMove(b, user2);
+                    break;
+                case "move/delete":
+                    this.AccDeleteMove(b.Str("id"));
+                    break;
+                case "employee/save":
+                {
+                    JObj existing = U.B(b["id"]) ? objA.Arr("employees").FindByIdCi(b.Str("id")) : null;
+                    // payDay is limited to 0–28, defaults to 1 and is truncated by the long cast,
+                    // so 15.7 becomes 15. createdAt is kept from the existing record, and Upsert
+                    // puts the rebuilt object in place of it.
+                    JObj jObj = U.O("id", existing != null ? existing["id"] : U.NewId(), "name", this.ReadRestaurantText(b["name"], 80, true), "phone", this.ReadRestaurantText(b["phone"], 30, false), "position", this.ReadRestaurantText(b["position"], 60, false), "salary", AccR(this.F26Number(b["salary"], 0.0, 100000000.0, "Maaş", 0.0)), "payDay", (long)this.F26Number(b["payDay"], 0.0, 28.0, "Maaş günü", 1.0), "startDate", this.F26Date(b["startDate"], "İşe giriş tarihi", false), "iban", this.ReadRestaurantText(b["iban"], 40, false), "note", this.ReadRestaurantText(b["note"], 300, false), "active", b["active"] == null || b.Bool("active"), "createdAt", existing != null ? existing["createdAt"] : U.NowIso());
+                    this.Upsert(objA.Arr("employees"), jObj);
+                    result = jObj;
+                    break;
+                }
+                case "employee/delete":
+                {
+                    string text2 = b.Str("id");
+                    // An employee can be deleted only when no employee-kind move names them as
+                    // counterparty and no accrual refers to them.
+                    if (objA.Arr("moves").Objs().Any(x => U.Eq(x.Str("counterpartyId"), text2) && x.Str("kind") == "employee") || objA.Arr("accruals").Objs().Any(x => U.Eq(x.Str("employeeId"), text2)))
+                        throw new UserError("Hareketi olan personel silinemez; pasif yapın.");
+                    this.RemoveById(objA.Arr("employees"), text2);
+                    break;
+                }
+                case "employee/accrue":
+                    // The result is the number of accruals AccAccrue created for the given month.
+                    result = U.O("count", (long)this.AccAccrue(b.Str("month")));
+                    break;
+                case "accrual/delete":
+                    this.RemoveById(objA.Arr("accruals"), b.Str("id"));
+                    break;
+                case "recurring/save":
+                {
+                    JObj objF26 = this.InitializeF26();
+                    JObj existing = U.B(b["id"]) ? objA.Arr("recurring").FindByIdCi(b.Str("id")) : null;
+                    // The payment account is validated against both stores before the entry is
+                    // built, so an invalid account leaves nothing changed.
+                    this.AccCheckAccount(objA, objF26, b.Str("accountType"), b.Str("accountId"), "Ödeme hesabı");
+                    // The amount must be at least 0.01 and the day must be 1–28. A new entry gets
+                    // the current month as lastMonth when startNextMonth is set, and an empty
+                    // string otherwise. An edited entry keeps its stored lastMonth, and lastError
+                    // is always reset.
+                    JObj jObj = U.O("id", existing != null ? existing["id"] : U.NewId(), "name", this.ReadRestaurantText(b["name"], 80, true), "category", this.ReadRestaurantText(b["category"], 60, true), "amount", AccR(this.OperationNumber(b["amount"], 0.01, 100000000.0, "Tutar")), "day", (long)this.F26Number(b["day"], 1.0, 28.0, "Gün", 1.0), "accountType", b.Str("accountType"), "accountId", b.Str("accountId"), "active", b["active"] == null || b.Bool("active"), "lastMonth", (existing == null) ? (b.Bool("startNextMonth") ? DateTime.Now.ToString("yyyy-MM", U.Inv) : "") : existing["lastMonth"], "lastError", "");
+                    this.Upsert(objA.Arr("recurring"), jObj);
+                    result = jObj;
+                    break;
+                }
+                case "recurring/delete":
+                    this.RemoveById(objA.Arr("recurring"), b.Str("id"));
+                    break;
+                case "cats/save":
+                {
+                    List<object> list = new List<object>();
+                    // Each category is read as text of up to 60 characters. Empty values and
+                    // duplicates under U.Eq are dropped, and the first spelling is kept. An empty
+                    // result is rejected so the list is never cleared.
+                    foreach (object i in (b.Arr("cats") ?? new JArr()))
+                    {
+                        string text3 = this.ReadRestaurantText(i, 60, false);
+                        if (text3.Length > 0 && !list.Any((object c) => U.Eq(Json.ToStr(c), text3)))
+                            list.Add(text3);
+                    }
+                    if (list.Count == 0)
+                        throw new UserError("En az bir kategori kalmalı.");
+                    objA.Set("cats", new JArr(list));
+                    break;
+                }
+                case "rates/save":
+                    // Exchange rates are limited to 0–100000, default to 0 and are rounded to four
+                    // places away from zero, so 32.123456 is stored as 32.1235.
+                    objA.Set("rates", U.O("USD", AccR4(this.F26Number(b["USD"], 0.0, 100000.0, "Dolar kuru", 0.0)), "EUR", AccR4(this.F26Number(b["EUR"], 0.0, 100000.0, "Euro kuru", 0.0)), "updatedAt", U.NowIso()));
+                    break;
+                case "doc/save":
+                {
+                    JObj existing = U.B(b["id"]) ? objA.Arr("docs").FindByIdCi(b.Str("id")) : null;
+                    JObj jObj = this.AccBuildDoc(objA, b, existing, user2);
+                    this.Upsert(objA.Arr("docs"), jObj);
+                    result = jObj;
+                    break;
+                }
+                case "doc/status":
+                {
+                    JObj jObj = objA.Arr("docs").FindByIdCi(b.Str("id"));
+                    if (jObj == null) throw new UserError("Belge bulunamadı.");
+                    string text4 = b.Str("status");
+                    // The new status must be allowed for the document's kind and cannot be the
+                    // invoiced status, which only conversion sets. An invoiced document is locked.
+                    // Cancelling a document with stockApplied reverses its stock through
+                    // AccApplyDocStock and clears the flag, so a second cancel does not reverse it
+                    // again.
+                    if (!AccDocStatus[jObj.Str("kind")].Contains(text4) || text4 == "Faturalandı") throw new UserError("Bu durum seçilemez.");
+                    if (jObj.Str("status") == "Faturalandı") throw new UserError("Faturalanmış belgenin durumu değiştirilemez.");
+                    if (text4 == "İptal" && jObj.Bool("stockApplied")) { this.AccApplyDocStock(jObj, 1, "İrsaliye iptali " + jObj.Str("no")); jObj.Set("stockApplied", false); }
+                    jObj.Set("status", text4).Set("updatedAt", U.NowIso());
+                    result = jObj;
+                    break;
+                }
+                case "doc/convert":
+                    result = this.AccConvertDoc(objA, b, user2);
+                    break;
+                case "doc/delete":
+                {
+                    JObj jObj = objA.Arr("docs").FindByIdCi(b.Str("id"));
+                    if (jObj == null) throw new UserError("Belge bulunamadı.");
+                    if (jObj.Str("status") == "Faturalandı") throw new UserError("Faturalanmış belge silinemez.");
+                    // Stock that was applied is reversed before the document is removed.
+                    if (jObj.Bool("stockApplied")) this.AccApplyDocStock(jObj, 1, "İrsaliye silindi " + jObj.Str("no"));
+                    this.RemoveById(objA.Arr("docs"), jObj.Str("id"));
+                    break;
+                }
+                case "ledger":
+                    save = false;
+                    // A read-only ledger for one party over an optional date range. Nothing is
+                    // saved.
+                    return U.O("ok", true, "ledger", this.AccLedger(b.Str("partyType"), b.Str("partyId"), this.F26Date(b["from"], "Başlangıç", false), this.F26Date(b["to"], "Bitiş", false)));
+                case "report":
+                {
+                    save = false;
+                    string text5 = this.F26Date(b["from"], "Başlangıç", false);
+                    string text6 = this.F26Date(b["to"], "Bitiş", false);
+                    JArr jArr = new JArr();
+                    DateTime dateTime = DateTime.Now;
+                    // Covers the current month and the eleven before it. Each month ends at the
+                    // first of the next month minus one day, so a current month of 3 gives rows
+                    // from month 4 of the previous year through month 3.
+                    DateTime firstMonth = new DateTime(dateTime.Year, dateTime.Month, 1).AddMonths(-11);
+                    for (int monthIndex = 0; monthIndex < 12; monthIndex++)
+                    {
+                        DateTime dv = firstMonth.AddMonths(monthIndex);
+                        DateTime dateTime2 = dv.AddMonths(1).AddDays(-1.0);
+                        JObj jObj = this.AccProfitLoss(dv.ToString("yyyy-MM-dd", U.Inv), dateTime2.ToString("yyyy-MM-dd", U.Inv));
+                        jArr.Add(U.O("month", dv.ToString("yyyy-MM", U.Inv), "revenue", jObj.Num("revenue"), "cogs", jObj.Num("cogs"), "expenses", AccR(jObj.Num("expenses") + jObj.Num("salaries")), "net", jObj.Num("netProfit")));
+                    }
+                    // Returns early without saving. The profit and loss and cash flow use the
+                    // requested range, while the aging figures have no range.
+                    return U.O("ok", true, "pl", this.AccProfitLoss(text5, text6), "cash", this.AccCashFlow(text5, text6), "aging", this.AccAging(), "months", jArr);
+                }
+                case "calendar":
+                    save = false;
+                    // days defaults to 60. Math.Min and Math.Max repeat the 7–365 bounds that
+                    // F26Number enforces.
+                    return U.O("ok", true, "calendar", this.AccCalendar(Math.Max(7, Math.Min(365, (int)this.F26Number(b["days"], 7.0, 365.0, "Gün", 60.0)))));
+                case "integrations/save":
+                {
+                    string key37 = b.Str("key");
+                    // Only the listed keys and Int106Keys are accepted, and the settings object is
+                    // created on first save.
+                    if (!U.In(key37, new []{"efatura","trendyol","posentegra","yemeksepeti","getir","tgo","migros","hepsiburada","n11"}) && !U.In(key37, Int106Keys)) throw new UserError("Entegrasyon geçersiz.");
+                    JObj objF = objA.ObjOrNew("integrations").ObjOrNew(key37);
+                    foreach (KeyValuePair<string, object> item in (b.Obj("values") ?? new JObj()))
+                    {
+                        // Value names must be 1–30 ASCII letters. Any other name is skipped
+                        // without an error.
+                        if (!U.Match(item.Key, "^[A-Za-z]{1,30}$")) continue;
+                        // Booleans become "true" or "false" for the text check, and every value is
+                        // capped at 300 characters.
+                        string text = this.ReadRestaurantText(item.Value is bool ? (bool)item.Value ? "true" : "false" : Json.ToStr(item.Value), 300, false);
+                        // An empty value for a secret key keeps the stored secret, so a blank form
+                        // field does not erase it.
+                        if (U.In(item.Key, Secret99Keys) && text.Length == 0) continue;
+                        // Booleans and numbers keep their JSON type. Everything else is stored as
+                        // the checked text.
+                        if (item.Value is bool) objF.Set(item.Key, (bool)item.Value);
+                        else if (item.Value is double || item.Value is long) objF.Set(item.Key, Json.ToNum(item.Value));
+                        else objF.Set(item.Key, text);
+                    }
+                    objF.Set("updatedAt", U.NowIso());
+                    break;
+                }
+                default:
+                    throw new UserError("İşlem bulunamadı.");
+            }
+            // Cases that return early never reach this point, and "state" saves only when
+            // something changed.
+            if (save)
+                this.Save();
+            return U.O("ok", true, "result", result, "acc", this.AccPublic());
+        }
+
+        /// <summary>
+        /// Four-decimal rounding with midpoints away from zero, so 1.23456 becomes 1.2346.
+        /// </summary>
+        private static double AccR4(double v)
+        {
+            return Math.Round(v, 4, MidpointRounding.AwayFromZero);
+        }
+
+        /// <summary>
+        /// Returns false for paths outside /api/acc/ so other handlers can try them. The checks run
+        /// in order: terminal capture, POST method, a logged-in session, admin role. Because admin
+        /// is always required here, the non-admin branches in InvokeAcc69 never trigger through
+        /// this route.
+        /// </summary>
+        private bool HandleAcc69(Ctx c, string path, string method)
+        {
+            if (!path.StartsWith("/api/acc/", StringComparison.Ordinal))
+                return false;
+            if (c.TerminalCapture)
+                throw new UserError("Muhasebe yalnız ana kasadan kullanılır.");
+            if (method != "POST")
+                throw new UserError("Geçersiz istek.");
+            JObj user = SessionUser(c);
+            if (user == null)
+                throw new UserError("Oturum açın.");
+            if (user.Str("role") != "Yönetici")
+                throw new UserError("Muhasebe yalnız yönetici hesabıyla kullanılır.");
+            // Substring(9) removes the nine-character "/api/acc/" prefix, so
+            // "/api/acc/cashbox/save" becomes the op "cashbox/save".
+            c.SendJson(InvokeAcc69(path.Substring(9), c.Obj(), user), 200);
+            return true;
+        }
+
+        private readonly Dictionary<string, TermSession> _termSessions = new Dictionary<string, TermSession>(StringComparer.OrdinalIgnoreCase);
+
+        private readonly Dictionary<string, string> _waiterSeen = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        private List<Invite> _waiterInvites = new List<Invite>();
+
+        private DateTime _waiterHostAt = DateTime.MinValue;
+
+        private readonly Dictionary<string, DateTime> _onlinePollAt99 = new Dictionary<string, DateTime>();
+
+        private readonly ConcurrentQueue<OnlineJob99> _onlineDone99 = new ConcurrentQueue<OnlineJob99>();
+
+        private readonly HashSet<string> _onlineBusy99 = new HashSet<string>();
+
+        private DateTime _sched37Last = DateTime.MinValue;
+
+        private DateTime _poolNextCheck43 = DateTime.MinValue;
+
+        private string _poolStatus43 = "";
+
+        private string _qrwLastHash = "";
+
+        private DateTime _qrwNext = DateTime.MinValue;
+
+        /// <summary>
+        /// Per-key lists of failed login times, with keys compared case-insensitively.
+        /// </summary>
+        private readonly Dictionary<string, List<DateTime>> _loginFails36 = new Dictionary<string, List<DateTime>>(StringComparer.OrdinalIgnoreCase);
+
+        private readonly Dictionary<string, DateTime> _sessionSeen36 = new Dictionary<string, DateTime>(StringComparer.Ordinal);
+
+        /// <summary>
+        /// Derives the web folder and database file from the given folders and creates the data and
+        /// backup folders. Directory.CreateDirectory does nothing when a folder already exists. The
+        /// web and root folders are not created here.
+        /// </summary>
+        public App(string appDir, string dataDir, string dataFile, string backupDir, string rootDir)
+        {
+            this.AppDir = appDir;
+            this.WebDir = Path.Combine(appDir, "web");
+            this.DataDir = dataDir;
+            this.DataFile = dataFile;
+            this.DbFile = Path.Combine(dataDir, "belvator.db");
+            this.BackupDir = backupDir;
+            this.RootDir = rootDir;
+            Directory.CreateDirectory(this.DataDir);
+            Directory.CreateDirectory(this.BackupDir);
+        }
+    }
+}
