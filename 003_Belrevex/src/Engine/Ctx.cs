@@ -16,6 +16,9 @@ using Belrevex.Core;
 
 namespace Belrevex.Engine
 {
+    /// <summary>An API handler: answers the request and returns true, or returns false to pass it on.</summary>
+    public delegate bool Handler(Ctx c, string path, string method);
+
     public sealed class Ctx
     {
         public string Method = "GET";
