@@ -114,7 +114,7 @@ namespace Belrevex.OkcBridge
                     string dir = System.IO.Path.GetDirectoryName(dll);
                     // Lets Windows resolve native libraries that sit next to IntegrationHub.dll
                     // when the assembly loads them.
-                    SetDllDirectory(dir);
+                    try { SetDllDirectory(dir); } catch (EntryPointNotFoundException) { } catch (DllNotFoundException) { }
                     var asm = System.Reflection.Assembly.LoadFrom(dll);
                     // The true argument makes a missing type throw, so the failure is reported
                     // through the catch below.

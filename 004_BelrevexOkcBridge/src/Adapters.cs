@@ -14,7 +14,7 @@ namespace Belrevex.OkcBridge
         {
             new TokenAdapter(), new HuginAdapter(), new InposAdapter(),
             new PaygoAdapter(),
-            new SimAdapter()
+            new SimAdapter(), new VendorAdapter("diger", "Diğer ÖKC", "üreticiden")
         };
 
         /// <summary>

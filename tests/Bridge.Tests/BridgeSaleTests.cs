@@ -8,6 +8,7 @@ using Belrevex.OkcBridge;
 using Xunit;
 
 // Starts the bridge the way Program.Main does, in a temp data folder, and talks to its own listener.
+[Collection("bridge")]
 public class BridgeSaleTests : IDisposable
 {
     readonly string dir = Path.Combine(Path.GetTempPath(), "bridge-" + Guid.NewGuid().ToString("N"));
