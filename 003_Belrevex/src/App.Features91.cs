@@ -165,9 +165,9 @@ public sealed partial class App : IDisposable {
         // On edit the id, uses count and createdAt are carried over from the stored coupon, so
         // saving never resets redemptions; active defaults to true when the body omits it.
         JObj jObj4 = U.O(new object[] {
-            "id", (jObj2 != null) ? jObj2["id"] : U.NewId(), "code", text, "name", ReadRestaurantText(b["name"], 80, optional: false), "type", text2, "percent", F26Number(b["percent"], 0.0, 100.0, "İndirim yüzdesi"),
+            "id", (jObj2 != null) ? jObj2["id"] : U.NewId(), "code", text, "name", ReadRestaurantText(b["name"], 80, false), "type", text2, "percent", F26Number(b["percent"], 0.0, 100.0, "İndirim yüzdesi"),
             "amount", F26Number(b["amount"], 0.0, 100000000.0, "İndirim tutarı"), "minTotal", F26Number(b["minTotal"], 0.0, 100000000.0, "Alt sınır"), "maxUses", (long)(int)F26Number(b["maxUses"], 0.0, 1000000.0, "Kullanım hakkı"), "uses", (jObj2 != null) ? U.I(jObj2["uses"]) : 0L, "active",
-            (!b.Has("active")) ? true : b.Bool("active"), "startDate", F26Date(b["startDate"], "Başlangıç tarihi", optional: false), "endDate", F26Date(b["endDate"], "Bitiş tarihi", optional: false), "createdAt",
+            (!b.Has("active")) ? true : b.Bool("active"), "startDate", F26Date(b["startDate"], "Başlangıç tarihi", false), "endDate", F26Date(b["endDate"], "Bitiş tarihi", false), "createdAt",
             (jObj2 != null) ? jObj2["createdAt"] : U.NowIso()
         });
         // Both percent and amount are always stored, but only the field that matches the type must
@@ -250,8 +250,8 @@ public sealed partial class App : IDisposable {
         // as an empty string.
         JObj jObj2 = ActiveShift();
         JObj jObj3 = U.O(new object[] {
-            "id", U.NewId(), "code", text2, "amount", num, "balance", num, "active", true, "payment", text, "note", ReadRestaurantText(b["note"], 120, optional: false),
-            "endDate", F26Date(b["endDate"], "Son kullanma tarihi", optional: false), "createdAt", U.NowIso(), "user", user, "shiftId", (jObj2 != null) ? jObj2.Str("id") : ""
+            "id", U.NewId(), "code", text2, "amount", num, "balance", num, "active", true, "payment", text, "note", ReadRestaurantText(b["note"], 120, false),
+            "endDate", F26Date(b["endDate"], "Son kullanma tarihi", false), "createdAt", U.NowIso(), "user", user, "shiftId", (jObj2 != null) ? jObj2.Str("id") : ""
         });
         jObj.ArrOrNew("gifts").Add(jObj3);
         if (jObj2 != null) {
@@ -437,7 +437,7 @@ public sealed partial class App : IDisposable {
             throw new UserError("Taksit sayısı 2–36 olmalı.");
         }
 
-        string text = F26Date(b["firstDate"], "İlk taksit tarihi", optional: true);
+        string text = F26Date(b["firstDate"], "İlk taksit tarihi", true);
         int num2 = (int)F26Number(b["intervalDays"], 7.0, 92.0, "Taksit aralığı", 30.0);
         double num3 = jObj2.Num("total");
         // Every part except the last is the total divided by the count, rounded down to cents, and
@@ -598,7 +598,7 @@ public sealed partial class App : IDisposable {
 
         JObj jObj3 = U.O(new object[] {
             "id", U.NewId(), "date", U.NowIso(), "from", text, "fromName", text3, "to", text2, "toName",
-            text4, "items", jArr2, "note", ReadRestaurantText(b["note"], 160, optional: false), "user", user
+            text4, "items", jArr2, "note", ReadRestaurantText(b["note"], 160, false), "user", user
         });
         jObj.ArrOrNew("transfers").Add(jObj3);
         return jObj3;
@@ -833,7 +833,7 @@ public sealed partial class App : IDisposable {
             }
             case "wh/save": {
                 JObj jObj15 = (U.B(jObj2["id"]) ? jObj3.ArrOrNew("warehouses").FindByIdCi(jObj2.Str("id")) : null);
-                string name = ReadRestaurantText(jObj2["name"], 60, optional: true);
+                string name = ReadRestaurantText(jObj2["name"], 60, true);
                 // Names must be unique among the other warehouses; when editing, the warehouse's
                 // own current name does not count as a clash.
                 if (jObj3.ArrOrNew("warehouses").Objs().Any((JObj w) => U.Eq(w.Str("name"), name) && !U.Eq(w.Str("id"), jObj15 != null ? jObj15.Str("id") : ""))) {
@@ -841,7 +841,7 @@ public sealed partial class App : IDisposable {
                 }
 
                 // Upsert stores the warehouse under its id; only name and note are kept.
-                JObj jObj16 = U.O(new object[] { "id", (jObj15 != null) ? jObj15["id"] : U.NewId(), "name", name, "note", ReadRestaurantText(jObj2["note"], 120, optional: false) });
+                JObj jObj16 = U.O(new object[] { "id", (jObj15 != null) ? jObj15["id"] : U.NewId(), "name", name, "note", ReadRestaurantText(jObj2["note"], 120, false) });
                 Upsert(jObj3.ArrOrNew("warehouses"), jObj16);
                 obj = jObj16;
                 break;

@@ -18,12 +18,6 @@ namespace PCPOSECR_TOOL
         /// disposing it.
         /// </summary>
         private System.ComponentModel.IContainer components = null;
-        /// <summary>
-        /// Shared terminal object whose g_bAsync flag gates both display methods. It must be
-        /// non-null before either method runs, because each reads that flag first and would throw a
-        /// NullReferenceException otherwise.
-        /// </summary>
-        private PAYGO_OKC.PAYGO_OKC paygo;
 
         /// <summary>
         /// Maps a message tag to a readable name and shows it as the only text in rtb. Request and

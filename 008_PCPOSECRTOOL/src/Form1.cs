@@ -79,7 +79,8 @@ namespace PCPOSECR_TOOL
         {
             UsbPort = 1,
             SerialPort,
-            TcpIp
+            TcpIp,
+            Hex
         }
 
         /// <summary>
@@ -108,11 +109,6 @@ namespace PCPOSECR_TOOL
         /// </summary>
         public string g_nLogFile;
 
-        /// <summary>
-        /// In the usual Windows Forms pattern, holds components that are not controls so they are
-        /// disposed with the form. It is null until assigned.
-        /// </summary>
-        private System.ComponentModel.IContainer components;
         /// <summary>
         /// A RichTextBox, unlike a plain TextBox, can show runs of text in different colors, such
         /// as those in MessageColor.

@@ -361,7 +361,7 @@ namespace Belrevex.Desktop
             // Sends {type, ok, message} as JSON to the main page; it does nothing once the form or
             // view is disposed and logs send failures.
             if (IsDisposed || Disposing || web.IsDisposed) return;
-            try { var core = web.CoreWebView2; if (core != null) core.PostWebMessageAsJson(Json.Write(U2.O("type", type, "ok", ok, "message", message))); }
+            try { var core = web.CoreWebView2; if (core != null) core.PostWebMessageAsJson(Json.Write(U.O("type", type, "ok", ok, "message", message))); }
             catch (Exception ex) { StartupNote("Arayüz bildirimi: " + ex.Message); }
         }
 
@@ -463,7 +463,7 @@ namespace Belrevex.Desktop
             if (DateTime.UtcNow < okcNext) return; okcNext = DateTime.UtcNow.AddSeconds(20);
             // A background bridge is started only when the engine returns a boolean bridge flag
             // set to true; other replies and errors are ignored.
-            try { JObj h = U2.ParseObj(Local("api/okc39/host", null)); if (h != null && h["bridge"] is bool && (bool)h["bridge"]) StartOkcBridge(false); } catch { }
+            try { JObj h = Json.ParseObj(Local("api/okc39/host", null)); if (h != null && h["bridge"] is bool && (bool)h["bridge"]) StartOkcBridge(false); } catch { }
         }
         private void StartOkcBridge(bool ui)
         {
@@ -542,7 +542,7 @@ namespace Belrevex.Desktop
         {
             // Tells the engine the fingerprint, addresses, listening state, last error and port;
             // phase is starting, ready, error or off.
-            Local("api/waiter/host", Json.Write(U2.O("fingerprint", fp, "addresses", addresses, "listening", gateway != null, "error", networkError, "port", 48750, "phase", phase)));
+            Local("api/waiter/host", Json.Write(U.O("fingerprint", fp, "addresses", addresses, "listening", gateway != null, "error", networkError, "port", 48750, "phase", phase)));
         }
         private void LogNetwork(string text)
         {
@@ -565,7 +565,7 @@ namespace Belrevex.Desktop
             {
                 // A missing or false ok field throws, and the outer catch reports phase "error" to
                 // the engine.
-                JObj health = U2.ParseObj(Local("api/waiter/host", null));
+                JObj health = Json.ParseObj(Local("api/waiter/host", null));
                 if (health == null || !(health["ok"] is bool) || !(bool)health["ok"]) throw new Exception("Kasa bağlantı hizmeti yanıt vermedi. Programı yeniden açın.");
                 bool enabled = health["enabled"] is bool && (bool)health["enabled"];
                 addresses = Addresses();
@@ -649,14 +649,14 @@ namespace Belrevex.Desktop
             string error = ""; string[] addresses = Addresses();
             try
             {
-                JObj settings = U2.ParseObj(Local("api/qr-menu/host", null));
+                JObj settings = Json.ParseObj(Local("api/qr-menu/host", null));
                 // The menu server is kept only while the engine returns ok and enabled as true;
                 // each tick pushes the current menu into it.
                 if (settings != null && settings["ok"] is bool && (bool)settings["ok"] && settings["enabled"] is bool && (bool)settings["enabled"])
                 {
                     // Created once on port 48751, serving the web folder.
                     if (menuServer == null) menuServer = new LocalMenu(Path.Combine(app, "web"), 48751);
-                    menuServer.Update(Json.Write(U2.O("ok", true, "menu", settings["menu"])));
+                    menuServer.Update(Json.Write(U.O("ok", true, "menu", settings["menu"])));
                 }
                 else { if (menuServer != null) { menuServer.Dispose(); menuServer = null; } if (settings != null && settings.Has("error")) error = Json.ToStr(settings["error"]); }
             }
@@ -664,7 +664,7 @@ namespace Belrevex.Desktop
             catch (Exception ex) { error = ex.Message; }
             // Any error also disposes the server so the next tick rebuilds it; the engine is then
             // told the addresses, listening state and error, and a failed report is ignored.
-            try { if (error != "" && menuServer != null) { menuServer.Dispose(); menuServer = null; } Local("api/qr-menu/host", Json.Write(U2.O("addresses", addresses, "listening", menuServer != null, "error", error, "port", 48751))); } catch { }
+            try { if (error != "" && menuServer != null) { menuServer.Dispose(); menuServer = null; } Local("api/qr-menu/host", Json.Write(U.O("addresses", addresses, "listening", menuServer != null, "error", error, "port", 48751))); } catch { }
         }
     }
 }

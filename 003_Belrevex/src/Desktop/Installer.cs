@@ -606,7 +606,7 @@ namespace Belrevex.Desktop {
         // import already done; anything else throws.
         if (System.IO.Directory.Exists(appData) && System.IO.Directory.EnumerateFileSystemEntries(appData).Any()) {
             if (System.IO.File.Exists(imported)) {
-                JObj old = U2.ParseObj(System.IO.File.ReadAllText(imported, Encoding.UTF8).TrimStart('\uFEFF'));
+                JObj old = Json.ParseObj(System.IO.File.ReadAllText(imported, Encoding.UTF8).TrimStart('\uFEFF'));
                 JArr inv = old != null ? old.Arr("inventory") : null;
                 if (old != null && inv != null && string.Equals(old.Str("source"), System.IO.Path.GetFullPath(source), StringComparison.OrdinalIgnoreCase) &&
                     inv.Select(x => Json.ToStr(x)).OrderBy(x => x, StringComparer.Ordinal).SequenceEqual(sourceTree.OrderBy(x => x, StringComparer.Ordinal), StringComparer.OrdinalIgnoreCase)) return;
@@ -629,7 +629,7 @@ namespace Belrevex.Desktop {
                 throw new Exception("Veri aktarımı doğrulanamadı veya kaynak değişti. Eski kayıtlar korundu. BelvaTor kapalıyken tekrar deneyin.");
             // Records the source path, UTC copy time and inventory that the repeat check above
             // compares. It is written after the comparison, so it is not part of the inventory.
-            JObj marker = U2.O("version", 52, "source", System.IO.Path.GetFullPath(source),
+            JObj marker = U.O("version", 52, "source", System.IO.Path.GetFullPath(source),
                 "copiedUtc", System.DateTime.UtcNow.ToString("o"), "inventory", sourceTree.ToArray());
             System.IO.File.WriteAllText(System.IO.Path.Combine(staging, "C_DISKI_AKTARIM.json"), Json.Write(marker), new UTF8Encoding(true));
             // Non-recursive delete: the check above already threw when Data had any content, so

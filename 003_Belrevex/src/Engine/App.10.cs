@@ -77,7 +77,7 @@ namespace Belrevex.Engine
         {
             // All checks below run on the cleaned values returned by Ascii and Digits, not on the
             // raw input.
-            var name = Ascii(b.Str("name"), 100); var address = Ascii(b.Str("address"), 200); var city = Ascii(b.Str("city"), 40); var district = Ascii(b.Str("district"), 40); var phone = Digits(b.Str("phone"));
+            var name = Ascii(b.Str("name"), 100); var address = Ascii(b.Str("address"), 200); var city = Ascii(b.Str("city"), 40); var district = Ascii(b.Str("district"), 40); var phone = Digits106(b.Str("phone"));
             if (name.Length < 3) throw new UserError("Alıcı adını yazın.");
             if (address.Length < 5) throw new UserError("Alıcı adresini yazın (en az 5 karakter).");
             if (city.Length == 0 || district.Length == 0) throw new UserError("İl ve ilçeyi yazın.");

@@ -92,7 +92,7 @@ namespace Belrevex.Engine
                         // The label comes from the entry's `value` field, passed through Clip with
                         // a limit of 20000.
                         sh.Set("barcode", G(first, "barcode")).Set("tracking", G(first, "barcode"))
-                          .Set("label", Clip(G(first, "value"), 20000));
+                          .Set("label", Clip98(G(first, "value"), 20000));
                     }
                 }
                 catch (UserError e) { sh.Set("barcodeError", e.Message); }
@@ -183,7 +183,7 @@ namespace Belrevex.Engine
             if (msg.IndexOf("hata", StringComparison.OrdinalIgnoreCase) >= 0
                 || msg.IndexOf("geçersiz", StringComparison.OrdinalIgnoreCase) >= 0
                 || msg.IndexOf("yetki", StringComparison.OrdinalIgnoreCase) >= 0)
-                throw new UserError("Sürat Kargo gönderiyi kabul etmedi: " + Clip(msg, 300));
+                throw new UserError("Sürat Kargo gönderiyi kabul etmedi: " + Clip98(msg, 300));
 
             // Barcode and tracking are only set when one of the candidate barcode elements is
             // non-empty. The ready status is set either way.
@@ -447,12 +447,12 @@ namespace Belrevex.Engine
             {
                 case "ciceksepeti": return Cs(conf, act);
                 case "pazarama": return Pz(conf, act);
-                case "pttavm": return Ptt(conf, act);
-                case "amazon": return Amz(conf, act);
-                case "woocommerce": return Woo(conf, act, body);
-                case "shopify": return Shop(conf, act, body);
-                case "ideasoft": return Idea(conf, act);
-                case "ticimax": return Tici(conf, act);
+                case "pttavm": return Ptt106(conf, act);
+                case "amazon": return Amz106(conf, act);
+                case "woocommerce": return Woo106(conf, act, body);
+                case "shopify": return Shop106(conf, act, body);
+                case "ideasoft": return Idea106(conf, act);
+                case "ticimax": return Tici106(conf, act);
                 default: throw new UserError("İşlem bulunamadı.");
             }
         }
@@ -544,7 +544,7 @@ namespace Belrevex.Engine
             // expiry.
             lock (_tok106) { KeyValuePair<string, DateTime> c; if (_tok106.TryGetValue(ck, out c) && c.Value > DateTime.UtcNow) return c.Key; }
             MpResponse r = MpHttp("pazarama", "Pazarama", "POST", "https://isortagimgiris.pazarama.com/connect/token",
-                new Dictionary<string, string> { { "Authorization", Basic(key, sec) } },
+                new Dictionary<string, string> { { "Authorization", Basic98(key, sec) } },
                 Form("grant_type", "client_credentials", "scope", "merchantgatewayapi.fullaccess"),
                 "application/x-www-form-urlencoded", 30000);
             JObj d = MpJson("Pazarama", r, "API anahtarı ya da gizli anahtar hatalı.") as JObj;

@@ -15,7 +15,7 @@ namespace Belrevex.Engine
     public sealed partial class App
     {
         // ---- SOAP / XML yardımcıları (PTT AVM) ----
-        XDocument Soap106(string key, string url, string action, string body, string header = "")
+        XDocument Soap(string key, string url, string action, string body, string header = "")
         {
             // Builds a SOAP 1.1 envelope by string concatenation. Header and body are inserted
             // as-is, so callers must pass well-formed XML with their own values already escaped,
@@ -23,19 +23,19 @@ namespace Belrevex.Engine
             var env = "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Header>" + header + "</s:Header><s:Body>" + body + "</s:Body></s:Envelope>";
             // The SOAPAction value is sent wrapped in double quotes, and the call has a 60-second
             // timeout.
-            var r = MpHttp(key, Label106(key), "POST", url, new Dictionary<string, string> { { "SOAPAction", "\"" + action + "\"" } }, env, "text/xml; charset=utf-8", 60000);
+            var r = MpHttp(key, Label(key), "POST", url, new Dictionary<string, string> { { "SOAPAction", "\"" + action + "\"" } }, env, "text/xml; charset=utf-8", 60000);
             XDocument doc = null;
             // A parse failure is swallowed on purpose so that any non-XML reply ends in the single
             // error below, which carries the HTTP status.
             try { doc = XDocument.Parse(r.Text); } catch { }
-            if (doc == null) throw new UserError(Label106(key) + " yanıtı okunamadı (" + r.Status + ").");
+            if (doc == null) throw new UserError(Label(key) + " yanıtı okunamadı (" + r.Status + ").");
             // Faults are checked before the status code, so a fault sent with 401 or 403 reports
             // its own text. The text comes from faultstring (SOAP 1.1) or Text (SOAP 1.2), or from
             // the whole Fault element if neither exists, clipped to 300 characters.
             var fault = doc.Descendants().FirstOrDefault(e => e.Name.LocalName == "Fault");
-            if (fault != null) { var fs = fault.Descendants().FirstOrDefault(e => e.Name.LocalName == "faultstring" || e.Name.LocalName == "Text") ?? fault; throw new UserError(Label106(key) + " hatası: " + Clip98(fs.Value, 300)); }
+            if (fault != null) { var fs = fault.Descendants().FirstOrDefault(e => e.Name.LocalName == "faultstring" || e.Name.LocalName == "Text") ?? fault; throw new UserError(Label(key) + " hatası: " + Clip98(fs.Value, 300)); }
             // Reached only when the reply parsed as XML and held no Fault element.
-            if (r.Status == 401 || r.Status == 403) throw new UserError(Label106(key) + " kimlik doğrulaması başarısız: kullanıcı bilgilerini kontrol edin.");
+            if (r.Status == 401 || r.Status == 403) throw new UserError(Label(key) + " kimlik doğrulaması başarısız: kullanıcı bilgilerini kontrol edin.");
             return doc;
         }
         /// <summary>
@@ -74,7 +74,7 @@ namespace Belrevex.Engine
             var found = "http://schemas.datacontract.org/2004/07/";
             try
             {
-                var w = MpHttp(key, Label106(key), "GET", svcUrl + "?singleWsdl", null, null, "text/xml", 30000);
+                var w = MpHttp(key, Label(key), "GET", svcUrl + "?singleWsdl", null, null, "text/xml", 30000);
                 foreach (var sch in XDocument.Parse(w.Text).Descendants().Where(e => e.Name.LocalName == "schema"))
                     if (sch.Elements().Any(e => (e.Name.LocalName == "complexType" || e.Name.LocalName == "element") && (string)e.Attribute("name") == typeName))
                     { found = (string)sch.Attribute("targetNamespace") ?? found; break; }
@@ -91,8 +91,8 @@ namespace Belrevex.Engine
         /// </summary>
         string PttHeader(JObj t)
         {
-            var un = Need106(t, "username", "PTT AVM API kullanıcı adını"); var pw = Need106(t, "password", "PTT AVM API şifresini");
-            return "<wsse:Security s:mustUnderstand=\"1\" xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\"><wsse:UsernameToken><wsse:Username>" + X106(un) + "</wsse:Username><wsse:Password Type=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText\">" + X106(pw) + "</wsse:Password></wsse:UsernameToken></wsse:Security>";
+            var un = Need(t, "username", "PTT AVM API kullanıcı adını"); var pw = Need(t, "password", "PTT AVM API şifresini");
+            return "<wsse:Security s:mustUnderstand=\"1\" xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\"><wsse:UsernameToken><wsse:Username>" + X(un) + "</wsse:Username><wsse:Password Type=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText\">" + X(pw) + "</wsse:Password></wsse:UsernameToken></wsse:Security>";
         }
 
         object Ptt106(JObj t, string act)
@@ -103,7 +103,7 @@ namespace Belrevex.Engine
                 // time and are sent at day precision only.
                 var end = DateTime.Now; var start = end.AddDays(act == "test" ? -1 : -14);
                 var body = "<tem:SiparisKontrolListesiV2 xmlns:tem=\"http://tempuri.org/\"><tem:BaslangicTarihi>" + start.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "</tem:BaslangicTarihi><tem:BitisTarihi>" + end.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "</tem:BitisTarihi><tem:AktifSiparisler>0</tem:AktifSiparisler></tem:SiparisKontrolListesiV2>";
-                var doc = Soap106("pttavm", Ptt106Url, "http://tempuri.org/IService/SiparisKontrolListesiV2", body, PttHeader(t));
+                var doc = Soap("pttavm", Ptt106Url, "http://tempuri.org/IService/SiparisKontrolListesiV2", body, PttHeader(t));
                 // Reaching this line means Soap106 neither threw nor found a fault; the result is
                 // not inspected.
                 if (act == "test") return U.O("message", "PTT AVM bağlantısı çalışıyor.");
@@ -117,7 +117,7 @@ namespace Belrevex.Engine
                     var no = Xv(d, "SiparisNo"); if (no.Length == 0) continue;
                     // The first element seen for an order sets its header fields and a zero total;
                     // header values on later duplicates are ignored.
-                    JObj o; if (!lines.TryGetValue(no, out o)) { o = Order106(no, no, Xv(d, "IslemTarihi", "SiparisTarihi"), Xv(d, "SiparisDurumu"), Xv(d, "MusteriAdi") + " " + Xv(d, "MusteriSoyadi"), Xv(d, "SiparisAdresi"), Xv(d, "SiparisIli"), Xv(d, "SiparisIlce"), 0, new JArr(), "PTT Kargo"); lines[no] = o; }
+                    JObj o; if (!lines.TryGetValue(no, out o)) { o = Order(no, no, Xv(d, "IslemTarihi", "SiparisTarihi"), Xv(d, "SiparisDurumu"), Xv(d, "MusteriAdi") + " " + Xv(d, "MusteriSoyadi"), Xv(d, "SiparisAdresi"), Xv(d, "SiparisIli"), Xv(d, "SiparisIlce"), 0, new JArr(), "PTT Kargo"); lines[no] = o; }
                     var urunler = Xc(d, "SiparisUrunler") ?? Xc(d, "Urunler");
                     // With no product container, the order element itself is read as a single line
                     // item, which suits a flat layout of one row per line.
@@ -134,7 +134,7 @@ namespace Belrevex.Engine
                 }
                 // Converts the merged orders to an array and hands them on for the shared final
                 // step.
-                return Orders106(t, new JArr(lines.Values.Cast<object>()), "PTT AVM");
+                return Orders(t, new JArr(lines.Values.Cast<object>()), "PTT AVM");
             }
             if (act == "push")
             {
@@ -146,11 +146,11 @@ namespace Belrevex.Engine
                     var sb = new StringBuilder("<tem:UpdateProductsStockPrice xmlns:tem=\"http://tempuri.org/\" xmlns:ept=\"http://schemas.datacontract.org/2004/07/ePttAVMService.Model.Requests\"><tem:items>");
                     // Quantity is capped at 9999 per product, and barcodes are escaped into the
                     // XML.
-                    foreach (var it in items.Skip(off9).Take(1000)) sb.Append("<ept:ProductStockPriceRequest><ept:Barcode>").Append(X106(it.Str("barcode"))).Append("</ept:Barcode><ept:PriceWithVAT>").Append(Money106(it.Num("price"))).Append("</ept:PriceWithVAT><ept:Quantity>").Append(Math.Min(9999, it.Int("quantity"))).Append("</ept:Quantity></ept:ProductStockPriceRequest>");
+                    foreach (var it in items.Skip(off9).Take(1000)) sb.Append("<ept:ProductStockPriceRequest><ept:Barcode>").Append(X(it.Str("barcode"))).Append("</ept:Barcode><ept:PriceWithVAT>").Append(Money(it.Num("price"))).Append("</ept:PriceWithVAT><ept:Quantity>").Append(Math.Min(9999, it.Int("quantity"))).Append("</ept:Quantity></ept:ProductStockPriceRequest>");
                     sb.Append("</tem:items></tem:UpdateProductsStockPrice>");
                     // If a later batch throws, the earlier batches have already been sent and
                     // lastPush is not updated.
-                    Soap106("pttavm", Ptt106Url, "http://tempuri.org/IService/UpdateProductsStockPrice", sb.ToString(), PttHeader(t));
+                    Soap("pttavm", Ptt106Url, "http://tempuri.org/IService/UpdateProductsStockPrice", sb.ToString(), PttHeader(t));
                 }
                 // Recorded only after every batch succeeded. The five-minute note in the message
                 // is not checked against this timestamp here.
@@ -164,28 +164,28 @@ namespace Belrevex.Engine
         // ---- Amazon SP-API (LWA) ----
         string AmzToken(JObj t)
         {
-            var cid = Need106(t, "clientId", "Amazon LWA istemci kimliğini (client id)"); var cs = Need106(t, "clientSecret", "Amazon LWA istemci gizli anahtarını"); var rt = Need106(t, "refreshToken", "Amazon yenileme anahtarını (refresh token)");
+            var cid = Need(t, "clientId", "Amazon LWA istemci kimliğini (client id)"); var cs = Need(t, "clientSecret", "Amazon LWA istemci gizli anahtarını"); var rt = Need(t, "refreshToken", "Amazon yenileme anahtarını (refresh token)");
             var ck = "amz:" + cid;
             // Returns the cached token while its stored expiry is still in the future. The cache
             // is keyed by client id.
             lock (_tok106) { KeyValuePair<string, DateTime> cache; if (_tok106.TryGetValue(ck, out cache) && cache.Value > DateTime.UtcNow) return cache.Key; }
             // Exchanges the refresh token for an access token with a form-encoded refresh_token
             // grant.
-            var r = MpHttp("amazon", "Amazon", "POST", "https://api.amazon.com/auth/o2/token", null, Form106("grant_type", "refresh_token", "refresh_token", rt, "client_id", cid, "client_secret", cs), "application/x-www-form-urlencoded", 30000);
+            var r = MpHttp("amazon", "Amazon", "POST", "https://api.amazon.com/auth/o2/token", null, Form("grant_type", "refresh_token", "refresh_token", rt, "client_id", cid, "client_secret", cs), "application/x-www-form-urlencoded", 30000);
             var j = MpJson("Amazon", r, "LWA istemci bilgileri ya da yenileme anahtarı hatalı.") as JObj;
-            var tok = G106(j, "access_token");
+            var tok = G(j, "access_token");
             if (tok.Length == 0) throw new UserError("Amazon erişim anahtarı alınamadı.");
             // Expiry is set to max(300, expires_in) − 120 seconds from now. For example,
             // expires_in 3600 lets the token be reused for 3480 s, and a missing value (0) gives
             // 180 s.
-            lock (_tok106) _tok106[ck] = new KeyValuePair<string, DateTime>(tok, DateTime.UtcNow.AddSeconds(Math.Max(300, N106(j, "expires_in")) - 120));
+            lock (_tok106) _tok106[ck] = new KeyValuePair<string, DateTime>(tok, DateTime.UtcNow.AddSeconds(Math.Max(300, N(j, "expires_in")) - 120));
             return tok;
         }
         object AmzCall(JObj t, string method, string path, object body)
         {
             // The stage flag switches to the sandbox host; both hosts are the EU endpoint.
             var ep = t.Bool("stage") ? "https://sandbox.sellingpartnerapi-eu.amazon.com" : "https://sellingpartnerapi-eu.amazon.com";
-            return Call106("amazon", method, ep + path, new Dictionary<string, string> { { "x-amz-access-token", AmzToken(t) } }, body, "Uygulamanın satıcı hesabında yetkisi yok ya da anahtar süresi doldu.");
+            return Call("amazon", method, ep + path, new Dictionary<string, string> { { "x-amz-access-token", AmzToken(t) } }, body, "Uygulamanın satıcı hesabında yetkisi yok ya da anahtar süresi doldu.");
         }
         object Amz106(JObj t, string act)
         {
@@ -199,27 +199,27 @@ namespace Belrevex.Engine
                 var list = AmzCall(t, "GET", "/orders/v0/orders?MarketplaceIds=A33AVAJ2PDY3EV&CreatedAfter=" + Uri.EscapeDataString(after) + "&OrderStatuses=Unshipped,PartiallyShipped&MaxResultsPerPage=50", null);
                 // Reads Orders from the payload wrapper when present, otherwise from the response
                 // itself.
-                var orders = Arr106((list as JObj ?? new JObj()).Obj("payload") ?? list, "Orders");
+                var orders = Arr((list as JObj ?? new JObj()).Obj("payload") ?? list, "Orders");
                 var outp = new JArr();
                 // KeepDaily caps the order count, because each order costs one more orderItems
                 // request.
                 foreach (var o in orders.Objs().Take(KeepDaily))
                 {
-                    var id = G106(o, "AmazonOrderId"); if (id.Length == 0) continue;
+                    var id = G(o, "AmazonOrderId"); if (id.Length == 0) continue;
                     var lr = AmzCall(t, "GET", "/orders/v0/orders/" + Uri.EscapeDataString(id) + "/orderItems", null) as JObj;
-                    var lines = new JArr(); foreach (var li in Arr106((lr ?? new JObj()).Obj("payload") ?? lr, "OrderItems").Objs())
-                    { var qty = Math.Max(1, N106(li, "QuantityOrdered")); lines.Add(MpLine("", G106(li, "SellerSKU"), G106(li, "Title"), qty, Math.Round(N106(li, "ItemPrice.Amount") / qty, 2)).Set("itemId", G106(li, "OrderItemId"))); }
+                    var lines = new JArr(); foreach (var li in Arr((lr ?? new JObj()).Obj("payload") ?? lr, "OrderItems").Objs())
+                    { var qty = Math.Max(1, N(li, "QuantityOrdered")); lines.Add(MpLine("", G(li, "SellerSKU"), G(li, "Title"), qty, Math.Round(N(li, "ItemPrice.Amount") / qty, 2)).Set("itemId", G(li, "OrderItemId"))); }
                     // A missing shipping address becomes an empty object, so city and district
                     // read as "".
                     var ship = o.Obj("ShippingAddress") ?? new JObj();
-                    outp.Add(Order106(id, id, G106(o, "PurchaseDate"), G106(o, "OrderStatus"), "Amazon müşterisi", "", G106(ship, "City"), G106(ship, "County", "District"), N106(o, "OrderTotal.Amount"), lines, ""));
+                    outp.Add(Order(id, id, G(o, "PurchaseDate"), G(o, "OrderStatus"), "Amazon müşterisi", "", G(ship, "City"), G(ship, "County", "District"), N(o, "OrderTotal.Amount"), lines, ""));
                 }
-                return Orders106(t, outp, "Amazon");
+                return Orders(t, outp, "Amazon");
             }
             if (act == "push")
             {
                 // Gönderim: feed belgesi oluştur → yükle → gönder (eşzamansız).
-                var seller = Need106(t, "sellerId", "Amazon satıcı kimliğini (Merchant Token)"); var items = MpPushItems(t);
+                var seller = Need(t, "sellerId", "Amazon satıcı kimliğini (Merchant Token)"); var items = MpPushItems(t);
                 // Message ids run from 1 in item order within one feed.
                 var msgs = new JArr(); int mid = 0;
                 foreach (var it in items)
@@ -236,7 +236,7 @@ namespace Belrevex.Engine
                 // Step one creates a feed document, which returns its id and an upload url. Both
                 // are required before anything is uploaded.
                 var doc = AmzCall(t, "POST", "/feeds/2021-06-30/documents", U.O("contentType", "application/json; charset=UTF-8")) as JObj;
-                var docId = G106(doc, "feedDocumentId"); var url = G106(doc, "url");
+                var docId = G(doc, "feedDocumentId"); var url = G(doc, "url");
                 if (docId.Length == 0 || url.Length == 0) throw new UserError("Amazon gönderim belgesi oluşturulamadı.");
                 var content = Json.Write(U.O("header", U.O("sellerId", seller, "version", "2.0", "issueLocale", "tr_TR"), "messages", msgs));
                 // Step two uploads the JSON straight to the returned url through MpHttp rather
@@ -246,8 +246,8 @@ namespace Belrevex.Engine
                 // Step three submits the feed that points at the uploaded document. Processing is
                 // asynchronous, so only the feedId is kept in lastPush.
                 var feed = AmzCall(t, "POST", "/feeds/2021-06-30/feeds", U.O("feedType", "JSON_LISTINGS_FEED", "marketplaceIds", new JArr(AmzMarket), "inputFeedDocumentId", docId)) as JObj;
-                t.Set("lastPush", U.O("at", U.NowIso(), "count", (long)items.Count, "feedId", G106(feed, "feedId")));
-                return U.O("message", items.Count + " ürünün stok ve fiyatı Amazon’a gönderildi (gönderim no " + G106(feed, "feedId") + "). Amazon işlemeyi birkaç dakikada tamamlar.");
+                t.Set("lastPush", U.O("at", U.NowIso(), "count", (long)items.Count, "feedId", G(feed, "feedId")));
+                return U.O("message", items.Count + " ürünün stok ve fiyatı Amazon’a gönderildi (gönderim no " + G(feed, "feedId") + "). Amazon işlemeyi birkaç dakikada tamamlar.");
             }
             throw new UserError("İşlem bulunamadı.");
         }
@@ -255,17 +255,17 @@ namespace Belrevex.Engine
         // ---- WooCommerce (REST) ----
         string WooBase(JObj t)
         {
-            var s = Need106(t, "siteUrl", "mağaza adresini (https://…)").TrimEnd('/');
+            var s = Need(t, "siteUrl", "mağaza adresini (https://…)").TrimEnd('/');
             if (!s.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) { if (s.StartsWith("http://", StringComparison.OrdinalIgnoreCase)) throw new UserError("Mağaza adresi https:// ile başlamalı."); s = "https://" + s; }
             return s + "/wp-json/wc/v3";
         }
         object WooCall(JObj t, string method, string path, object body)
         {
-            var ck = Need106(t, "consumerKey", "WooCommerce tüketici anahtarını (ck_…)"); var cs = Need106(t, "consumerSecret", "WooCommerce tüketici gizli anahtarını (cs_…)");
+            var ck = Need(t, "consumerKey", "WooCommerce tüketici anahtarını (ck_…)"); var cs = Need(t, "consumerSecret", "WooCommerce tüketici gizli anahtarını (cs_…)");
             // The key and secret are appended as query parameters, using & when the path already
             // has a query string and ? otherwise.
             var url = WooBase(t) + path + (path.Contains("?") ? "&" : "?") + "consumer_key=" + Uri.EscapeDataString(ck) + "&consumer_secret=" + Uri.EscapeDataString(cs);
-            return Call106("woocommerce", method, url, null, body, "Anahtarlar hatalı ya da okuma/yazma yetkisi yok.");
+            return Call("woocommerce", method, url, null, body, "Anahtarlar hatalı ya da okuma/yazma yetkisi yok.");
         }
         object Woo106(JObj t, string act, JObj b)
         {
@@ -283,7 +283,7 @@ namespace Belrevex.Engine
                 // Reads at most 100 pages of 100 products, which is 10,000 products.
                 for (var page = 1; page <= 100; page++)
                 {
-                    var prods = Arr106(WooCall(t, "GET", "/products?per_page=100&page=" + page + "&_fields=id,sku,global_unique_id,type", null));
+                    var prods = Arr(WooCall(t, "GET", "/products?per_page=100&page=" + page + "&_fields=id,sku,global_unique_id,type", null));
                     foreach (var prod in prods.Objs())
                     {
                         // Variable products are counted and skipped, since their stock sits on
@@ -293,7 +293,7 @@ namespace Belrevex.Engine
                         // SKU is matched first, then global_unique_id. Products with neither match
                         // get no update.
                         if ((prod.Str("sku").Length > 0 && lookup.TryGetValue(prod.Str("sku"), out hit)) || (prod.Str("global_unique_id").Length > 0 && lookup.TryGetValue(prod.Str("global_unique_id"), out hit)))
-                            updates.Add(U.O("id", prod["id"], "manage_stock", true, "stock_quantity", hit.Int("quantity"), "regular_price", Money106(hit.Num("price"))));
+                            updates.Add(U.O("id", prod["id"], "manage_stock", true, "stock_quantity", hit.Int("quantity"), "regular_price", Money(hit.Num("price"))));
                     }
                     // A short page means the last page was reached.
                     if (prods.Count < 100) break;
@@ -307,22 +307,22 @@ namespace Belrevex.Engine
             if (act == "orders")
             {
                 // Only the first 100 processing or on-hold orders are read.
-                var arr = Arr106(WooCall(t, "GET", "/orders?status=processing,on-hold&per_page=100", null)); var outp = new JArr();
+                var arr = Arr(WooCall(t, "GET", "/orders?status=processing,on-hold&per_page=100", null)); var outp = new JArr();
                 foreach (var o in arr.Objs())
                 {
                     var billing = o.Obj("billing") ?? new JObj(); var shipping = o.Obj("shipping") ?? new JObj();
                     var lines = new JArr();
-                    foreach (var li in Arr106(o, "line_items").Objs())
-                    { var qty = Math.Max(1, N106(li, "quantity")); lines.Add(MpLine("", G106(li, "sku"), G106(li, "name"), qty, Math.Round((N106(li, "total") + N106(li, "total_tax")) / qty, 2)).Set("itemId", G106(li, "id"))); }
+                    foreach (var li in Arr(o, "line_items").Objs())
+                    { var qty = Math.Max(1, N(li, "quantity")); lines.Add(MpLine("", G(li, "sku"), G(li, "name"), qty, Math.Round((N(li, "total") + N(li, "total_tax")) / qty, 2)).Set("itemId", G(li, "id"))); }
                     // Uses the shipping address lines, falling back to billing when both are
                     // blank.
-                    var addr = (G106(shipping, "address_1") + " " + G106(shipping, "address_2")).Trim(); if (addr.Length == 0) addr = (G106(billing, "address_1") + " " + G106(billing, "address_2")).Trim();
+                    var addr = (G(shipping, "address_1") + " " + G(shipping, "address_2")).Trim(); if (addr.Length == 0) addr = (G(billing, "address_1") + " " + G(billing, "address_2")).Trim();
                     // City falls back to billing, but state is taken only from shipping.
-                    var order = Order106(G106(o, "id"), G106(o, "number"), G106(o, "date_created"), G106(o, "status"), G106(billing, "first_name") + " " + G106(billing, "last_name"), addr, G106(shipping, "city").Length > 0 ? G106(shipping, "city") : G106(billing, "city"), G106(shipping, "state"), N106(o, "total"), lines, "");
-                    order.Set("phone", G106(billing, "phone")).Set("email", G106(billing, "email")).Set("company", G106(billing, "company"));
+                    var order = Order(G(o, "id"), G(o, "number"), G(o, "date_created"), G(o, "status"), G(billing, "first_name") + " " + G(billing, "last_name"), addr, G(shipping, "city").Length > 0 ? G(shipping, "city") : G(billing, "city"), G(shipping, "state"), N(o, "total"), lines, "");
+                    order.Set("phone", G(billing, "phone")).Set("email", G(billing, "email")).Set("company", G(billing, "company"));
                     outp.Add(order);
                 }
-                return Orders106(t, outp, "WooCommerce");
+                return Orders(t, outp, "WooCommerce");
             }
             if (act == "ship")
             {
@@ -339,6 +339,6 @@ namespace Belrevex.Engine
             throw new UserError("İşlem bulunamadı.");
         }
 
-        string ShopHost(JObj t) { var h = Need106(t, "shop", "mağaza adını (…myshopify.com)").Trim().ToLowerInvariant().Replace("https://", "").Replace("http://", "").TrimEnd('/'); if (!h.Contains(".")) h += ".myshopify.com"; if (!Regex.IsMatch(h, @"^[a-z0-9][a-z0-9\-]*\.myshopify\.com$")) throw new UserError("Mağaza adresi “magazaniz.myshopify.com” biçiminde olmalı."); return "https://" + h; }
+        string ShopHost(JObj t) { var h = Need(t, "shop", "mağaza adını (…myshopify.com)").Trim().ToLowerInvariant().Replace("https://", "").Replace("http://", "").TrimEnd('/'); if (!h.Contains(".")) h += ".myshopify.com"; if (!Regex.IsMatch(h, @"^[a-z0-9][a-z0-9\-]*\.myshopify\.com$")) throw new UserError("Mağaza adresi “magazaniz.myshopify.com” biçiminde olmalı."); return "https://" + h; }
     }
 }

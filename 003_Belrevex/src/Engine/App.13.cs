@@ -22,7 +22,7 @@ namespace Belrevex.Engine
     {
         #region Shopify — admin GraphQL
 
-        private Dictionary<string, string> ShopHdr(JObj t) => new Dictionary<string, string> { { "X-Shopify-Access-Token", Need106(t, "accessToken", "Shopify yönetici erişim anahtarını (shpat_…)") } };
+        private Dictionary<string, string> ShopHdr(JObj t) => new Dictionary<string, string> { { "X-Shopify-Access-Token", Need(t, "accessToken", "Shopify yönetici erişim anahtarını (shpat_…)") } };
 
         /// <summary>
         /// Posts the query and its variables as one JSON body, with null vars sent as an empty
@@ -32,9 +32,9 @@ namespace Belrevex.Engine
         /// </summary>
         private JObj ShopGql(JObj t, string query, JObj vars)
         {
-            var r = Call106("shopify", "POST", ShopHost(t) + "/admin/api/2025-07/graphql.json", ShopHdr(t), U.O("query", query, "variables", vars ?? new JObj()), "Erişim anahtarı hatalı ya da uygulamaya yetki verilmedi.") as JObj;
+            var r = Call("shopify", "POST", ShopHost(t) + "/admin/api/2025-07/graphql.json", ShopHdr(t), U.O("query", query, "variables", vars ?? new JObj()), "Erişim anahtarı hatalı ya da uygulamaya yetki verilmedi.") as JObj;
             var errs = r?.Arr("errors");
-            if (errs != null && errs.Count > 0) throw new UserError("Shopify hatası: " + Clip98(G106(errs[0] as JObj, "message"), 300));
+            if (errs != null && errs.Count > 0) throw new UserError("Shopify hatası: " + Clip98(G(errs[0] as JObj, "message"), 300));
             return (r ?? new JObj()).Obj("data") ?? new JObj();
         }
 
@@ -46,7 +46,7 @@ namespace Belrevex.Engine
         private static void ShopUserErrors(JObj node)
         {
             var ue = node?.Arr("userErrors");
-            if (ue != null && ue.Count > 0) throw new UserError("Shopify hatası: " + Clip98(G106(ue[0] as JObj, "message"), 300));
+            if (ue != null && ue.Count > 0) throw new UserError("Shopify hatası: " + Clip98(G(ue[0] as JObj, "message"), 300));
         }
 
         private object Shop106(JObj t, string act, JObj b)
@@ -56,7 +56,7 @@ namespace Belrevex.Engine
                 // A minimal query for the shop name confirms that the host and the access token
                 // both work.
                 var d = ShopGql(t, "{ shop { name } }", null);
-                return U.O("message", "Shopify bağlantısı çalışıyor: " + G106(d.Obj("shop"), "name") + ".");
+                return U.O("message", "Shopify bağlantısı çalışıyor: " + G(d.Obj("shop"), "name") + ".");
             }
             if (act == "push")
             {
@@ -70,9 +70,9 @@ namespace Belrevex.Engine
                 var locId = t.Str("locationId").Trim();
                 if (locId.Length == 0)
                 {
-                    var loc = Arr106(ShopGql(t, "{ locations(first: 1) { nodes { id } } }", null).Obj("locations"), "nodes");
+                    var loc = Arr(ShopGql(t, "{ locations(first: 1) { nodes { id } } }", null).Obj("locations"), "nodes");
                     if (loc.Count == 0) throw new UserError("Shopify’da stok konumu bulunamadı.");
-                    locId = G106(loc[0] as JObj, "id");
+                    locId = G(loc[0] as JObj, "id");
                 }
                 else if (!locId.StartsWith("gid://")) locId = "gid://shopify/Location/" + locId;
                 var quantities = new List<object>();
@@ -84,7 +84,7 @@ namespace Belrevex.Engine
                 {
                     var vars = cursor == null ? new JObj() : U.O("c", cursor);
                     var data = ShopGql(t, "query($c: String) { productVariants(first: 250, after: $c) { pageInfo { hasNextPage endCursor } nodes { id sku barcode price product { id } inventoryItem { id tracked } } } }", vars).Obj("productVariants") ?? new JObj();
-                    foreach (var v in Arr106(data, "nodes").Objs())
+                    foreach (var v in Arr(data, "nodes").Objs())
                     {
                         // A variant matches on its barcode first and falls back to its SKU;
                         // unmatched variants are skipped.
@@ -99,13 +99,13 @@ namespace Belrevex.Engine
                         // The tolerance keeps float noise from causing writes: 19.99 against
                         // 19.9900001 is skipped, but 19.99 against 20.00 differs by 0.01 and is
                         // queued.
-                        if (Math.Abs(N106(v, "price") - it.Num("price")) > 0.004)
+                        if (Math.Abs(N(v, "price") - it.Num("price")) > 0.004)
                         {
-                            var pid = G106(v.Obj("product"), "id");
+                            var pid = G(v.Obj("product"), "id");
                             // Changed variants are grouped by parent product, because
                             // productVariantsBulkUpdate takes a single product id per call.
                             if (!priceBatches.TryGetValue(pid, out var grp)) priceBatches[pid] = grp = new JArr();
-                            grp.Add(U.O("id", v.Str("id"), "price", Money106(it.Num("price"))));
+                            grp.Add(U.O("id", v.Str("id"), "price", Money(it.Num("price"))));
                         }
                     }
                     var mpi = data.Obj("pageInfo");
@@ -137,47 +137,47 @@ namespace Belrevex.Engine
             {
                 // Asks for open, unfulfilled orders only, and reads one response of at most 100
                 // orders.
-                var r = Call106("shopify", "GET", ShopHost(t) + "/admin/api/2025-07/orders.json?status=open&fulfillment_status=unfulfilled&limit=100", ShopHdr(t), null, "Erişim anahtarı hatalı.") as JObj;
+                var r = Call("shopify", "GET", ShopHost(t) + "/admin/api/2025-07/orders.json?status=open&fulfillment_status=unfulfilled&limit=100", ShopHdr(t), null, "Erişim anahtarı hatalı.") as JObj;
                 var ords = new JArr();
-                foreach (var o in Arr106(r, "orders").Objs())
+                foreach (var o in Arr(r, "orders").Objs())
                 {
                     // The shipping address falls back to the billing address and then to an empty
                     // object, so the reads below never get null.
                     var ship = o.Obj("shipping_address") ?? o.Obj("billing_address") ?? new JObj();
                     var cust = o.Obj("customer") ?? new JObj();
                     var lines = new JArr();
-                    foreach (var li in Arr106(o, "line_items").Objs())
+                    foreach (var li in Arr(o, "line_items").Objs())
                     {
                         // The quantity is floored at 1, so a zero or missing quantity still
                         // produces a line.
-                        var q = Math.Max(1, N106(li, "quantity"));
-                        lines.Add(MpLine(G106(li, "barcode"), G106(li, "sku"), G106(li, "title", "name"), q, N106(li, "price")).Set("itemId", G106(li, "id")));
+                        var q = Math.Max(1, N(li, "quantity"));
+                        lines.Add(MpLine(G(li, "barcode"), G(li, "sku"), G(li, "title", "name"), q, N(li, "price")).Set("itemId", G(li, "id")));
                     }
-                    var name = G106(ship, "name");
+                    var name = G(ship, "name");
                     // When the address has no name, the customer's first and last names are
                     // joined; if both are blank, the result is a single space.
-                    if (name.Length == 0) name = G106(cust, "first_name") + " " + G106(cust, "last_name");
+                    if (name.Length == 0) name = G(cust, "first_name") + " " + G(cust, "last_name");
                     // The phone number comes from the shipping address and falls back to the
                     // order-level phone.
-                    ords.Add(Order106(G106(o, "id"), G106(o, "name", "order_number"), G106(o, "created_at"), G106(o, "financial_status"), name, (G106(ship, "address1") + " " + G106(ship, "address2")).Trim(), G106(ship, "city"), G106(ship, "province"), N106(o, "total_price"), lines, "").Set("phone", G106(ship, "phone").Length > 0 ? G106(ship, "phone") : G106(o, "phone")).Set("email", G106(o, "email")).Set("company", G106(ship, "company")));
+                    ords.Add(Order(G(o, "id"), G(o, "name", "order_number"), G(o, "created_at"), G(o, "financial_status"), name, (G(ship, "address1") + " " + G(ship, "address2")).Trim(), G(ship, "city"), G(ship, "province"), N(o, "total_price"), lines, "").Set("phone", G(ship, "phone").Length > 0 ? G(ship, "phone") : G(o, "phone")).Set("email", G(o, "email")).Set("company", G(ship, "company")));
                 }
-                return Orders106(t, ords, "Shopify");
+                return Orders(t, ords, "Shopify");
             }
             if (act == "ship")
             {
                 var id = b.Str("id");
                 // The id is put straight into the URL path, so only 1 to 20 digits are accepted.
                 if (!Regex.IsMatch(id, @"^\d{1,20}$")) throw new UserError("Sipariş geçersiz.");
-                var fo = Call106("shopify", "GET", ShopHost(t) + "/admin/api/2025-07/orders/" + id + "/fulfillment_orders.json", ShopHdr(t), null, "Erişim anahtarı hatalı.") as JObj;
+                var fo = Call("shopify", "GET", ShopHost(t) + "/admin/api/2025-07/orders/" + id + "/fulfillment_orders.json", ShopHdr(t), null, "Erişim anahtarı hatalı.") as JObj;
                 // Only fulfillment orders whose status is open or in_progress are included. Each
                 // is listed without per-line quantities, so all of it is fulfilled in one step.
-                var lis = new JArr(Arr106(fo, "fulfillment_orders").Objs().Where(x => U.In(x.Str("status"), "open", "in_progress")).Select(x => (object)U.O("fulfillment_order_id", x["id"])));
+                var lis = new JArr(Arr(fo, "fulfillment_orders").Objs().Where(x => U.In(x.Str("status"), "open", "in_progress")).Select(x => (object)U.O("fulfillment_order_id", x["id"])));
                 if (lis.Count == 0) throw new UserError("Bu siparişte gönderilecek ürün kalmamış.");
                 var frid = U.O("line_items_by_fulfillment_order", lis, "notify_customer", true);
                 // Tracking details are attached only when a tracking number is given; the carrier
                 // and URL are sent exactly as provided, even when empty.
                 if (b.Str("tracking").Length > 0) frid.Set("tracking_info", U.O("company", b.Str("carrier"), "number", b.Str("tracking"), "url", b.Str("trackingUrl")));
-                Call106("shopify", "POST", ShopHost(t) + "/admin/api/2025-07/fulfillments.json", ShopHdr(t), U.O("fulfillment", frid), "Erişim anahtarı hatalı.");
+                Call("shopify", "POST", ShopHost(t) + "/admin/api/2025-07/fulfillments.json", ShopHdr(t), U.O("fulfillment", frid), "Erişim anahtarı hatalı.");
                 return U.O("message", "Sipariş Shopify’da gönderildi olarak işaretlendi" + (b.Str("tracking").Length > 0 ? " (takip no " + b.Str("tracking") + ")." : "."));
             }
             throw new UserError("İşlem bulunamadı.");
@@ -189,7 +189,7 @@ namespace Belrevex.Engine
 
         private string IdeaHost(JObj t)
         {
-            var dom = Need106(t, "store", "mağaza adresini (…myideasoft.com)").Trim().ToLowerInvariant().Replace("https://", "").Replace("http://", "").TrimEnd('/');
+            var dom = Need(t, "store", "mağaza adresini (…myideasoft.com)").Trim().ToLowerInvariant().Replace("https://", "").Replace("http://", "").TrimEnd('/');
             if (!Regex.IsMatch(dom, @"^[a-z0-9.\-]+\.[a-z]{2,}$")) throw new UserError("Mağaza adresi geçersiz.");
             return "https://" + dom;
         }
@@ -203,19 +203,19 @@ namespace Belrevex.Engine
         {
             var key = "idea:" + t.Str("store");
             lock (_tok106) { if (_tok106.TryGetValue(key, out var c) && c.Value > DateTime.UtcNow) return c.Key; }
-            var rt = Need106(t, "refreshToken", "İdeaSoft yenileme anahtarını (refresh token)");
+            var rt = Need(t, "refreshToken", "İdeaSoft yenileme anahtarını (refresh token)");
             var res = MpHttp("ideasoft", "İdeaSoft", "POST", IdeaHost(t) + "/oauth/v2/token", null,
-                Form106("grant_type", "refresh_token", "client_id", Need106(t, "clientId", "İdeaSoft istemci kimliğini (client id)"), "client_secret", Need106(t, "clientSecret", "İdeaSoft istemci gizli anahtarını"), "refresh_token", rt),
+                Form("grant_type", "refresh_token", "client_id", Need(t, "clientId", "İdeaSoft istemci kimliğini (client id)"), "client_secret", Need(t, "clientSecret", "İdeaSoft istemci gizli anahtarını"), "refresh_token", rt),
                 "application/x-www-form-urlencoded", 30000);
             var tok = MpJson("İdeaSoft", res, "İstemci bilgileri ya da yenileme anahtarı hatalı; panelden yeni anahtar alın.") as JObj;
-            var access = G106(tok, "access_token");
+            var access = G(tok, "access_token");
             if (access.Length == 0) throw new UserError("İdeaSoft erişim anahtarı alınamadı.");
             // When the server returns a new refresh token, it is written back into t so the next
             // refresh uses it.
-            if (G106(tok, "refresh_token").Length > 0) t.Set("refreshToken", G106(tok, "refresh_token"));
+            if (G(tok, "refresh_token").Length > 0) t.Set("refreshToken", G(tok, "refresh_token"));
             // The cache lifetime is expires_in raised to at least 600 seconds, minus 120. For
             // example, 3600 gives 3480 seconds, and a missing value gives 480.
-            lock (_tok106) { _tok106[key] = new KeyValuePair<string, DateTime>(access, DateTime.UtcNow.AddSeconds(Math.Max(600, N106(tok, "expires_in")) - 120)); }
+            lock (_tok106) { _tok106[key] = new KeyValuePair<string, DateTime>(access, DateTime.UtcNow.AddSeconds(Math.Max(600, N(tok, "expires_in")) - 120)); }
             return access;
         }
 
@@ -226,7 +226,7 @@ namespace Belrevex.Engine
         private object IdeaCall(JObj t, string method, string path, object body)
         {
             var hdrs = new Dictionary<string, string> { { "Authorization", "Bearer " + IdeaToken(t) } };
-            return Call106("ideasoft", method, IdeaHost(t) + "/admin-api" + path, hdrs, body, "Erişim anahtarı geçersiz.");
+            return Call("ideasoft", method, IdeaHost(t) + "/admin-api" + path, hdrs, body, "Erişim anahtarı geçersiz.");
         }
 
         private object Idea106(JObj t, string act)
@@ -247,7 +247,7 @@ namespace Belrevex.Engine
                 for (int page = 1; page <= 100; page++)
                 {
                     var data = IdeaCall(t, "GET", "/products?limit=100&page=" + page, null);
-                    var list = Arr106(data);
+                    var list = Arr(data);
                     foreach (var pr in list.Objs())
                     {
                         var key = (pr.Str("barcode").Length > 0 && byBar.ContainsKey(pr.Str("barcode"))) ? pr.Str("barcode") : (pr.Str("sku").Length > 0 && byBar.ContainsKey(pr.Str("sku")) ? pr.Str("sku") : null);
@@ -271,25 +271,25 @@ namespace Belrevex.Engine
             {
                 var ords = new JArr();
                 // Only the 50 newest approved orders are read, sorted by descending id.
-                var list = Arr106(IdeaCall(t, "GET", "/orders?limit=50&sort=-id&status=approved", null));
+                var list = Arr(IdeaCall(t, "GET", "/orders?limit=50&sort=-id&status=approved", null));
                 foreach (var o in list.Objs())
                 {
-                    var oid = G106(o, "id");
+                    var oid = G(o, "id");
                     var lines = new JArr();
                     // Line items need one extra request per order.
-                    var items = Arr106(IdeaCall(t, "GET", "/order_items?order=" + Uri.EscapeDataString(oid), null));
+                    var items = Arr(IdeaCall(t, "GET", "/order_items?order=" + Uri.EscapeDataString(oid), null));
                     foreach (var li in items.Objs())
                     {
                         // Quantity and price each fall back to a second field name, and the
                         // quantity is floored at 1.
-                        var q = Math.Max(1, N106(li, "productQuantity", "quantity"));
-                        lines.Add(MpLine(G106(li, "productBarcode"), G106(li, "productSku"), G106(li, "productName"), q, N106(li, "productPrice", "price")).Set("itemId", G106(li, "id")));
+                        var q = Math.Max(1, N(li, "productQuantity", "quantity"));
+                        lines.Add(MpLine(G(li, "productBarcode"), G(li, "productSku"), G(li, "productName"), q, N(li, "productPrice", "price")).Set("itemId", G(li, "id")));
                     }
                     var sh = o.Obj("shippingAddress") ?? new JObj();
                     // The displayed order number is transactionId, falling back to the order id.
-                    ords.Add(Order106(oid, G106(o, "transactionId", "id"), G106(o, "createdAt"), G106(o, "status"), G106(o, "customerFirstname") + " " + G106(o, "customerSurname"), G106(sh, "address"), G106(sh, "location", "city"), G106(sh, "subLocation", "district"), N106(o, "finalAmount", "amount"), lines, ""));
+                    ords.Add(Order(oid, G(o, "transactionId", "id"), G(o, "createdAt"), G(o, "status"), G(o, "customerFirstname") + " " + G(o, "customerSurname"), G(sh, "address"), G(sh, "location", "city"), G(sh, "subLocation", "district"), N(o, "finalAmount", "amount"), lines, ""));
                 }
-                return Orders106(t, ords, "İdeaSoft");
+                return Orders(t, ords, "İdeaSoft");
             }
             throw new UserError("İşlem bulunamadı.");
         }
@@ -301,7 +301,7 @@ namespace Belrevex.Engine
         {
             // Uses the same cleanup and pattern check as the İdeaSoft host, then builds the
             // service address under /Servis/ with a .svc suffix.
-            var dom = Need106(t, "domain", "mağaza alan adını (www.magazaniz.com)").Trim().ToLowerInvariant().Replace("https://", "").Replace("http://", "").TrimEnd('/');
+            var dom = Need(t, "domain", "mağaza alan adını (www.magazaniz.com)").Trim().ToLowerInvariant().Replace("https://", "").Replace("http://", "").TrimEnd('/');
             if (!Regex.IsMatch(dom, @"^[a-z0-9.\-]+\.[a-z]{2,}$")) throw new UserError("Alan adı geçersiz.");
             return "https://" + dom + "/Servis/" + svc + ".svc";
         }
@@ -315,9 +315,9 @@ namespace Belrevex.Engine
         private string TiciCall(JObj t, string svc, string iface, string method, string inner, out XDocument doc)
         {
             var url = TiciUrl(t, svc);
-            var uye = Need106(t, "uyeKodu", "Ticimax web servis yetki kodunu (UyeKodu)");
-            doc = Soap106("ticimax", url, "http://tempuri.org/" + iface + "/" + method,
-                "<tem:" + method + " xmlns:tem=\"http://tempuri.org/\"><tem:UyeKodu>" + X106(uye) + "</tem:UyeKodu>" + inner + "</tem:" + method + ">", "");
+            var uye = Need(t, "uyeKodu", "Ticimax web servis yetki kodunu (UyeKodu)");
+            doc = Soap("ticimax", url, "http://tempuri.org/" + iface + "/" + method,
+                "<tem:" + method + " xmlns:tem=\"http://tempuri.org/\"><tem:UyeKodu>" + X(uye) + "</tem:UyeKodu>" + inner + "</tem:" + method + ">", "");
             return url;
         }
         #endregion

@@ -36,7 +36,7 @@ namespace Belrevex.Engine
                 string ns=SoapTypeNs106("ticimax",TiciUrl(t,"SiparisServis"),"WebSiparisFiltre");
                 DateTime now=DateTime.Now; DateTime from=now.AddDays(act=="test"?-1:-14);
                 string body="<tem:f xmlns:a=\""+ns+"\"><a:EntegrasyonAktarildi>-1</a:EntegrasyonAktarildi><a:OdemeDurumu>-1</a:OdemeDurumu><a:OdemeTipi>-1</a:OdemeTipi><a:SiparisDurumu>-1</a:SiparisDurumu><a:SiparisID>-1</a:SiparisID><a:SiparisTarihiBas>"
-                    +Iso106(from)+"</a:SiparisTarihiBas><a:SiparisTarihiSon>"+Iso106(now)+"</a:SiparisTarihiSon><a:TedarikciID>-1</a:TedarikciID><a:UyeID>-1</a:UyeID></tem:f><tem:s xmlns:a=\""
+                    +Iso(from)+"</a:SiparisTarihiBas><a:SiparisTarihiSon>"+Iso(now)+"</a:SiparisTarihiSon><a:TedarikciID>-1</a:TedarikciID><a:UyeID>-1</a:UyeID></tem:f><tem:s xmlns:a=\""
                     +ns+"\"><a:BaslangicIndex>0</a:BaslangicIndex><a:KayitSayisi>"+(act=="test"?1:100).ToString()+"</a:KayitSayisi><a:SiralamaDegeri>ID</a:SiralamaDegeri><a:SiralamaYonu>DESC</a:SiralamaYonu></tem:s>";
                 // For test, only a call that returns without throwing matters; the response in doc
                 // is not read.
@@ -55,11 +55,11 @@ namespace Belrevex.Engine
                   // The delivery address is preferred and the billing address is the fallback; adr
                   // can still be null when neither exists.
                   XElement adr=Xc(o,"TeslimatAdresi")??Xc(o,"FaturaAdresi");
-                  JObj ord=Order106(Xv(o,"ID"),Xv(o,"SiparisNo"),Xv(o,"SiparisTarihi"),Xv(o,"SiparisDurumu"),Xv(o,"AdiSoyadi"),Xv(adr,"Adres"),Xv(adr,"Il","Sehir"),Xv(adr,"Ilce"),
+                  JObj ord=Order(Xv(o,"ID"),Xv(o,"SiparisNo"),Xv(o,"SiparisTarihi"),Xv(o,"SiparisDurumu"),Xv(o,"AdiSoyadi"),Xv(adr,"Adres"),Xv(adr,"Il","Sehir"),Xv(adr,"Ilce"),
                     Xn(o,"SiparisToplamTutari","ToplamTutar"),lines,Xv(o,"KargoFirmaAdi"));
                   ord.Set("phone",Xv(adr,"Telefon","MobilTelefon")).Set("email",Xv(o,"Mail"));
                   orders.Add(ord); }
-                return Orders106(t,orders,"Ticimax");
+                return Orders(t,orders,"Ticimax");
             }
             // Any action other than test, orders or push is rejected.
             if(act!="push") throw new UserError("İşlem bulunamadı.");
@@ -99,14 +99,14 @@ namespace Belrevex.Engine
             for(int i=0;i<stock.Count;i+=100)
             { StringBuilder sb=new StringBuilder("<tem:Urunler xmlns:a=\""+vns+"\">");
               foreach(KeyValuePair<string,JObj> kv in stock.Skip(i).Take(100))
-                sb.Append("<a:Varyasyon><a:ID>").Append(X106(kv.Key)).Append("</a:ID><a:StokAdedi>").Append(kv.Value.Int("quantity")).Append("</a:StokAdedi></a:Varyasyon>");
+                sb.Append("<a:Varyasyon><a:ID>").Append(X(kv.Key)).Append("</a:ID><a:StokAdedi>").Append(kv.Value.Int("quantity")).Append("</a:StokAdedi></a:Varyasyon>");
               XDocument r; TiciCall(t,"UrunServis","IUrunServis","StokAdediGuncelle",sb.Append("</tem:Urunler>").ToString(),out r); }
             // Price batches also hold 100 variants each and send prices as tax-included. Every
             // batch carries its own Ayar block asking the service to update the sale price.
             for(int i=0;i<prices.Count;i+=100)
             { StringBuilder sb=new StringBuilder("<tem:Varyasyonlar xmlns:a=\""+vns+"\">");
               foreach(KeyValuePair<string,JObj> kv in prices.Skip(i).Take(100))
-                sb.Append("<a:Varyasyon><a:ID>").Append(X106(kv.Key)).Append("</a:ID><a:KdvDahil>true</a:KdvDahil><a:SatisFiyati>").Append(Money106(kv.Value.Num("price"))).Append("</a:SatisFiyati></a:Varyasyon>");
+                sb.Append("<a:Varyasyon><a:ID>").Append(X(kv.Key)).Append("</a:ID><a:KdvDahil>true</a:KdvDahil><a:SatisFiyati>").Append(Money(kv.Value.Num("price"))).Append("</a:SatisFiyati></a:Varyasyon>");
               sb.Append("</tem:Varyasyonlar><tem:Ayar xmlns:a=\""+SoapTypeNs106("ticimax",TiciUrl(t,"UrunServis"),"VaryasyonAyar")+"\"><a:SatisFiyatiGuncelle>true</a:SatisFiyatiGuncelle></tem:Ayar>");
               XDocument r; TiciCall(t,"UrunServis","IUrunServis","SaveVaryasyon",sb.ToString(),out r); }
             // The summary is stored on the shop config t. A variant queued for both stock and
@@ -213,8 +213,8 @@ namespace Belrevex.Engine
             try
             {
                 JObj res=NvJson(NvHttp("POST",NvBase("ebill")+"/Send/Model",Json.Write(U.O("Bill",bill)))) as JObj ?? new JObj();
-                sale.Set("eadisyon",U.O("uuid",G106(res,"UUID","uuid").Length>0?G106(res,"UUID","uuid"):uuid,"number",G106(res,"BillNumber","billNumber"),"at",U.NowIso(),"userName",uname,"error",""));
-                return U.O("message","e-Adisyon gönderildi"+(G106(res,"BillNumber","billNumber").Length>0?": "+G106(res,"BillNumber","billNumber"):"")+".","eadisyon",sale["eadisyon"]);
+                sale.Set("eadisyon",U.O("uuid",G(res,"UUID","uuid").Length>0?G(res,"UUID","uuid"):uuid,"number",G(res,"BillNumber","billNumber"),"at",U.NowIso(),"userName",uname,"error",""));
+                return U.O("message","e-Adisyon gönderildi"+(G(res,"BillNumber","billNumber").Length>0?": "+G(res,"BillNumber","billNumber"):"")+".","eadisyon",sale["eadisyon"]);
             }
             catch(Exception e) when(e is UserError || e.GetType().Name=="NvError"){ sale.Set("eadisyon",U.O("uuid",uuid,"number","","at",U.NowIso(),"error",e.Message)); Save(); throw new UserError(e.Message); }
         }
@@ -228,7 +228,7 @@ namespace Belrevex.Engine
                 // Any exception from the call or the parse is kept only as its message in
                 // job.Error.
                 try{ JObj res=(NvJson(MpHttp("nilvera","Nilvera","POST",url,new Dictionary<string,string>{{"Authorization","Bearer "+apiKey}},body,"application/json; charset=utf-8",45000)) as JObj) ?? new JObj();
-                    job.RUuid=G106(res,"UUID","uuid"); job.Number=G106(res,"BillNumber","billNumber");
+                    job.RUuid=G(res,"UUID","uuid"); job.Number=G(res,"BillNumber","billNumber");
                 }catch(Exception e){ job.Error=e.Message; }
                 // The job is always enqueued, whether the send succeeded or failed.
                 _eaDone106.Enqueue(job);

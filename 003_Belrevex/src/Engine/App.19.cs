@@ -16,7 +16,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using Belrevex.Core;
-using static Belrevex.Engine.U;
+using static Belrevex.Core.U;
 using Reg = System.Text.RegularExpressions.Regex;
 
 namespace Belrevex.Engine

@@ -9,6 +9,7 @@ using System.Runtime.Serialization.Json;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Management;
+using Belrevex.Core;
 
 namespace Belrevex.Engine
 {

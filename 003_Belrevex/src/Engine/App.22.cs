@@ -100,7 +100,7 @@ public sealed partial class App
         if (path == "/api/category/save" && exists(name)) throw new UserError("Bu kategori zaten var.");
         if (path == "/api/category/clear" && body.Str("confirm") != "CLEAR_CATEGORIES") throw new UserError("Tüm kategorileri silme onayı gerekiyor.");
         // Toplu veya geri alınamaz kategori işlemlerinden önce özgün dosyanın ek bir tam kopyasını al.
-        if (path == "/api/category/delete" || path == "/api/category/clear") WriteFullJson(global::System.IO.Path.Combine(BkBefore, "before_categories_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff", U.Inv) + ".json"));
+        if (path == "/api/category/delete" || path == "/api/category/clear") WriteFullJson(global::System.IO.Path.Combine(BkBefore, "before_categories_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff", U.Inv) + ".json"), false);
         switch (path)
         {
             case "/api/category/save": cats.Add(name); break;

@@ -167,7 +167,7 @@ namespace Belrevex.Engine
             // The first day of the current month in invariant culture, so the profit figures run
             // from that day through AccToday.
             string text = DateTime.Now.ToString("yyyy-MM-01", U.Inv);
-            string text2 = this.AccToday();
+            string text2 = AccToday();
             JObj objC = this.AccProfitLoss(text, text2);
             JArr jArr6 = this.AccCalendar(7);
             double num12 = 0.0, num13 = 0.0, num14 = 0.0, num15 = 0.0;
@@ -358,7 +358,7 @@ namespace Belrevex.Engine
                     // The name is required and capped at 60 characters. The opening balance must
                     // lie within ±1e9 and is rounded by AccR. When editing, only name and opening
                     // are copied onto the existing record, which keeps its id and active flag.
-                    JObj jObj = U.O("id", existing != null ? existing["id"] : U.NewId(), "name", this.ReadRestaurantText(b["name"], 60, true), "opening", AccR(this.F26Number(b["opening"], -1000000000.0, 1000000000.0, "Açılış bakiyesi", 0.0)), "active", true);
+                    JObj jObj = U.O("id", existing != null ? existing["id"] : U.NewId(), "name", ReadRestaurantText(b["name"], 60, true), "opening", AccR(this.F26Number(b["opening"], -1000000000.0, 1000000000.0, "Açılış bakiyesi", 0.0)), "active", true);
                     if (existing != null)
                     {
                         existing.Set("name", jObj["name"]).Set("opening", jObj["opening"]);
@@ -395,7 +395,7 @@ namespace Belrevex.Engine
                     // payDay is limited to 0–28, defaults to 1 and is truncated by the long cast,
                     // so 15.7 becomes 15. createdAt is kept from the existing record, and Upsert
                     // puts the rebuilt object in place of it.
-                    JObj jObj = U.O("id", existing != null ? existing["id"] : U.NewId(), "name", this.ReadRestaurantText(b["name"], 80, true), "phone", this.ReadRestaurantText(b["phone"], 30, false), "position", this.ReadRestaurantText(b["position"], 60, false), "salary", AccR(this.F26Number(b["salary"], 0.0, 100000000.0, "Maaş", 0.0)), "payDay", (long)this.F26Number(b["payDay"], 0.0, 28.0, "Maaş günü", 1.0), "startDate", this.F26Date(b["startDate"], "İşe giriş tarihi", false), "iban", this.ReadRestaurantText(b["iban"], 40, false), "note", this.ReadRestaurantText(b["note"], 300, false), "active", b["active"] == null || b.Bool("active"), "createdAt", existing != null ? existing["createdAt"] : U.NowIso());
+                    JObj jObj = U.O("id", existing != null ? existing["id"] : U.NewId(), "name", ReadRestaurantText(b["name"], 80, true), "phone", ReadRestaurantText(b["phone"], 30, false), "position", ReadRestaurantText(b["position"], 60, false), "salary", AccR(this.F26Number(b["salary"], 0.0, 100000000.0, "Maaş", 0.0)), "payDay", (long)this.F26Number(b["payDay"], 0.0, 28.0, "Maaş günü", 1.0), "startDate", this.F26Date(b["startDate"], "İşe giriş tarihi", false), "iban", ReadRestaurantText(b["iban"], 40, false), "note", ReadRestaurantText(b["note"], 300, false), "active", b["active"] == null || b.Bool("active"), "createdAt", existing != null ? existing["createdAt"] : U.NowIso());
                     this.Upsert(objA.Arr("employees"), jObj);
                     result = jObj;
                     break;
@@ -428,7 +428,7 @@ namespace Belrevex.Engine
                     // the current month as lastMonth when startNextMonth is set, and an empty
                     // string otherwise. An edited entry keeps its stored lastMonth, and lastError
                     // is always reset.
-                    JObj jObj = U.O("id", existing != null ? existing["id"] : U.NewId(), "name", this.ReadRestaurantText(b["name"], 80, true), "category", this.ReadRestaurantText(b["category"], 60, true), "amount", AccR(this.OperationNumber(b["amount"], 0.01, 100000000.0, "Tutar")), "day", (long)this.F26Number(b["day"], 1.0, 28.0, "Gün", 1.0), "accountType", b.Str("accountType"), "accountId", b.Str("accountId"), "active", b["active"] == null || b.Bool("active"), "lastMonth", (existing == null) ? (b.Bool("startNextMonth") ? DateTime.Now.ToString("yyyy-MM", U.Inv) : "") : existing["lastMonth"], "lastError", "");
+                    JObj jObj = U.O("id", existing != null ? existing["id"] : U.NewId(), "name", ReadRestaurantText(b["name"], 80, true), "category", ReadRestaurantText(b["category"], 60, true), "amount", AccR(OperationNumber(b["amount"], 0.01, 100000000.0, "Tutar")), "day", (long)this.F26Number(b["day"], 1.0, 28.0, "Gün", 1.0), "accountType", b.Str("accountType"), "accountId", b.Str("accountId"), "active", b["active"] == null || b.Bool("active"), "lastMonth", (existing == null) ? (b.Bool("startNextMonth") ? DateTime.Now.ToString("yyyy-MM", U.Inv) : "") : existing["lastMonth"], "lastError", "");
                     this.Upsert(objA.Arr("recurring"), jObj);
                     result = jObj;
                     break;
@@ -444,7 +444,7 @@ namespace Belrevex.Engine
                     // result is rejected so the list is never cleared.
                     foreach (object i in (b.Arr("cats") ?? new JArr()))
                     {
-                        string text3 = this.ReadRestaurantText(i, 60, false);
+                        string text3 = ReadRestaurantText(i, 60, false);
                         if (text3.Length > 0 && !list.Any((object c) => U.Eq(Json.ToStr(c), text3)))
                             list.Add(text3);
                     }
@@ -542,7 +542,7 @@ namespace Belrevex.Engine
                         if (!U.Match(item.Key, "^[A-Za-z]{1,30}$")) continue;
                         // Booleans become "true" or "false" for the text check, and every value is
                         // capped at 300 characters.
-                        string text = this.ReadRestaurantText(item.Value is bool ? (bool)item.Value ? "true" : "false" : Json.ToStr(item.Value), 300, false);
+                        string text = ReadRestaurantText(item.Value is bool ? (bool)item.Value ? "true" : "false" : Json.ToStr(item.Value), 300, false);
                         // An empty value for a secret key keeps the stored secret, so a blank form
                         // field does not erase it.
                         if (U.In(item.Key, Secret99Keys) && text.Length == 0) continue;

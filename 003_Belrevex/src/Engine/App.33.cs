@@ -268,15 +268,6 @@ namespace Belrevex.Engine
         }
 
         // --- SiparisAkisi-1200: QR ayarları, eşitleme ve kasa ipleri ---
-        private class QrJob
-        {
-            public string Key, Hash = "";
-            public JObj Body;
-            public Dictionary<string, byte[]> Images;
-            public bool Done, Manual;
-            public string Error = "";
-            public JObj Result;
-        }
 
         private QrJob QrWebPrepare(bool manual)
         {

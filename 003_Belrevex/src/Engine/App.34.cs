@@ -98,7 +98,7 @@ namespace Belrevex.Engine {
     /// </summary>
     void AssertRestaurantPaidEdit(JObj old,JArr items,JObj body,double total) {
       if(old==null || RestaurantPayments(old).Count==0) return;
-      var oldD=SaleDiscount(old.Num("total"),old), newD=SaleDiscount(total,body);
+      Discount oldD=SaleDiscount(old.Num("total"),old), newD=SaleDiscount(total,body);
       if(oldD.Mode!=newD.Mode || oldD.Value!=newD.Value) throw new UserError("Ödeme alınmış adisyonun iskonto oranı/tutarı değiştirilemez.");
       var bal=RestaurantBalance(old);
       foreach(var l in bal.Lines){

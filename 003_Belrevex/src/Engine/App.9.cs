@@ -441,11 +441,11 @@ namespace Belrevex.Engine
             return sb.ToString();
         }
         // ---------- 18) KARGO TAKİBİ ----------
-        private JArr Shipments106() { return MpConf("cargo").ArrOrNew("shipments"); }
+        private JArr Shipments() { return MpConf("cargo").ArrOrNew("shipments"); }
         /// <summary>
         /// Returns a carrier-specific tracking page address for the shipment number.
         /// </summary>
-        private static string TrackUrl106(string carrier, string no)
+        private static string TrackUrl(string carrier, string no)
         {
             if (string.IsNullOrEmpty(no)) return "";
             // The number is escaped so any character is safe inside the query string.
@@ -468,6 +468,6 @@ namespace Belrevex.Engine
         /// <summary>
         /// Trims the text and cuts it to at most max characters; null gives an empty string.
         /// </summary>
-        private static string Ascii106(string s, int max) { s = (s ?? "").Trim(); return s.Length <= max ? s : s.Substring(0, max); }
+        private static string Ascii(string s, int max) { s = (s ?? "").Trim(); return s.Length <= max ? s : s.Substring(0, max); }
     }
 }

@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using Belrevex.Core;
 
 namespace Belrevex.Engine
 {

@@ -185,7 +185,7 @@ namespace Belrevex.Engine
                     // record. Everything else, including items and totals, is rebuilt from the
                     // body, and saleId is written empty on every save.
                     JObj delivery = U.O("id", existing != null ? existing["id"] : U.NewId(),
-                        "no", existing != null ? existing["no"] : Tf2("P{0:0000}", new object[] { U.I(d["deliverySeq"]) }),
+                        "no", existing != null ? existing["no"] : Tf("P{0:0000}", new object[] { U.I(d["deliverySeq"]) }),
                         "createdAt", existing != null ? existing["createdAt"] : U.NowIso(),
                         "customerId", b.Str("customerId"),
                         "customerName", ReadRestaurantText(b["customerName"], 80, true),

@@ -424,8 +424,8 @@ namespace Belrevex.Engine {
     private object InvokeInt106(string mk, string op, JObj b, string uname) {
       // Checks run in this order and the first match wins. A key in Int106Markets never reaches
       // the cargo branch, and the literal "cargo" always goes to the cargo handler.
-      if (Int106Markets.Contains(mk)) return InvokeMarket106(mk, op, b, uname);
-      if (mk == "cargo" || Cargo106.Contains(mk)) return InvokeCargo106(mk, op, b, uname);
+      if (Int106Markets.Contains(mk)) return InvokeMarket(mk, op, b, uname);
+      if (mk == "cargo" || Cargo106.Contains(mk)) return InvokeCargo(mk, op, b, uname);
       if (U.In(mk, new[] { "iyzico", "paytr", "paylink" })) return InvokePay106(mk, op, b, uname);
       if (mk == "accexport") return InvokeAccExport106(op, b, uname);
       if (mk == "parasut") return InvokeParasut106(op, b, uname);

@@ -31,7 +31,7 @@ string name=party!=null?party.Str("name"):ReadRestaurantText(b["partyName"],120,
 f.Set("invoiceSeq",U.I(f["invoiceSeq"])+1);
 // The automatic number is a prefix, the current four-digit year and the sequence padded to five
 // digits, so sequence 42 ends in 00042.
-string no=ReadRestaurantText(b["no"],30,false); if(no.Length==0) no=(type=="sales"?"SF":"AF")+DateTime.Now.ToString("yyyy",U.Inv)+Tf2("{0:00000}",U.I(f["invoiceSeq"]));
+string no=ReadRestaurantText(b["no"],30,false); if(no.Length==0) no=(type=="sales"?"SF":"AF")+DateTime.Now.ToString("yyyy",U.Inv)+Tf("{0:00000}",U.I(f["invoiceSeq"]));
 string date=F26Date(b["date"],"Fatura tarihi",false); if(date.Length==0)date=DateTime.Now.ToString("yyyy-MM-dd",U.Inv);
 JObj inv=U.O("id",U.NewId(),"type",type,"no",no,"date",date,"dueDate",F26Date(b["dueDate"],"Vade tarihi",false),
 "partyType",party!=null?partyType:"other","partyId",party!=null?party.Str("id"):"","partyName",name,"partyTax",ReadRestaurantText(b["partyTax"],60,false),"partyAddress",ReadRestaurantText(b["partyAddress"],200,false),

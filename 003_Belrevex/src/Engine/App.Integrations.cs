@@ -18,7 +18,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using Belrevex.Core;
-using static Belrevex.Engine.U;
+using static Belrevex.Core.U;
 
 namespace Belrevex.Engine;
 

@@ -293,7 +293,7 @@ namespace Belrevex.Engine
                         string docId = okcV.Str("docId");
                         var cts = new System.Threading.CancellationTokenSource();
                         var job = new App.OkcJob39 { SaleId = sale.Str("id"), Cts = cts, Started = DateTime.UtcNow, TimeoutSec = cfg.TimeoutSec };
-                        job.Task = System.Threading.Tasks.Task.Run(() => resumable.Resume(sale.Str("id"), docId, cfg, cts.Token));
+                        job.Task = System.Threading.Tasks.Task.Run(() => resumable.Resume(req, docId, cfg, cts.Token));
                         _okcJobs39[job.SaleId] = job;
                         okcV.Set("status", "pending").Set("message", "Aktif Belge Devam gönderildi (" + jActorName + ").").Set("resumedAt", U.NowIso());
                         Save();

@@ -31,19 +31,24 @@ public sealed partial class App : IDisposable
   /// Copied into the "cats" list only when that list is missing; after that the stored list is what
   /// users see.
   /// </summary>
-  static readonly string[] Acc69DefaultCats;
+  static readonly string[] Acc69DefaultCats = new string[] { "Kira", "Fatura", "Vergi / SGK", "Banka masrafı", "Diğer" };
   /// <summary>
   /// Move types listed here add to the move's own account in AccCashBalance and produce an "in"
   /// bank transaction in AccSaveMove; every other type counts as outgoing.
   /// </summary>
-  static readonly string[] Acc69In;
-  static readonly string[] Acc69Out;
-  static readonly string[] Acc69AdminOps;
+  static readonly string[] Acc69In = new string[] { "tahsilat", "gelir" };
+  static readonly string[] Acc69Out = new string[] { "odeme", "masraf", "virman", "maas", "avans" };
+  static readonly string[] Acc69AdminOps = new string[] { "cashbox/save", "cashbox/delete", "move/delete",
+    "employee/save", "employee/delete", "accrual/delete", "recurring/save", "recurring/delete", "cats/save",
+    "rates/save", "doc/delete", "integrations/save" };
   /// <summary>
   /// Its keys are the only document kinds AccBuildDoc accepts, and the first status in each array
   /// is the one a new document starts with.
   /// </summary>
-  static readonly Dictionary<string, string[]> AccDocStatus;
+  static readonly Dictionary<string, string[]> AccDocStatus = new Dictionary<string, string[]> {
+    { "quote", new string[] { "Taslak", "Gönderildi", "Onaylandı", "Reddedildi", "Siparişe dönüştü", "Faturalandı", "İptal" } },
+    { "order", new string[] { "Taslak", "Onaylandı", "Teslim edildi", "Faturalandı", "İptal" } },
+    { "waybill", new string[] { "Taslak", "Gönderildi", "Teslim edildi", "Faturalandı", "İptal" } } };
   JObj _state;
   public Store Store;
   public string AppDir, WebDir, RootDir, DataDir, DataFile, DbFile, BackupDir;
@@ -56,88 +61,173 @@ public sealed partial class App : IDisposable
   volatile bool _backupBusy;
   volatile string _mirrorResult, _mirrorError;
   JObj _settingsOverride;
-  static readonly string[] OpenPaths;
-  static readonly ConcurrentDictionary<string, Task<BarcodeHit42>> _bcJobs42;
+  static readonly string[] OpenPaths = new string[] { "/api/auth/bootstrap", "/api/auth/login", "/api/license/activate",
+    "/api/license/apply", "/api/open-link" };
+  static readonly ConcurrentDictionary<string, Task<BarcodeHit42>> _bcJobs42 = new ConcurrentDictionary<string, Task<BarcodeHit42>>(StringComparer.Ordinal);
   public static Func<string, string, string> TestHttpGet42;
-  static readonly string[][] BarcodeSources42;
+  static readonly string[][] BarcodeSources42 = new string[][] {
+    new string[] { "https://world.openfoodfacts.org/api/v0/product/{0}.json", "Open Food Facts" },
+    new string[] { "https://world.openbeautyfacts.org/api/v0/product/{0}.json", "Open Beauty Facts" },
+    new string[] { "https://world.openpetfoodfacts.org/api/v0/product/{0}.json", "Open Pet Food Facts" },
+    new string[] { "https://world.openproductsfacts.org/api/v0/product/{0}.json", "Open Products Facts" } };
   const string AdminDefaultHash = "6b86b273ff34fce19d6b804eff5a3f5747ada4eaa22f1d49c01e52ddb7875b4b";
   Dictionary<string, double> _f31Prices;
   long _f31Clock;
-  static readonly string[] RepairKeys;
-  static readonly int[][] RepairPairs;
+  static readonly string[] RepairKeys = new string[] { "name", "displayName", "category", "unit", "note", "reason",
+    "description", "title", "address", "businessName", "branchName", "ownerName", "receiptFooter", "receiptTopText",
+    "productName", "customerName", "supplierName", "cashierName", "userName", "screenGroup", "type", "payment",
+    "method", "status" };
+  static readonly int[][] RepairPairs = new int[][] {
+    new int[] { 0xC3, 0xA7, 0xE7 }, new int[] { 0xC3, 0x2021, 0xC7 }, new int[] { 0xC3, 0x87, 0xC7 },
+    new int[] { 0xC4, 0x178, 0x11F }, new int[] { 0xC4, 0x9F, 0x11F }, new int[] { 0xC4, 0x17E, 0x11E }, new int[] { 0xC4, 0x9E, 0x11E },
+    new int[] { 0xC4, 0xB1, 0x131 }, new int[] { 0xC4, 0xB0, 0x130 },
+    new int[] { 0xC3, 0xB6, 0xF6 }, new int[] { 0xC3, 0x2013, 0xD6 }, new int[] { 0xC3, 0x96, 0xD6 },
+    new int[] { 0xC5, 0x178, 0x15F }, new int[] { 0xC5, 0x9F, 0x15F }, new int[] { 0xC5, 0x17E, 0x15E }, new int[] { 0xC5, 0x9E, 0x15E },
+    new int[] { 0xC3, 0xBC, 0xFC }, new int[] { 0xC3, 0x153, 0xDC }, new int[] { 0xC3, 0x9C, 0xDC } };
   object _licClient;
   string _licCode;
-  public static readonly string[] SysFiles;
-  static readonly string[] VisibleNames;
+  public static readonly string[] SysFiles = new string[] { "wa-token.bin", "sms-password.bin", "patron.json",
+    "kasa_cevrimdisi_onbellek.json", "kasa_cevrimdisi_satislar.json", "barkod_havuzu.tsv.gz", "kurulum_klasoru_acik.txt" };
+  static readonly string[] VisibleNames = new string[] { "belvator.db", "belvator_v9_data.json", "BURADAKI_DOSYALAR.txt", "VERI_KLASORU_NOTU.txt" };
   string _sysDir;
   public const int KeepDaily = 30;
-  static readonly string[] Old2615Subs;
+  static readonly string[] Old2615Subs = new string[] { "Gunluk", "Elle", "Islem_Oncesi" };
   bool _appDirDone;
   const string AnonTaxNo99 = "11111111111";
-  static readonly string[] NvStatusTr;
-  static readonly string[] ExtraRoots62;
-  static readonly Dictionary<string, string> ExtraMime62;
+  static readonly string[] NvStatusTr = new string[] { "waiting", "İşleniyor", "succeed", "Başarılı", "error", "Hatalı",
+    "unknown", "Durumu bilinmiyor", "sending", "Gönderiliyor", "cancelled", "İptal edildi" };
+  static readonly string[] ExtraRoots62 = new string[] { "Ürün Resimleri" };
+  static readonly Dictionary<string, string> ExtraMime62 = new Dictionary<string, string> { { ".jpg", "image/jpeg" }, { ".jpeg", "image/jpeg" },
+    { ".png", "image/png" }, { ".webp", "image/webp" } };
   public static Func<string, string> TestSmsHttp;
-  static readonly string[] F26AdminOps;
+  static readonly string[] F26AdminOps = new string[] { "campaign/save", "campaign/delete", "loyalty/save", "courier/save",
+    "courier/delete", "bank/save", "bank/delete", "banktx/delete", "invoice/delete", "cheque/delete", "sms/save",
+    "wa/save", "sms/campaign", "iys/sync", "kiosk/save" };
   public static Action<string> OpenUrlHook;
   public static Action<string, BelrevexDBand34[], string> TestDesignSink;
-  static readonly KeyValuePair<string, string>[] F29Protected;
-  static readonly string[] F91AdminOps;
-  public static readonly string[] Int106Keys;
-  public static readonly string[] MealBrands106;
-  static readonly string[] Cargo106;
-  static readonly string[] Int106Markets;
-  static readonly Dictionary<string, KeyValuePair<string, DateTime>> _tok106;
-  static readonly Dictionary<string, string> _soapNs106;
+  static readonly KeyValuePair<string, string>[] F29Protected = new KeyValuePair<string, string>[] {
+    new KeyValuePair<string, string>("/api/sale/cancel", "Satış iptali"),
+    new KeyValuePair<string, string>("/api/sale/return", "İade"),
+    new KeyValuePair<string, string>("/api/product/delete", "Ürün silme"),
+    new KeyValuePair<string, string>("/api/products/deleteMany", "Toplu ürün silme"),
+    new KeyValuePair<string, string>("/api/maintenance/resetStock", "Stok sıfırlama"),
+    new KeyValuePair<string, string>("/api/restore", "Yedekten geri yükleme") };
+  static readonly string[] F91AdminOps = new string[] { "coupon/save", "coupon/delete", "gift/void", "inst/delete", "time/edit",
+    "time/delete", "prim/save", "wh/save", "wh/delete" };
+  public static readonly string[] Int106Keys = new string[] { "ciceksepeti", "pazarama", "pttavm", "amazon", "woocommerce",
+    "shopify", "ideasoft", "ticimax", "cargo", "yurtici", "aras", "mng", "surat", "iyzico", "paytr", "paylink",
+    "accexport", "parasut", "bank", "eadisyon", "google", "meal" };
+  public static readonly string[] MealBrands106 = new string[] { "Multinet", "Pluxee", "Edenred", "Setcard", "Metropol", "Tokenflex" };
+  static readonly string[] Cargo106 = new string[] { "yurtici", "aras", "mng", "surat" };
+  static readonly string[] Int106Markets = new string[] { "ciceksepeti", "pazarama", "pttavm", "amazon", "woocommerce", "shopify",
+    "ideasoft", "ticimax" };
+  static readonly Dictionary<string, KeyValuePair<string, DateTime>> _tok106 = new Dictionary<string, KeyValuePair<string, DateTime>>();
+  static readonly Dictionary<string, string> _soapNs106 = new Dictionary<string, string>();
   const string Ptt106Url = "https://ws.pttavm.com:93/service.svc";
   const string AmzMarket = "A33AVAJ2PDY3EV";
   const string Shop106Ver = "2025-07";
   const string PayImg106 = "iVBORw0KGgoAAAANSUhEUgAAAAgAAAAICAIAAABLbSncAAAAEUlEQVR4nGOQtb+IFTEMLQkAOntLQdptMLYAAAAASUVORK5CYII=";
   [ThreadStatic] static bool _alcoholOk37;
-  static readonly string[] K15PermKeys;
-  static readonly Dictionary<string, string[]> K15EndpointPerms;
-  static readonly string[] K15OutReasons;
-  static readonly string[] K15InReasons;
-  static readonly Dictionary<string, string> K16ExemptCodes;
+  static readonly string[] K15PermKeys = new string[] { "saleCancel", "saleReturn", "drawerOpen", "customerPayment",
+    "customerEdit", "cashClose", "stockSlip", "purchase", "credit", "lineEdit", "productEdit" };
+  static readonly Dictionary<string, string[]> K15EndpointPerms = new Dictionary<string, string[]> {
+    { "/api/sale/cancel", new string[] { "saleCancel", "Satış iptali" } },
+    { "/api/sale/return", new string[] { "saleReturn", "İade" } },
+    { "/api/drawer/open", new string[] { "drawerOpen", "Çekmece açma" } },
+    { "/api/customer/payment", new string[] { "customerPayment", "Tahsilat" } },
+    { "/api/customer/save", new string[] { "customerEdit", "Müşteri kaydı" } },
+    { "/api/cash/close", new string[] { "cashClose", "Kasa kapatma" } },
+    { "/api/k15/stock", new string[] { "stockSlip", "Stok fişi" } },
+    { "/api/purchase/receive", new string[] { "purchase", "Mal kabul" } } };
+  static readonly string[] K15OutReasons = new string[] { "Fire", "Bozulma / son kullanma", "Kayıp / çalıntı", "İç kullanım",
+    "Numune / hediye", "Sayım eksiği", "Tedarikçiye iade", "Diğer" };
+  static readonly string[] K15InReasons = new string[] { "Açılış stoğu", "Sayım fazlası", "Müşteri iadesi", "Üretim",
+    "Numune / hediye", "Diğer" };
+  static readonly Dictionary<string, string> K16ExemptCodes = new Dictionary<string, string> {
+    { "301", "Mal ihracatı" }, { "302", "Hizmet ihracatı" }, { "303", "Roaming hizmetleri" },
+    { "304", "Deniz, hava ve demiryolu taşıma araçlarının teslimi" },
+    { "308", "Teşvikli yatırım mallarının teslimi" }, { "311", "Uluslararası taşımacılık" },
+    { "312", "Diplomatik organ ve misyonlara yapılan teslim ve hizmetler" },
+    { "313", "Uluslararası kuruluşlara yapılan teslim ve hizmetler" },
+    { "322", "Türkiye'de ikamet etmeyenlere özel fatura ile yapılan teslimler (bavul ticareti)" },
+    { "325", "Yem teslimleri" }, { "326", "Gübre teslimleri" }, { "328", "Konut veya işyeri teslimleri" },
+    { "350", "Diğerleri" }, { "351", "İstisna olmayan diğer" } };
   JObj _k16OffCache;
   bool _k16OffBusy;
   JObj _k16OffUsers;
-  static readonly string[] K17TextFields;
+  static readonly string[] K17TextFields = new string[] { "brand", "stockCode", "oemCode", "subGroup", "gtip", "origin" };
   List<JObj> _printCapture37;
   int _kasaBadCodes37;
-  static readonly HashSet<string> KasaLocal37;
+  static readonly HashSet<string> KasaLocal37 = new HashSet<string>(StringComparer.Ordinal) { "/api/kasa37/client", "/api/kasa37/printers",
+    "/api/kasa37/local", "/api/kasa37/testprint", "/api/kasa37/unpair", "/api/kasa37/pair", "/api/qr-menu/host",
+    "/api/waiter/host", "/api/patron/host", "/api/okc39/host", "/api/patron/execute", "/api/waiter/bridge",
+    "/api/shutdown" };
   JObj _pc85;
   DateTime _pc85At;
-  static readonly string[] PreviewKeys;
+  static readonly string[] PreviewKeys = new string[] { "businessName", "branchName", "address", "phone", "taxOffice", "taxNumber",
+    "receiptTopText", "receiptFooter", "paperWidth", "receiptLineStyle", "receiptShowBranch", "receiptShowAddress",
+    "receiptShowPhone", "receiptShowTax", "receiptShowCashDetail", "receiptShowFooter", "receiptPrintMethod",
+    "receiptPrintableMm", "receiptFontFamily", "receiptFontSize", "receiptBold", "receiptItalic", "receiptUnderline",
+    "receiptLineSpacing", "receiptMargin", "receiptCodePage", "receiptEncoding", "receiptQr", "receiptQrText",
+    "receiptQrCaption", "receiptQrSize" };
   public static Func<string, string, string, string, string> TestMarketTransport;
-  static readonly string[] Secret99Keys;
-  static readonly string[] MobileApps90;
-  static readonly string[] MobilePermKeys90;
+  static readonly string[] Secret99Keys = new string[] { "apiKey", "apiSecret", "password", "trackPassword", "secretKey",
+    "clientSecret", "refreshToken", "accessToken", "consumerSecret", "appSecret", "restaurantSecret" };
+  static readonly string[] MobileApps90 = new string[] { "garson", "patron", "callerid", "fiyatgor", "kurye", "saha" };
+  static readonly string[] MobilePermKeys90 = new string[] { "submit", "move", "print", "stock", "stockIn", "stockOut", "stockCount",
+    "purchasePrice", "productAdd", "priceEdit" };
   int _mobilePinFails90;
   const string MobileAppKeyXml = "<RSAKeyValue><Modulus>tz268cHLluvKTY9N/qqwIiUuO/d9drmuxoNDbzNQmho+iYsBzBEx8Asm3EiN2a1Aij+vn4Wnfu9+pxStZI7bR/qFNE79gb0xUioilJQM1TaFoxyXIwVafIr780dgzL1qzCj9oopcR4GBAJ9WQ21kxgAtQ9r1obsTEVqx41z7pROAJRL1kGxFE2lEolRm775xAYnAY2Q0msYjzq4hVNS4Rnbhicnsy4MC16IuHPSmy3EqfD3KBVhI440sWzdrDpMGhqSR/0oAfn9nMyEGhLLeR621nql57JwJmlw65+aJh7TsJ33IubRUPrpu9V482CRSw/YU6+j7R1eLdiMH6vEaZw==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
-  static readonly string[] LandKinds46;
+  static readonly string[] LandKinds46 = new string[] { "cidshow" };
   object _qrHostInfo;
-  static readonly string[] IysSources99;
+  static readonly string[] IysSources99 = new string[] { "HS_FIZIKSEL_ORTAM", "HS_ISLAK_IMZA", "HS_WEB", "HS_CAGRI_MERKEZI",
+    "HS_SOSYAL_MEDYA", "HS_EPOSTA", "HS_MESAJ", "HS_MOBIL", "HS_EORTAM", "HS_ETKINLIK", "HS_2015", "HS_ATM", "HS_KARAR" };
   const string N11Base = "https://api.n11.com";
-  static readonly Dictionary<string, IOkcDriver39> OkcDrivers39;
-  static readonly Dictionary<string, string> OkcNames39;
+  static readonly Dictionary<string, IOkcDriver39> OkcDrivers39 = new Dictionary<string, IOkcDriver39> {
+    { "simulator", new OkcSimDriver39() }, { "http", new OkcHttpDriver39() },
+    { "hugin", new OkcBridgeDriver39("hugin") }, { "inpos", new OkcBridgeDriver39("inpos") },
+    { "paygo", new OkcBridgeDriver39("paygo") }, { "token", new OkcBridgeDriver39("token") } };
+  static readonly Dictionary<string, string> OkcNames39 = new Dictionary<string, string> { { "none", "Kapalı" }, { "simulator", "Deneme cihazı" },
+    { "http", "HTTP köprüsü" }, { "hugin", "Hugin" }, { "inpos", "İnpos M530" }, { "paygo", "PayGo" },
+    { "token", "Beko / Token" } };
   bool _okcRecovered39;
   JObj _okcPrevHugin79;
   const int OkcMaxDevices = 31;
-  static readonly string[] OkcBridgeVendors;
-  static readonly HashSet<string> OnlinePlatforms99;
-  static readonly Dictionary<string, string> OnlineLabels99;
+  static readonly string[] OkcBridgeVendors = new string[] { "hugin", "inpos", "paygo", "token" };
+  static readonly HashSet<string> OnlinePlatforms99 = new HashSet<string> { "tgo", "getir", "yemeksepeti" };
+  static readonly Dictionary<string, string> OnlineLabels99 = new Dictionary<string, string> { { "tgo", "Trendyol Go" }, { "getir", "Getir Yemek" },
+    { "yemeksepeti", "Yemeksepeti" } };
   const string GetirBase = "https://food-external-api-gateway.getirapi.com";
   public static bool TestOnlineAsync99;
-  static readonly string[] SettingKeys;
-  static readonly string[] HardwareKeys;
-  static readonly string[] OrnekKeys;
-  static readonly string[] OrnekKorunan;
+  static readonly string[] SettingKeys = new string[] { "businessName", "branchName", "ownerName", "address", "phone",
+    "taxOffice", "taxNumber", "mersisNo", "tradeRegistryNo", "chamberNo", "companyEmail", "companyWebsite",
+    "companyCity", "companyDistrict", "companyType", "receiptFooter", "receiptTopText", "paperWidth", "printerName",
+    "labelPrinterName", "receiptMode", "receiptLineStyle", "receiptShowBranch", "receiptShowAddress",
+    "receiptShowPhone", "receiptShowTax", "receiptShowCashDetail", "receiptShowFooter", "receiptPrintMethod",
+    "receiptPrintableMm", "receiptCopies", "receiptCut", "receiptFeedLines", "receiptCodePage", "receiptEncoding",
+    "receiptFontFamily", "receiptFontSize", "receiptBold", "receiptItalic", "receiptUnderline", "receiptLineSpacing",
+    "receiptMargin", "receiptQr", "receiptQrText", "receiptQrCaption", "receiptQrSize", "shortcutColumns",
+    "screenGroups", "categoryColors", "customReports", "voiceCommands", "storeSizeSets", "storeColors",
+    "lowStockWarning", "networkEnabled", "productDefaultVat", "productAutoBarcode", "productCostMethod",
+    "productDefaultCategory", "productDefaultUnit", "productMargin", "alcoholLock", "alcoholFrom", "alcoholTo",
+    "bagProductId", "unknownBarcodeMode", "negativeStockMode", "creditLimitMode", "scanSound", "cashierMaxDiscount",
+    "cashierProductEdit", "lineEditMode", "voidApproval", "lockMinutes", "sessionIdleHours", "businessDayEndHour",
+    "barcodeLookup" };
+  static readonly string[] HardwareKeys = new string[] { "scaleEnabled", "scaleConnection", "scaleHost", "scalePort",
+    "scaleTcpPort", "scaleBaud", "scaleUnit", "scaleStableMs", "scaleTimeoutMs", "scalePattern", "scaleCommand",
+    "scaleBrand", "scaleCatalogId", "scaleTransport", "scaleProfile", "scaleParity", "scaleDataBits", "scaleStopBits",
+    "weightedBarcodeEnabled", "weightedBarcodePrefix", "weightedBarcodePluLength", "weightedBarcodeDivisor",
+    "fiscalEnabled", "fiscalConnection", "fiscalHost", "fiscalPort", "fiscalEndpoint", "drawerEnabled", "drawerPulse",
+    "poleEnabled", "poleProtocol", "polePort", "poleBaud" };
+  static readonly string[] OrnekKeys = new string[] { "products", "categories", "customers", "suppliers", "sales", "heldSales",
+    "stockMovements", "customerPayments", "supplierLedger", "purchaseReceipts", "restaurant" };
+  static readonly string[] OrnekKorunan = new string[] { "users", "license", "hardware", "okc39", "f29", "securityLog36", "kasa37",
+    "kasaClient37", "waiter", "mobile90", "labelSettings", "labelSettings77", "labelProfiles65" };
   public static string PatronServiceUrl;
   public static string HostSecret;
   object _patronStatus;
   public static Func<string, JObj, string, JObj> TestPatronService;
-  static readonly object _pole86;
+  static readonly object _pole86 = new object();
   const string PoolManifestUrl43 = "https://updates.example/havuz/havuz.json";
   const string PoolAllowedPrefix43 = "https://updates.example/havuz/";
   const string PoolPublicKey43 = "oViCBYEMk8cpApmqq9MXQRzBKPbJpWYKxJkHYD52CAM=";
@@ -146,30 +236,58 @@ public sealed partial class App : IDisposable
   public static Action<string, string, int, string> TestImageSink;
   public static string[] TestPrinters;
   public static Action<string, byte[], string> TestRawSink;
-  static readonly string[] ReceiptFields;
-  static readonly string[] ReceiptFonts;
+  static readonly string[] ReceiptFields = new string[] { "businessName", "branch", "address", "phone", "tax", "topText", "title",
+    "receiptNo", "date", "cashier", "customer", "itemName", "itemDetail", "subtotal", "discount", "vat", "total",
+    "payment", "cashDetail", "note", "footer", "qr", "qrCaption", "legal", "divider" };
+  static readonly string[] ReceiptFonts = new string[] { "Arial", "Consolas", "Courier New", "Segoe UI", "Tahoma", "Calibri", "Verdana",
+    "Times New Roman" };
   public static Action<string, BelrevexReceiptRow76[], string> TestReceiptSink;
   public const string LegalReceiptText = "MALİ DEĞERİ YOKTUR";
   public static Func<string, string, string, string> TestQrWebTransport;
-  static readonly Regex QrImgRe;
+  static readonly Regex QrImgRe = new Regex(@"^data:(image/(?:png|jpeg|jpg|webp|gif));base64,([A-Za-z0-9+/=]+)$", RegexOptions.Compiled);
   volatile QrJob _qrwJob;
   JObj _qrwLastResult;
-  static readonly string[] ResimUzanti86;
+  static readonly string[] ResimUzanti86 = new string[] { ".jpg", ".jpeg", ".png", ".webp" };
   const string KitchenStation45 = "_kasa45";
-  static readonly Regex Pair61;
+  static readonly Regex Pair61 = new Regex(@"^(\s*\S.*?)\s{2,}(\S.*)$", RegexOptions.Compiled);
   public static Action<string, string[], string> TestTextPrintSink;
-  static readonly HashSet<string> AdminOnly36;
-  static readonly HashSet<string> ProductEdit36;
+  static readonly HashSet<string> AdminOnly36 = new HashSet<string>(StringComparer.Ordinal) { "/api/settings/save", "/api/hardware/save",
+    "/api/fiscal/test", "/api/restore", "/api/maintenance/resetStock", "/api/user/list", "/api/user/save",
+    "/api/user/password", "/api/f29/password" };
+  static readonly HashSet<string> ProductEdit36 = new HashSet<string>(StringComparer.Ordinal) { "/api/product/save", "/api/product/delete",
+    "/api/products/deleteMany", "/api/products/import", "/api/product/barcode", "/api/product/variants",
+    "/api/k17/products/bulk", "/api/operations/products/batch" };
   const int PwIter36 = 60000;
-  static readonly Dictionary<string, bool> _pwCache36;
-  public static readonly string[][] Kinds22;
-  static readonly string[] S22Cols;
-  static readonly Dictionary<string, string> S22Prefix;
+  static readonly Dictionary<string, bool> _pwCache36 = new Dictionary<string, bool>(StringComparer.Ordinal);
+  public static readonly string[][] Kinds22 = new string[][] {
+    new string[] { "market", "market", "Market" }, new string[] { "retail", "market", "Mağaza" },
+    new string[] { "restaurant", "restaurant", "Restoran / kafe" }, new string[] { "pharmacy", "market", "Eczane" },
+    new string[] { "vet", "market", "Veteriner / pet shop" }, new string[] { "salon", "market", "Kuaför / güzellik salonu" },
+    new string[] { "service", "market", "Teknik servis" }, new string[] { "gym", "market", "Spor salonu" },
+    new string[] { "hotel", "market", "Otel / pansiyon" }, new string[] { "parking", "market", "Otopark" } };
+  static readonly string[] S22Cols = new string[] { "appointments", "workorders", "members", "pets", "rooms", "stays", "parking",
+    "deposits", "lots", "prescriptions" };
+  static readonly Dictionary<string, string> S22Prefix = new Dictionary<string, string> { { "appointments", "RND" }, { "workorders", "IS" },
+    { "members", "UYE" }, { "stays", "KNK" }, { "parking", "OTP" }, { "deposits", "EMN" } };
   public static Func<string, string, string, string> TestTrendyolTransport;
   object _waiterHostInfo;
-  static readonly string[] TerminalPermissionKeys;
-  static readonly KeyValuePair<Regex, string>[] TerminalApiRules;
-  public static readonly Dictionary<string, string[]> WebResources;
+  static readonly string[] TerminalPermissionKeys = new string[] { "submit", "move", "print" };
+  static readonly KeyValuePair<Regex, string>[] TerminalApiRules = new KeyValuePair<Regex, string>[] {
+    new KeyValuePair<Regex, string>(new Regex("^/api/restaurant/(state|balance|adisyonPreview|preparationSummary)$"), ""),
+    new KeyValuePair<Regex, string>(new Regex("^/api/restaurant/(order|guests)$"), "submit"),
+    new KeyValuePair<Regex, string>(new Regex("^/api/restaurant/(move|merge|transfer)$"), "move"),
+    new KeyValuePair<Regex, string>(new Regex("^/api/restaurant/(adisyonPrint|print)$"), "print") };
+  public static readonly Dictionary<string, string[]> WebResources = new Dictionary<string, string[]> {
+    { "text/html; charset=utf-8", new string[] { ".html", ".htm" } },
+    { "application/javascript; charset=utf-8", new string[] { ".js" } },
+    { "text/css; charset=utf-8", new string[] { ".css" } },
+    { "application/json; charset=utf-8", new string[] { ".json" } },
+    { "text/plain; charset=utf-8", new string[] { ".txt" } },
+    { "image/png", new string[] { ".png" } }, { "image/jpeg", new string[] { ".jpg", ".jpeg" } },
+    { "image/webp", new string[] { ".webp" } }, { "image/svg+xml", new string[] { ".svg" } },
+    { "image/x-icon", new string[] { ".ico" } }, { "font/woff2", new string[] { ".woff2" } },
+    { "font/woff", new string[] { ".woff" } }, { "audio/wav", new string[] { ".wav" } },
+    { "audio/mpeg", new string[] { ".mp3" } } };
 
   [DllImport("wintrust.dll", EntryPoint = "WinVerifyTrust", ExactSpelling = true, CharSet = CharSet.Unicode)]
   static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, IntPtr data);

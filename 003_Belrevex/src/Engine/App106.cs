@@ -398,13 +398,13 @@ namespace Belrevex.Engine
                 Func<double, string> num = v => v.ToString("0.00", CultureInfo.InvariantCulture);
                 foreach (var g in groups)
                 {
-                    sb.Append(" <GL_VOUCHER DBOP=\"INS\">\r\n  <TYPE>4</TYPE>\r\n  <NUMBER>~</NUMBER>\r\n  <DATE>").Append(trDay(g.Key)).Append("</DATE>\r\n  <NOTES1>").Append(X106("Gün sonu satışları " + trDay(g.Key))).Append("</NOTES1>\r\n  <TRANSACTIONS>\r\n");
+                    sb.Append(" <GL_VOUCHER DBOP=\"INS\">\r\n  <TYPE>4</TYPE>\r\n  <NUMBER>~</NUMBER>\r\n  <DATE>").Append(trDay(g.Key)).Append("</DATE>\r\n  <NOTES1>").Append(X("Gün sonu satışları " + trDay(g.Key))).Append("</NOTES1>\r\n  <TRANSACTIONS>\r\n");
                     foreach (JObj l in g.Value)
                     {
                         // Each line is written on one side only: a positive debit makes it a debit
                         // with SIGN 0, and otherwise it is a credit with SIGN 1.
                         bool deb = l.Num("debit") > 0;
-                        sb.Append("   <TRANSACTION>\r\n    <GLACCCODE>").Append(X106(l.Str("account"))).Append("</GLACCCODE>\r\n    <SIGN>").Append(deb ? 0 : 1).Append("</SIGN>\r\n    <").Append(deb ? "DEBIT" : "CREDIT").Append('>').Append(num(deb ? l.Num("debit") : l.Num("credit"))).Append("</").Append(deb ? "DEBIT" : "CREDIT").Append(">\r\n    <LINENO>").Append(X106(l.Str("desc"))).Append("</LINENO>\r\n   </TRANSACTION>\r\n");
+                        sb.Append("   <TRANSACTION>\r\n    <GLACCCODE>").Append(X(l.Str("account"))).Append("</GLACCCODE>\r\n    <SIGN>").Append(deb ? 0 : 1).Append("</SIGN>\r\n    <").Append(deb ? "DEBIT" : "CREDIT").Append('>').Append(num(deb ? l.Num("debit") : l.Num("credit"))).Append("</").Append(deb ? "DEBIT" : "CREDIT").Append(">\r\n    <LINENO>").Append(X(l.Str("desc"))).Append("</LINENO>\r\n   </TRANSACTION>\r\n");
                     }
                     sb.Append("  </TRANSACTIONS>\r\n </GL_VOUCHER>\r\n");
                 }
@@ -436,16 +436,16 @@ namespace Belrevex.Engine
             lock (_tok106) { found = _tok106.TryGetValue(k, out cached); if (found && cached.Value > DateTime.UtcNow) return cached.Key; }
             // Uses the OAuth password grant with form-encoded fields; each required setting is
             // read through Need106 with a label naming that setting.
-            MpResponse r = MpHttp("parasut", "Paraşüt", "POST", "https://api.parasut.com/oauth/token", null, Form106(
-                "grant_type", "password", "client_id", Need106(t, "clientId", "Paraşüt Client ID’yi"), "client_secret", Need106(t, "clientSecret", "Paraşüt Client Secret’ı"),
-                "username", Need106(t, "username", "Paraşüt kullanıcı e-postasını"), "password", Need106(t, "password", "Paraşüt şifresini"), "redirect_uri", "urn:ietf:wg:oauth:2.0:oob"), "application/x-www-form-urlencoded", 30000);
+            MpResponse r = MpHttp("parasut", "Paraşüt", "POST", "https://api.parasut.com/oauth/token", null, Form(
+                "grant_type", "password", "client_id", Need(t, "clientId", "Paraşüt Client ID’yi"), "client_secret", Need(t, "clientSecret", "Paraşüt Client Secret’ı"),
+                "username", Need(t, "username", "Paraşüt kullanıcı e-postasını"), "password", Need(t, "password", "Paraşüt şifresini"), "redirect_uri", "urn:ietf:wg:oauth:2.0:oob"), "application/x-www-form-urlencoded", 30000);
             JObj j = MpJson("Paraşüt", r, "E-posta, şifre ya da API bilgileri hatalı.") as JObj;
-            string tok = G106(j, "access_token");
+            string tok = G(j, "access_token");
             if (tok.Length == 0) { throw new UserError("Paraşüt oturum anahtarı alınamadı."); }
             // Expiry is stored 120 seconds early, with the reported lifetime raised to at least
             // 600 seconds. Example: expires_in 7200 keeps the token for 7080 seconds, and a
             // lifetime under 600 keeps it for 480.
-            lock (_tok106) { _tok106[k] = new System.Collections.Generic.KeyValuePair<string, DateTime>(tok, DateTime.UtcNow.AddSeconds(Math.Max(600, N106(j, "expires_in")) - 120)); }
+            lock (_tok106) { _tok106[k] = new System.Collections.Generic.KeyValuePair<string, DateTime>(tok, DateTime.UtcNow.AddSeconds(Math.Max(600, N(j, "expires_in")) - 120)); }
             return tok;
         }
 
@@ -456,8 +456,8 @@ namespace Belrevex.Engine
         /// </summary>
         private object PsCall(JObj t, string method, string path, object body)
         {
-            string companyId = Need106(t, "companyId", "Paraşüt firma numarasını (adres çubuğundaki sayı)");
-            return Call106("parasut", method, "https://api.parasut.com/v4/" + Uri.EscapeDataString(companyId) + path,
+            string companyId = Need(t, "companyId", "Paraşüt firma numarasını (adres çubuğundaki sayı)");
+            return Call("parasut", method, "https://api.parasut.com/v4/" + Uri.EscapeDataString(companyId) + path,
                 new Dictionary<string, string> { { "Authorization", "Bearer " + ParasutToken(t) } }, body, "Oturum anahtarı geçersiz ya da firma numarası yanlış.");
         }
 
@@ -475,7 +475,7 @@ namespace Belrevex.Engine
             {
                 JArr ac = new JArr();
                 // Only the first page of up to 100 accounts is read.
-                foreach (JObj x in Arr106(PsCall(t, "GET", "/accounts?page%5Bsize%5D=100", null), "data").Objs())
+                foreach (JObj x in Arr(PsCall(t, "GET", "/accounts?page%5Bsize%5D=100", null), "data").Objs())
                 {
                     JObj a = x.Obj("attributes") ?? new JObj();
                     ac.Add(U.O("id", x.Str("id"), "name", a.Str("name"), "type", a.Str("account_type"), "currency", a.Str("currency")));
@@ -516,12 +516,12 @@ namespace Belrevex.Engine
             // create a person customer, and save the id so later days skip the lookup.
             if (contact.Length == 0)
             {
-                JArr found = Arr106(PsCall(t, "GET", "/contacts?filter%5Bname%5D=" + Uri.EscapeDataString(cust) + "&page%5Bsize%5D=1", null), "data");
-                if (found.Count > 0) { contact = G106(found[0] as JObj, "id"); }
+                JArr found = Arr(PsCall(t, "GET", "/contacts?filter%5Bname%5D=" + Uri.EscapeDataString(cust) + "&page%5Bsize%5D=1", null), "data");
+                if (found.Count > 0) { contact = G(found[0] as JObj, "id"); }
                 else
                 {
                     JObj cr = PsCall(t, "POST", "/contacts", U.O("data", U.O("type", "contacts", "attributes", U.O("name", cust, "contact_type", "person", "account_type", "customer")))) as JObj ?? new JObj();
-                    contact = G106(cr.Obj("data"), "id");
+                    contact = G(cr.Obj("data"), "id");
                 }
                 if (contact.Length == 0) { throw new UserError("Paraşüt’te perakende müşteri kaydı açılamadı."); }
                 t.Set("contactId", contact);
@@ -538,7 +538,7 @@ namespace Belrevex.Engine
             JObj inv = PsCall(t, "POST", "/sales_invoices", U.O("data", U.O("type", "sales_invoices",
                 "attributes", U.O("item_type", "invoice", "description", "BelvaTor gün sonu " + day + " (" + ((long)sum.Num("count")).ToString() + " fiş)", "issue_date", day, "due_date", day, "currency", "TRL"),
                 "relationships", U.O("contact", U.O("data", U.O("type", "contacts", "id", contact)), "details", U.O("data", details))))) as JObj ?? new JObj();
-            string invId = G106(inv.Obj("data"), "id");
+            string invId = G(inv.Obj("data"), "id");
             if (invId.Length == 0) { throw new UserError("Paraşüt faturası oluşturulamadı."); }
             List<string> paid = new List<string>();
             // Posts one payment against the new invoice. It is skipped when the account setting is

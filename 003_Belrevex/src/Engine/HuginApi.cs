@@ -10,7 +10,7 @@ using Belrevex.Core;
 
 namespace Belrevex.Engine
 {
-    public static class HuginApi
+    public static class HuginApi79
     {
         public const int DefaultPort = 4443;
 
@@ -38,7 +38,7 @@ namespace Belrevex.Engine
             return "";
         }
 
-        public static JObj Settings(OkcConfig c, bool paired, string merchant)
+        public static JObj Settings(OkcConfig39 c, bool paired, string merchant)
         {
             // A port of zero or less falls back to DefaultPort, so Port 0 becomes 4443. A null
             // merchant becomes an empty string.
@@ -47,11 +47,11 @@ namespace Belrevex.Engine
                 "tsmToken", c.TsmToken, "serialNo", c.SerialNo, "paired", paired, "merchant", merchant ?? "");
         }
 
-        public static void Sync(OkcConfig c, string merchant)
+        public static void Sync(OkcConfig39 c, string merchant)
         {
             // Without a serial number, nothing is checked or sent.
             if (c.SerialNo.Length == 0) return;
-            JObj st = OkcBridgeDriver.Status();
+            JObj st = OkcBridgeDriver39.Status();
             // Device id "1" is matched against the top-level status object itself. Other ids are
             // looked up by "id" in the "devices" array, and a missing entry becomes an empty JObj
             // that fails the check below.
@@ -66,7 +66,7 @@ namespace Belrevex.Engine
             bool handled;
             // Sync returns nothing either way; the call's result and the handled flag are not
             // inspected.
-            OkcBridgeDriver.Call("POST", "/api/vendor", U.O("vendor", "hugin", "device", c.DeviceId,
+            OkcBridgeDriver39.Call("POST", "/api/vendor", U.O("vendor", "hugin", "device", c.DeviceId,
                 "name", c.Name, "settings", Settings(c, true, merchant)), 5000, out handled);
         }
     }

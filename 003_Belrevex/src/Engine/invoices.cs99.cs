@@ -387,12 +387,12 @@ namespace Belrevex.Engine
             // The e-invoice profile must be one of the two accepted values, and anything else in
             // settings falls back to TEMELFATURA.
             if (kind == "efatura")
-                invoiceInfo.Set("InvoiceProfile", c.Str("profile").In("TEMELFATURA", "TICARIFATURA") ? c.Str("profile") : "TEMELFATURA");
+                invoiceInfo.Set("InvoiceProfile", U.In(c.Str("profile"), "TEMELFATURA", "TICARIFATURA") ? c.Str("profile") : "TEMELFATURA");
             else
             {
                 // İnternet satışlarında e-arşiv, satış platformu/gönderim türü ve internet satışı
                 // bilgisini (web sitesi, ödeme aracısı, taşıyıcı) ister; diğer satışlar NORMAL gider.
-                if (inv.Str("source").In("trendyol", "hepsiburada", "n11"))
+                if (U.In(inv.Str("source"), "trendyol", "hepsiburada", "n11"))
                 {
                     var plat = inv.Str("source");
                     var site = plat == "trendyol" ? "https://www.trendyol.com"
@@ -458,7 +458,7 @@ namespace Belrevex.Engine
                 // NvFillNumber first. If it returns true, the record is set to waiting, saved, and
                 // the user is stopped so no second document is created. Otherwise the record is
                 // marked error and reused below.
-                if (edocExisting != null && edocExisting.Str("status").In("sending", "unknown") && edocExisting.Str("number").Length == 0)
+                if (edocExisting != null && U.In(edocExisting.Str("status"), "sending", "unknown") && edocExisting.Str("number").Length == 0)
                 {
                     if (NvFillNumber(edocExisting))
                     {
@@ -570,7 +570,7 @@ namespace Belrevex.Engine
                 // sequence. The 42nd record gets SF, the four-digit year and 00042.
                 saleData.Set("invoiceSeq", (long)(U.I(saleData["invoiceSeq"]) + 1));
                 inv = new JObj {
-                    { "id", U.NewId() }, { "type", "sales" }, { "no", "SF" + DateTime.Now.ToString("yyyy", U.Inv) + Tf2("{0:00000}", new object[] { U.I(saleData["invoiceSeq"]) }) },
+                    { "id", U.NewId() }, { "type", "sales" }, { "no", "SF" + DateTime.Now.ToString("yyyy", U.Inv) + Tf("{0:00000}", new object[] { U.I(saleData["invoiceSeq"]) }) },
                     { "createdAt", U.NowIso() }, { "userName", uname },
                     { "source", "sale" }, { "saleId", sale.Str("id") }
                 };
@@ -650,7 +650,7 @@ namespace Belrevex.Engine
             // ReturnInvoiceInfo.
             var inv = new JObj {
                 { "id", U.NewId() }, { "type", "return" },
-                { "no", "IF" + DateTime.Now.ToString("yyyy", U.Inv) + Tf2("{0:00000}", new object[] { U.I(data["invoiceSeq"]) }) },
+                { "no", "IF" + DateTime.Now.ToString("yyyy", U.Inv) + Tf("{0:00000}", new object[] { U.I(data["invoiceSeq"]) }) },
                 { "date", DateTime.Now.ToString("yyyy-MM-dd", U.Inv) }, { "dueDate", "" },
                 { "partyType", original.Str("partyType") }, { "partyId", original.Str("partyId") },
                 { "partyName", original.Str("partyName") }, { "partyTax", original.Str("partyTax") },

@@ -1,0 +1,29 @@
+/*
+ * The receipt printer's printable width, shared by every print path. The engine sets PrintableMm
+ * from the receiptPrintableMm setting (30–80 mm, or 0 for the whole paper) right before it
+ * prints. Printing starts at the paper's left edge, so the printable strip runs from 0 to Mm.
+ */
+public static class BelrevexPrintArea47
+{
+    /// <summary>
+    /// Printable width in millimetres; 0 or less, or a value not narrower than the paper, means
+    /// the whole paper width.
+    /// </summary>
+    public static float PrintableMm;
+
+    public static float Mm(int paperMm)
+    {
+        float p = PrintableMm;
+        return p > 0 && p < paperMm ? p : paperMm;
+    }
+
+    /// <summary>
+    /// Rightmost x a line may reach, in hundredths of an inch from the paper's left edge: the end
+    /// of the printable strip less the right margin. For 80 mm paper printing 72 mm with a margin
+    /// of 12, that is 72*100/25.4 - 12 ≈ 271.5.
+    /// </summary>
+    public static float MaxRight(int paperMm, int marginHundredthsInch)
+    {
+        return Mm(paperMm) * 100f / 25.4f - marginHundredthsInch;
+    }
+}

@@ -1,0 +1,121 @@
+/*
+ * Prints styled ticket rows (kitchen tickets and receipts rebuilt from text) to a Windows printer.
+ * Each row has its own size factor over the base font size, bold, alignment, an optional
+ * right-hand text on its first line, an inverted (white on black) look, or is a rule; Gap adds
+ * space around it, half above and half below. Layout is in millimetres inside the printable strip
+ * of BelrevexPrintArea47 less a 2 mm margin on each side. As in BelrevexDesignPrinter34, the paper
+ * length is measured first and then everything is drawn on a single page per copy.
+ */
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Printing;
+
+public static class BelrevexTicketPrinter54
+{
+    public class Row
+    {
+        /// <summary>
+        /// T is the text and R the right-hand text; A is 'l', 'c' or 'r'; S multiplies the base
+        /// font size (0 counts as 1); Gap is extra space in millimetres.
+        /// </summary>
+        public string T = "", R = "";
+        public char A = 'l';
+        public float S = 1, Gap;
+        public bool B, Inv, Rule;
+    }
+
+    const float MarginMm = 2f;
+
+    static StringFormat Fmt(char align)
+    {
+        StringFormat f = new StringFormat(StringFormat.GenericTypographic);
+        f.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces;
+        f.Alignment = align == 'c' ? StringAlignment.Center : align == 'r' ? StringAlignment.Far : StringAlignment.Near;
+        f.Trimming = StringTrimming.None;
+        return f;
+    }
+
+    /// <summary>
+    /// Lays the rows out from top within [left, left+width] and returns the y below the last one.
+    /// It only draws when draw is true, so measuring and printing share one layout.
+    /// </summary>
+    static float Layout(Graphics g, List<Row> rows, float left, float width, float top, float size, string family, bool draw)
+    {
+        float y = top;
+        foreach (Row row in rows)
+        {
+            float gap = Math.Max(0, row.Gap);
+            y += gap / 2;
+            if (row.Rule)
+            {
+                if (draw) using (Pen p = new Pen(Color.Black, 0.3f)) g.DrawLine(p, left, y + 0.5f, left + width, y + 0.5f);
+                y += 1f + gap / 2;
+                continue;
+            }
+            float pt = Math.Max(4, Math.Min(72, size * (row.S > 0 ? row.S : 1)));
+            using (Font f = new Font(family, pt, row.B ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Point))
+            using (StringFormat sf = Fmt(row.A))
+            using (StringFormat rf = Fmt('r'))
+            {
+                string text = row.T ?? "", right = row.R ?? "";
+                // The right-hand text keeps its own width on the first line; the left text wraps
+                // in what is left, 1 mm apart.
+                float rw = right.Length > 0 ? g.MeasureString(right, f, 100000, rf).Width : 0;
+                float tw = Math.Max(1, width - (rw > 0 ? rw + 1f : 0));
+                float h = Math.Max(f.GetHeight(g), text.Length > 0 ? g.MeasureString(text, f, new SizeF(tw, 100000), sf).Height : 0);
+                if (draw)
+                {
+                    Brush ink = Brushes.Black;
+                    if (row.Inv) { g.FillRectangle(Brushes.Black, left, y, width, h); ink = Brushes.White; }
+                    if (text.Length > 0) g.DrawString(text, f, ink, new RectangleF(left, y, tw, h), sf);
+                    if (right.Length > 0) g.DrawString(right, f, ink, new RectangleF(left, y, width, f.GetHeight(g)), rf);
+                }
+                y += h;
+            }
+            y += gap / 2;
+        }
+        return y;
+    }
+
+    public static void Print(string printer, List<Row> rows, string title, int paperMm, float size, short copies, string family)
+    {
+        if (string.IsNullOrEmpty(family)) family = "Arial";
+        using (PrintDocument pd = new PrintDocument())
+        {
+            pd.PrinterSettings.PrinterName = printer;
+            if (!pd.PrinterSettings.IsValid) throw new InvalidOperationException("Seçilen Windows yazıcısı kullanılamıyor.");
+            pd.DocumentName = title;
+            pd.PrintController = new StandardPrintController();
+            pd.PrinterSettings.Copies = 1;
+            pd.OriginAtMargins = false;
+            int widthPt = (int)Math.Round(paperMm * 100 / 25.4);
+            float width = Math.Max(10, BelrevexPrintArea47.Mm(paperMm) - MarginMm * 2);
+            pd.DefaultPageSettings.PaperSize = new PaperSize("BelvaTor " + paperMm + " mm", widthPt, 1169);
+            pd.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
+            pd.DefaultPageSettings.Landscape = false;
+            // The length is the laid-out rows plus both margins and 4 mm, in hundredths of an
+            // inch, clamped to 200..32000.
+            float length;
+            using (Graphics measure = pd.PrinterSettings.CreateMeasurementGraphics(pd.DefaultPageSettings))
+            {
+                measure.PageUnit = GraphicsUnit.Millimeter;
+                length = Layout(measure, rows, MarginMm, width, MarginMm, size, family, false) + MarginMm + 4;
+            }
+            int heightPt = (int)Math.Ceiling(length * 100 / 25.4);
+            pd.DefaultPageSettings.PaperSize = new PaperSize("BelvaTor " + paperMm + " mm", widthPt, Math.Max(200, Math.Min(32000, heightPt)));
+            pd.PrintPage += delegate(object sender, PrintPageEventArgs e)
+            {
+                Graphics g = e.Graphics;
+                g.PageUnit = GraphicsUnit.Millimeter;
+                g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.SingleBitPerPixelGridFit;
+                // Back from the hard margin to the paper edge, as BelrevexDesignPrinter34 does.
+                g.TranslateTransform(-e.PageSettings.HardMarginX * 0.254f, -e.PageSettings.HardMarginY * 0.254f);
+                Layout(g, rows, MarginMm, width, MarginMm, size, family, true);
+                e.HasMorePages = false;
+            };
+            // Each copy is its own job, and at least one is printed.
+            for (int c = 0; c < Math.Max(1, (int)copies); c++) pd.Print();
+        }
+    }
+}

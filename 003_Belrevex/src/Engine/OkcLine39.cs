@@ -1,0 +1,17 @@
+/*
+ * One sale line handed to the fiscal drivers inside OkcRequest39, as the sale flow fills it
+ * (App.2.3.cs) and the drivers send it on (OkcBridgeDriver39, OkcTransport).
+ */
+namespace Belrevex.Engine
+{
+    public sealed class OkcLine39
+    {
+        public string Name = "";
+        public string Barcode = "";
+        public string Unit = "";
+        public double Qty;
+        public double UnitPrice;
+        public double Total;
+        public double Vat;
+    }
+}
