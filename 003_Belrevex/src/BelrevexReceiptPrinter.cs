@@ -104,7 +104,8 @@ public static class BelrevexReceiptPrinter76
             pd.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
             pd.DefaultPageSettings.Landscape = false;
             float length;
-            using (Graphics measure = pd.PrinterSettings.CreateMeasurementGraphics(pd.DefaultPageSettings))
+            using (Bitmap page = new Bitmap(1, 1))
+            using (Graphics measure = Graphics.FromImage(page))
             {
                 measure.PageUnit = GraphicsUnit.Millimeter;
                 length = Layout(measure, rows, margin, width, margin, spacing, false) + margin + 4;

@@ -97,7 +97,8 @@ public static class BelrevexTicketPrinter54
             // The length is the laid-out rows plus both margins and 4 mm, in hundredths of an
             // inch, clamped to 200..32000.
             float length;
-            using (Graphics measure = pd.PrinterSettings.CreateMeasurementGraphics(pd.DefaultPageSettings))
+            using (Bitmap page = new Bitmap(1, 1))
+            using (Graphics measure = Graphics.FromImage(page))
             {
                 measure.PageUnit = GraphicsUnit.Millimeter;
                 length = Layout(measure, rows, MarginMm, width, MarginMm, size, family, false) + MarginMm + 4;

@@ -376,7 +376,7 @@ namespace Belrevex.Engine
                     string text = b.Str("id");
                     // A cash box referenced by any move can never be deleted. This check runs
                     // before the rule that at least one cash box must remain.
-                    if (objA.Arr("moves").Objs().Any(x => U.Eq(x.Str("cashboxId"), text)))
+                    if (objA.Arr("moves").Objs().Any(x => (x.Str("accountType") == "cash" && U.Eq(x.Str("accountId"), text)) || (x.Str("toType") == "cash" && U.Eq(x.Str("toId"), text))))
                         throw new UserError("Hareketi olan kasa silinemez.");
                     if (objA.Arr("cashboxes").Count <= 1)
                         throw new UserError("En az bir kasa kalmalı.");
@@ -403,9 +403,9 @@ namespace Belrevex.Engine
                 case "employee/delete":
                 {
                     string text2 = b.Str("id");
-                    // An employee can be deleted only when no employee-kind move names them as
-                    // counterparty and no accrual refers to them.
-                    if (objA.Arr("moves").Objs().Any(x => U.Eq(x.Str("counterpartyId"), text2) && x.Str("kind") == "employee") || objA.Arr("accruals").Objs().Any(x => U.Eq(x.Str("employeeId"), text2)))
+                    // An employee can be deleted only when no move names them as its employee
+                    // party and no accrual refers to them.
+                    if (objA.Arr("moves").Objs().Any(x => U.Eq(x.Str("partyId"), text2) && x.Str("partyType") == "employee") || objA.Arr("accruals").Objs().Any(x => U.Eq(x.Str("employeeId"), text2)))
                         throw new UserError("Hareketi olan personel silinemez; pasif yapın.");
                     this.RemoveById(objA.Arr("employees"), text2);
                     break;

@@ -161,7 +161,7 @@ namespace Belrevex.Engine
             // The counter is stored before the row is built so the row takes the new value; a
             // labelSeq of 41 gives a row id of 42.
             st.Set("labelSeq", (long)(U.I(st["labelSeq"]) + 1));
-            JObj row = U.O("id", (long)U.I(st["labelSeq"]), "date", U.NowIso(), "productId", p.Str("id"), "productName", p.Str("name"), "kind", kind, "qty", (long)qty, "user", user != null ? user.Str("name") : "");
+            JObj row = U.O("id", (long)U.I(st["labelSeq"]), "date", U.NowIso(), "productId", p.Str("id"), "productName", p.Str("name"), "kind", kind, "qty", (long)qty, "user", user != null ? user.Str("displayName") : "");
             JArr queue = st.ArrOrNew("labelQueue");
             queue.Add(row);
             // After each add the queue is passed to KeepLast with 500, and then the change is
