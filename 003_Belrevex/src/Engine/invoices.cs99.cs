@@ -546,7 +546,7 @@ namespace Belrevex.Engine
             var okc39 = sale.Obj("okc39");
             // Receipt details are copied only from an approved fiscal receipt that has a fiscal
             // number.
-            if (okc39 != null && okc39.Str("status") == "approved" && okc39.Str("fiscalNo").Length > 0)
+            if (okc39 != null && okc39.Str("status") == "done" && okc39.Str("fiscalNo").Length > 0)
             {
                 // Fişin tarihi ve saati satışın tarihinden alınır.
                 DateTime.TryParse(sale.Str("date"), U.Inv, DateTimeStyles.RoundtripKind, out var dt);

@@ -1,0 +1,186 @@
+/*
+ * Stand-in for the outside integration servers the engine calls (they can't be reached here).
+ * One HTTPS server on 127.0.0.1 answers, per Host header, only the paths and fields the engine
+ * uses, and keeps everything in memory:
+ *   Nilvera (api / apitest.nilvera.com)  e-archive series, GlobalCompany alias lookup, Send/Model for
+ *                                        e-archive and e-invoice (numbers issued, a repeated UUID
+ *                                        answers 409/1001), Details, Status, PDF
+ *   Trendyol (apigw / stageapigw)        order packages by status, price-and-inventory push
+ *   Trendyol Go (api / stageapi.tgoapis) meal packages by status, picked (accept)
+ *   MNG (api / testapi.mngkargo.com.tr)  token issued and checked, createOrder, status, cancel
+ *   Netgsm (api.netgsm.com.tr)           sms/send/get with user code and password
+ *   WooCommerce (the shop address set to 127.0.0.1)  products, products/batch, orders, notes, status
+ * Keys and the orders to serve come from the file given with --data (see services.example.json);
+ * a wrong key is refused the way each service refuses it. GET /_admin/state shows what was
+ * pushed, sent and recorded; POST /_admin/<service>/orders adds an order, POST /_admin/mng/status
+ * {ref,status} moves a shipment on. Services the engine names that are not here answer 404.
+ * The certificate is self-signed for every host above and 127.0.0.1, made on first start
+ * (BouncyCastle) and kept beside the exe as services.pfx, with services.crt for the machine to trust.
+ *
+ *   mono Services.exe --data services.json [--port 443]
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+using Belrevex.Core;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+
+namespace ServicesStub
+{
+    public sealed class Request
+    {
+        public string Method, Host, Path, Body = "";
+        public Dictionary<string, string> Query = new Dictionary<string, string>();
+        public Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public string Q(string k) { string v; return Query.TryGetValue(k, out v) ? v : ""; }
+        public string H(string k) { string v; return Headers.TryGetValue(k, out v) ? v : ""; }
+        public JObj Json() { return Body.Length > 0 ? Belrevex.Core.Json.ParseObj(Body) : new JObj(); }
+    }
+
+    public sealed class Reply
+    {
+        public int Status = 200; public string Type = "application/json; charset=utf-8"; public byte[] Body;
+        public static Reply J(int status, object o) { return new Reply { Status = status, Body = Encoding.UTF8.GetBytes(Belrevex.Core.Json.Write(o)) }; }
+        public static Reply T(int status, string s) { return new Reply { Status = status, Type = "text/plain; charset=utf-8", Body = Encoding.UTF8.GetBytes(s) }; }
+    }
+
+    public sealed class Server
+    {
+        public static readonly string[] Hosts = { "api.nilvera.com", "apitest.nilvera.com", "apigw.trendyol.com", "stageapigw.trendyol.com",
+            "api.tgoapis.com", "stageapi.tgoapis.com", "api.mngkargo.com.tr", "testapi.mngkargo.com.tr", "api.netgsm.com.tr" };
+        readonly JObj data;
+        readonly Services services;
+        readonly X509Certificate2 cert;
+        readonly TcpListener listener;
+        public int Port { get; private set; }
+
+        public Server(JObj data, int port, string certDir)
+        {
+            this.data = data;
+            services = new Services(data);
+            cert = LoadOrMakeCertificate(certDir);
+            listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            new Thread(Accept) { IsBackground = true }.Start();
+        }
+
+        public void Stop() { listener.Stop(); }
+
+        void Accept()
+        {
+            while (true)
+            {
+                TcpClient c;
+                try { c = listener.AcceptTcpClient(); } catch { return; }
+                new Thread(() => Serve(c)) { IsBackground = true }.Start();
+            }
+        }
+
+        void Serve(TcpClient c)
+        {
+            try
+            {
+                using (c)
+                using (SslStream s = new SslStream(c.GetStream()))
+                {
+                    s.AuthenticateAsServer(cert, false, SslProtocols.Tls12, false);
+                    Request r = Read(s);
+                    if (r == null) return;
+                    Reply rep;
+                    lock (data) { try { rep = services.Handle(r); } catch (Exception ex) { rep = Reply.J(400, Services.O("message", ex.Message)); } }
+                    Console.WriteLine(DateTime.Now.ToString("HH:mm:ss") + "  " + r.Host + " " + r.Method + " " + r.Path + " -> " + rep.Status);
+                    byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 " + rep.Status + " " + ((HttpStatusCode)rep.Status) + "\r\nContent-Type: " + rep.Type +
+                        "\r\nContent-Length: " + rep.Body.Length + "\r\nConnection: close\r\n\r\n");
+                    s.Write(head, 0, head.Length); s.Write(rep.Body, 0, rep.Body.Length); s.Flush();
+                }
+            }
+            catch (Exception ex) { Console.WriteLine("bağlantı hatası: " + ex.Message); }
+        }
+
+        static Request Read(Stream s)
+        {
+            string line = ReadLine(s), h;
+            if (string.IsNullOrEmpty(line)) return null;
+            string[] parts = line.Split(' ');
+            Request r = new Request { Method = parts[0] };
+            while (!string.IsNullOrEmpty(h = ReadLine(s))) { int i = h.IndexOf(':'); if (i > 0) r.Headers[h.Substring(0, i).Trim()] = h.Substring(i + 1).Trim(); }
+            r.Host = r.H("Host").Split(':')[0].ToLowerInvariant();
+            string target = parts.Length > 1 ? parts[1] : "/";
+            int q = target.IndexOf('?');
+            r.Path = Uri.UnescapeDataString(q < 0 ? target : target.Substring(0, q));
+            if (q >= 0) foreach (string kv in target.Substring(q + 1).Split('&')) { int e = kv.IndexOf('='); if (e > 0) r.Query[Uri.UnescapeDataString(kv.Substring(0, e))] = Uri.UnescapeDataString(kv.Substring(e + 1).Replace('+', ' ')); }
+            int len; int.TryParse(r.H("Content-Length"), out len);
+            byte[] body = new byte[len]; int got = 0, n;
+            while (got < len && (n = s.Read(body, got, len - got)) > 0) got += n;
+            r.Body = Encoding.UTF8.GetString(body, 0, got);
+            return r;
+        }
+
+        static string ReadLine(Stream s)
+        {
+            StringBuilder b = new StringBuilder();
+            int ch;
+            while ((ch = s.ReadByte()) >= 0 && ch != '\n') if (ch != '\r') b.Append((char)ch);
+            return ch < 0 && b.Length == 0 ? null : b.ToString();
+        }
+
+        static X509Certificate2 LoadOrMakeCertificate(string certDir)
+        {
+            string pfx = Path.Combine(certDir, "services.pfx");
+            if (File.Exists(pfx)) return new X509Certificate2(pfx, "", X509KeyStorageFlags.Exportable);
+            SecureRandom rnd = new SecureRandom();
+            RsaKeyPairGenerator gen = new RsaKeyPairGenerator();
+            gen.Init(new KeyGenerationParameters(rnd, 2048));
+            AsymmetricCipherKeyPair keys = gen.GenerateKeyPair();
+            X509Name name = new X509Name("CN=Belrevex services stand-in");
+            X509V3CertificateGenerator cg = new X509V3CertificateGenerator();
+            cg.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
+            cg.SetIssuerDN(name); cg.SetSubjectDN(name);
+            cg.SetNotBefore(DateTime.UtcNow.AddDays(-1)); cg.SetNotAfter(DateTime.UtcNow.AddYears(2));
+            cg.SetPublicKey(keys.Public);
+            List<GeneralName> names = Hosts.Select(h => new GeneralName(GeneralName.DnsName, h)).ToList();
+            names.Add(new GeneralName(GeneralName.IPAddress, "127.0.0.1"));
+            cg.AddExtension(X509Extensions.SubjectAlternativeName, false, new GeneralNames(names.ToArray()));
+            cg.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(true));
+            Org.BouncyCastle.X509.X509Certificate c = cg.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keys.Private, rnd));
+            Pkcs12Store store = new Pkcs12StoreBuilder()
+                .SetCertAlgorithm(Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc)
+                .SetKeyAlgorithm(Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc).Build();
+            store.SetKeyEntry("services", new AsymmetricKeyEntry(keys.Private), new[] { new X509CertificateEntry(c) });
+            Directory.CreateDirectory(certDir);
+            using (FileStream f = File.Create(pfx)) store.Save(f, new char[0], rnd);
+            File.WriteAllText(Path.Combine(certDir, "services.crt"), "-----BEGIN CERTIFICATE-----\n" +
+                Convert.ToBase64String(c.GetEncoded(), Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
+            return new X509Certificate2(pfx, "", X509KeyStorageFlags.Exportable);
+        }
+
+        public static int Main(string[] args)
+        {
+            Dictionary<string, string> o = new Dictionary<string, string>();
+            for (int i = 0; i + 1 < args.Length; i += 2) o[args[i].TrimStart('-')] = args[i + 1];
+            if (!o.ContainsKey("data")) { Console.WriteLine("kullanım: Services.exe --data services.json [--port 443]"); return 2; }
+            JObj data = Json.ParseObj(File.ReadAllText(o["data"]));
+            string dir = Path.GetDirectoryName(typeof(Server).Assembly.Location);
+            Server s = new Server(data, o.ContainsKey("port") ? int.Parse(o["port"]) : 443, dir);
+            Console.WriteLine("Servis taklidi https://127.0.0.1:" + s.Port + " üzerinde; sertifika " + Path.Combine(dir, "services.crt"));
+            Thread.Sleep(Timeout.Infinite);
+            return 0;
+        }
+    }
+}

@@ -1,0 +1,225 @@
+/*
+ * The per-host work of the services stand-in (see Server.cs): each method answers one outside
+ * service from the in-memory state made from the --data file. Nothing is canned: numbers, tokens
+ * and statuses are issued here and read back from what the engine sent.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Belrevex.Core;
+
+namespace ServicesStub
+{
+    public sealed class Services
+    {
+        readonly JObj d;
+        readonly Dictionary<string, string> mngTokens = new Dictionary<string, string>();
+        long seq;
+
+        public Services(JObj data)
+        {
+            d = data;
+            foreach (string k in new[] { "keys", "orders", "state" }) d.ObjOrNew(k);
+        }
+
+        public static JObj O(params object[] kv) { JObj o = new JObj(); for (int i = 0; i + 1 < kv.Length; i += 2) o.Set((string)kv[i], kv[i + 1]); return o; }
+
+        string Key(string svc) { return d.Obj("keys").Str(svc); }
+        JArr Orders(string svc) { return d.Obj("orders").ArrOrNew(svc); }
+        JArr Log(string name) { return d.Obj("state").ArrOrNew(name); }
+        static string BasicOf(string pair) { return "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(pair)); }
+
+        public Reply Handle(Request r)
+        {
+            if (r.Path.StartsWith("/_admin/")) return Admin(r);
+            if (r.Host.EndsWith("nilvera.com")) return Nilvera(r);
+            if (r.Host.EndsWith("trendyol.com")) return Trendyol(r);
+            if (r.Host.EndsWith("tgoapis.com")) return Tgo(r);
+            if (r.Host.EndsWith("mngkargo.com.tr")) return Mng(r);
+            if (r.Host == "api.netgsm.com.tr") return Netgsm(r);
+            if (r.Path.StartsWith("/wp-json/wc/v3/")) return Woo(r);
+            return Reply.J(404, O("message", "Bu servis taklitte yok: " + r.Host + r.Path));
+        }
+
+        Reply Admin(Request r)
+        {
+            string[] p = r.Path.Split('/');
+            if (r.Method == "GET" && r.Path == "/_admin/state") return Reply.J(200, d.Obj("state"));
+            if (r.Method == "POST" && p.Length == 4 && p[3] == "orders") { Orders(p[2]).Add(r.Json()); return Reply.J(200, O("ok", true, "count", (long)Orders(p[2]).Count)); }
+            if (r.Method == "POST" && r.Path == "/_admin/mng/status")
+            {
+                JObj sh = Log("mngShipments").Objs().FirstOrDefault(x => x.Str("ref") == r.Json().Str("ref"));
+                if (sh == null) return Reply.J(404, O("message", "gönderi yok"));
+                sh.Set("status", r.Json().Str("status")); return Reply.J(200, sh);
+            }
+            return Reply.J(404, O("message", "yok"));
+        }
+
+        // ------------------------------------------------------------ Nilvera
+        Reply Nilvera(Request r)
+        {
+            if (r.H("Authorization") != "Bearer " + Key("nilvera")) return Reply.J(401, O("Message", "Unauthorized"));
+            string[] p = r.Path.Trim('/').Split('/');
+            if (r.Method == "GET" && r.Path == "/earchive/Series") return Reply.J(200, O("Content", new JArr(O("Name", "BLV", "IsActive", true, "IsDefault", true))));
+            if (r.Method == "GET" && r.Path.StartsWith("/general/GlobalCompany/GetGlobalCustomerInfo/"))
+            {
+                string alias = (d.Obj("nilveraRegistered") ?? new JObj()).Str(p[p.Length - 1]);
+                return alias.Length == 0 ? Reply.J(404, O("Message", "Kayıtlı kullanıcı bulunamadı.")) : Reply.J(200, new JArr(O("Aliases", new JArr(O("Name", alias)))));
+            }
+            if (r.Method == "POST" && p.Length == 3 && p[1] == "Send" && p[2] == "Model")
+            {
+                JObj m = r.Json(); JObj doc = m.Obj("ArchiveInvoice") ?? m.Obj("EInvoice");
+                if (doc == null) return Reply.J(422, O("Errors", new JArr(O("Code", "1000", "Description", "Belge modeli yok."))));
+                string uuid = doc.Obj("InvoiceInfo").Str("UUID");
+                if (Log("invoices").Objs().Any(x => x.Str("uuid") == uuid)) return Reply.J(409, O("Errors", new JArr(O("Code", "1001", "Description", "Bu ETTN ile belge gönderilmiş."))));
+                string no = "BLV" + DateTime.Now.Year + (++seq).ToString("000000000");
+                Log("invoices").Add(O("kind", p[0], "uuid", uuid, "number", no, "status", "succeed", "model", m));
+                return Reply.J(200, O("UUID", uuid, "InvoiceNumber", no));
+            }
+            if (r.Method == "GET" && p.Length == 4)
+            {
+                JObj inv = Log("invoices").Objs().FirstOrDefault(x => x.Str("uuid") == p[2]);
+                if (inv == null) return Reply.J(404, O("Message", "Belge bulunamadı."));
+                if (p[3] == "Details") return Reply.J(200, O("UUID", p[2], "InvoiceNumber", inv.Str("number")));
+                if (p[3] == "Status") return Reply.J(200, p[0] == "einvoice" ? (object)O("InvoiceStatus", O("Code", inv.Str("status"), "Description", "İşlendi")) : O("StatusCode", inv.Str("status"), "StatusDetail", "İşlendi", "ReportStatus", "Reported"));
+                if (p[3] == "pdf") return new Reply { Type = "application/pdf", Body = Pdf("Fatura " + inv.Str("number")) };
+            }
+            return Reply.J(404, O("Message", "Yol bulunamadı."));
+        }
+
+        static byte[] Pdf(string text)
+        {
+            string stream = "BT /F1 14 Tf 50 780 Td (" + text + ") Tj ET";
+            string[] objs = { "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
+                "<< /Length " + stream.Length + " >>\nstream\n" + stream + "\nendstream", "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
+            StringBuilder b = new StringBuilder("%PDF-1.4\n"); List<int> at = new List<int>();
+            for (int i = 0; i < objs.Length; i++) { at.Add(b.Length); b.Append(i + 1).Append(" 0 obj\n").Append(objs[i]).Append("\nendobj\n"); }
+            int x = b.Length;
+            b.Append("xref\n0 ").Append(objs.Length + 1).Append("\n0000000000 65535 f \n");
+            foreach (int a in at) b.Append(a.ToString("0000000000")).Append(" 00000 n \n");
+            b.Append("trailer\n<< /Size ").Append(objs.Length + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(x).Append("\n%%EOF\n");
+            return Encoding.ASCII.GetBytes(b.ToString());
+        }
+
+        // ------------------------------------------------------------ Trendyol
+        Reply Trendyol(Request r)
+        {
+            if (r.H("Authorization") != BasicOf(Key("trendyol"))) return Reply.J(401, O("message", "Unauthorized"));
+            if (r.Method == "GET" && r.Path.EndsWith("/v2/orders"))
+            {
+                string st = r.Q("status");
+                JArr list = new JArr(Orders("trendyol").Objs().Where(o => st.Length == 0 || o.Str("status") == st).Cast<object>());
+                return Reply.J(200, O("content", list, "totalElements", (long)list.Count));
+            }
+            if (r.Method == "POST" && r.Path.EndsWith("/products/price-and-inventory"))
+            {
+                string id = Guid.NewGuid().ToString();
+                Log("trendyolBatches").Add(O("batchRequestId", id, "items", r.Json().Arr("items")));
+                return Reply.J(200, O("batchRequestId", id));
+            }
+            return Reply.J(404, O("message", "Yol bulunamadı."));
+        }
+
+        // ------------------------------------------------------------ Trendyol Go
+        Reply Tgo(Request r)
+        {
+            if (r.H("Authorization") != BasicOf(Key("tgo"))) return Reply.J(401, O("message", "Unauthorized"));
+            if (r.Method == "GET" && r.Path.EndsWith("/packages"))
+            {
+                string st = r.Q("packageStatuses");
+                return Reply.J(200, O("content", new JArr(Orders("tgo").Objs().Where(o => o.Str("packageStatus") == st).Cast<object>())));
+            }
+            if (r.Method == "PUT" && r.Path.EndsWith("/packages/picked"))
+            {
+                JObj b = r.Json(); JObj pk = Orders("tgo").Objs().FirstOrDefault(o => o.Str("id") == b.Str("packageId"));
+                if (pk == null) return Reply.J(404, O("message", "Paket bulunamadı."));
+                if (pk.Str("packageStatus") != "Created") return Reply.J(409, O("message", "Paket durumu uygun değil."));
+                pk.Set("packageStatus", "Picking").Set("preparationTime", b.Num("preparationTime"));
+                return Reply.J(200, new JObj());
+            }
+            return Reply.J(404, O("message", "Yol bulunamadı."));
+        }
+
+        // ------------------------------------------------------------ MNG
+        Reply Mng(Request r)
+        {
+            string[] app = Key("mngApp").Split(':');
+            if (app.Length != 2 || r.H("X-IBM-Client-Id") != app[0] || r.H("X-IBM-Client-Secret") != app[1]) return Reply.J(401, O("message", "Invalid client id or secret."));
+            string path = r.Path.StartsWith("/mngapi/api") ? r.Path.Substring(11) : r.Path;
+            if (path == "/token")
+            {
+                JObj b = r.Json();
+                if (b.Str("customerNumber") + ":" + b.Str("password") != Key("mng")) return Reply.J(401, O("message", "Müşteri bilgileri hatalı."));
+                string tok = Guid.NewGuid().ToString("N"); mngTokens[tok] = b.Str("customerNumber");
+                return Reply.J(200, O("jwt", tok));
+            }
+            string auth = r.H("Authorization");
+            if (!auth.StartsWith("Bearer ") || !mngTokens.ContainsKey(auth.Substring(7))) return Reply.J(401, O("message", "Token geçersiz."));
+            if (r.Method == "POST" && path == "/standardcmdapi/createOrder")
+            {
+                JObj b = r.Json(); string rf = b.Obj("order").Str("referenceId");
+                if (Log("mngShipments").Objs().Any(x => x.Str("ref") == rf)) return Reply.J(400, O("message", "Bu referans ile sipariş var."));
+                string inv = "MNG" + (++seq).ToString("0000000");
+                Log("mngShipments").Add(O("ref", rf, "orderInvoiceId", inv, "status", "Sipariş alındı", "request", b));
+                return Reply.J(200, new JArr(O("orderInvoiceId", inv, "referenceId", rf)));
+            }
+            JObj sh = Log("mngShipments").Objs().FirstOrDefault(x => path.EndsWith("/" + x.Str("ref")));
+            if (sh == null) return Reply.J(404, O("message", "Gönderi bulunamadı."));
+            if (r.Method == "GET" && path.StartsWith("/standardqueryapi/getshipmentstatus/"))
+                return Reply.J(200, new JArr(O("shipmentStatus", sh.Str("status"), "shipmentId", sh.Str("orderInvoiceId"))));
+            if (r.Method == "PUT" && path.StartsWith("/standardcmdapi/cancelorder/")) { sh.Set("status", "İptal edildi"); return Reply.J(200, new JObj()); }
+            return Reply.J(404, O("message", "Yol bulunamadı."));
+        }
+
+        // ------------------------------------------------------------ Netgsm
+        Reply Netgsm(Request r)
+        {
+            if (r.Path != "/sms/send/get") return Reply.T(404, "70");
+            if (r.Q("usercode") + ":" + r.Q("password") != Key("netgsm")) return Reply.T(200, "30");
+            if (r.Q("message").Length == 0) return Reply.T(200, "20");
+            if (!(d.Obj("keys").Arr("netgsmHeaders") ?? new JArr()).Select(Json.ToStr).Contains(r.Q("msgheader"))) return Reply.T(200, "40");
+            string job = (++seq).ToString("000000000");
+            Log("sms").Add(O("job", job, "to", r.Q("gsmno"), "message", r.Q("message"), "header", r.Q("msgheader"), "iysfilter", r.Q("iysfilter")));
+            return Reply.T(200, "00 " + job);
+        }
+
+        // ------------------------------------------------------------ WooCommerce
+        Reply Woo(Request r)
+        {
+            if (r.Q("consumer_key") + ":" + r.Q("consumer_secret") != Key("woocommerce"))
+                return Reply.J(401, O("code", "woocommerce_rest_authentication_error", "message", "Consumer key is invalid."));
+            string path = r.Path.Substring("/wp-json/wc/v3".Length);
+            JArr products = d.ObjOrNew("woocommerce").ArrOrNew("products");
+            if (r.Method == "GET" && path == "/products")
+            {
+                int per = Math.Max(1, (int)Json.ToNum(r.Q("per_page"))), page = Math.Max(1, (int)Json.ToNum(r.Q("page")));
+                return Reply.J(200, new JArr(products.Objs().Skip((page - 1) * per).Take(per).Cast<object>()));
+            }
+            if (r.Method == "POST" && path == "/products/batch")
+            {
+                JArr done = new JArr();
+                foreach (JObj up in (r.Json().Arr("update") ?? new JArr()).Objs())
+                {
+                    JObj p = products.Objs().FirstOrDefault(x => x.Int("id") == up.Int("id"));
+                    if (p == null) continue;
+                    foreach (KeyValuePair<string, object> kv in up) if (kv.Key != "id") p.Set(kv.Key, kv.Value);
+                    done.Add(p);
+                }
+                return Reply.J(200, O("update", done));
+            }
+            if (r.Method == "GET" && path == "/orders")
+            {
+                string[] st = r.Q("status").Split(',');
+                return Reply.J(200, new JArr(Orders("woocommerce").Objs().Where(o => st.Contains(o.Str("status"))).Cast<object>()));
+            }
+            string[] p2 = path.Trim('/').Split('/');
+            JObj order = p2.Length >= 2 && p2[0] == "orders" ? Orders("woocommerce").Objs().FirstOrDefault(o => Json.ToStr(o["id"]) == p2[1]) : null;
+            if (order == null) return Reply.J(404, O("code", "woocommerce_rest_shop_order_invalid_id", "message", "Invalid ID."));
+            if (r.Method == "POST" && p2.Length == 3 && p2[2] == "notes") { order.ArrOrNew("notes").Add(r.Json().Str("note")); return Reply.J(201, r.Json()); }
+            if (r.Method == "PUT" && p2.Length == 2) { order.Set("status", r.Json().Str("status")); return Reply.J(200, order); }
+            return Reply.J(404, O("message", "No route was found matching the URL and request method."));
+        }
+    }
+}
