@@ -408,7 +408,7 @@ namespace Belrevex.Desktop
             // Non-string messages make TryGetWebMessageAsString throw and are ignored.
             try { msg = e.TryGetWebMessageAsString(); }
             catch { return; }
-            if (msg == "kiosk:1" || msg == "kiosk:0") { SetKiosk(true); return; }
+            if (msg == "kiosk:1" || msg == "kiosk:0") { SetKiosk(msg == "kiosk:1"); return; }
             else if (msg == "minimize") { try { WindowState = FormWindowState.Minimized; } catch { } return; }
             else if (msg == "musteri86:ac") { MusteriTercih(true); MusteriEkraniAc(false); return; }
             else if (msg == "musteri86:auto")
