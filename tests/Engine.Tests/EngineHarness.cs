@@ -4,6 +4,11 @@ using System.IO;
 using System.Reflection;
 using Belrevex.Core;
 using Belrevex.Engine;
+using Xunit;
+
+// The engine keeps process-wide state (the JSON clock and the store's anchor root), as one engine
+// per process does; two engines running side by side in one test run disturb each other's saves.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // Builds the engine as EngineHost does, in temp folders, and runs a request either through the
 // full HandleApi (licence gate included) or behind the gate: the steps HandleApi takes after the

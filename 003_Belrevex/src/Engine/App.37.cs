@@ -133,7 +133,7 @@ namespace Belrevex.Engine
             var warnings = new List<string>();
             var prov = sale.Obj("okc39");
             // Warnings only inform the caller; they never block the return.
-            if (prov != null && prov.Str("status") == "approved") warnings.Add("Bu satışın yazarkasa fişi var: iadeyi yazarkasa / gider pusulası ile de kayda geçirin.");
+            if (prov != null && prov.Str("status") == "done") warnings.Add("Bu satışın yazarkasa fişi var: iadeyi yazarkasa / gider pusulası ile de kayda geçirin.");
             if (U.I(sale["pointsEarned"]) > 0 || sale.Num("couponDiscount") > 0 || sale.Num("giftPaid") > 0) warnings.Add("Puan, kupon ve hediye çeki kısmi iadede geri alınmaz.");
             // The return is saved before the invoice step, so a failure there cannot undo it.
             Save();

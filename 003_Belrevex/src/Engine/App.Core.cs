@@ -34,7 +34,7 @@ namespace Belrevex.Engine
             // v56.15: satir alanlari kurus tamsayisina cevrilir; kalan dagitimi tam sayi aritmetigidir
             long[] cents = items.Select(delegate(Belrevex.Core.JObj i){ return (long)Math.Round(i.Num("total") * 100.0, MidpointRounding.AwayFromZero); }).ToArray();
             long itemTotal = cents.Sum();
-            double extra = sale.Num("discountAmount") + sale.Num("campaignDiscount") + sale.Num("pointsDiscount");
+            double extra = sale.Num("discountAmount") + sale.Num("campaignDiscount") + sale.Num("couponDiscount") + sale.Num("pointsDiscount");
             // When subtotal is zero or missing, the discounts are ignored and the lines' own cent
             // sum becomes the target.
             long target = sale.Num("subtotal") > 0.0 ? (long)Math.Round((sale.Num("subtotal") - extra) * 100.0, MidpointRounding.AwayFromZero) : itemTotal;
