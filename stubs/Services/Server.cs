@@ -9,12 +9,24 @@
  *   Trendyol Go (api / stageapi.tgoapis) meal packages by status, picked (accept)
  *   MNG (api / testapi.mngkargo.com.tr)  token issued and checked, createOrder, status, cancel
  *   Netgsm (api.netgsm.com.tr)           sms/send/get with user code and password
- *   WooCommerce (the shop address set to 127.0.0.1)  products, products/batch, orders, notes, status
+ *   WooCommerce (the shop address set to localhost)  products, products/batch, orders, notes, status
+ *   Hepsiburada (listing-external / oms-external[-sit].hepsiburada.com)  listings, price and stock
+ *                                        uploads and their results, orders, package invoice links
+ *   n11 (api.n11.com)                    products, price-stock tasks and their details, shipment
+ *                                        packages, SellerInvoiceService SOAP (invoice link)
+ *   Trendyol seller-invoice-file         the uploaded invoice recorded per package
+ *   WhatsApp Cloud (graph.facebook.com)  template messages (token, phone id, template checked)
+ *   Netgsm İYS (api.netgsm.com.tr/iys/add)  consent records per recipient, erroritem for bad ones
+ *   Getir Yemek (food-external-api-gateway.getirapi.com)  login token, restaurant, open/close, menu,
+ *                                        unapproved orders, verify/prepare/handover/deliver, cancel
+ *   Open Food/Beauty/Pet/Products Facts  products looked up by barcode from the data file
+ *   licence centre (lisans.pos-vendor.example, updates.example)  always refuses (403)
  * Keys and the orders to serve come from the file given with --data (see services.example.json);
  * a wrong key is refused the way each service refuses it. GET /_admin/state shows what was
  * pushed, sent and recorded; POST /_admin/<service>/orders adds an order, POST /_admin/mng/status
  * {ref,status} moves a shipment on. Services the engine names that are not here answer 404.
- * The certificate is self-signed for every host above and 127.0.0.1, made on first start
+ * The certificate is self-signed for every host above, localhost and 127.0.0.1 (Mono checks the
+ * name of a host and refuses a bare IP address, so a shop address is set to localhost), made on first start
  * (BouncyCastle) and kept beside the exe as services.pfx, with services.crt for the machine to trust.
  *
  *   mono Services.exe --data services.json [--port 443]
@@ -62,7 +74,10 @@ namespace ServicesStub
     public sealed class Server
     {
         public static readonly string[] Hosts = { "api.nilvera.com", "apitest.nilvera.com", "apigw.trendyol.com", "stageapigw.trendyol.com",
-            "api.tgoapis.com", "stageapi.tgoapis.com", "api.mngkargo.com.tr", "testapi.mngkargo.com.tr", "api.netgsm.com.tr" };
+            "api.tgoapis.com", "stageapi.tgoapis.com", "api.mngkargo.com.tr", "testapi.mngkargo.com.tr", "api.netgsm.com.tr",
+            "listing-external.hepsiburada.com", "listing-external-sit.hepsiburada.com", "oms-external.hepsiburada.com", "oms-external-sit.hepsiburada.com",
+            "api.n11.com", "graph.facebook.com", "food-external-api-gateway.getirapi.com", "world.openfoodfacts.org", "world.openbeautyfacts.org",
+            "world.openpetfoodfacts.org", "world.openproductsfacts.org", "lisans.pos-vendor.example", "updates.example", "localhost" };
         readonly JObj data;
         readonly Services services;
         readonly X509Certificate2 cert;

@@ -11,7 +11,7 @@ using Belrevex.Core;
 
 namespace ServicesStub
 {
-    public sealed class Services
+    public sealed partial class Services
     {
         readonly JObj d;
         readonly Dictionary<string, string> mngTokens = new Dictionary<string, string>();
@@ -21,6 +21,7 @@ namespace ServicesStub
         {
             d = data;
             foreach (string k in new[] { "keys", "orders", "state" }) d.ObjOrNew(k);
+            foreach (JObj o in Orders("n11").Objs()) Stamp(o);
         }
 
         public static JObj O(params object[] kv) { JObj o = new JObj(); for (int i = 0; i + 1 < kv.Length; i += 2) o.Set((string)kv[i], kv[i + 1]); return o; }
@@ -28,16 +29,24 @@ namespace ServicesStub
         string Key(string svc) { return d.Obj("keys").Str(svc); }
         JArr Orders(string svc) { return d.Obj("orders").ArrOrNew(svc); }
         JArr Log(string name) { return d.Obj("state").ArrOrNew(name); }
+        // An n11 package put in without a date counts as changed when it was put in.
+        static JObj Stamp(JObj o) { return o["lastModifiedDate"] != null ? o : o.Set("lastModifiedDate", (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds); }
         static string BasicOf(string pair) { return "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(pair)); }
 
         public Reply Handle(Request r)
         {
             if (r.Path.StartsWith("/_admin/")) return Admin(r);
             if (r.Host.EndsWith("nilvera.com")) return Nilvera(r);
+            if (r.Host.EndsWith("hepsiburada.com")) return Hepsiburada(r);
+            if (r.Host == "api.n11.com") return N11(r);
+            if (r.Host == "lisans.pos-vendor.example" || r.Host == "updates.example") return LicenceCentre(r);
             if (r.Host.EndsWith("trendyol.com")) return Trendyol(r);
             if (r.Host.EndsWith("tgoapis.com")) return Tgo(r);
             if (r.Host.EndsWith("mngkargo.com.tr")) return Mng(r);
-            if (r.Host == "api.netgsm.com.tr") return Netgsm(r);
+            if (r.Host == "api.netgsm.com.tr") return r.Path == "/iys/add" ? Iys(r) : Netgsm(r);
+            if (r.Host == "graph.facebook.com") return WhatsApp(r);
+            if (r.Host == "food-external-api-gateway.getirapi.com") return Getir(r);
+            if (r.Host.StartsWith("world.open") && r.Host.EndsWith("facts.org")) return OpenFacts(r);
             if (r.Path.StartsWith("/wp-json/wc/v3/")) return Woo(r);
             return Reply.J(404, O("message", "Bu servis taklitte yok: " + r.Host + r.Path));
         }
@@ -46,7 +55,7 @@ namespace ServicesStub
         {
             string[] p = r.Path.Split('/');
             if (r.Method == "GET" && r.Path == "/_admin/state") return Reply.J(200, d.Obj("state"));
-            if (r.Method == "POST" && p.Length == 4 && p[3] == "orders") { Orders(p[2]).Add(r.Json()); return Reply.J(200, O("ok", true, "count", (long)Orders(p[2]).Count)); }
+            if (r.Method == "POST" && p.Length == 4 && p[3] == "orders") { Orders(p[2]).Add(p[2] == "n11" ? Stamp(r.Json()) : r.Json()); return Reply.J(200, O("ok", true, "count", (long)Orders(p[2]).Count)); }
             if (r.Method == "POST" && r.Path == "/_admin/mng/status")
             {
                 JObj sh = Log("mngShipments").Objs().FirstOrDefault(x => x.Str("ref") == r.Json().Str("ref"));
@@ -119,6 +128,7 @@ namespace ServicesStub
                 Log("trendyolBatches").Add(O("batchRequestId", id, "items", r.Json().Arr("items")));
                 return Reply.J(200, O("batchRequestId", id));
             }
+            if (r.Method == "POST" && r.Path.EndsWith("/seller-invoice-file")) return TrendyolInvoiceFile(r);
             return Reply.J(404, O("message", "Yol bulunamadı."));
         }
 
