@@ -20,16 +20,22 @@
  *   Getir Yemek (food-external-api-gateway.getirapi.com)  login token, restaurant, open/close, menu,
  *                                        unapproved orders, verify/prepare/handover/deliver, cancel
  *   Open Food/Beauty/Pet/Products Facts  products looked up by barcode from the data file
+ *   Yurtiçi, Aras, Sürat (SOAP)          shipments created, tracked and cancelled (Cargo.cs)
+ *   Shopify, İdeaSoft, Ticimax, Paraşüt  catalogue, orders, fulfilment, invoices (Shops.cs)
+ *   ÇiçekSepeti, Pazarama, PTT AVM (port 93), Amazon SP-API with LWA  (Markets.cs)
  *   licence centre (lisans.pos-vendor.example, updates.example)  always refuses (403)
  * Keys and the orders to serve come from the file given with --data (see services.example.json);
  * a wrong key is refused the way each service refuses it. GET /_admin/state shows what was
  * pushed, sent and recorded; POST /_admin/<service>/orders adds an order, POST /_admin/mng/status
- * {ref,status} moves a shipment on. Services the engine names that are not here answer 404.
+ * {ref,status} moves a shipment on, POST /_admin/<yurtici|aras|surat>/status {ref,code} likewise.
+ * Any other host or path answers 404.
  * The certificate is self-signed for every host above, localhost and 127.0.0.1 (Mono checks the
- * name of a host and refuses a bare IP address, so a shop address is set to localhost), made on first start
+ * name of a host and refuses a bare IP address, so a shop address is set to localhost; İdeaSoft and
+ * Ticimax want a dotted address, so theirs is magaza.localhost, and Shopify's is
+ * belvator-test.myshopify.com), made on first start
  * (BouncyCastle) and kept beside the exe as services.pfx, with services.crt for the machine to trust.
  *
- *   mono Services.exe --data services.json [--port 443]
+ *   mono Services.exe --data services.json [--port 443] [--ptt-port 93]
  */
 using System;
 using System.Collections.Generic;
@@ -77,27 +83,37 @@ namespace ServicesStub
             "api.tgoapis.com", "stageapi.tgoapis.com", "api.mngkargo.com.tr", "testapi.mngkargo.com.tr", "api.netgsm.com.tr",
             "listing-external.hepsiburada.com", "listing-external-sit.hepsiburada.com", "oms-external.hepsiburada.com", "oms-external-sit.hepsiburada.com",
             "api.n11.com", "graph.facebook.com", "food-external-api-gateway.getirapi.com", "world.openfoodfacts.org", "world.openbeautyfacts.org",
-            "world.openpetfoodfacts.org", "world.openproductsfacts.org", "lisans.pos-vendor.example", "updates.example", "localhost" };
+            "world.openpetfoodfacts.org", "world.openproductsfacts.org", "lisans.pos-vendor.example", "updates.example", "localhost",
+            "ws.yurticikargo.com", "testws.yurticikargo.com", "customerws.araskargo.com.tr", "customerservicestest.araskargo.com.tr",
+            "customerservices.araskargo.com.tr", "webservices.suratkargo.com.tr", "prova.suratkargo.com.tr", "api.parasut.com",
+            "belvator-test.myshopify.com", "magaza.localhost", "apis.ciceksepeti.com", "sandbox-apis.ciceksepeti.com",
+            "isortagimgiris.pazarama.com", "isortagimapi.pazarama.com", "ws.pttavm.com", "api.amazon.com",
+            "sellingpartnerapi-eu.amazon.com", "sandbox.sellingpartnerapi-eu.amazon.com" };
         readonly JObj data;
         readonly Services services;
         readonly X509Certificate2 cert;
-        readonly TcpListener listener;
+        readonly List<TcpListener> listeners = new List<TcpListener>();
         public int Port { get; private set; }
 
-        public Server(JObj data, int port, string certDir)
+        // also: more ports served the same way (PTT AVM's service address names port 93).
+        public Server(JObj data, int port, string certDir, params int[] also)
         {
             this.data = data;
             services = new Services(data);
             cert = LoadOrMakeCertificate(certDir);
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            new Thread(Accept) { IsBackground = true }.Start();
+            foreach (int p in new[] { port }.Concat(also))
+            {
+                TcpListener listener = new TcpListener(IPAddress.Loopback, p);
+                listener.Start();
+                listeners.Add(listener);
+                new Thread(() => Accept(listener)) { IsBackground = true }.Start();
+            }
+            Port = ((IPEndPoint)listeners[0].LocalEndpoint).Port;
         }
 
-        public void Stop() { listener.Stop(); }
+        public void Stop() { foreach (TcpListener l in listeners) l.Stop(); }
 
-        void Accept()
+        void Accept(TcpListener listener)
         {
             while (true)
             {
@@ -139,7 +155,7 @@ namespace ServicesStub
             string target = parts.Length > 1 ? parts[1] : "/";
             int q = target.IndexOf('?');
             r.Path = Uri.UnescapeDataString(q < 0 ? target : target.Substring(0, q));
-            if (q >= 0) foreach (string kv in target.Substring(q + 1).Split('&')) { int e = kv.IndexOf('='); if (e > 0) r.Query[Uri.UnescapeDataString(kv.Substring(0, e))] = Uri.UnescapeDataString(kv.Substring(e + 1).Replace('+', ' ')); }
+            if (q >= 0) foreach (string kv in target.Substring(q + 1).Split('&')) { int e = kv.IndexOf('='); if (e > 0) r.Query[Uri.UnescapeDataString(kv.Substring(0, e))] = Uri.UnescapeDataString(kv.Substring(e + 1).Replace('+', ' ')); else if (kv.Length > 0) r.Query[Uri.UnescapeDataString(kv)] = ""; }
             int len; int.TryParse(r.H("Content-Length"), out len);
             byte[] body = new byte[len]; int got = 0, n;
             while (got < len && (n = s.Read(body, got, len - got)) > 0) got += n;
@@ -158,7 +174,13 @@ namespace ServicesStub
         static X509Certificate2 LoadOrMakeCertificate(string certDir)
         {
             string pfx = Path.Combine(certDir, "services.pfx");
-            if (File.Exists(pfx)) return new X509Certificate2(pfx, "", X509KeyStorageFlags.Exportable);
+            if (File.Exists(pfx))
+            {
+                // A certificate made before a host was added here is made again.
+                X509Certificate2 old = new X509Certificate2(pfx, "", X509KeyStorageFlags.Exportable);
+                System.Security.Cryptography.X509Certificates.X509Extension san = old.Extensions["2.5.29.17"];
+                if (san != null && Hosts.All(h => san.Format(false).Contains(h))) return old;
+            }
             SecureRandom rnd = new SecureRandom();
             RsaKeyPairGenerator gen = new RsaKeyPairGenerator();
             gen.Init(new KeyGenerationParameters(rnd, 2048));
@@ -189,10 +211,10 @@ namespace ServicesStub
         {
             Dictionary<string, string> o = new Dictionary<string, string>();
             for (int i = 0; i + 1 < args.Length; i += 2) o[args[i].TrimStart('-')] = args[i + 1];
-            if (!o.ContainsKey("data")) { Console.WriteLine("kullanım: Services.exe --data services.json [--port 443]"); return 2; }
+            if (!o.ContainsKey("data")) { Console.WriteLine("kullanım: Services.exe --data services.json [--port 443] [--ptt-port 93]"); return 2; }
             JObj data = Json.ParseObj(File.ReadAllText(o["data"]));
             string dir = Path.GetDirectoryName(typeof(Server).Assembly.Location);
-            Server s = new Server(data, o.ContainsKey("port") ? int.Parse(o["port"]) : 443, dir);
+            Server s = new Server(data, o.ContainsKey("port") ? int.Parse(o["port"]) : 443, dir, o.ContainsKey("ptt-port") ? int.Parse(o["ptt-port"]) : 93);
             Console.WriteLine("Servis taklidi https://127.0.0.1:" + s.Port + " üzerinde; sertifika " + Path.Combine(dir, "services.crt"));
             Thread.Sleep(Timeout.Infinite);
             return 0;

@@ -48,6 +48,18 @@ namespace ServicesStub
             if (r.Host == "food-external-api-gateway.getirapi.com") return Getir(r);
             if (r.Host.StartsWith("world.open") && r.Host.EndsWith("facts.org")) return OpenFacts(r);
             if (r.Path.StartsWith("/wp-json/wc/v3/")) return Woo(r);
+            if (r.Host.EndsWith("yurticikargo.com")) return Yurtici(r);
+            if (r.Host.EndsWith("araskargo.com.tr")) return Aras(r);
+            if (r.Host.EndsWith("suratkargo.com.tr")) return Surat(r);
+            if (r.Host == "api.parasut.com") return Parasut(r);
+            if (r.Host.EndsWith(".myshopify.com")) return Shopify(r);
+            if (r.Host.EndsWith("ciceksepeti.com")) return CicekSepeti(r);
+            if (r.Host.EndsWith("pazarama.com")) return Pazarama(r);
+            if (r.Host == "ws.pttavm.com") return PttAvm(r);
+            if (r.Host == "api.amazon.com") return AmazonLwa(r);
+            if (r.Host.EndsWith("sellingpartnerapi-eu.amazon.com")) return SpApi(r);
+            if (r.Path == "/oauth/v2/token" || r.Path.StartsWith("/admin-api/")) return IdeaSoft(r);
+            if (r.Path.StartsWith("/Servis/")) return Ticimax(r);
             return Reply.J(404, O("message", "Bu servis taklitte yok: " + r.Host + r.Path));
         }
 
@@ -62,6 +74,7 @@ namespace ServicesStub
                 if (sh == null) return Reply.J(404, O("message", "gönderi yok"));
                 sh.Set("status", r.Json().Str("status")); return Reply.J(200, sh);
             }
+            if (r.Method == "POST" && p.Length == 4 && p[3] == "status" && new[] { "yurtici", "aras", "surat" }.Contains(p[2])) return CargoStatus(p[2], r.Json());
             return Reply.J(404, O("message", "yok"));
         }
 
