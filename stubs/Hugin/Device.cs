@@ -23,14 +23,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
-using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Pkcs;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 
 namespace HuginStub
 {
@@ -73,7 +65,7 @@ namespace HuginStub
         /// <summary>Listens on 127.0.0.1 (port 0 picks a free one) and returns the port.</summary>
         public int Start(int port)
         {
-            cert = SelfSigned();
+            cert = SelfSignedCert.Make("CN=127.0.0.1", new string[0]);
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Task.Run(Accept);
@@ -81,27 +73,6 @@ namespace HuginStub
         }
 
         public void Stop() { try { listener.Stop(); } catch { } }
-
-        static X509Certificate2 SelfSigned()
-        {
-            var gen = new RsaKeyPairGenerator();
-            gen.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-            AsymmetricCipherKeyPair kp = gen.GenerateKeyPair();
-            var name = new X509Name("CN=127.0.0.1");
-            var cg = new X509V3CertificateGenerator();
-            cg.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
-            cg.SetIssuerDN(name); cg.SetSubjectDN(name);
-            cg.SetNotBefore(DateTime.UtcNow.AddDays(-1)); cg.SetNotAfter(DateTime.UtcNow.AddYears(1));
-            cg.SetPublicKey(kp.Public);
-            Org.BouncyCastle.X509.X509Certificate c = cg.Generate(new Asn1SignatureFactory("SHA256WITHRSA", kp.Private));
-            var store = new Pkcs12StoreBuilder().Build();
-            store.SetKeyEntry("hugin", new AsymmetricKeyEntry(kp.Private), new[] { new X509CertificateEntry(c) });
-            using (var ms = new MemoryStream())
-            {
-                store.Save(ms, "hugin".ToCharArray(), new SecureRandom());
-                return new X509Certificate2(ms.ToArray(), "hugin", X509KeyStorageFlags.Exportable);
-            }
-        }
 
         async Task Accept()
         {

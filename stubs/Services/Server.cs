@@ -49,14 +49,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using Belrevex.Core;
-using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Pkcs;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 
 namespace ServicesStub
 {
@@ -181,30 +173,7 @@ namespace ServicesStub
                 System.Security.Cryptography.X509Certificates.X509Extension san = old.Extensions["2.5.29.17"];
                 if (san != null && Hosts.All(h => san.Format(false).Contains(h))) return old;
             }
-            SecureRandom rnd = new SecureRandom();
-            RsaKeyPairGenerator gen = new RsaKeyPairGenerator();
-            gen.Init(new KeyGenerationParameters(rnd, 2048));
-            AsymmetricCipherKeyPair keys = gen.GenerateKeyPair();
-            X509Name name = new X509Name("CN=Belrevex services stand-in");
-            X509V3CertificateGenerator cg = new X509V3CertificateGenerator();
-            cg.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
-            cg.SetIssuerDN(name); cg.SetSubjectDN(name);
-            cg.SetNotBefore(DateTime.UtcNow.AddDays(-1)); cg.SetNotAfter(DateTime.UtcNow.AddYears(2));
-            cg.SetPublicKey(keys.Public);
-            List<GeneralName> names = Hosts.Select(h => new GeneralName(GeneralName.DnsName, h)).ToList();
-            names.Add(new GeneralName(GeneralName.IPAddress, "127.0.0.1"));
-            cg.AddExtension(X509Extensions.SubjectAlternativeName, false, new GeneralNames(names.ToArray()));
-            cg.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(true));
-            Org.BouncyCastle.X509.X509Certificate c = cg.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keys.Private, rnd));
-            Pkcs12Store store = new Pkcs12StoreBuilder()
-                .SetCertAlgorithm(Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc)
-                .SetKeyAlgorithm(Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc).Build();
-            store.SetKeyEntry("services", new AsymmetricKeyEntry(keys.Private), new[] { new X509CertificateEntry(c) });
-            Directory.CreateDirectory(certDir);
-            using (FileStream f = File.Create(pfx)) store.Save(f, new char[0], rnd);
-            File.WriteAllText(Path.Combine(certDir, "services.crt"), "-----BEGIN CERTIFICATE-----\n" +
-                Convert.ToBase64String(c.GetEncoded(), Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
-            return new X509Certificate2(pfx, "", X509KeyStorageFlags.Exportable);
+            return SelfSignedCert.Make("CN=Belrevex services stand-in", Hosts, pfx);
         }
 
         public static int Main(string[] args)

@@ -22,14 +22,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
-using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Pkcs;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 
 namespace UpdateServer
 {
@@ -116,32 +108,7 @@ namespace UpdateServer
         {
             string pfx = Path.Combine(certDir, "updateserver.pfx");
             if (File.Exists(pfx)) return new X509Certificate2(pfx, "", X509KeyStorageFlags.Exportable);
-            SecureRandom rnd = new SecureRandom();
-            RsaKeyPairGenerator gen = new RsaKeyPairGenerator();
-            gen.Init(new KeyGenerationParameters(rnd, 2048));
-            AsymmetricCipherKeyPair keys = gen.GenerateKeyPair();
-            X509Name name = new X509Name("CN=" + host);
-            X509V3CertificateGenerator cg = new X509V3CertificateGenerator();
-            cg.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
-            cg.SetIssuerDN(name);
-            cg.SetSubjectDN(name);
-            cg.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            cg.SetNotAfter(DateTime.UtcNow.AddYears(2));
-            cg.SetPublicKey(keys.Public);
-            cg.AddExtension(X509Extensions.SubjectAlternativeName, false, new GeneralNames(new[] {
-                new GeneralName(GeneralName.DnsName, host), new GeneralName(GeneralName.IPAddress, "127.0.0.1") }));
-            cg.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(true));
-            Org.BouncyCastle.X509.X509Certificate cert = cg.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keys.Private, rnd));
-            // 3DES and a SHA-1 MAC, which Mono's PKCS#12 reader accepts.
-            Pkcs12Store store = new Pkcs12StoreBuilder()
-                .SetCertAlgorithm(Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc)
-                .SetKeyAlgorithm(Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc).Build();
-            store.SetKeyEntry("updateserver", new AsymmetricKeyEntry(keys.Private), new[] { new X509CertificateEntry(cert) });
-            Directory.CreateDirectory(certDir);
-            using (FileStream f = File.Create(pfx)) store.Save(f, new char[0], rnd);
-            File.WriteAllText(Path.Combine(certDir, "updateserver.crt"), "-----BEGIN CERTIFICATE-----\n" +
-                Convert.ToBase64String(cert.GetEncoded(), Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
-            return new X509Certificate2(pfx, "", X509KeyStorageFlags.Exportable);
+            return SelfSignedCert.Make("CN=" + host, new[] { host }, pfx);
         }
 
         public static int Main(string[] args)
