@@ -4,6 +4,7 @@
 # as the default queue. Needs Debian's cups (apt-get install -y cups printer-driver-cups-pdf) and
 # root. Idempotent: run it again and it only fills in what is missing.
 set -e
+PATH="$PATH:/usr/sbin:/sbin"
 OUT=/tmp/belvator-print
 mkdir -p "$OUT"; chmod 777 "$OUT"
 grep -q '^FileDevice Yes' /etc/cups/cups-files.conf || {
