@@ -24,16 +24,8 @@ public static class BelrevexImagePrinter68
     public static void Print(string printer, List<Page> pages, string title, short copies, bool receipt, int paperMm)
     {
         if (pages == null || pages.Count == 0) return;
-        using (PrintDocument pd = new PrintDocument())
+        using (PrintDocument pd = BelrevexPrintArea47.NewDocument(printer, title))
         {
-            pd.PrinterSettings.PrinterName = printer;
-            if (!pd.PrinterSettings.IsValid) throw new InvalidOperationException("Seçilen Windows yazıcısı kullanılamıyor.");
-            pd.DocumentName = title;
-            pd.PrintController = new StandardPrintController();
-            pd.PrinterSettings.Copies = 1;
-            pd.OriginAtMargins = false;
-            pd.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
-            pd.DefaultPageSettings.Landscape = false;
             int index = 0;
             Func<Page, PaperSize> paperFor = p => receipt
                 ? new PaperSize("BelvaTor " + paperMm + " mm", Hundredths(paperMm), Math.Max(200, Math.Min(32000, Hundredths(p.HMm * Math.Min(1f, BelrevexPrintArea47.Mm(paperMm) / Math.Max(1f, p.WMm)) + 2))))

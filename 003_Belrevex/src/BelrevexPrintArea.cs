@@ -2,9 +2,28 @@
  * The receipt printer's printable width, shared by every print path. The engine sets PrintableMm
  * from the receiptPrintableMm setting (30–80 mm, or 0 for the whole paper) right before it
  * prints. Printing starts at the paper's left edge, so the printable strip runs from 0 to Mm.
+ * NewDocument is the print job the receipt, ticket and image printers start from.
  */
 public static class BelrevexPrintArea47
 {
+    /// <summary>
+    /// A one-copy print job for the named Windows printer with no margins, in portrait and without
+    /// the progress dialog; the receipt, ticket and image printers each set the paper themselves.
+    /// </summary>
+    public static System.Drawing.Printing.PrintDocument NewDocument(string printer, string title)
+    {
+        var pd = new System.Drawing.Printing.PrintDocument();
+        pd.PrinterSettings.PrinterName = printer;
+        if (!pd.PrinterSettings.IsValid) { pd.Dispose(); throw new System.InvalidOperationException("Seçilen Windows yazıcısı kullanılamıyor."); }
+        pd.DocumentName = title;
+        pd.PrintController = new System.Drawing.Printing.StandardPrintController();
+        pd.PrinterSettings.Copies = 1;
+        pd.OriginAtMargins = false;
+        pd.DefaultPageSettings.Margins = new System.Drawing.Printing.Margins(0, 0, 0, 0);
+        pd.DefaultPageSettings.Landscape = false;
+        return pd;
+    }
+
     /// <summary>
     /// Printable width in millimetres; 0 or less, or a value not narrower than the paper, means
     /// the whole paper width.

@@ -89,20 +89,12 @@ public static class BelrevexReceiptPrinter76
 
     public static void Print(string printer, BelrevexReceiptRow76[] rows, string title, int paperMm, float marginMm, float spacing, short copies)
     {
-        using (PrintDocument pd = new PrintDocument())
+        using (PrintDocument pd = BelrevexPrintArea47.NewDocument(printer, title))
         {
-            pd.PrinterSettings.PrinterName = printer;
-            if (!pd.PrinterSettings.IsValid) throw new InvalidOperationException("Seçilen Windows yazıcısı kullanılamıyor.");
-            pd.DocumentName = title;
-            pd.PrintController = new StandardPrintController();
-            pd.PrinterSettings.Copies = 1;
-            pd.OriginAtMargins = false;
             int widthPt = (int)Math.Round(paperMm * 100 / 25.4);
             float margin = Math.Max(0, marginMm);
             float width = Math.Max(10, BelrevexPrintArea47.Mm(paperMm) - margin * 2);
             pd.DefaultPageSettings.PaperSize = new PaperSize("BelvaTor " + paperMm + " mm", widthPt, 1169);
-            pd.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
-            pd.DefaultPageSettings.Landscape = false;
             float length;
             using (Bitmap page = new Bitmap(1, 1))
             using (Graphics measure = Graphics.FromImage(page))

@@ -81,19 +81,11 @@ public static class BelrevexTicketPrinter54
     public static void Print(string printer, List<Row> rows, string title, int paperMm, float size, short copies, string family)
     {
         if (string.IsNullOrEmpty(family)) family = "Arial";
-        using (PrintDocument pd = new PrintDocument())
+        using (PrintDocument pd = BelrevexPrintArea47.NewDocument(printer, title))
         {
-            pd.PrinterSettings.PrinterName = printer;
-            if (!pd.PrinterSettings.IsValid) throw new InvalidOperationException("Seçilen Windows yazıcısı kullanılamıyor.");
-            pd.DocumentName = title;
-            pd.PrintController = new StandardPrintController();
-            pd.PrinterSettings.Copies = 1;
-            pd.OriginAtMargins = false;
             int widthPt = (int)Math.Round(paperMm * 100 / 25.4);
             float width = Math.Max(10, BelrevexPrintArea47.Mm(paperMm) - MarginMm * 2);
             pd.DefaultPageSettings.PaperSize = new PaperSize("BelvaTor " + paperMm + " mm", widthPt, 1169);
-            pd.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
-            pd.DefaultPageSettings.Landscape = false;
             // The length is the laid-out rows plus both margins and 4 mm, in hundredths of an
             // inch, clamped to 200..32000.
             float length;
