@@ -67,8 +67,10 @@ public static class BelrevexReceiptPrinter76
                 {
                     if (draw)
                     {
-                        using (StringFormat lf = Fmt("left")) g.DrawString(r.Left ?? "", f, Brushes.Black, new RectangleF(left, y, width, line), lf);
-                        using (StringFormat rf = Fmt("right")) g.DrawString(r.Right ?? "", f, Brushes.Black, new RectangleF(left, y, width, line), rf);
+                        // Drawn as text rows are, into a box one unit taller than the measured height
+                        // (libgdiplus draws nothing into a box exactly one line high).
+                        using (StringFormat lf = Fmt("left")) g.DrawString(r.Left ?? "", f, Brushes.Black, new RectangleF(left, y, width, g.MeasureString(r.Left ?? "", f, new SizeF(width, 100000), lf).Height + 1), lf);
+                        using (StringFormat rf = Fmt("right")) g.DrawString(r.Right ?? "", f, Brushes.Black, new RectangleF(left, y, width, g.MeasureString(r.Right ?? "", f, new SizeF(width, 100000), rf).Height + 1), rf);
                     }
                     y += line;
                     continue;

@@ -38,6 +38,14 @@ public class PrintTests
         return r;
     }
 
+    /// The printed job's text in drawing order (Ghostscript's ps2pdf, then poppler's pdftotext; both come with cups).
+    static string Text()
+    {
+        var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("sh", "-c \"ps2pdf " + Output + " - | pdftotext -raw - -\"") { UseShellExecute = false, RedirectStandardOutput = true });
+        string o = p.StandardOutput.ReadToEnd(); p.WaitForExit();
+        return o;
+    }
+
     [Fact]
     public void SaleReturnTestAndImagePrintsReachThePrinterQueue()
     {
@@ -49,6 +57,10 @@ public class PrintTests
             string sid = Ok(e.Api("POST", "/api/sale", U.O("items", new JArr(U.O("productId", pid, "qty", 2)), "payment", "Nakit", "received", 50), t)).Obj("sale").Str("id");
             Assert.Equal(Queue, Printed(() => e.Api("POST", "/api/print/test", new JObj(), t)).Str("printer"));
             Printed(() => e.Api("POST", "/api/print/sale", U.O("id", sid), t));
+            // The two-column rows reach the paper: the date, the line's amount and the total.
+            string paper = Text();
+            Assert.Contains("TARİH\n" + DateTime.Now.ToString("dd.MM.yyyy"), paper);
+            Assert.Contains("Elma\n2 Adet x\n10,00\n20,00 TL", paper); Assert.Contains("TOPLAM\n20,00 TL", paper);
             string rid = Ok(e.Api("POST", "/api/sale/return", U.O("saleId", sid, "lines", new JArr(U.O("index", 0, "qty", 1))), t, Approve)).Obj("ret").Str("id");
             Printed(() => e.Api("POST", "/api/print/return", U.O("id", rid), t));
             Assert.Equal(1L, Printed(() => e.Api("POST", "/api/print/image", U.O("pages", new JArr(U.O("png", Png, "wMm", 50, "hMm", 30))), t)).Int("pages"));
