@@ -71,6 +71,16 @@ function logout() {
 }
 
 // Called by the host window when it is closed while a user is logged in.
-function closeProgram30() { logout().then(function () { api("POST", "/api/shutdown", {}); }); }
+function closeProgram30() { api("POST", "/api/shutdown", {}).then(logout); }
+
+// The desktop window's own actions (Host.cs), offered only inside it; its replies show in one line.
+function host(msg) { chrome.webview.postMessage(msg); }
+if (window.chrome && chrome.webview) {
+  $("host").classList.remove("hidden");
+  chrome.webview.addEventListener("message", function (e) {
+    var d = e.data || {};
+    $("hostMsg").textContent = d.type + ": " + (d.ok ? "tamam" : "olmadı") + (d.message ? " · " + d.message : "");
+  });
+}
 
 loadLicense();

@@ -134,6 +134,25 @@ public class BridgeDeviceTests : IDisposable
     }
 
     [Fact]
+    public void PaygoPairingToolStartsFromTheFolderBesideTheBridge()
+    {
+        string pattern = Path.Combine(PaygoAdapter.LibDir, "PCPOSECR_TOOL.exe");
+        Func<bool> running = () =>
+        {
+            var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pgrep", "-f '" + pattern + "'") { UseShellExecute = false, RedirectStandardOutput = true });
+            p.StandardOutput.ReadToEnd(); p.WaitForExit(); return p.ExitCode == 0;
+        };
+        var r = Post("/api/paygo/tool");
+        try
+        {
+            Assert.True(true.Equals(r["ok"]), r.S("error"));
+            for (int i = 0; i < 100 && !running(); i++) System.Threading.Thread.Sleep(100);
+            Assert.True(running(), "the tool did not start from " + pattern);
+        }
+        finally { System.Diagnostics.Process.Start("pkill", "-f '" + pattern + "'").WaitForExit(); }
+    }
+
+    [Fact]
     public void TokenStandInSellsByCard()
     {
         Pair("token", null);

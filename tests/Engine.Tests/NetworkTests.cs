@@ -214,22 +214,25 @@ public class NetworkTests
         using (var e = new EngineHarness("restaurant"))
         {
             File.WriteAllText(Path.Combine(e.Root, "app", "web", "menu.html"), "<title>Menü</title>");
-            // The host asks the engine; the QR menu host answers switched off (App.27.cs), so the
-            // server is started here as PollMenu starts it once the engine reports it enabled.
+            GiveLicence(e, "restaurant");
+            string admin = e.Login();
+            Assert.True(e.Api("POST", "/api/product/save", U.O("name", "Mercimek", "salePrice", 90, "vat", 10, "stock", 5, "unit", "Adet"), admin).Bool("ok"));
+            Assert.False(e.Api("GET", "/api/qr-menu/host", null, null, HostHeader).Bool("enabled"));
+            Assert.True(e.Api("POST", "/api/qr-menu/enable", U.O("enabled", true), admin).Bool("ok"));
+            // The host asks the engine and, once enabled, serves its menu as PollMenu does.
             JObj host = e.Api("GET", "/api/qr-menu/host", null, null, HostHeader);
-            Assert.True(host.Bool("ok"));
+            Assert.True(host.Bool("enabled"), host.Str("error"));
             int port; var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
             using (var menu = new LocalMenu(Path.Combine(e.Root, "app", "web"), port))
             using (var http = new HttpClient())
             {
-                menu.Update(Json.Write(U.O("ok", true, "menu", U.O("businessName", "Lokanta", "products", new JArr(U.O("name", "Mercimek", "price", 90))))));
+                menu.Update(Json.Write(U.O("ok", true, "menu", host["menu"])));
                 JObj got = Json.ParseObj(http.GetStringAsync("http://127.0.0.1:" + port + "/api/menu").Result);
                 Assert.Equal("Mercimek", got.Obj("menu").Arr("products").Objs().Single().Str("name"));
                 Assert.Contains("Menü", http.GetStringAsync("http://127.0.0.1:" + port + "/").Result);
                 Assert.Equal(HttpStatusCode.NotFound, http.GetAsync("http://127.0.0.1:" + port + "/../Data/belvator.db").Result.StatusCode);
             }
             Assert.True(e.Api("POST", "/api/qr-menu/host", U.O("addresses", new JArr("192.168.1.5"), "listening", true, "error", "", "port", 48751), null, HostHeader).Bool("ok"));
-            string admin = e.Login();
             JObj settings = e.Api("GET", "/api/qr-menu/manage", null, admin).Obj("settings");
             Assert.True(settings.Bool("listening"));
             Assert.Equal("192.168.1.5", settings.Str("address"));

@@ -218,7 +218,7 @@ public sealed partial class App : IDisposable {
         _ = QrMenu;
         if (c.Method == "POST") { _qrHostInfo = c.ReadJson(); _qrHostAt = DateTime.UtcNow; c.SendJson(U.O("ok", true), 200); return true; }
         if (c.Method != "GET") throw new UserError("İşlem desteklenmiyor.");
-        bool enabled = false;
+        bool enabled = QrMenu.Bool("localEnabled");
         object payload = null;
         if (enabled) {
             RequestLicenseStatus = null;

@@ -223,7 +223,7 @@ public sealed partial class App : IDisposable
     "stockMovements", "customerPayments", "supplierLedger", "purchaseReceipts", "restaurant" };
   static readonly string[] OrnekKorunan = new string[] { "users", "license", "hardware", "okc39", "f29", "securityLog36", "kasa37",
     "kasaClient37", "waiter", "mobile90", "labelSettings", "labelSettings77", "labelProfiles65" };
-  public static string PatronServiceUrl;
+  public static string PatronServiceUrl = "https://lisans.pos-vendor.example";
   public static string HostSecret;
   object _patronStatus;
   public static Func<string, JObj, string, JObj> TestPatronService;

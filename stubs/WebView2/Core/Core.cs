@@ -14,6 +14,9 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
+// The control (Microsoft.Web.WebView2.WinForms) creates and shows these.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Microsoft.Web.WebView2.WinForms")]
+
 namespace Microsoft.Web.WebView2.Core
 {
     public enum CoreWebView2WebResourceContext { All = 0, Document = 1 }
