@@ -91,13 +91,19 @@ namespace ServicesStub
             }
             if (r.Method == "POST" && p.Length == 3 && p[1] == "Send" && p[2] == "Model")
             {
-                JObj m = r.Json(); JObj doc = m.Obj("ArchiveInvoice") ?? m.Obj("EInvoice");
+                JObj m = r.Json(), bill = m.Obj("Bill"), doc = m.Obj("ArchiveInvoice") ?? m.Obj("EInvoice") ?? bill;
                 if (doc == null) return Reply.J(422, O("Errors", new JArr(O("Code", "1000", "Description", "Belge modeli yok."))));
-                string uuid = doc.Obj("InvoiceInfo").Str("UUID");
+                JObj info = doc.Obj("InvoiceInfo") ?? doc.Obj("BillInfo"); string uuid = info.Str("UUID");
                 if (Log("invoices").Objs().Any(x => x.Str("uuid") == uuid)) return Reply.J(409, O("Errors", new JArr(O("Code", "1001", "Description", "Bu ETTN ile belge gönderilmiş."))));
-                string no = "BLV" + DateTime.Now.Year + (++seq).ToString("000000000");
+                string no = (doc == bill ? info.Str("BillSerieOrNumber") : "BLV") + DateTime.Now.Year + (++seq).ToString("000000000");
                 Log("invoices").Add(O("kind", p[0], "uuid", uuid, "number", no, "status", "succeed", "model", m));
-                return Reply.J(200, O("UUID", uuid, "InvoiceNumber", no));
+                return Reply.J(200, O("UUID", uuid, doc == bill ? "BillNumber" : "InvoiceNumber", no));
+            }
+            if (r.Method == "GET" && r.Path == "/ebill/Bills")
+            {
+                int size = Math.Max(1, (int)Json.ToNum(r.Q("PageSize"))), page = Math.Max(1, (int)Json.ToNum(r.Q("Page")));
+                var bills = Log("invoices").Objs().Where(x => x.Str("kind") == "ebill").ToList();
+                return Reply.J(200, O("Content", new JArr(bills.Skip((page - 1) * size).Take(size).Select(x => (object)O("UUID", x.Str("uuid"), "BillNumber", x.Str("number")))), "TotalCount", (long)bills.Count));
             }
             if (r.Method == "GET" && p.Length == 4)
             {
@@ -106,8 +112,18 @@ namespace ServicesStub
                 if (p[3] == "Details") return Reply.J(200, O("UUID", p[2], "InvoiceNumber", inv.Str("number")));
                 if (p[3] == "Status") return Reply.J(200, p[0] == "einvoice" ? (object)O("InvoiceStatus", O("Code", inv.Str("status"), "Description", "İşlendi")) : O("StatusCode", inv.Str("status"), "StatusDetail", "İşlendi", "ReportStatus", "Reported"));
                 if (p[3] == "pdf") return new Reply { Type = "application/pdf", Body = Pdf("Fatura " + inv.Str("number")) };
+                if (p[3] == "html") return new Reply { Type = "text/html; charset=utf-8", Body = Encoding.UTF8.GetBytes(Html(inv)) };
             }
             return Reply.J(404, O("Message", "Yol bulunamadı."));
+        }
+
+        // The document as the engine sent it: buyer, lines and the amount due.
+        static string Html(JObj inv)
+        {
+            JObj doc = inv.Obj("model").Obj("ArchiveInvoice") ?? inv.Obj("model").Obj("EInvoice"), info = doc.Obj("InvoiceInfo");
+            StringBuilder b = new StringBuilder("<html><body><h1>Fatura " + Esc(inv.Str("number")) + "</h1><p>" + Esc(doc.Obj("CustomerInfo").Str("Name")) + "</p><table>");
+            foreach (JObj l in doc.Arr("InvoiceLines").Objs()) b.Append("<tr>").Append(Els("td", l.Str("Name"), "td", l.Num("Quantity"), "td", l.Num("Price"), "td", "%" + l.Num("KDVPercent"), "td", l.Num("KDVTotal"))).Append("</tr>");
+            return b.Append("</table><p>Ödenecek: ").Append(Esc(info.Num("PayableAmount"))).Append(" ").Append(Esc(info.Str("CurrencyCode"))).Append("</p></body></html>").ToString();
         }
 
         static byte[] Pdf(string text)
@@ -154,12 +170,35 @@ namespace ServicesStub
                 string st = r.Q("packageStatuses");
                 return Reply.J(200, O("content", new JArr(Orders("tgo").Objs().Where(o => o.Str("packageStatus") == st).Cast<object>())));
             }
-            if (r.Method == "PUT" && r.Path.EndsWith("/packages/picked"))
+            string[] p = r.Path.Trim('/').Split('/');
+            if (r.Method == "PUT" && p.Length > 1 && p[p.Length - 2] == "packages" && new[] { "picked", "invoiced", "unsupplied" }.Contains(p[p.Length - 1]))
             {
                 JObj b = r.Json(); JObj pk = Orders("tgo").Objs().FirstOrDefault(o => o.Str("id") == b.Str("packageId"));
                 if (pk == null) return Reply.J(404, O("message", "Paket bulunamadı."));
-                if (pk.Str("packageStatus") != "Created") return Reply.J(409, O("message", "Paket durumu uygun değil."));
-                pk.Set("packageStatus", "Picking").Set("preparationTime", b.Num("preparationTime"));
+                string act = p[p.Length - 1], st = pk.Str("packageStatus");
+                if (act == "invoiced" ? st != "Picking" : act == "picked" ? st != "Created" : st != "Created" && st != "Picking") return Reply.J(409, O("message", "Paket durumu uygun değil."));
+                if (act == "picked") pk.Set("packageStatus", "Picking").Set("preparationTime", b.Num("preparationTime"));
+                else if (act == "invoiced") pk.Set("packageStatus", "Invoiced");
+                else
+                {
+                    var items = pk.ArrOrNew("lines").Objs().SelectMany(l => l.ArrOrNew("items").Objs()).Select(i => i.Str("packageItemId")).ToList();
+                    if (b.Num("reasonId") <= 0 || !(b.Arr("itemIdList") ?? new JArr()).Select(Json.ToStr).All(items.Contains)) return Reply.J(400, O("message", "Ürün ya da sebep geçersiz."));
+                    pk.Set("packageStatus", "UnSupplied").Set("unsupplied", O("reasonId", b.Num("reasonId"), "itemIdList", b.Arr("itemIdList")));
+                }
+                return Reply.J(200, new JObj());
+            }
+            JArr stores = d.ObjOrNew("tgo").ArrOrNew("stores");
+            if (r.Method == "GET" && p[p.Length - 1] == "stores")
+            {
+                int size = Math.Max(1, (int)Json.ToNum(r.Q("size"))), page = (int)Json.ToNum(r.Q("page"));
+                return Reply.J(200, O("content", new JArr(stores.Objs().Skip(page * size).Take(size).Cast<object>()), "totalElements", (long)stores.Count));
+            }
+            if (r.Method == "PUT" && p.Length > 2 && p[p.Length - 3] == "stores" && p[p.Length - 1] == "status")
+            {
+                JObj s = stores.Objs().FirstOrDefault(x => Json.ToStr(x["id"]) == p[p.Length - 2]); string want = r.Json().Str("status");
+                if (s == null) return Reply.J(404, O("message", "Mağaza bulunamadı."));
+                if (want != "OPEN" && want != "CLOSED") return Reply.J(400, O("message", "Mağaza durumu geçersiz."));
+                s.Set("workingStatus", want);
                 return Reply.J(200, new JObj());
             }
             return Reply.J(404, O("message", "Yol bulunamadı."));

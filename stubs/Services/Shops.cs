@@ -278,7 +278,7 @@ namespace ServicesStub
                 {
                     JObj xa = x.Obj("attributes") ?? new JObj();
                     if (xa.Num("quantity") <= 0 || xa.Num("unit_price") < 0 || !new[] { 0.0, 1, 8, 10, 18, 20 }.Contains(xa.Num("vat_rate"))) return bad("Fatura kalemi geçersiz.");
-                    double n = Math.Round(xa.Num("quantity") * xa.Num("unit_price"), 2); net += n; vat += Math.Round(n * xa.Num("vat_rate") / 100, 2);
+                    decimal n = Math.Round((decimal)xa.Num("quantity") * (decimal)xa.Num("unit_price"), 2, MidpointRounding.AwayFromZero); net += (double)n; vat += (double)Math.Round(n * (decimal)xa.Num("vat_rate") / 100, 2, MidpointRounding.AwayFromZero);
                 }
                 JObj inv = O("id", (++seq).ToString(), "contact_id", cid, "net_total", Math.Round(net, 2), "total_vat", Math.Round(vat, 2), "gross_total", Math.Round(net + vat, 2), "remaining", Math.Round(net + vat, 2), "payments", new JArr());
                 foreach (KeyValuePair<string, object> kv in at) inv.Set(kv.Key, kv.Value);

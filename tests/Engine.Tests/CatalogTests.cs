@@ -74,12 +74,13 @@ public class CatalogTests
         {
             string t = e.Login();
             JObj tea = Product(e, t, "Çay", 50, 2, "8690000000024");
-            string csv = "Ürün Adı;Barkod;Fiyat1;Stok;KDV;Kategori\r\nÇay 1 kg;8690000000024;\"1.234,50\";10;20;İçecek\r\nKötü;;abc;;;\r\n;;5;;;\r\n";
+            string csv = "Ürün Adı;Barkod;Fiyat1;Stok;KDV;Kategori\r\nÇay 1 kg;8690000000024;\"1.234,50\";10;20;İçecek\r\n;;;;;\r\nKötü;;abc;;;\r\n;;5;;;\r\n";
             JObj r = Ok(e.Api("POST", "/api/products/import", U.O("fileName", "liste.csv", "dataBase64", B64(csv)), t)).Obj("result");
             Assert.Equal(0L, r.Int("added"));
             Assert.Equal(1L, r.Int("updated"));
             Assert.Equal(2L, r.Int("skipped"));
-            Assert.StartsWith("Satır 3:", Json.ToStr(r.Arr("errors")[0]));
+            // A blank line is passed over and the errors name the file's lines.
+            Assert.StartsWith("Satır 4:", Json.ToStr(r.Arr("errors")[0])); Assert.StartsWith("Satır 5:", Json.ToStr(r.Arr("errors")[1]));
             JObj p = Find(e, "products", tea.Str("id"));
             Assert.Equal("Çay 1 kg", p.Str("name"));
             Assert.Equal(1234.5, p.Num("salePrice"));

@@ -339,4 +339,32 @@ public class Integration3Tests
             Assert.Contains("daha önce aktarıldı", Err(e, t, "parasut/day", U.O("date", day)));
         });
     }
+
+    [Fact]
+    public void ParasutTakesBothPartsOfAMixedPaymentWithinTheInvoiceAsTheServiceRoundsIt()
+    {
+        decimal left = 0;   // the service rounds each line and its VAT to kuruş, half away from zero
+        Run((p, m, url, body) =>
+        {
+            if (url.EndsWith("/oauth/token")) return "{\"access_token\":\"T\",\"expires_in\":7200}";
+            if (m == "GET") return "{\"data\":[{\"id\":\"c9\"}]}";
+            JObj d = Json.ParseObj(body).Obj("data");
+            if (url.EndsWith("/sales_invoices"))
+                foreach (JObj x in d.Obj("relationships").Obj("details").Arr("data").Objs().Select(x => x.Obj("attributes")))
+                {
+                    decimal n = Math.Round((decimal)x.Num("quantity") * (decimal)x.Num("unit_price"), 2, MidpointRounding.AwayFromZero);
+                    left += n + Math.Round(n * (decimal)x.Num("vat_rate") / 100, 2, MidpointRounding.AwayFromZero);
+                }
+            else if ((decimal)d.Obj("attributes").Num("amount") > left) return "422|{\"errors\":[{\"detail\":\"Tahsilat tutarı faturada kalan tutarı aşıyor.\"}]}";
+            else left -= (decimal)d.Obj("attributes").Num("amount");
+            return "{\"data\":{\"id\":\"inv1\"}}";
+        }, (e, t) =>
+        {
+            string a = Product(e, t, "Tepsi", 600, "86900003", 10, "", 10);
+            Ok(e.Api("POST", "/api/sale", U.O("items", new JArr(U.O("productId", a, "qty", 1.0)), "payment", "Karma", "mixedCash", 510.0, "mixedCard", 90.0), t));
+            Conf(e, t, "parasut", U.O("clientId", "c", "clientSecret", "s", "username", "u@dukkan.example", "password", "pw", "companyId", "115", "cashAccountId", "501", "bankAccountId", "502"));
+            Assert.EndsWith("Tahsilat: Nakit 510,00, Kredi kartı 90,00.", Res(e, t, "parasut/day", U.O("date", DateTime.Now.ToString("yyyy-MM-dd"))).Str("message"));
+            Assert.Equal(0m, left);
+        });
+    }
 }

@@ -82,7 +82,7 @@ public class IntegrationTests
                 "<Ntry><Amt Ccy=\"TRY\">250.00</Amt><CdtDbtInd>DBIT</CdtDbtInd><BookgDt><Dt>2025-12-05</Dt></BookgDt><AcctSvcrRef>C1</AcctSvcrRef>" +
                 "<NtryDtls><TxDtls><RmtInf><Ustrd>KIRA ODEMESI</Ustrd></RmtInf></TxDtls></NtryDtls></Ntry></Stmt></BkToCstmrStmt></Document>";
             Assert.Contains("CAMT.053 ekstresinden 1", Ok(Import(e, t, "a.xml", Encoding.UTF8.GetBytes(camt), "")).Obj("result").Str("message"));
-            string csv = "Hesap;Ziraat\r\nTarih;Açıklama;Borç;Alacak;Bakiye\r\n05.12.2025;Kira ödemesi;1.500,00;;8.500,00\r\n06.12.2025;Tahsilat;;2.000,00;10.500,00\r\n";
+            string csv = "Ziraat Bankası hesap hareketleri, Aralık 2025\r\nTarih;Açıklama;Borç;Alacak;Bakiye\r\n05.12.2025;Kira ödemesi;1.500,00;;8.500,00\r\n06.12.2025;Tahsilat;;2.000,00;10.500,00\r\n";
             Assert.Contains("CSV ekstresinden 2", Ok(Import(e, t, "a.csv", Encoding.UTF8.GetBytes(csv), "")).Obj("result").Str("message"));
             byte[] xlsx = ExcelIO.NewXlsx(new List<JObj> { U.O("name", "E", "headers", new JArr(new object[] { "İşlem Tarihi", "Açıklama", "Tutar" }),
                 "rows", new JArr(new object[] { new JArr(new object[] { "07.12.2025", "EFT UCRETI", -7.5 }) })) });
@@ -292,6 +292,9 @@ public class IntegrationTests
                 JObj m = Json.ParseObj(body); sent.Add(m);
                 return Json.Write(U.O("UUID", m.Obj("ArchiveInvoice").Obj("InvoiceInfo").Str("UUID"), "InvoiceNumber", "BLV2026" + sent.Count.ToString("000000000")));
             }
+            if (method == "GET" && sent.Count > 0 && url == "https://apitest.nilvera.com/earchive/Invoices/" + sent[0].Obj("ArchiveInvoice").Obj("InvoiceInfo").Str("UUID") + "/html") return "<html>Fatura BLV2026000000001</html>";
+            if (method == "GET" && url == "https://apitest.nilvera.com/ebill/Bills?PageSize=1&Page=1") return "{\"Content\":[],\"TotalCount\":0}";
+            if (method == "POST" && url == "https://apitest.nilvera.com/ebill/Send/Model") { sent.Add(Json.ParseObj(body)); return "{\"UUID\":\"" + sent.Last().Obj("Bill").Obj("BillInfo").Str("UUID") + "\",\"BillNumber\":\"ADS2026000000001\"}"; }
             return "404|{\"Message\":\"yok\"}";
         };
         try
@@ -308,6 +311,14 @@ public class IntegrationTests
                 JObj info = sent.Single().Obj("ArchiveInvoice").Obj("InvoiceInfo");
                 Assert.Equal("0042", info.Obj("OKCInfo").Str("ID"));
                 Assert.Contains("zaten kesildi", Acc(e, t, "efatura/fromSale", U.O("saleId", sale.Str("id"), "name", "Ali Veli")).Str("error"));
+                Assert.Equal("<html>Fatura BLV2026000000001</html>", Ok(Acc(e, t, "efatura/html", U.O("id", r.Str("invoiceId")))).Obj("result").Str("html"));
+
+                // the e-receipt of the same sale names the e-archive invoice as its related document
+                Assert.Contains("e-Adisyon servisi çalışıyor", Ok(Acc(e, t, "eadisyon/test", new JObj())).Obj("result").Str("message"));
+                Assert.Contains("e-Adisyon gönderildi: ADS2026000000001", Ok(Acc(e, t, "eadisyon/send", U.O("saleId", sale.Str("id")))).Obj("result").Str("message"));
+                JObj bill = sent.Last().Obj("Bill");
+                Assert.Equal(info.Str("UUID"), bill.Obj("BillInfo").Obj("RelatedDocument").Str("Code"));
+                Assert.Equal(20.0, bill.Arr("BillLines").Objs().Single().Num("KDVTotal"));
 
                 refuse = true;
                 JObj sale2 = Sale(e, t, pid, 1);
@@ -374,15 +385,16 @@ public class IntegrationTests
     public void TrendyolGoOrderIsPolledAcceptedIntoARestaurantOrderAndThePlatformIsTold()
     {
         var calls = new List<string>();
+        Func<string, string, JObj> pkg = (id, item) => U.O("id", id, "orderNumber", "TG-" + id, "packageStatus", "Created", "totalPrice", 300.0,
+            "customer", U.O("firstName", "Deniz", "lastName", "Ak"), "address", U.O("address1", "Moda Cd. 5", "city", "İstanbul", "district", "Kadıköy", "phone", "5321112233"),
+            "lines", new JArr(new object[] { U.O("productId", 555L, "name", "Köfte", "unitSellingPrice", 150.0, "items", new JArr(new object[] { U.O("packageItemId", item), U.O("packageItemId", item + "b") })) }));
         App.TestMarketTransport = (platform, method, url, body) =>
         {
             calls.Add(method + " " + url + " " + body);
-            if (url.Contains("packageStatuses=Created"))
-                return Json.Write(U.O("content", new JArr(new object[] { U.O("id", "P1", "orderNumber", "TG-1", "packageStatus", "Created", "totalPrice", 300.0,
-                    "customer", U.O("firstName", "Deniz", "lastName", "Ak"), "address", U.O("address1", "Moda Cd. 5", "city", "İstanbul", "district", "Kadıköy", "phone", "5321112233"),
-                    "lines", new JArr(new object[] { U.O("productId", 555L, "name", "Köfte", "unitSellingPrice", 150.0, "items", new JArr(new object[] { U.O("packageItemId", "i1"), U.O("packageItemId", "i2") })) })) })));
+            if (url.Contains("packageStatuses=Created")) return Json.Write(U.O("content", new JArr(new object[] { pkg("P1", "i1"), pkg("P2", "i3") })));
             if (url.Contains("packageStatuses=Cancelled")) return "{\"content\":[]}";
-            return method == "PUT" && url.Contains("/packages/") ? "{}" : "404|{\"message\":\"no route\"}";
+            if (url.Contains("/stores?")) return "{\"content\":[{\"id\":3210,\"name\":\"Moda\",\"workingStatus\":\"OPEN\"}]}";
+            return method == "PUT" && (url.Contains("/packages/") || url.EndsWith("/stores/3210/status")) ? "{}" : "404|{\"message\":\"no route\"}";
         };
         try
         {
@@ -390,9 +402,10 @@ public class IntegrationTests
             {
                 string t = e.Login();
                 Conf(e, t, "tgo", U.O("supplierId", "321", "apiKey", "k", "apiSecret", "s"));
+                Assert.Contains("1 restoran bulundu: Moda (3210)", Ok(Acc(e, t, "tgo/test", new JObj())).Obj("result").Str("message"));
                 JObj poll = Ok(e.Api("POST", "/api/online99/poll", U.O("force", true), t));
-                Assert.Equal(1L, poll.Int("added"));
-                JObj o = poll.Arr("orders").Objs().Single();
+                Assert.Equal(2L, poll.Int("added"));
+                JObj o = poll.Arr("orders").Objs().Single(x => x.Str("extId") == "P1");
                 Assert.Equal(300.0, o.Num("total"));
                 JObj acc = Ok(e.Api("POST", "/api/online99/accept", U.O("id", o.Str("id"), "prepMin", 25L), t));
                 Assert.Contains("Sipariş kabul edildi", acc.Str("message"));
@@ -402,8 +415,15 @@ public class IntegrationTests
                 Assert.Equal("P1", told.Str("packageId")); Assert.Equal(25L, told.Int("preparationTime"));
                 JObj rest = e.App.State.Obj("restaurant").Arr("orders").Objs().Single();
                 Assert.Equal(300.0, rest.Arr("items").Objs().Sum(i => i.Num("total")));
-                Assert.Equal("accepted", acc.Arr("orders").Objs().Single().Str("status"));
+                Assert.Equal("accepted", acc.Arr("orders").Objs().Single(x => x.Str("extId") == "P1").Str("status"));
                 Assert.Contains("Bu sipariş artık beklemede değil", e.Api("POST", "/api/online99/accept", U.O("id", o.Str("id")), t).Str("error"));
+
+                // ready, reject and closing the store each reach the platform
+                Ok(e.Api("POST", "/api/restaurant/status", U.O("id", rest.Str("id"), "revision", rest["revision"], "status", "Hazır"), t));
+                Ok(e.Api("POST", "/api/online99/reject", U.O("id", poll.Arr("orders").Objs().Single(x => x.Str("extId") == "P2").Str("id"), "reason", "busy"), t));
+                Ok(e.Api("POST", "/api/online99/store", U.O("platform", "tgo", "open", false), t));
+                Assert.Equal(new[] { "packages/invoiced {\"packageId\":\"P1\"}", "packages/unsupplied {\"packageId\":\"P2\",\"itemIdList\":[\"i3\",\"i3b\"],\"reasonId\":624}", "stores/3210/status {\"status\":\"CLOSED\"}" },
+                    calls.Where(c => c.StartsWith("PUT ")).Skip(1).Select(c => c.Substring(c.IndexOf("/321/") + 5)).ToArray());
             }
         }
         finally { App.TestMarketTransport = null; }

@@ -86,7 +86,7 @@ List<JObj> ImportF27Rows(JObj b){
     throw new UserError("Yalnız .xlsx veya .csv dosyası seçin. Eski programınızdan listeyi Excel olarak dışa aktarın.");
 }
 JObj F27ImportPreview(JObj b){
-    List<JObj> rows=ImportF27Rows(b);if(rows.Count==0)throw new UserError("Dosyada satır bulunamadı. İlk satırda sütun başlıkları olmalı.");
+    List<JObj> rows=ImportF27Rows(b).Where(r=>r.Count>0).ToList();if(rows.Count==0)throw new UserError("Dosyada satır bulunamadı. İlk satırda sütun başlıkları olmalı.");
     // The column names come from the keys of the first row.
     List<string> cols=rows[0].Select(kv=>kv.Key).ToList();
     // Each column gets up to 4 sample values, taken from the first rows.
@@ -115,7 +115,7 @@ JObj InvokeF27Import(JObj b,string uname){
     // the header row.
     int added=0,updated=0,skipped=0;int n=1;List<object> errs=new List<object>();
     foreach(JObj row in rows){
-        n++;
+        n++;if(row.Count==0)continue;
         try{
             // Each row runs in its own try block: a bad row is counted as skipped and the rest
             // continue. Only the first 20 error messages are kept.

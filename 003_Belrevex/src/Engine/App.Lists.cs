@@ -138,6 +138,7 @@ namespace Belrevex.Engine
             foreach (JObj row in rows)
             {
                 n++;
+                if (row.Count == 0) continue;
                 try
                 {
                     string name = row.Str("urunadi").Trim();

@@ -151,8 +151,9 @@ namespace Belrevex.Engine
         }
 
         /// <summary>
-        /// Splits CSV text into rows. The separator is whichever of ; , or tab occurs most often
-        /// outside quotes on the first non-empty line; quoted fields may hold separators, doubled
+        /// Splits CSV text into rows. Each line votes, with its count, for whichever of ; , or tab
+        /// it holds most often outside quotes, and the most votes pick the separator, so a title
+        /// line above the header doesn't decide it; quoted fields may hold separators, doubled
         /// quotes and line breaks.
         /// </summary>
         public static List<string[]> CsvToTable(string text)
@@ -188,17 +189,20 @@ namespace Belrevex.Engine
 
         private static char Separator(string text)
         {
-            int semi = 0, comma = 0, tab = 0; bool quoted = false, seen = false;
-            foreach (char ch in text)
+            int semi = 0, comma = 0, tab = 0, vs = 0, vc = 0, vt = 0; bool quoted = false;
+            foreach (char ch in text + "\n")
             {
                 if (ch == '"') quoted = !quoted;
-                else if (!quoted && (ch == '\r' || ch == '\n')) { if (seen) break; continue; }
+                else if (!quoted && (ch == '\r' || ch == '\n'))
+                {
+                    if (tab > semi && tab > comma) vt += tab; else if (semi >= comma && semi > 0) vs += semi; else vc += comma;
+                    semi = comma = tab = 0;
+                }
                 else if (!quoted && ch == ';') semi++;
                 else if (!quoted && ch == ',') comma++;
                 else if (!quoted && ch == '\t') tab++;
-                if (!char.IsWhiteSpace(ch)) seen = true;
             }
-            return tab > semi && tab > comma ? '\t' : semi >= comma && semi > 0 ? ';' : ',';
+            return vt > vs && vt > vc ? '\t' : vs >= vc && vs > 0 ? ';' : ',';
         }
 
         public static List<JObj> XlsxToRows(byte[] data) { return TabularRows(XlsxToTable(data)); }
@@ -220,9 +224,9 @@ namespace Belrevex.Engine
         }
 
         /// <summary>
-        /// The first row names the columns (normalized); every later row that is not blank becomes
-        /// an object with one text value per named column. Unnamed columns are dropped and a
-        /// repeated name keeps its first column.
+        /// The first row names the columns (normalized); every later row becomes an object with one
+        /// text value per named column, a blank row an empty object, so the rows keep the file's
+        /// numbering. Unnamed columns are dropped and a repeated name keeps its first column.
         /// </summary>
         public static List<JObj> TabularRows(List<string[]> table)
         {
@@ -232,10 +236,10 @@ namespace Belrevex.Engine
             for (int r = 1; r < table.Count; r++)
             {
                 string[] cells = table[r];
-                if (cells.All(x => string.IsNullOrWhiteSpace(x))) continue;
                 JObj row = new JObj();
-                for (int c = 0; c < keys.Length; c++)
-                    if (keys[c].Length > 0 && !row.Has(keys[c])) row.Set(keys[c], c < cells.Length ? cells[c] ?? "" : "");
+                if (!cells.All(x => string.IsNullOrWhiteSpace(x)))
+                    for (int c = 0; c < keys.Length; c++)
+                        if (keys[c].Length > 0 && !row.Has(keys[c])) row.Set(keys[c], c < cells.Length ? cells[c] ?? "" : "");
                 rows.Add(row);
             }
             return rows;
