@@ -133,9 +133,21 @@ public class HostMessageTests : IClassFixture<HostFixture>
         // (Mono's certmgr, key and certificate), and named in waiter-cert.txt for WinNet to reuse.
         string pfx = Path.Combine(f.Dir, "waiter.pfx"), cer = Path.Combine(f.Dir, "waiter.cer"), thumb = NetworkTests.Cert.Thumbprint;
         File.WriteAllBytes(pfx, NetworkTests.Cert.Export(X509ContentType.Pkcs12, "t")); File.WriteAllBytes(cer, NetworkTests.Cert.RawData);
+        // certmgr puts the key in Mono's key pairs folder, where nothing removes it; the files it
+        // adds there are noted so that the test leaves the store as it found it.
+        string keyPairs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "keypairs");
+        string[] keysBefore = Directory.Exists(keyPairs) ? Directory.GetFiles(keyPairs) : new string[0];
         CertMgr("-importKey -c -p t My '" + pfx + "'"); CertMgr("-add -c My '" + cer + "'");
+        string[] keysAdded = Directory.GetFiles(keyPairs).Except(keysBefore).ToArray();
         try
         {
+            // The store as this process sees it, which is where the host looks.
+            using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadOnly);
+                X509Certificate2Collection found = store.Certificates.Find(X509FindType.FindByThumbprint, thumb, false);
+                Assert.True(found.Count == 1 && found[0].HasPrivateKey, "certmgr did not place the certificate with its key in the store");
+            }
             Host host = f.Host;
             {
                 File.WriteAllText(Path.Combine(f.Root, "waiter-cert.txt"), thumb);
@@ -145,7 +157,8 @@ public class HostMessageTests : IClassFixture<HostFixture>
                 object invite = Activator.CreateInstance(inviteType, true);
                 inviteType.GetField("Hash").SetValue(invite, "-"); inviteType.GetField("Expires").SetValue(invite, DateTime.UtcNow.AddMinutes(5));
                 host.Invoke((Action)(() => ((System.Collections.IList)Field(engine, "_kasaInvites37")).Add(invite)));
-                for (int i = 0; i < 100 && Field(host, "gateway") == null; i++) Thread.Sleep(100);
+                // The host starts it on its next round of background checks, which waits for all four.
+                for (int i = 0; i < 300 && Field(host, "gateway") == null; i++) Thread.Sleep(100);
                 Assert.True(Field(host, "gateway") != null, (string)Field(host, "networkError"));
                 string seen = null;
                 using (var tcp = new TcpClient("127.0.0.1", 48750))
@@ -159,6 +172,15 @@ public class HostMessageTests : IClassFixture<HostFixture>
                 Assert.Equal(Field(host, "fp"), seen);
             }
         }
-        finally { CertMgr("-del -c My " + thumb); }
+        finally
+        {
+            // certmgr -del names a certificate by Mono's own hash, so the store API removes it here.
+            using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                foreach (X509Certificate2 c in store.Certificates.Find(X509FindType.FindByThumbprint, thumb, false)) store.Remove(c);
+            }
+            foreach (string key in keysAdded) File.Delete(key);
+        }
     }
 }
