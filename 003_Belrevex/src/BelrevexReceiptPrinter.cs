@@ -91,33 +91,9 @@ public static class BelrevexReceiptPrinter76
 
     public static void Print(string printer, BelrevexReceiptRow76[] rows, string title, int paperMm, float marginMm, float spacing, short copies)
     {
+        float margin = Math.Max(0, marginMm);
+        float width = Math.Max(10, BelrevexPrintArea47.Mm(paperMm) - margin * 2);
         using (PrintDocument pd = BelrevexPrintArea47.NewDocument(printer, title))
-        {
-            int widthPt = (int)Math.Round(paperMm * 100 / 25.4);
-            float margin = Math.Max(0, marginMm);
-            float width = Math.Max(10, BelrevexPrintArea47.Mm(paperMm) - margin * 2);
-            pd.DefaultPageSettings.PaperSize = new PaperSize("BelvaTor " + paperMm + " mm", widthPt, 1169);
-            float length;
-            using (Bitmap page = new Bitmap(1, 1))
-            using (Graphics measure = Graphics.FromImage(page))
-            {
-                measure.PageUnit = GraphicsUnit.Millimeter;
-                length = Layout(measure, rows, margin, width, margin, spacing, false) + margin + 4;
-            }
-            // The measured length is clamped to 200..32000 hundredths of an inch.
-            int heightPt = (int)Math.Ceiling(length * 100 / 25.4);
-            pd.DefaultPageSettings.PaperSize = new PaperSize("BelvaTor " + paperMm + " mm", widthPt, Math.Max(200, Math.Min(32000, heightPt)));
-            pd.PrintPage += delegate(object sender, PrintPageEventArgs e)
-            {
-                Graphics g = e.Graphics;
-                g.PageUnit = GraphicsUnit.Millimeter;
-                g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.SingleBitPerPixelGridFit;
-                g.TranslateTransform(-e.PageSettings.HardMarginX * 0.254f, -e.PageSettings.HardMarginY * 0.254f);
-                Layout(g, rows, margin, width, margin, spacing, true);
-                e.HasMorePages = false;
-            };
-            // Each copy is its own job, and at least one is printed.
-            for (int c = 0; c < Math.Max(1, (int)copies); c++) pd.Print();
-        }
+            BelrevexPrintArea47.PrintStrip(pd, paperMm, margin, copies, (g, draw) => Layout(g, rows, margin, width, margin, spacing, draw));
     }
 }

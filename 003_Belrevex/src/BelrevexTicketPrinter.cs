@@ -81,34 +81,8 @@ public static class BelrevexTicketPrinter54
     public static void Print(string printer, List<Row> rows, string title, int paperMm, float size, short copies, string family)
     {
         if (string.IsNullOrEmpty(family)) family = "Arial";
+        float width = Math.Max(10, BelrevexPrintArea47.Mm(paperMm) - MarginMm * 2);
         using (PrintDocument pd = BelrevexPrintArea47.NewDocument(printer, title))
-        {
-            int widthPt = (int)Math.Round(paperMm * 100 / 25.4);
-            float width = Math.Max(10, BelrevexPrintArea47.Mm(paperMm) - MarginMm * 2);
-            pd.DefaultPageSettings.PaperSize = new PaperSize("BelvaTor " + paperMm + " mm", widthPt, 1169);
-            // The length is the laid-out rows plus both margins and 4 mm, in hundredths of an
-            // inch, clamped to 200..32000.
-            float length;
-            using (Bitmap page = new Bitmap(1, 1))
-            using (Graphics measure = Graphics.FromImage(page))
-            {
-                measure.PageUnit = GraphicsUnit.Millimeter;
-                length = Layout(measure, rows, MarginMm, width, MarginMm, size, family, false) + MarginMm + 4;
-            }
-            int heightPt = (int)Math.Ceiling(length * 100 / 25.4);
-            pd.DefaultPageSettings.PaperSize = new PaperSize("BelvaTor " + paperMm + " mm", widthPt, Math.Max(200, Math.Min(32000, heightPt)));
-            pd.PrintPage += delegate(object sender, PrintPageEventArgs e)
-            {
-                Graphics g = e.Graphics;
-                g.PageUnit = GraphicsUnit.Millimeter;
-                g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.SingleBitPerPixelGridFit;
-                // Back from the hard margin to the paper edge, as BelrevexDesignPrinter34 does.
-                g.TranslateTransform(-e.PageSettings.HardMarginX * 0.254f, -e.PageSettings.HardMarginY * 0.254f);
-                Layout(g, rows, MarginMm, width, MarginMm, size, family, true);
-                e.HasMorePages = false;
-            };
-            // Each copy is its own job, and at least one is printed.
-            for (int c = 0; c < Math.Max(1, (int)copies); c++) pd.Print();
-        }
+            BelrevexPrintArea47.PrintStrip(pd, paperMm, MarginMm, copies, (g, draw) => Layout(g, rows, MarginMm, width, MarginMm, size, family, draw));
     }
 }
