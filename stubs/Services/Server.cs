@@ -7,7 +7,8 @@
  *                                        answers 409/1001), Details, Status, PDF
  *   Trendyol (apigw / stageapigw)        order packages by status, price-and-inventory push
  *   Trendyol Go (api / stageapi.tgoapis) meal packages by status, picked (accept)
- *   MNG (api / testapi.mngkargo.com.tr)  token issued and checked, createOrder, status, cancel
+ *   MNG (api / testapi.mngkargo.com.tr)  token issued and checked, createOrder, piece barcodes with a
+ *                                        ZPL label, status, cancel
  *   Netgsm (api.netgsm.com.tr)           sms/send/get with user code and password
  *   WooCommerce (the shop address set to localhost)  products, products/batch, orders, notes, status
  *   Hepsiburada (listing-external / oms-external[-sit].hepsiburada.com)  listings, price and stock

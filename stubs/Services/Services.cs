@@ -227,6 +227,20 @@ namespace ServicesStub
                 Log("mngShipments").Add(O("ref", rf, "orderInvoiceId", inv, "status", "Sipariş alındı", "request", b));
                 return Reply.J(200, new JArr(O("orderInvoiceId", inv, "referenceId", rf)));
             }
+            if (r.Method == "POST" && path == "/barcodecmdapi/createbarcode")
+            {
+                JObj b = r.Json(); JObj o = Log("mngShipments").Objs().FirstOrDefault(x => x.Str("ref") == b.Str("referenceId"));
+                if (o == null) return Reply.J(400, O("message", "Bu referans ile sipariş bulunamadı."));
+                JObj to = o.Obj("request").Obj("recipient"); JArr codes = new JArr(); int n = 0;
+                foreach (JObj pc in (b.Arr("orderPieceList") ?? new JArr()).Objs())
+                {
+                    string code = o.Str("orderInvoiceId") + (++n).ToString("00");
+                    codes.Add(O("pieceNumber", (long)n, "barcode", code, "value", "^XA^FO40,40^BCN,100,Y^FD" + code + "^FS^FO40,180^A0N,28^FD" + to.Str("fullName") + " " + to.Str("districtName") + "/" + to.Str("cityName") + "^FS^FO40,220^A0N,24^FD" + pc.Str("barcode") + "^FS^XZ"));
+                }
+                if (n == 0) return Reply.J(400, O("message", "Parça listesi boş."));
+                o.Set("barcodes", codes);
+                return Reply.J(200, O("referenceId", o.Str("ref"), "invoiceId", o.Str("orderInvoiceId"), "barcodes", codes));
+            }
             JObj sh = Log("mngShipments").Objs().FirstOrDefault(x => path.EndsWith("/" + x.Str("ref")));
             if (sh == null) return Reply.J(404, O("message", "Gönderi bulunamadı."));
             if (r.Method == "GET" && path.StartsWith("/standardqueryapi/getshipmentstatus/"))

@@ -10,7 +10,7 @@
  *       namespace, SelectSiparis, SelectUrun, StokAdediGuncelle, SaveVaryasyon; the filter and
  *       variant fields must come in that namespace
  *   Paraşüt (api.parasut.com)  password grant, accounts, contacts (search, create), sales invoices
- *       with their totals worked out, payments that may not exceed what remains
+ *       with their totals worked out, payments recorded against them (what remains may go below 0)
  */
 using System;
 using System.Collections.Generic;
@@ -38,10 +38,11 @@ namespace ServicesStub
         }
         static string F(Dictionary<string, string> f, string k) { string v; return f.TryGetValue(k, out v) ? v : ""; }
         static string Inv(double v) { return v.ToString("0.00", CultureInfo.InvariantCulture); }
-        // An order put in without a date counts as placed when it is first read.
+        // An order put in without a date counts as placed a minute before it is first read, so the
+        // fetch that first reads it holds it even though the engine takes its end time before the call.
         JArr Dated(string svc, string field)
         {
-            foreach (JObj o in Orders(svc).Objs()) if (o.Str(field).Length == 0) o.Set(field, svc == "amazon" ? DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture) : DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture));
+            foreach (JObj o in Orders(svc).Objs()) if (o.Str(field).Length == 0) o.Set(field, svc == "amazon" ? DateTime.UtcNow.AddMinutes(-1).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture) : DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture));
             return Orders(svc);
         }
 
@@ -292,7 +293,7 @@ namespace ServicesStub
                 JObj inv = invoices.Objs().FirstOrDefault(x => x.Str("id") == pay.Groups[1].Value);
                 if (inv == null) return Reply.J(404, O("errors", new JArr(O("title", "Not Found", "detail", "Fatura bulunamadı."))));
                 if (!accounts.Objs().Any(x => x.Str("id") == at.Str("account_id"))) return bad("Kasa / banka hesabı bulunamadı.");
-                if (at.Num("amount") <= 0 || at.Num("amount") > inv.Num("remaining") + 0.005) return bad("Tahsilat tutarı faturada kalan tutarı aşıyor.");
+                if (at.Num("amount") <= 0) return bad("Tahsilat tutarı sıfırdan büyük olmalı.");
                 inv.Set("remaining", Math.Round(inv.Num("remaining") - at.Num("amount"), 2));
                 JObj p = O("id", (++seq).ToString()); foreach (KeyValuePair<string, object> kv in at) p.Set(kv.Key, kv.Value);
                 inv.Arr("payments").Add(p);
