@@ -1,8 +1,8 @@
 /*
  * More per-host work of the services stand-in (see Server.cs): WhatsApp Cloud template messages,
- * Netgsm İYS consent records, Getir Yemek (login token, restaurant, unapproved orders and their
- * steps, cancel, open/close) and the Open Food/Beauty/Pet/Products Facts barcode sources. All of it
- * reads and changes the same in-memory data as Services.cs.
+ * Netgsm İYS consent records, Getir Yemek (login token, restaurant, menu and product status,
+ * unapproved orders and their steps, cancel, open/close) and the Open Food/Beauty/Pet/Products
+ * Facts barcode sources. All of it reads and changes the same in-memory data as Services.cs.
  */
 using System;
 using System.Collections.Generic;
@@ -68,6 +68,15 @@ namespace ServicesStub
             if (r.Method == "GET" && r.Path == "/restaurants") return Reply.J(200, rest);
             if (r.Method == "PUT" && r.Path.StartsWith("/restaurants/status/")) { rest.Set("status", r.Path.EndsWith("/open") ? "open" : "closed").Set("timeOffAmount", r.Json()["timeOffAmount"]); return Reply.J(200, rest); }
             if (r.Method == "GET" && r.Path == "/restaurants/menu") return Reply.J(200, d.ObjOrNew("getir").ObjOrNew("menu"));
+            Match pm = Regex.Match(r.Path, "^/products/([^/]+)/status$");
+            if (r.Method == "PUT" && pm.Success)
+            {
+                JObj pr = d.ObjOrNew("getir").ObjOrNew("menu").ArrOrNew("productCategories").Objs().SelectMany(c => c.ArrOrNew("products").Objs()).FirstOrDefault(x => x.Str("id") == pm.Groups[1].Value);
+                long st = (long)r.Json().Num("status");
+                if (pr == null) return Reply.J(404, O("message", "Ürün bulunamadı."));
+                if (st != 100 && st != 400) return Reply.J(400, O("message", "Ürün durumu geçersiz."));   // 100 on sale, 400 off
+                pr.Set("status", st); return Reply.J(200, new JObj());
+            }
             if (r.Method == "POST" && r.Path == "/food-orders/periodic/unapproved")
                 return Reply.J(200, new JArr(Orders("getir").Objs().Where(o => GetirStep(o) == "new").Cast<object>()));
             Match m = Regex.Match(r.Path, "^/food-orders/([^/]+)/([a-z-]+)$");

@@ -6,7 +6,9 @@
  *                                        e-archive and e-invoice (numbers issued, a repeated UUID
  *                                        answers 409/1001), Details, Status, PDF
  *   Trendyol (apigw / stageapigw)        order packages by status, price-and-inventory push
- *   Trendyol Go (api / stageapi.tgoapis) meal packages by status, picked (accept)
+ *   Trendyol Go (api / stageapi.tgoapis) meal packages by status, picked / invoiced / unsupplied,
+ *                                        own courier's manual-shipped / -delivered, stores and their
+ *                                        status, a store's menu, product status, price batches
  *   MNG (api / testapi.mngkargo.com.tr)  token issued and checked, createOrder, status, cancel
  *   Netgsm (api.netgsm.com.tr)           sms/send/get with user code and password
  *   WooCommerce (the shop address set to localhost)  products, products/batch, orders, notes, status
@@ -18,7 +20,8 @@
  *   WhatsApp Cloud (graph.facebook.com)  template messages (token, phone id, template checked)
  *   Netgsm İYS (api.netgsm.com.tr/iys/add)  consent records per recipient, erroritem for bad ones
  *   Getir Yemek (food-external-api-gateway.getirapi.com)  login token, restaurant, open/close, menu,
- *                                        unapproved orders, verify/prepare/handover/deliver, cancel
+ *                                        product status, unapproved orders,
+ *                                        verify/prepare/handover/deliver, cancel
  *   Open Food/Beauty/Pet/Products Facts  products looked up by barcode from the data file
  *   Yurtiçi, Aras, Sürat (SOAP)          shipments created, tracked and cancelled (Cargo.cs)
  *   Shopify, İdeaSoft, Ticimax, Paraşüt  catalogue, orders, fulfilment, invoices (Shops.cs)

@@ -187,11 +187,55 @@ namespace ServicesStub
                 }
                 return Reply.J(200, new JObj());
             }
+            // own courier: manual-shipped (Invoiced → Shipped), manual-delivered (Shipped → Delivered)
+            if (r.Method == "PUT" && p.Length > 2 && p[p.Length - 3] == "packages" && (p[p.Length - 1] == "manual-shipped" || p[p.Length - 1] == "manual-delivered"))
+            {
+                JObj pk = Orders("tgo").Objs().FirstOrDefault(o => o.Str("id") == p[p.Length - 2]); bool ship = p[p.Length - 1] == "manual-shipped";
+                if (pk == null) return Reply.J(404, O("message", "Paket bulunamadı."));
+                if (pk.Str("deliveryType") == "GO" || pk.Str("packageStatus") != (ship ? "Invoiced" : "Shipped")) return Reply.J(409, O("message", "Paket durumu uygun değil."));
+                pk.Set("packageStatus", ship ? "Shipped" : "Delivered");
+                return Reply.J(200, new JObj());
+            }
             JArr stores = d.ObjOrNew("tgo").ArrOrNew("stores");
             if (r.Method == "GET" && p[p.Length - 1] == "stores")
             {
                 int size = Math.Max(1, (int)Json.ToNum(r.Q("size"))), page = (int)Json.ToNum(r.Q("page"));
-                return Reply.J(200, O("content", new JArr(stores.Objs().Skip(page * size).Take(size).Cast<object>()), "totalElements", (long)stores.Count));
+                return Reply.J(200, O("content", new JArr(stores.Objs().Skip(page * size).Take(size).Select(s => (object)O("id", s["id"], "name", s["name"], "workingStatus", s["workingStatus"]))), "totalElements", (long)stores.Count));
+            }
+            // a store's menu (products with id, name, sellingPrice, status) and a product's status in it
+            if (r.Method == "GET" && p.Length > 2 && p[p.Length - 3] == "stores" && p[p.Length - 1] == "products")
+            {
+                JObj s = stores.Objs().FirstOrDefault(x => Json.ToStr(x["id"]) == p[p.Length - 2]);
+                return s == null ? Reply.J(404, O("message", "Mağaza bulunamadı.")) : Reply.J(200, O("products", s.ArrOrNew("products")));
+            }
+            if (r.Method == "PUT" && p.Length > 4 && p[p.Length - 5] == "stores" && p[p.Length - 3] == "products" && p[p.Length - 1] == "status")
+            {
+                JObj pr = stores.Objs().Where(x => Json.ToStr(x["id"]) == p[p.Length - 4]).SelectMany(x => x.ArrOrNew("products").Objs()).FirstOrDefault(x => Json.ToStr(x["id"]) == p[p.Length - 2]);
+                string want = r.Json().Str("status");
+                if (pr == null) return Reply.J(404, O("message", "Ürün bulunamadı."));
+                if (want != "ACTIVE" && want != "PASSIVE") return Reply.J(400, O("message", "Ürün durumu geçersiz."));
+                pr.Set("status", want);
+                return Reply.J(200, new JObj());
+            }
+            // prices go in one batch, applied at once to the products of the restaurant given (or of
+            // every store); the batch then reads as COMPLETED with each item SUCCESS or FAILED
+            if (r.Method == "POST" && p.Length > 1 && p[p.Length - 2] == "products" && p[p.Length - 1] == "price")
+            {
+                string id = Guid.NewGuid().ToString(); JArr items = new JArr();
+                foreach (JObj it in (r.Json().Arr("items") ?? new JArr()).Objs())
+                {
+                    var hit = stores.Objs().Where(s => it["restaurantId"] == null || Json.ToStr(s["id"]) == Json.ToStr(it["restaurantId"])).SelectMany(s => s.ArrOrNew("products").Objs()).Where(x => Json.ToStr(x["id"]) == Json.ToStr(it["productId"])).ToList();
+                    bool ok = hit.Count > 0 && it.Num("sellingPrice") > 0;
+                    if (ok) foreach (JObj x in hit) x.Set("sellingPrice", it.Num("sellingPrice"));
+                    items.Add(O("requestItem", it, "status", ok ? "SUCCESS" : "FAILED"));
+                }
+                Log("tgoBatches").Add(O("batchRequestId", id, "status", "COMPLETED", "items", items));
+                return Reply.J(200, O("batchRequestId", id));
+            }
+            if (r.Method == "GET" && p.Length > 1 && p[p.Length - 2] == "batch-requests")
+            {
+                JObj bt = Log("tgoBatches").Objs().FirstOrDefault(x => x.Str("batchRequestId") == p[p.Length - 1]);
+                return bt == null ? Reply.J(404, O("message", "İşlem bulunamadı.")) : Reply.J(200, bt);
             }
             if (r.Method == "PUT" && p.Length > 2 && p[p.Length - 3] == "stores" && p[p.Length - 1] == "status")
             {

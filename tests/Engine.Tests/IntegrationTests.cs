@@ -394,7 +394,10 @@ public class IntegrationTests
             if (url.Contains("packageStatuses=Created")) return Json.Write(U.O("content", new JArr(new object[] { pkg("P1", "i1"), pkg("P2", "i3") })));
             if (url.Contains("packageStatuses=Cancelled")) return "{\"content\":[]}";
             if (url.Contains("/stores?")) return "{\"content\":[{\"id\":3210,\"name\":\"Moda\",\"workingStatus\":\"OPEN\"}]}";
-            return method == "PUT" && (url.Contains("/packages/") || url.EndsWith("/stores/3210/status")) ? "{}" : "404|{\"message\":\"no route\"}";
+            if (url.EndsWith("/stores/3210/products")) return "{\"products\":[{\"id\":555,\"name\":\"Köfte\",\"sellingPrice\":140,\"status\":\"ACTIVE\"}]}";
+            if (url.EndsWith("/products/price")) return "{\"batchRequestId\":\"B1\"}";
+            if (url.Contains("/batch-requests/")) return "{\"status\":\"COMPLETED\",\"items\":[{\"status\":\"FAILED\",\"requestItem\":{\"productId\":555}}]}";
+            return method == "PUT" && (url.Contains("/packages/") || url.EndsWith("/stores/3210/status") || url.EndsWith("/products/555/status")) ? "{}" : "404|{\"message\":\"no route\"}";
         };
         try
         {
@@ -419,11 +422,23 @@ public class IntegrationTests
                 Assert.Contains("Bu sipariş artık beklemede değil", e.Api("POST", "/api/online99/accept", U.O("id", o.Str("id")), t).Str("error"));
 
                 // ready, reject and closing the store each reach the platform
-                Ok(e.Api("POST", "/api/restaurant/status", U.O("id", rest.Str("id"), "revision", rest["revision"], "status", "Hazır"), t));
+                long rev = Ok(e.Api("POST", "/api/restaurant/status", U.O("id", rest.Str("id"), "revision", rest["revision"], "status", "Hazır"), t)).Obj("result").Int("revision");
                 Ok(e.Api("POST", "/api/online99/reject", U.O("id", poll.Arr("orders").Objs().Single(x => x.Str("extId") == "P2").Str("id"), "reason", "busy"), t));
                 Ok(e.Api("POST", "/api/online99/store", U.O("platform", "tgo", "open", false), t));
                 Assert.Equal(new[] { "packages/invoiced {\"packageId\":\"P1\"}", "packages/unsupplied {\"packageId\":\"P2\",\"itemIdList\":[\"i3\",\"i3b\"],\"reasonId\":624}", "stores/3210/status {\"status\":\"CLOSED\"}" },
                     calls.Where(c => c.StartsWith("PUT ")).Skip(1).Select(c => c.Substring(c.IndexOf("/321/") + 5)).ToArray());
+
+                // own courier: on the way, then closing the bill delivers; the menu, availability and price push
+                rev = Ok(e.Api("POST", "/api/restaurant/status", U.O("id", rest.Str("id"), "revision", rev, "status", "Yolda"), t)).Obj("result").Int("revision");
+                Ok(e.Api("POST", "/api/restaurant/payment", U.O("id", rest.Str("id"), "revision", rev, "requestId", "req-0000000000000001", "mode", "all", "payment", "Kart"), t));
+                JObj row = Ok(Acc(e, t, "tgo/menu", new JObj())).Obj("result").Arr("items").Objs().Single();
+                Assert.Equal(new object[] { "555", 140.0, true, rest.Arr("items").Objs().Single().Str("productId") }, new object[] { row.Str("id"), row.Num("price"), row.Bool("active"), row.Str("productId") });
+                Assert.Contains("satışa kapatıldı: Trendyol Go", e.Api("POST", "/api/online99/avail", U.O("productId", row.Str("productId"), "available", false), t).Str("message"));
+                Assert.Contains("(işlem B1)", Ok(Acc(e, t, "tgo/prices", new JObj())).Obj("result").Str("message"));
+                Assert.StartsWith("1 ürünün fiyatı", Ok(Acc(e, t, "tgo/prices", new JObj())).Obj("result").Str("message"));
+                Assert.Equal(new[] { "PUT packages/P1/manual-shipped {}", "PUT packages/P1/manual-delivered {}", "GET stores/3210/products ", "PUT stores/3210/products/555/status {\"status\":\"PASSIVE\"}",
+                    "POST products/price {\"items\":[{\"productId\":555,\"sellingPrice\":150,\"restaurantId\":3210}]}", "GET batch-requests/B1 ", "POST products/price {\"items\":[{\"productId\":555,\"sellingPrice\":150,\"restaurantId\":3210}]}" },
+                    calls.Skip(calls.FindIndex(c => c.Contains("/stores/3210/status")) + 1).Select(c => c.Split(' ')[0] + " " + c.Substring(c.IndexOf("/321/") + 5)).ToArray());
             }
         }
         finally { App.TestMarketTransport = null; }
