@@ -3,8 +3,9 @@
  * One HTTPS server on 127.0.0.1 answers, per Host header, only the paths and fields the engine
  * uses, and keeps everything in memory:
  *   Nilvera (api / apitest.nilvera.com)  e-archive series, GlobalCompany alias lookup, Send/Model for
- *                                        e-archive and e-invoice (numbers issued, a repeated UUID
- *                                        answers 409/1001), Details, Status, PDF
+ *                                        e-archive, e-invoice, e-receipt and e-despatch (numbers issued, a repeated UUID
+ *                                        answers 409/1001), Details, Status, PDF, HTML, e-archive cancel, e-mail;
+ *                                        incoming invoices (orders.nilvera): list, XML, HTML, read/transferred, answer
  *   Trendyol (apigw / stageapigw)        order packages by status, price-and-inventory push
  *   Trendyol Go (api / stageapi.tgoapis) meal packages by status, picked (accept)
  *   MNG (api / testapi.mngkargo.com.tr)  token issued and checked, createOrder, status, cancel

@@ -22,6 +22,8 @@ namespace ServicesStub
             d = data;
             foreach (string k in new[] { "keys", "orders", "state" }) d.ObjOrNew(k);
             foreach (JObj o in Orders("n11").Objs()) Stamp(o);
+            foreach (JObj o in Orders("nilvera").Objs()) Issued(o);
+            d.Obj("state").Set("incomingInvoices", Orders("nilvera")); // Nilvera's orders are the incoming invoices: flags and answers show here
         }
 
         public static JObj O(params object[] kv) { JObj o = new JObj(); for (int i = 0; i + 1 < kv.Length; i += 2) o.Set((string)kv[i], kv[i + 1]); return o; }
@@ -31,6 +33,8 @@ namespace ServicesStub
         JArr Log(string name) { return d.Obj("state").ArrOrNew(name); }
         // An n11 package put in without a date counts as changed when it was put in.
         static JObj Stamp(JObj o) { return o["lastModifiedDate"] != null ? o : o.Set("lastModifiedDate", (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds); }
+        // An incoming invoice put in without an IssueDate (yyyy-MM-ddTHH:mm:ss) counts as issued when it was put in.
+        static JObj Issued(JObj o) { return o["IssueDate"] != null ? o : o.Set("IssueDate", DateTime.Now.ToString("s")); }
         static string BasicOf(string pair) { return "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(pair)); }
 
         public Reply Handle(Request r)
@@ -67,7 +71,7 @@ namespace ServicesStub
         {
             string[] p = r.Path.Split('/');
             if (r.Method == "GET" && r.Path == "/_admin/state") return Reply.J(200, d.Obj("state"));
-            if (r.Method == "POST" && p.Length == 4 && p[3] == "orders") { Orders(p[2]).Add(p[2] == "n11" ? Stamp(r.Json()) : r.Json()); return Reply.J(200, O("ok", true, "count", (long)Orders(p[2]).Count)); }
+            if (r.Method == "POST" && p.Length == 4 && p[3] == "orders") { Orders(p[2]).Add(p[2] == "n11" ? Stamp(r.Json()) : p[2] == "nilvera" ? Issued(r.Json()) : r.Json()); return Reply.J(200, O("ok", true, "count", (long)Orders(p[2]).Count)); }
             if (r.Method == "POST" && r.Path == "/_admin/mng/status")
             {
                 JObj sh = Log("mngShipments").Objs().FirstOrDefault(x => x.Str("ref") == r.Json().Str("ref"));
@@ -86,18 +90,19 @@ namespace ServicesStub
             if (r.Method == "GET" && r.Path == "/earchive/Series") return Reply.J(200, O("Content", new JArr(O("Name", "BLV", "IsActive", true, "IsDefault", true))));
             if (r.Method == "GET" && r.Path.StartsWith("/general/GlobalCompany/GetGlobalCustomerInfo/"))
             {
-                string alias = (d.Obj("nilveraRegistered") ?? new JObj()).Str(p[p.Length - 1]);
+                string alias = ((d.Obj("nilveraRegistered") ?? new JObj()).Obj(p[p.Length - 1]) ?? new JObj()).Str(r.Q("globalUserType"));
                 return alias.Length == 0 ? Reply.J(404, O("Message", "Kayıtlı kullanıcı bulunamadı.")) : Reply.J(200, new JArr(O("Aliases", new JArr(O("Name", alias)))));
             }
+            if (p.Length > 1 && p[0] == "einvoice" && p[1] == "Purchase") return NilveraPurchase(r, p);
             if (r.Method == "POST" && p.Length == 3 && p[1] == "Send" && p[2] == "Model")
             {
-                JObj m = r.Json(), bill = m.Obj("Bill"), doc = m.Obj("ArchiveInvoice") ?? m.Obj("EInvoice") ?? bill;
+                JObj m = r.Json(), bill = m.Obj("Bill"), desp = m.Obj("EDespatch"), doc = m.Obj("ArchiveInvoice") ?? m.Obj("EInvoice") ?? bill ?? desp;
                 if (doc == null) return Reply.J(422, O("Errors", new JArr(O("Code", "1000", "Description", "Belge modeli yok."))));
-                JObj info = doc.Obj("InvoiceInfo") ?? doc.Obj("BillInfo"); string uuid = info.Str("UUID");
+                JObj info = doc.Obj("InvoiceInfo") ?? doc.Obj("BillInfo") ?? doc.Obj("DespatchInfo"); string uuid = info.Str("UUID"), what = doc == bill ? "Bill" : doc == desp ? "Despatch" : "Invoice";
                 if (Log("invoices").Objs().Any(x => x.Str("uuid") == uuid)) return Reply.J(409, O("Errors", new JArr(O("Code", "1001", "Description", "Bu ETTN ile belge gönderilmiş."))));
-                string no = (doc == bill ? info.Str("BillSerieOrNumber") : "BLV") + DateTime.Now.Year + (++seq).ToString("000000000");
+                string no = (what == "Invoice" ? "BLV" : info.Str(what + "SerieOrNumber")) + DateTime.Now.Year + (++seq).ToString("000000000");
                 Log("invoices").Add(O("kind", p[0], "uuid", uuid, "number", no, "status", "succeed", "model", m));
-                return Reply.J(200, O("UUID", uuid, doc == bill ? "BillNumber" : "InvoiceNumber", no));
+                return Reply.J(200, O("UUID", uuid, what + "Number", no));
             }
             if (r.Method == "GET" && r.Path == "/ebill/Bills")
             {
@@ -105,16 +110,85 @@ namespace ServicesStub
                 var bills = Log("invoices").Objs().Where(x => x.Str("kind") == "ebill").ToList();
                 return Reply.J(200, O("Content", new JArr(bills.Skip((page - 1) * size).Take(size).Select(x => (object)O("UUID", x.Str("uuid"), "BillNumber", x.Str("number")))), "TotalCount", (long)bills.Count));
             }
-            if (r.Method == "GET" && p.Length == 4)
+            // e-mail: /einvoice/Sale/Email/Send or /earchive/Invoices/Email/Send {UUID, emailAddresses}, recorded on the document
+            if (r.Method == "POST" && p.Length == 4 && p[2] == "Email" && p[3] == "Send")
             {
-                JObj inv = Log("invoices").Objs().FirstOrDefault(x => x.Str("uuid") == p[2]);
+                JObj b = r.Json(), inv = Doc(p[0], b.Str("UUID"));
                 if (inv == null) return Reply.J(404, O("Message", "Belge bulunamadı."));
-                if (p[3] == "Details") return Reply.J(200, O("UUID", p[2], "InvoiceNumber", inv.Str("number")));
-                if (p[3] == "Status") return Reply.J(200, p[0] == "einvoice" ? (object)O("InvoiceStatus", O("Code", inv.Str("status"), "Description", "İşlendi")) : O("StatusCode", inv.Str("status"), "StatusDetail", "İşlendi", "ReportStatus", "Reported"));
+                foreach (object a in b.Arr("emailAddresses") ?? new JArr()) inv.ArrOrNew("mails").Add(a);
+                return Reply.J(200, new JObj());
+            }
+            if (p.Length == 4 && (r.Method == "GET" || r.Method == "PUT" && p[0] == "earchive" && p[3] == "Cancel"))
+            {
+                JObj inv = Doc(p[0], p[2]);
+                if (inv == null) return Reply.J(404, O("Message", "Belge bulunamadı."));
+                if (r.Method == "PUT") { inv.Set("cancelled", true); return Reply.J(200, new JObj()); }
+                if (p[3] == "Details") return Reply.J(200, O("UUID", p[2], p[0] == "edespatch" ? "DespatchNumber" : "InvoiceNumber", inv.Str("number")));
+                if (p[3] == "Status") return Reply.J(200, p[0] == "earchive" ? O("StatusCode", inv.Str("status"), "StatusDetail", "İşlendi", "ReportStatus", "Reported", "CancelStatus", inv.Bool("cancelled"))
+                    : O(p[0] == "edespatch" ? "DespatchStatus" : "InvoiceStatus", O("Code", inv.Str("status"), "Description", "İşlendi")));
                 if (p[3] == "pdf") return new Reply { Type = "application/pdf", Body = Pdf("Fatura " + inv.Str("number")) };
-                if (p[3] == "html") return new Reply { Type = "text/html; charset=utf-8", Body = Encoding.UTF8.GetBytes(Html(inv)) };
+                if (p[3] == "html") return new Reply { Type = "text/html; charset=utf-8", Body = Encoding.UTF8.GetBytes(p[0] == "edespatch" ? DespatchHtml(inv) : Html(inv)) };
             }
             return Reply.J(404, O("Message", "Yol bulunamadı."));
+        }
+
+        // A sent document of one kind (earchive, einvoice, edespatch: the first path segment).
+        JObj Doc(string kind, string uuid) { return Log("invoices").Objs().FirstOrDefault(x => x.Str("kind") == kind && x.Str("uuid") == uuid); }
+
+        // Incoming e-invoices (Purchase): only the data file's, never a sent document.
+        Reply NilveraPurchase(Request r, string[] p)
+        {
+            JArr inc = Orders("nilvera");
+            if (r.Method == "GET" && p.Length == 2)
+            {
+                int size = Math.Max(1, (int)Json.ToNum(r.Q("PageSize"))), page = Math.Max(1, (int)Json.ToNum(r.Q("Page")));
+                string df = r.Q("DateFilterType"), col = r.Q("SortColumn");
+                var rows = inc.Objs().Where(x => string.CompareOrdinal(x.Str(df), r.Q("StartDate")) >= 0 && string.CompareOrdinal(x.Str(df), r.Q("EndDate")) <= 0
+                    && new[] { "InvoiceProfile", "AnswerCode" }.All(k => r.Q(k).Length == 0 || x.Str(k) == r.Q(k)));
+                var list = (r.Q("SortType") == "DESC" ? rows.OrderByDescending(x => x.Str(col)) : rows.OrderBy(x => x.Str(col))).ToList();
+                return Reply.J(200, O("Content", new JArr(list.Skip((page - 1) * size).Take(size).Select(x => (object)Purchase(x))), "TotalPages", (long)((list.Count + size - 1) / size), "TotalCount", (long)list.Count));
+            }
+            if (r.Method == "PUT" && p.Length == 4 && p[2] == "Operation" && (p[3] == "Read" || p[3] == "Transferred"))
+            {
+                var docs = (Json.Parse(r.Body) as JArr ?? new JArr()).Select(u => inc.Objs().FirstOrDefault(x => x.Str("UUID") == Json.ToStr(u))).ToList();
+                if (docs.Count == 0 || docs.Contains(null)) return Reply.J(404, O("Message", "Belge bulunamadı."));
+                foreach (JObj x in docs) x.Set(p[3] == "Read" ? "IsRead" : "IsTransfer", true);
+                return Reply.J(200, new JObj());
+            }
+            if (r.Method == "POST" && p.Length == 3 && p[2] == "SendAnswer")
+            {
+                JObj b = r.Json(), x = inc.Objs().FirstOrDefault(y => y.Str("UUID") == b.Str("UUID"));
+                if (x == null) return Reply.J(404, O("Message", "Belge bulunamadı."));
+                if (x.Str("AnswerCode") != "waitingForApproval" || !new[] { "approved", "rejected" }.Contains(b.Str("AnswerCode"))) return Reply.J(422, O("Message", "Bu faturaya bu yanıt verilemez."));
+                x.Set("AnswerCode", b.Str("AnswerCode")).Set("RejectNote", b["RejectNote"]);
+                return Reply.J(200, new JObj());
+            }
+            JObj inv = p.Length == 4 && r.Method == "GET" ? inc.Objs().FirstOrDefault(x => x.Str("UUID") == p[2]) : null;
+            if (inv == null) return Reply.J(404, O("Message", p.Length == 4 ? "Belge bulunamadı." : "Yol bulunamadı."));
+            if (p[3] == "xml") return new Reply { Type = "application/xml; charset=utf-8", Body = Encoding.UTF8.GetBytes(Ubl(inv)) };
+            if (p[3] == "html") return new Reply { Type = "text/html; charset=utf-8", Body = Encoding.UTF8.GetBytes("<html><body><h1>Fatura " + Esc(inv.Str("InvoiceNumber")) + "</h1><p>" +
+                Esc(inv.Str("SenderName")) + " · VKN " + Esc(inv.Str("SenderTaxNumber")) + "</p><p>Ödenecek: " + Esc(inv.Num("PayableAmount")) + " " + Esc(inv.Str("CurrencyCode")) + "</p></body></html>") };
+            return Reply.J(404, O("Message", "Yol bulunamadı."));
+        }
+
+        // One row of the incoming list: the fields the engine reads.
+        static JObj Purchase(JObj x)
+        {
+            JObj o = new JObj();
+            foreach (string f in new[] { "UUID", "InvoiceNumber", "IssueDate", "SenderName", "SenderTaxNumber", "InvoiceProfile", "InvoiceType", "CurrencyCode", "AnswerCode" }) o.Set(f, x.Str(f));
+            foreach (string f in new[] { "PayableAmount", "TaxExclusiveAmount", "TaxTotalAmount" }) o.Set(f, x.Num(f));
+            return o.Set("IsRead", x.Bool("IsRead")).Set("IsTransfer", x.Bool("IsTransfer"));
+        }
+
+        // The incoming invoice as UBL-TR: its number, sender and totals.
+        static string Ubl(JObj x)
+        {
+            return "<?xml version=\"1.0\" encoding=\"UTF-8\"?><Invoice xmlns=\"urn:oasis:names:specification:ubl:schema:xsd:Invoice-2\" xmlns:cac=\"urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2\" " +
+                "xmlns:cbc=\"urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2\">" + Els("cbc:ProfileID", x.Str("InvoiceProfile"), "cbc:ID", x.Str("InvoiceNumber"), "cbc:UUID", x.Str("UUID"),
+                "cbc:IssueDate", x.Str("IssueDate").Split('T')[0], "cbc:InvoiceTypeCode", x.Str("InvoiceType"), "cbc:DocumentCurrencyCode", x.Str("CurrencyCode")) +
+                "<cac:AccountingSupplierParty><cac:Party><cac:PartyIdentification>" + Els("cbc:ID", x.Str("SenderTaxNumber")) + "</cac:PartyIdentification><cac:PartyName>" + Els("cbc:Name", x.Str("SenderName")) +
+                "</cac:PartyName></cac:Party></cac:AccountingSupplierParty><cac:TaxTotal>" + Els("cbc:TaxAmount", x.Num("TaxTotalAmount")) + "</cac:TaxTotal><cac:LegalMonetaryTotal>" +
+                Els("cbc:TaxExclusiveAmount", x.Num("TaxExclusiveAmount"), "cbc:PayableAmount", x.Num("PayableAmount")) + "</cac:LegalMonetaryTotal></Invoice>";
         }
 
         // The document as the engine sent it: buyer, lines and the amount due.
@@ -124,6 +198,15 @@ namespace ServicesStub
             StringBuilder b = new StringBuilder("<html><body><h1>Fatura " + Esc(inv.Str("number")) + "</h1><p>" + Esc(doc.Obj("CustomerInfo").Str("Name")) + "</p><table>");
             foreach (JObj l in doc.Arr("InvoiceLines").Objs()) b.Append("<tr>").Append(Els("td", l.Str("Name"), "td", l.Num("Quantity"), "td", l.Num("Price"), "td", "%" + l.Num("KDVPercent"), "td", l.Num("KDVTotal"))).Append("</tr>");
             return b.Append("</table><p>Ödenecek: ").Append(Esc(info.Num("PayableAmount"))).Append(" ").Append(Esc(info.Str("CurrencyCode"))).Append("</p></body></html>").ToString();
+        }
+
+        // The despatch as the engine sent it: receiver, lines delivered and the vehicle.
+        static string DespatchHtml(JObj inv)
+        {
+            JObj doc = inv.Obj("model").Obj("EDespatch");
+            StringBuilder b = new StringBuilder("<html><body><h1>İrsaliye " + Esc(inv.Str("number")) + "</h1><p>" + Esc(doc.Obj("DeliveryCustomerInfo").Str("Name")) + "</p><table>");
+            foreach (JObj l in doc.Arr("DespatchLines").Objs()) b.Append("<tr>").Append(Els("td", l.Str("Name"), "td", l.Num("DeliveredQuantity"), "td", l.Str("DeliveredUnitType"))).Append("</tr>");
+            return b.Append("</table><p>Araç: ").Append(Esc(doc.Obj("ShipmentDetail").Obj("ShipmentInfo").Str("LicensePlateID"))).Append("</p></body></html>").ToString();
         }
 
         static byte[] Pdf(string text)

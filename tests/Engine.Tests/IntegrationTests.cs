@@ -281,8 +281,9 @@ public class IntegrationTests
     [Fact]
     public void EArchiveInvoiceFromASaleCarriesTheFiscalReceiptAndAProviderErrorIsKept()
     {
-        var sent = new List<JObj>();
-        bool refuse = false;
+        var sent = new List<JObj>(); var marks = new List<string>();
+        bool refuse = false; string du = "";
+        const string Iu = "6f1c2e0a-4b7d-4c1e-9a55-0d3b2f8e7a11";
         App.TestMarketTransport = (platform, method, url, body) =>
         {
             Assert.Equal("nilvera", platform);
@@ -295,6 +296,13 @@ public class IntegrationTests
             if (method == "GET" && sent.Count > 0 && url == "https://apitest.nilvera.com/earchive/Invoices/" + sent[0].Obj("ArchiveInvoice").Obj("InvoiceInfo").Str("UUID") + "/html") return "<html>Fatura BLV2026000000001</html>";
             if (method == "GET" && url == "https://apitest.nilvera.com/ebill/Bills?PageSize=1&Page=1") return "{\"Content\":[],\"TotalCount\":0}";
             if (method == "POST" && url == "https://apitest.nilvera.com/ebill/Send/Model") { sent.Add(Json.ParseObj(body)); return "{\"UUID\":\"" + sent.Last().Obj("Bill").Obj("BillInfo").Str("UUID") + "\",\"BillNumber\":\"ADS2026000000001\"}"; }
+            if (url.StartsWith("https://apitest.nilvera.com/einvoice/Purchase?Page=1&PageSize=50&") && url.EndsWith("&InvoiceProfile=TICARIFATURA&AnswerCode=waitingForApproval"))
+                return "{\"Content\":[{\"UUID\":\"" + Iu + "\",\"SenderName\":\"Toptancı\",\"PayableAmount\":1200,\"AnswerCode\":\"waitingForApproval\"}],\"TotalCount\":1}";
+            if (url == "https://apitest.nilvera.com/einvoice/Purchase/" + Iu + "/xml") return "\"<Invoice/>\"";
+            if (method == "PUT" && url.EndsWith("/einvoice/Purchase/Operation/Read") || method == "POST" && url.EndsWith("/einvoice/Purchase/SendAnswer")) { marks.Add(body); return "{}"; }
+            if (url.EndsWith("/GetGlobalCustomerInfo/1234567890?globalUserType=DespatchAdvice")) return "[{\"Aliases\":[{\"Name\":\"urn:mail:irsaliyepk@alici.example\"}]}]";
+            if (method == "POST" && url == "https://apitest.nilvera.com/edespatch/Send/Model") { sent.Add(Json.ParseObj(body)); du = sent.Last().Obj("EDespatch").Obj("DespatchInfo").Str("UUID"); return "{\"DespatchNumber\":\"IRS2026000000001\"}"; }
+            if (url == "https://apitest.nilvera.com/edespatch/Sale/" + du + "/Status") return "{\"DespatchStatus\":{\"Code\":\"succeed\",\"Description\":\"Alıcıya ulaştı\"}}";
             return "404|{\"Message\":\"yok\"}";
         };
         try
@@ -322,9 +330,21 @@ public class IntegrationTests
 
                 refuse = true;
                 JObj sale2 = Sale(e, t, pid, 1);
-                Assert.Contains("[2012] Seri tanımlı değil.", Acc(e, t, "efatura/fromSale", U.O("saleId", sale2.Str("id"), "name", "Ali Veli", "address", "Kordon 1 Konak/İzmir")).Str("error"));
+                Assert.Contains("[2012] Seri tanımlı değil.", Acc(e, t, "efatura/fromSale", U.O("saleId", sale2.Str("id"), "name", "Ali Veli", "taxNumber", "1234567890", "address", "Kordon 1 Konak/İzmir")).Str("error"));
                 string invId = e.App.State.Arr("sales").Objs().Single(s => s.Str("id") == sale2.Str("id")).Str("invoiceId");
                 Assert.Equal("error", e.App.State.Obj("f26").Arr("invoices").FindByIdCi(invId).Obj("edoc").Str("status"));
+
+                // incoming: the list of those waiting for an answer, one's XML (marked read), its rejection
+                JObj item = Ok(Acc(e, t, "efatura/incoming", U.O("waiting", true))).Obj("result").Arr("items").Objs().Single();
+                Assert.Equal("Toptancı", item.Str("supplier")); Assert.Equal(1200.0, item.Num("total")); Assert.Equal("waitingForApproval", item.Str("answer"));
+                Assert.Equal("<Invoice/>", Ok(Acc(e, t, "efatura/incomingXml", U.O("uuid", Iu))).Obj("result").Str("xml"));
+                Assert.Equal("Fatura reddedildi.", Ok(Acc(e, t, "efatura/answer", U.O("uuid", Iu, "answer", "rejected", "note", "Fiyat farkı"))).Str("result"));
+                Assert.Equal("[\"" + Iu + "\"]", marks[0]); Assert.Equal("Fiyat farkı", Json.ParseObj(marks[1]).Str("RejectNote"));
+
+                // the buyer of that invoice takes e-despatch: the despatch goes to its alias, then its status
+                Assert.Equal("e-İrsaliye gönderildi: IRS2026000000001.", Ok(Acc(e, t, "efatura/despatch", U.O("id", invId, "plate", "35 abc 123", "driverName", "Can Er", "driverTc", "12345678901"))).Str("result"));
+                Assert.Equal("urn:mail:irsaliyepk@alici.example", sent.Last().Str("CustomerAlias"));
+                Assert.Equal("IRS2026000000001: Başarılı · Alıcıya ulaştı", Ok(Acc(e, t, "efatura/despatchStatus", U.O("id", invId))).Str("result"));
             }
         }
         finally { App.TestMarketTransport = null; }
