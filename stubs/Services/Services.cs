@@ -22,7 +22,6 @@ namespace ServicesStub
             d = data;
             foreach (string k in new[] { "keys", "orders", "state" }) d.ObjOrNew(k);
             foreach (JObj o in Orders("n11").Objs()) Stamp(o);
-            foreach (JObj o in Orders("nilvera").Objs()) Issued(o);
             d.Obj("state").Set("incomingInvoices", Orders("nilvera")); // Nilvera's orders are the incoming invoices: flags and answers show here
         }
 
@@ -33,8 +32,6 @@ namespace ServicesStub
         JArr Log(string name) { return d.Obj("state").ArrOrNew(name); }
         // An n11 package put in without a date counts as changed when it was put in.
         static JObj Stamp(JObj o) { return o["lastModifiedDate"] != null ? o : o.Set("lastModifiedDate", (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds); }
-        // An incoming invoice put in without an IssueDate (yyyy-MM-ddTHH:mm:ss) counts as issued when it was put in.
-        static JObj Issued(JObj o) { return o["IssueDate"] != null ? o : o.Set("IssueDate", DateTime.Now.ToString("s")); }
         static string BasicOf(string pair) { return "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(pair)); }
 
         public Reply Handle(Request r)
@@ -71,7 +68,7 @@ namespace ServicesStub
         {
             string[] p = r.Path.Split('/');
             if (r.Method == "GET" && r.Path == "/_admin/state") return Reply.J(200, d.Obj("state"));
-            if (r.Method == "POST" && p.Length == 4 && p[3] == "orders") { Orders(p[2]).Add(p[2] == "n11" ? Stamp(r.Json()) : p[2] == "nilvera" ? Issued(r.Json()) : r.Json()); return Reply.J(200, O("ok", true, "count", (long)Orders(p[2]).Count)); }
+            if (r.Method == "POST" && p.Length == 4 && p[3] == "orders") { Orders(p[2]).Add(p[2] == "n11" ? Stamp(r.Json()) : r.Json()); return Reply.J(200, O("ok", true, "count", (long)Orders(p[2]).Count)); }
             if (r.Method == "POST" && r.Path == "/_admin/mng/status")
             {
                 JObj sh = Log("mngShipments").Objs().FirstOrDefault(x => x.Str("ref") == r.Json().Str("ref"));
@@ -138,7 +135,7 @@ namespace ServicesStub
         // Incoming e-invoices (Purchase): only the data file's, never a sent document.
         Reply NilveraPurchase(Request r, string[] p)
         {
-            JArr inc = Orders("nilvera");
+            JArr inc = Dated("nilvera", "IssueDate");
             if (r.Method == "GET" && p.Length == 2)
             {
                 int size = Math.Max(1, (int)Json.ToNum(r.Q("PageSize"))), page = Math.Max(1, (int)Json.ToNum(r.Q("Page")));
