@@ -559,7 +559,7 @@ public sealed partial class App : IDisposable {
 
                 double num2 = ((!(text == "main")) ? F91WhQty(jObj, text, jObj2.Str("id")) : jObj2.Num("stock"));
                 // The 1E-09 margin lets a quantity equal to the stock pass despite rounding noise.
-                if (num2 + 1E-09 < num) {
+                if (num2 + 1E-09 < num + list.Where((Tuple<JObj, double> t) => U.Eq(t.Item1.Str("id"), jObj2.Str("id"))).Sum((Tuple<JObj, double> t) => t.Item2)) {
                     throw new UserError(jObj2.Str("name") + " için çıkış deposunda yeterli stok yok (" + num2.ToString("0.###", U.Inv) + ").");
                 }
 
