@@ -468,13 +468,14 @@ public static class BelrevexQr18
         // reused.
         if (_crc == null)
         {
-            _crc = new uint[256];
+            var table = new uint[256];
             for (uint n = 0; n < 256; n++)
             {
                 uint c = n;
                 for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
-                _crc[n] = c;
+                table[n] = c;
             }
+            System.Threading.Volatile.Write(ref _crc, table);
         }
         byte[] len = new byte[4]; Be(len, 0, data.Length);
         s.Write(len, 0, 4);
