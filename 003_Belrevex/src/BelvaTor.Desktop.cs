@@ -35,7 +35,7 @@ public static class BelrevexUnicodePrinter
         bool italic,
         bool underline)
     {
-        fontName = "Arial";
+        if (string.IsNullOrWhiteSpace(fontName)) fontName = "Arial";
         using (PrintDocument document = new PrintDocument())
         {
             document.PrinterSettings.PrinterName = printer;
