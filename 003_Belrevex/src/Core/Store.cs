@@ -123,6 +123,8 @@ namespace Belrevex.Core
             // Creates the tables if they are missing, so opening a new file gives an empty but
             // usable store.
             Db = new SqliteDb(path);
+            try
+            {
             Db.Exec("CREATE TABLE IF NOT EXISTS meta(key TEXT PRIMARY KEY, value TEXT)");
             Db.Exec("CREATE TABLE IF NOT EXISTS kv(key TEXT PRIMARY KEY, ord INTEGER NOT NULL, data TEXT NOT NULL)");
             // One row per record, keyed by (coll, id). dkey is the record's yyyy-MM-dd date, or
@@ -134,6 +136,8 @@ namespace Belrevex.Core
             // Computed here from the rows already stored, so Load uses a window that fits
             // MaxLiveSales.
             Cutoff = ComputeCutoff(DateTime.Now);
+            }
+            catch { Db.Dispose(); throw; }
         }
 
         /// <summary>
@@ -334,12 +338,37 @@ namespace Belrevex.Core
             // The stamp is taken before SaveCore runs.
             long stamp = JNode.Clock;   // anything mutated after this counts as unsaved
             // SaveCore's writes all run inside one transaction.
-            Db.Transaction(() => r = SaveCore(state));
+            var restore = Snapshot();
+            try { Db.Transaction(() => r = SaveCore(state)); }
+            catch { restore(); throw; }
             _lastSave = stamp;
             // Dirty lists are cleared only after the transaction, so the next Save starts from an
             // empty list.
             JNode.ClearDirty();
             return r;
+        }
+
+        private Action Snapshot()
+        {
+            var ids = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
+            foreach (var kv in _savedIds) ids[kv.Key] = new HashSet<string>(kv.Value, StringComparer.Ordinal);
+            var refs = new Dictionary<string, Dictionary<JObj, string>>(StringComparer.Ordinal);
+            foreach (var kv in _savedRefs) refs[kv.Key] = new Dictionary<JObj, string>(kv.Value, RefEq.Instance);
+            var ords = new Dictionary<string, long>(_nextOrd, StringComparer.Ordinal);
+            var prims = new Dictionary<string, string>(_savedPrim, StringComparer.Ordinal);
+            var keys = new List<string>(_savedKeys);
+            var present = new List<string>(_present);
+            return () =>
+            {
+                _savedIds.Clear(); foreach (var kv in ids) _savedIds[kv.Key] = kv.Value;
+                _savedRefs.Clear(); foreach (var kv in refs) _savedRefs[kv.Key] = kv.Value;
+                _nextOrd.Clear(); foreach (var kv in ords) _nextOrd[kv.Key] = kv.Value;
+                _savedPrim.Clear(); foreach (var kv in prims) _savedPrim[kv.Key] = kv.Value;
+                _savedKeys.Clear(); _savedKeys.UnionWith(keys);
+                _present.Clear(); _present.UnionWith(present);
+                // The failed pass took the arrays' dirty lists, so the next Save walks every array.
+                _lastArr.Clear();
+            };
         }
 
         private int SaveCore(JObj state)
