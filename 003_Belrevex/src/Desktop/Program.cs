@@ -32,9 +32,10 @@ namespace Belrevex.Desktop
                 switch (verb)
                 {
                     case "--firewall":
-                        // Going up from this executable's folder and back into "native" targets
-                        // the installed executable whichever copy is running.
-                        string root = Path.GetFullPath(Path.Combine(dir, ".."));
+                        // Resolving the folder that holds "native" targets the installed
+                        // executable whichever copy is running.
+                        string root = string.Equals(Path.GetFileName(dir), "native", StringComparison.OrdinalIgnoreCase)
+                            ? Path.GetFullPath(Path.Combine(dir, "..")) : dir;
                         return WinNet.FirewallRules(Path.Combine(root, "native", "BelvaTor.Desktop.exe"));
                     case "--urlacl":
                         // Exit code 2 means too few arguments: "--urlacl" with only one extra
