@@ -79,7 +79,7 @@ namespace Belrevex.Engine
                 try
                 {
                     object b = MngCall(t, "POST", "/barcodecmdapi/createbarcode",
-                        U.O("referenceId", sh.Str("ref"), "billOfLandingId", sh.Str("ref"),
+                        U.O("referenceId", sh.Str("ref"), "billOfLandingId", sh.Str("invoiceNo").Length > 0 ? sh.Str("invoiceNo") : sh.Str("ref"),
                             "isCOD", sh.Bool("cod") ? 1L : 0L, "codAmount", sh.Num("codAmount"),
                             "packagingType", 3L, "printReferenceBarcodeOnError", 0L,
                             "message", "", "additionalContent1", "", "additionalContent2", "",
