@@ -821,10 +821,16 @@ namespace Belrevex.Engine
                         picks.Add(Tuple.Create(p, Math.Round(q, 3)));
                     }
                     string docPrefix = dir == "out" ? "FC" : "SG";
-                    // The number continues from the count of stored slips of both directions, so
+                    // The number continues from the newest stored slip of either direction, so
                     // in and out share one sequence: with 12 slips stored the next is FC00013 or
                     // SG00013.
                     long next = docs.Count + 1;
+                    JObj lastDoc = docs.Objs().LastOrDefault();
+                    long lastNo;
+                    if (lastDoc != null && lastDoc.Str("no").Length > 2 && long.TryParse(lastDoc.Str("no").Substring(2), out lastNo) && lastNo + 1 > next)
+                    {
+                        next = lastNo + 1;
+                    }
                     string no = docPrefix + next.ToString("00000", U.Inv);
                     string docId = U.NewId();
                     JArr printLines = new JArr();
