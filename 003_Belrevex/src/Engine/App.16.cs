@@ -201,7 +201,7 @@ namespace Belrevex.Engine
                 if (ch.Bool("cariApplied")) { K16ChequeApply(ch, -1, uname, "Karşılıksız " + (ch.Str("kind") == "cek" ? "çek" : "senet")); ch.Set("cariApplied", false); }
                 // If the document had been endorsed, the supplier ledger gets +remaining back,
                 // undoing the endorsement payment.
-                if (ch.Str("endorsedTo").Length > 0) K16SupplierEntry(ch.Str("endorsedTo"), rem, "Düzeltme", "Karşılıksız ciro", knd + " · ciro geri döndü", uname, ch.Str("id"));
+                if (ch.Str("endorsedTo").Length > 0 && ch.Str("status") != "Karşılıksız") K16SupplierEntry(ch.Str("endorsedTo"), rem, "Düzeltme", "Karşılıksız ciro", knd + " · ciro geri döndü", uname, ch.Str("id"));
             }
         }
 
