@@ -404,7 +404,7 @@ namespace Belrevex.Engine
                         // Nakit tahsilat kasaya gerçekten girer (beklenen kasa artar);
                         // kartla tahsilat kasadaki nakdi değiştirmez.
                         if (meth == "Nakit") dShift.Set("expectedCash", Math.Round(dShift.Num("expectedCash") + amt, 2));
-                        else dShift.Set("cardTotal", Math.Round(dShift.Num("cardTotal") + amt, 2));
+                        else if (meth == "Kart") dShift.Set("cardTotal", Math.Round(dShift.Num("cardTotal") + amt, 2));
                         // Tahsilatın kendi ödeme dağılımına ayrı bir kaynak ayırıyoruz
                         // (V-252) - satış ödemelerinden değil, asıl kaynağından. Eski vardiyalar
                         // bunu üretmez; toplam tanım olarak 0 kalır.
