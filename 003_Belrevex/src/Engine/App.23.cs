@@ -174,7 +174,7 @@ namespace Belrevex.Engine
                 // 19, worth 9.50, and the total becomes 0.50.
                 if (redeemAmount >= total2)
                 {
-                    redeemPts = (int)Math.Floor((total2 - 0.01) / loyalty.Num("pointValue"));
+                    redeemPts = Math.Max(0, (int)Math.Floor((total2 - 0.01) / loyalty.Num("pointValue")));
                     redeemAmount = Math.Round(redeemPts * loyalty.Num("pointValue"), 2, MidpointRounding.AwayFromZero);
                 }
                 total2 = Math.Round(total2 - redeemAmount, 2, MidpointRounding.AwayFromZero);
