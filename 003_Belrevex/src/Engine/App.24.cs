@@ -482,9 +482,11 @@ namespace Belrevex.Engine
             {
                 o.Set("imported", imported.Contains(o.Str("id")));
                 JObj was;
-                // invoiceNo and shipment come from the previously stored copy with the same id,
-                // because fresh platform data lacks them.
+                // invoiceNo, invoiceId, invoiceUpload and shipment come from the previously stored
+                // copy with the same id, because fresh platform data lacks them.
                 if (kept.TryGetValue(o.Str("id"), out was) && was.Str("invoiceNo").Length > 0) o.Set("invoiceNo", was.Str("invoiceNo"));
+                if (kept.TryGetValue(o.Str("id"), out was) && was.Str("invoiceId").Length > 0) o.Set("invoiceId", was.Str("invoiceId"));
+                if (kept.TryGetValue(o.Str("id"), out was) && was.Obj("invoiceUpload") != null) o.Set("invoiceUpload", was["invoiceUpload"]);
                 if (kept.TryGetValue(o.Str("id"), out was) && was.Obj("shipment") != null) o.Set("shipment", was["shipment"]);
             }
             // Only the newest 300 orders by ordinal date string are kept. Orders missing from the
