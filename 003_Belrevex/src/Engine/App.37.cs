@@ -56,7 +56,7 @@ namespace Belrevex.Engine
                 // rounding to three decimals are skipped, not rejected.
                 if (idx < 0 || idx >= items.Count || uq <= 0) continue;
                 var it = items[idx];
-                double left = Math.Round(it.Num("qty") - Json.ToNum(rq[idx]), 3);
+                double left = Math.Round(it.Num("qty") - Json.ToNum(rq[idx]) - used.Where(t => t.Key == idx).Sum(t => t.Value), 3);
                 if (left <= 0) throw new UserError(it.Str("name") + " daha önce iade edilmiş.");
                 // The 0.0005 tolerance absorbs rounding at three decimals, so asking for 1.0004
                 // when 1 is left still passes.
