@@ -137,7 +137,7 @@ namespace Belrevex.Engine
                 // name, and it never replaces a configured series.
                 if (conf.Str("earsivSerie").Length == 0 && names.Count > 0)
                 {
-                    var def = arr.Objs().FirstOrDefault(x => x.Bool("IsDefault"));
+                    var def = arr.Objs().FirstOrDefault(x => x.Bool("IsDefault") && (!x.Has("IsActive") || x.Bool("IsActive")) && x.Str("Name").Length > 0);
                     conf.Set("earsivSerie", def != null ? def.Str("Name") : names[0]);
                 }
                 return "Nilvera bağlantısı çalışıyor" + (conf.Bool("test") ? " (test hesabı)" : "") + ". " +
@@ -154,11 +154,11 @@ namespace Belrevex.Engine
                 if (cur != null && U.In(cur.Str("status"), "waiting", "succeed", "sending", "unknown") && cur.Str("number").Length > 0)
                     throw new UserError("Bu fatura zaten gönderildi: " + cur.Str("number") + ".");
                 if (inv.Num("total") <= 0) throw new UserError("Tutarı sıfır olan fatura gönderilemez.");
-                // A record left in sending or unknown with no number may have reached the provider
+                // A record left in waiting, succeed, sending or unknown with no number may have reached the provider
                 // before its reply was lost. Checking details first avoids a second invoice: if
                 // the provider knows the UUID, the record becomes waiting and the send stops. If
                 // not, it is marked error so the UUID can be reused below.
-                if (cur != null && U.In(cur.Str("status"), "sending", "unknown") && cur.Str("number").Length == 0 && cur.Str("uuid").Length > 0)
+                if (cur != null && U.In(cur.Str("status"), "waiting", "succeed", "sending", "unknown") && cur.Str("number").Length == 0 && cur.Str("uuid").Length > 0)
                 {
                     if (NvFillNumber(cur))
                     {
