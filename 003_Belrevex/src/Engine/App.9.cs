@@ -263,7 +263,7 @@ namespace Belrevex.Engine
             // the category.
             string cat2 = Regex.IsMatch(desc, @" (KOMISYON|MASRAF|UCRET|BSMV|EFT UCRETI|HAVALE UCRETI) ") ? "Banka masrafı"
                           : Regex.IsMatch(desc, @" (KIRA) ") ? "Kira"
-                          : Regex.IsMatch(desc, @" (ELEKTRIK|ENERJISA|CK ENERJI|DOGALGAZ|IGDAS|SU |ISKI|TURKCELL|VODAFONE|TURK TELEKOM) ") ? "Fatura"
+                          : Regex.IsMatch(desc, @" (ELEKTRIK|ENERJISA|CK ENERJI|DOGALGAZ|IGDAS|SU|ISKI|TURKCELL|VODAFONE|TURK TELEKOM) ") ? "Fatura"
                           : Regex.IsMatch(desc, @" (SGK|VERGI|GIB|MUHTASAR|KDV) ") ? "Vergi / SGK" : "Diğer";
             return U.O("kind", "expense", "category", cat2, "label", cat2);
         }
