@@ -144,9 +144,10 @@ JObj InvokeF27Import(JObj b,string uname){
                 if(key==null){key=U.O("id",U.NewId(),"name",ad,"phone",tel,"note","");list.Add(key);}
                 key.Set("name",ad);if(tel.Length>0)key.Set("phone",tel);if(adres.Length>0)key.Set("address",adres);if(vergi.Length>0)key.Set("taxNumber",vergi);
                 if((bak.Length>0)||(al.Length>0)){
-                    double diff=bal;
+                    double diff=F26Money(bal-Arr("supplierLedger").Objs().Where(x=>U.Eq(x.Str("supplierId"),key.Str("id"))&&U.Eq(x.Str("type"),"Devir")).Sum(x=>x.Num("amount")));
                     // A supplier's carried balance goes into the ledger as a Devir row and not
-                    // onto the supplier record. A zero balance adds no row.
+                    // onto the supplier record. Only the difference from earlier Devir rows is
+                    // added, and no difference adds no row.
                     if(diff!=0)Arr("supplierLedger").Add(U.O("id",U.NewId(),"date",U.NowIso(),"supplierId",key["id"],"supplierName",key["name"],"type","Devir","amount",F26Money(diff),"method","Devir","note","Başka programdan devir bakiyesi","userName",uname,"reference",""));
                 }
             }
