@@ -90,7 +90,7 @@ public sealed partial class App
             r.Status = (int)resp.StatusCode;
             // Reading the error body is best-effort: if it fails, Bytes stays unset while Status
             // still holds the error code.
-            try { r.Bytes = ReadAll99(resp.GetResponseStream()); } catch { }
+            try { r.Bytes = ReadAll99(resp.GetResponseStream()); } catch { } finally { resp.Dispose(); }
         }
         return r;
     }
@@ -397,7 +397,7 @@ public sealed partial class App
         // gönderilemedi (…)". When nothing is sent, the first error or a generic text becomes the
         // result.
         var result = okAll ? (okCount + " WhatsApp mesajı gönderildi" + (errs.Count > 0 ? ", " + (seen.Count - okCount) + " gönderilemedi (" + string.Join(" · ", errs) + ")" : "")) : (errs.Count > 0 ? errs[0] : "Gönderilemedi.");
-        var rec = O("id", NewId(), "date", NowIso(), "count", (long)seen.Count, "message", message, "ok", okAll, "result", result, "channel", "WhatsApp");
+        var rec = O("id", NewId(), "date", NowIso(), "count", (long)okCount, "message", message, "ok", okAll, "result", result, "channel", "WhatsApp");
         // A log entry is written on success and on failure, and only the last 500 entries are
         // kept. Save is called here only on the failure path, just before throwing.
         var log = state.ArrOrNew("smsLog"); log.Add(rec); KeepLast(log, 500); if (!okAll) { Save(); throw new UserError(result); }
