@@ -96,6 +96,8 @@ namespace Belrevex.Engine
                         _okcPrevHugin79 = OkcState39.Obj("hugin");
                         _okcPrevHw79 = OkcState39.Str("hardwareId");
                         JObj prevInpos = OkcState39.Obj("inpos");
+                        JObj prevPaygo = OkcState39.Obj("paygo");
+                        bool prevPaused = OkcPaused();
                         JArr prevDevices = OkcExtra();
                         string prevName = OkcState39.Str("name");
                         if (provider == "http") LocalFiscalUri63(U.O("fiscalHost", f.Str("host"), "fiscalPort", (long)port, "fiscalEndpoint", endpoint));
@@ -115,6 +117,8 @@ namespace Belrevex.Engine
                         if (_okcPrevHugin79 != null) os.Set("hugin", _okcPrevHugin79);
                         if (_okcPrevHw79.Length > 0) os.Set("hardwareId", _okcPrevHw79);
                         if (prevInpos != null) os.Set("inpos", prevInpos);
+                        if (prevPaygo != null) os.Set("paygo", prevPaygo);
+                        if (prevPaused) os.Set("paused", true);
                         os.Set("devices", prevDevices);
                         if (provider != "none") os.Set("name", prevName);
                         if (provider == "none" && prevDevices.Count == 0)
