@@ -98,7 +98,7 @@ namespace Belrevex.Engine
             // The sent_ flag and the new status are written only after the platform call returns.
             // A failed call therefore leaves them unset, and the next status change tries again.
             // Delivered orders are counted here, not at acceptance.
-            try{OnlinePlatformAction99(ok,act,(int)ok.Num("prepMin"),"item");if(act=="delivered")OnlineStat99(ok,"delivered");ok.Set("sent_"+act,"1").Set("status",act=="ready"?"ready":act=="onTheWay"?"onTheWay":act=="delivered"?"delivered":"rejected").Set("updatedAt",U.NowIso());return "";}
+            try{OnlinePlatformAction99(ok,act,(int)ok.Num("prepMin"),"item");if(act=="delivered")OnlineStat99(ok,"delivered");if(act=="reject")OnlineStat99(ok,"rejected");ok.Set("sent_"+act,"1").Set("status",act=="ready"?"ready":act=="onTheWay"?"onTheWay":act=="delivered"?"delivered":"rejected").Set("updatedAt",U.NowIso());return "";}
             catch(UserError e){ok.Set("error",e.Message);return (OnlineLabels99.ContainsKey(ok.Str("platform"))?OnlineLabels99[ok.Str("platform")]:"Platform")+" bildirilemedi: "+e.Message;}
         }
 
