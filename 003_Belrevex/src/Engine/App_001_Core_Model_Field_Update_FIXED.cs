@@ -285,7 +285,7 @@ namespace Belrevex.Engine
         /// not set those themselves.
         /// </summary>
         static JObj TRow(string t, string a = "l", double size = 1, bool bold = false, string right = "", bool inv = false, double gap = 0)
-        { return U.O("t", t ?? "", "a", inv ? "c" : a, "s", inv ? Math.Max(size, 1.2) : size, "b", bold || inv, "r", right ?? "", "inv", false, "rule", false, "gap", gap); }
+        { return U.O("t", t ?? "", "a", inv ? "c" : a, "s", inv ? Math.Max(size, 1.2) : size, "b", bold || inv, "r", right ?? "", "inv", inv, "rule", false, "gap", gap); }
         static JObj TRule(double gap = 2) { return U.O("t", "", "a", "l", "s", 1.0, "b", false, "r", "", "inv", false, "rule", true, "gap", gap); }
 
         /// <summary>
