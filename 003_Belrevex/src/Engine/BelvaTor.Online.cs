@@ -282,7 +282,7 @@ namespace Belrevex.Engine
                     // using the bridge's message when it has one.
                     if(pairResult.Str("pairStatus") != "approved")
                         throw new UserError(pairResult.Str("pairMessage").Length > 0 ? pairResult.Str("pairMessage") : "Eşleştirme tamamlanamadı.");
-                    message = pairResult.Str("pairMessage");
+                    if(pairResult.Str("pairMessage").Length > 0) message = pairResult.Str("pairMessage");
                     if(paygoSettings != null) {
                         // The serial, and for USB the COM port, reported by the bridge replace the
                         // values that were entered. These details may sit under device or directly
