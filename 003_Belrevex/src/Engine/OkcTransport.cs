@@ -71,7 +71,7 @@ namespace Belrevex.Engine
             {
                 // Only 4xx replies land here. A 5xx reply falls through to the general catch and
                 // reports unknown, since the body was already sent.
-                return OkcResult39.Of("failed", "Köprü işlemi kabul etmedi (" + ((int)hr.StatusCode) + ").");
+                using (hr) return OkcResult39.Of("failed", "Köprü işlemi kabul etmedi (" + ((int)hr.StatusCode) + ").");
             }
             catch (Exception ex)
             {
