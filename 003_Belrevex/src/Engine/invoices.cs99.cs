@@ -628,7 +628,7 @@ namespace Belrevex.Engine
                 var qty = Math.Round(L.Num("qty"), 3);
                 if (i < 0 || i >= sourceLines.Count || qty <= 0) continue;
                 var src = sourceLines[i];
-                var available = Math.Round(src.Num("qty") - Json.ToNum(returned[i]), 3);
+                var available = Math.Round(src.Num("qty") - Json.ToNum(returned[i]) - counted.Where(x => x.Key == i).Sum(x => x.Value), 3);
                 if (qty > available + 0.0005) throw new UserError(src.Str("desc") + " için en fazla " + available.ToString("0.###", U.Tr) + " iade edilebilir.");
                 // Discounted source lines are scaled by the returned share. Returning 1 of 4 from
                 // net 100, discount 8 and VAT 20 gives 25, 2 and 5.
