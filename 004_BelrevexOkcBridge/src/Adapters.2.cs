@@ -432,10 +432,15 @@ namespace Belrevex.OkcBridge
             // The request's timeout overrides the config's, and either is raised to at least 10
             // seconds; one deadline covers every wait below.
             var end = DateTime.Now.AddSeconds(Math.Max(10, r.TimeoutSec > 0 ? r.TimeoutSec : c.TimeoutSec));
-            if (Convert.ToInt32(Call("sendBasket", MiniJson.Write(basket))) != 1)
+            int sent;
+            try { sent = Convert.ToInt32(Call("sendBasket", MiniJson.Write(basket))); }
+            catch (Exception ex) { return SaleResult.Of("unknown", "Cihazla iletişim kesildi: " + (ex.InnerException ?? ex).Message + ". Cihazdan fişin durumunu kontrol edin."); }
+            if (sent != 1)
                 return SaleResult.Of("failed", "Cihaz sepeti kabul etmedi. Cihazın satış ekranında olduğundan emin olup tekrar deneyin.");
             if (twoSteps)
             {
+                try
+                {
                 // Reply 1 acknowledges the basket, and 9 means the sale screen is not open.
                 var bk = Next(ct, end, 1, 9);
                 if (bk == null) return SaleResult.Of("unknown", "Cihaz sepet onayı vermedi.");
@@ -452,6 +457,8 @@ namespace Belrevex.OkcBridge
                     if (pk.Value.Key == 9) return SaleResult.Of("unknown", "Cihaz ödeme sırasında satış ekranından çıktı. Fişin durumunu cihazdan kontrol edin.");
                     if ((long)MiniJson.N(MiniJson.Obj(pk.Value.Value), "status") != 0) return SaleResult.Of("declined", "Ödeme onaylanmadı (" + MiniJson.S(pj, "description") + ").");
                 }
+                }
+                catch (Exception ex) { return SaleResult.Of("unknown", "Cihazla iletişim kesildi: " + (ex.InnerException ?? ex).Message + ". Cihazdan fişin durumunu kontrol edin."); }
             }
             // Reached both after embedded payments and after a two-step loop that ended without a
             // receipt.
