@@ -297,7 +297,6 @@ namespace Belrevex.OkcBridge
                 // finds this "started" line and closes it as unknown.
                 Append(MiniJson.O("txId", r.TxId, "state", "started", "at", DateTime.Now.ToString("o"), "total", r.Total, "receiptNo", r.ReceiptNo));
             }
-            cfg = Find(r.Device, r.Vendor); a = Adapters.Get(cfg.Vendor);
             Log("Satış: fiş " + r.ReceiptNo + " · " + r.Total.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + " TL · " + r.Payment + " · " + Label(cfg));
             SaleResult res;
             // A null result or a driver exception is recorded as "unknown" rather than "failed",
@@ -434,6 +433,8 @@ namespace Belrevex.OkcBridge
             // added through DeviceStatus.
             IOkcAdapter a = Adapters.Get(Config.Vendor);
             string detail = a != null ? a.Detail(Config) : "Cihaz seçilmedi.";
+            List<BridgeConfig> ds;
+            lock (Lk) ds = Devices.ToList();
             return MiniJson.O("ok", true, "app", AppName, "version", Version,
                 "vendor", Config.Vendor, "vendorName", a != null ? a.Name : "Seçilmedi",
                 "implemented", a != null && a.Implemented, "paired", Config.Paired,
@@ -442,7 +443,7 @@ namespace Belrevex.OkcBridge
                 "hugin", MiniJson.O("mode", Config.HgMode, "host", Config.HgHost, "port", (long)Config.HgPort,
                     "softwareId", Config.HgVkn, "hardwareId", Config.HgHw, "gatewayUrl", Config.HgGateway,
                     "hasTsmToken", Config.HgTsm.Length > 0, "serialNo", Config.HgSerial, "merchant", Config.HgMerchant),
-                "devices", Devices.ToList().Select(x => (object)DeviceStatus(x)).ToList());
+                "devices", ds.Select(x => (object)DeviceStatus(x)).ToList());
         }
         public static Dictionary<string, object> DeviceStatus(BridgeConfig v)
         {
