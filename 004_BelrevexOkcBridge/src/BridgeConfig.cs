@@ -85,6 +85,7 @@ namespace Belrevex.OkcBridge
             {
                 string serial = MiniJson.S(s, "serialNo").Trim().ToUpperInvariant();
                 string appNo = MiniJson.S(s, "appNo").Trim();
+                if (appNo.Length == 0) appNo = "1";
                 string pcIp = MiniJson.S(s, "pcIp").Trim();
                 // Ports outside 1–65535 or missing fall back to 59000; for example, 70000 becomes
                 // 59000.
