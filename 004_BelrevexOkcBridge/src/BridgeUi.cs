@@ -203,6 +203,9 @@ namespace Belrevex.OkcBridge {
             bLog.Location = new Point(12, right.Height - 48);
             bLog.Click += delegate { BridgeUi.OpenLogs(); };
             right.Controls.Add(bLog);
+            // The panel has its real size only once the form is laid out, so the list is fitted
+            // above the button then and follows the panel from there.
+            Load += delegate { lstLog.Size = new Size(right.ClientSize.Width - 24, right.ClientSize.Height - 98); };
 
             Controls.Add(root);
             Controls.Add(head);
