@@ -485,8 +485,10 @@ namespace Belrevex.OkcBridge
             if (eft.Count > 0)
             {
                 string amt = MiniJson.S(eft[eft.Count - 1], "amount");
-                try { Call(c, "POST", "/v1/documents/" + Uri.EscapeDataString(docId) + "/payments/reverse", MiniJson.O("amount", amt.Length > 0 ? amt : "0"), 60000); }
-                catch { }
+                HgResp rv;
+                try { rv = Call(c, "POST", "/v1/documents/" + Uri.EscapeDataString(docId) + "/payments/reverse", MiniJson.O("amount", amt.Length > 0 ? amt : "0"), 60000); }
+                catch (Exception ex) { return "Cihazdaki açık belgenin kart ödemesi geri alınamadı; belge iptal edilmedi. Kart ödemesini cihaz ekranından geri alın, sonra tekrar deneyin. (" + ex.Message + ")"; }
+                if (!rv.Ok) return "Cihazdaki açık belgenin kart ödemesi geri alınamadı; belge iptal edilmedi. Kart ödemesini cihaz ekranından geri alın, sonra tekrar deneyin. " + ErrText(rv);
             }
             if (CancelDoc(c, docId)) { Bridge.Log("Cihazda yarım kalan belge iptal edildi (" + docId + ")."); return ""; }
             return "Cihazda yarım kalmış bir işlem var ve kapatılamadı. Cihaz ekranında İptal / Geri'ye basıp satış ana ekranına dönün, sonra tekrar deneyin.";
@@ -568,7 +570,8 @@ namespace Belrevex.OkcBridge
                 if (IsPaper(resp) && !cancelAsked) return Paper(docId, "ERR_NO_PAPER");
                 string err = ErrText(resp);
                 // Yarım kalan belge: iptal et ki sonraki satış ERR_INVALID_STATE almasın.
-                if (!CancelDoc(c, docId)) Recover(c);
+                string rec = CancelDoc(c, docId) ? "" : Recover(c);
+                if (rec.Length > 0) err += " " + rec;
                 if (cancelAsked) return SaleResult.Of("failed", "İşlem iptal edildi; yazarkasada fiş kesilmedi. Sepet duruyor, tekrar deneyebilirsiniz.");
                 return SaleResult.Of((resp.Code == 417 || err.IndexOf("kart", StringComparison.OrdinalIgnoreCase) >= 0 || err.IndexOf("red", StringComparison.OrdinalIgnoreCase) >= 0) && r.Card > 0 ? "declined" : "failed", err);
             }
