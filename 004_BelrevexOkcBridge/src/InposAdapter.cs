@@ -59,7 +59,8 @@ namespace Belrevex.OkcBridge
         /// <summary>
         /// Maps a device serial to the "app|serial|address|port" key it was initialized with; if
         /// the key changes, Connect closes and reinitializes. Connect and KeepAlive change it only
-        /// inside Run jobs, while Detail and KeepAlive's guard read it from the calling thread.
+        /// inside Run jobs, under lock (Conns), which Detail takes to read it; KeepAlive's guard
+        /// reads it from the calling thread.
         /// </summary>
         private static readonly Dictionary<string, string> Conns = new Dictionary<string, string>(StringComparer.Ordinal);
         /// <summary>
@@ -309,7 +310,7 @@ namespace Belrevex.OkcBridge
                     // A stale or silent connection is made active only so that Close acts on it,
                     // and then it is forgotten.
                     if (_api.SetActive(sn) == 0) _api.Close();
-                    Conns.Remove(sn);
+                    lock (Conns) Conns.Remove(sn);
                     if (_active == sn) _active = "";
                 }
                 // Every failure path above ends here with a fresh Initialize using the current
@@ -318,7 +319,7 @@ namespace Belrevex.OkcBridge
                 if (e != 0) return InposCodes.Error(e) + DetailText();
                 // SetActive is called only when other devices are already connected.
                 if (Conns.Count > 0) _api.SetActive(sn);
-                Conns[sn] = key;
+                lock (Conns) Conns[sn] = key;
                 _active = sn;
                 _lastOk = DateTime.Now;
                 // The next sale reads this device's sections again.
@@ -360,7 +361,7 @@ namespace Belrevex.OkcBridge
                         // A failed poll closes and forgets the active connection, so the next
                         // operation's Connect calls Initialize again.
                         _api.Close();
-                        Conns.Remove(_active);
+                        lock (Conns) Conns.Remove(_active);
                         _active = "";
                         Bridge.Log("İnpos bağlantısı koptu; ilk işlemde yeniden bağlanılacak.");
                     }
@@ -528,8 +529,9 @@ namespace Belrevex.OkcBridge
             if (!Implemented) return "İnpos kitaplığı bulunamadı (" + LibDir + "). Yazarkasa Bağlantısı’nı yeniden kurun.";
             if (!Load()) return _loadError;
             if (Serial(c).Length == 0) return "İnpos cihaz sicil no, uygulama no ve port girilip eşleştirilmeli.";
+            bool on; lock (Conns) on = Conns.ContainsKey(Serial(c));
             return "İnpos M530 · sicil " + Serial(c) + " · uygulama " + AppNo(c) + " · port " + Port(c)
-                   + (Conns.ContainsKey(Serial(c)) ? " · bağlı" : " · bağlantı bekleniyor");
+                   + (on ? " · bağlı" : " · bağlantı bekleniyor");
         }
 
         public SaleResult Pair(BridgeConfig c)
@@ -894,7 +896,7 @@ namespace Belrevex.OkcBridge
             int ecr, sale;
             State(out ecr, out sale);
             if (ecr == 1 || ecr == 7 || ecr == 10)
-                return Done(pending ?? new SaleRequest { TxId = txId }, pending != null && pending.Card > 0, ecr == 10);
+                return Done(pending ?? new SaleRequest { TxId = txId }, pending != null && (pending.Card > 0 || pending.Meal > 0), ecr == 10);
             if (ecr == 5 && sale == 1)
             {
                 if (pending == null) return paper("Satışın ödeme bilgisi bulunamadı (program yeniden başlatıldı). "
@@ -921,7 +923,7 @@ namespace Belrevex.OkcBridge
                 Thread.Sleep(800);
                 State(out ecr, out sale);
                 if (ecr == 1 || ecr == 7 || ecr == 10)
-                    return Done(pending ?? new SaleRequest { TxId = txId }, pending != null && pending.Card > 0, ecr == 10);
+                    return Done(pending ?? new SaleRequest { TxId = txId }, pending != null && (pending.Card > 0 || pending.Meal > 0), ecr == 10);
             }
             return paper("Cihaz satışı henüz tamamlamadı (cihaz " + InposCodes.Ecr(ecr) + "). Cihaz ekranını kontrol edip tekrar “Devam et”e basın.");
         }
