@@ -104,10 +104,11 @@ namespace Belrevex.OkcBridge
             ending = false; slip++; ecr = 7; sale = 0;
             // A card close takes the remainder, for example toPay 1200 and cash 200 give card
             // 1000; a cash close keeps the card total it already had.
-            card = endCard ? (toPay - cash) : card;
+            ulong rest = cash > toPay ? 0 : toPay - cash;
+            card = endCard ? rest : card;
             // Writes slip|toPay|cash|remainder, the format that ReceiptData splits on '|'.
             File.WriteAllText(Path.Combine(dir, "last.txt"),
-                slip + "|" + toPay + "|" + cash + "|" + (toPay - cash));
+                slip + "|" + toPay + "|" + cash + "|" + rest);
         }
 
         public string Version() { return "fake-1.0"; }
