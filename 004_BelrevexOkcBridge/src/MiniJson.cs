@@ -122,6 +122,7 @@ namespace Belrevex.OkcBridge
                     case 'b': sb.Append('\b'); continue;
                     case 'f': sb.Append('\f'); continue;
                     case 'u':
+                        if (i + 4 > s.Length) throw new FormatException("Metin kapanmadı.");
                         sb.Append((char)int.Parse(s.Substring(i, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture));
                         i += 4;
                         continue;
