@@ -184,7 +184,7 @@ namespace Belrevex.OkcBridge
                 if (!open) return -6;
                 // Fires only while idle (doc 1): it fakes an open receipt with 1000 unpaid, which
                 // CloseDocument refuses until an AA transaction clears it.
-                if (mode == "leftover" && doc == 1) { doc = 3; total = 1000; } // kesilmemiş fiş
+                if (mode == "leftover" && doc == 1) { doc = 3; total = 1000; paid = 0; } // kesilmemiş fiş
                 // Until login or ChangeEcrMode "02" sets saleMode, ping fails with return 61 and
                 // error 4.
                 if (mode == "admin" && !saleMode) { rsp = Rsp(4); return 61; } // ECR modu
