@@ -57,7 +57,7 @@ namespace Belrevex.OkcBridge
                 else if (pt == typeof(int)) args[i] = v == null ? 0 : Convert.ToInt32(v, CultureInfo.InvariantCulture);
                 else if (pt == typeof(bool)) args[i] = v != null && Convert.ToBoolean(v);
                 else if (pt.IsEnum) args[i] = Enum.ToObject(pt, v == null ? 0 : Convert.ToInt32(v, CultureInfo.InvariantCulture));
-                else if (pt.IsValueType) args[i] = Activator.CreateInstance(pt);
+                else if (pt.IsValueType) args[i] = v == null ? Activator.CreateInstance(pt) : (pt.IsInstanceOfType(v) ? v : Convert.ChangeType(v, pt, CultureInfo.InvariantCulture));
                 else args[i] = v;
             }
 
