@@ -288,14 +288,14 @@ namespace Belrevex.Tools
             return o != null && o.Has("settings") && o.Has("products");
         }
         /// <summary>
-        /// Refuses to run while the program is open. It then always archives the current data first
-        /// and returns that archive's path, so the user can go back. All wanted zip entries are
+        /// Refuses to run while the program is open. It then archives the current data first, when
+        /// there is any, and returns that archive's path (or null), so the user can go back. All wanted zip entries are
         /// read into memory before any current file is removed.
         /// </summary>
         public static string Restore(string file)
         {
             if (BelrevexRunning()) throw new Exception("BelvaTor açık. Önce BelvaTor'u kapatın, sonra tekrar deneyin.");
-            string safety = MakeBackup("oncesi");
+            string safety = (File.Exists(DbFile) || LatestJson() != null) ? MakeBackup("oncesi") : null;
             byte[] db = null, wal = null, json = null; var arsiv = new Dictionary<string, byte[]>();
             // A zip is read entry by entry; any other file is taken whole as a JSON export.
             if (file.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
