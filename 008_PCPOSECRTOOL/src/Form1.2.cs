@@ -75,6 +75,8 @@ namespace PCPOSECR_TOOL
             paygo.paygo_GetCommunicateConfig(ref commType, str1, str2, ref serverPort);
             port = Marshal.PtrToStringAnsi(str1);
             ipAdress = Marshal.PtrToStringAnsi(str2);
+            Marshal.FreeHGlobal(str1);
+            Marshal.FreeHGlobal(str2);
 
             // Type 1 selects serial and 2 selects TCP/IP; any other value keeps the serial choice
             // made by LoadValues.
@@ -396,9 +398,11 @@ namespace PCPOSECR_TOOL
                 commMode = COMMTYPE.TCPIP;
             }
 
-            // The server port text must parse as an Int32. Convert.ToInt32 throws on empty or
-            // non-numeric text, and then the save and the close calls after it are not reached.
-            paygo.paygo_SetCommunicateConfig((int)commMode, bCommPort, bIp, Convert.ToInt32(bPort));
+            // A server port text that does not parse as an Int32, such as an empty box on a serial
+            // link, is saved as the default port 41200.
+            int serverPort;
+            if (!int.TryParse(bPort, out serverPort)) serverPort = 41200;
+            paygo.paygo_SetCommunicateConfig((int)commMode, bCommPort, bIp, serverPort);
             paygo.paygo_CloseComm();
             serialNtf.Dispose();
         }
