@@ -49,7 +49,7 @@ namespace PCPOSECR_TOOL
                 }
                 // Index 0 of the split never becomes a combo entry, because the loop below starts
                 // at 1.
-                string[] arryApp = Regex.Split(rspParam.MealAppList, "\n", RegexOptions.IgnoreCase);
+                string[] arryApp = Regex.Split(rspParam.MealAppList ?? "", "\n", RegexOptions.IgnoreCase);
                 cmbDoPaymentPaymentType.Items.Clear();
                 cmbDoPaymentPaymentType.Items.Add("01 - Cash");
                 cmbDoPaymentPaymentType.Items.Add("02 - Credit card");
