@@ -34,8 +34,9 @@ namespace PCPOSECR_TOOL
             // lines under it.
             rtb.Clear();
             // A monospaced font keeps the 20-column padded label aligned. A new Font object is
-            // created on every call that gets this far.
-            rtb.Font = new Font("Courier New", 9, FontStyle.Bold);
+            // created only when the box does not already use that font.
+            if (rtb.Font.Name != "Courier New" || rtb.Font.Size != 9 || rtb.Font.Style != FontStyle.Bold)
+                rtb.Font = new Font("Courier New", 9, FontStyle.Bold);
             switch (nTag)
             {
                 case PCPOSOKC.Tags.msgREQ_GMP3Echo:
