@@ -174,6 +174,9 @@ public class SectorTests
 
             string wh = Ok(P(e, t, "/api/f91/wh/save", "name", "Depo")).Obj("result").Str("id");
             Refused(P(e, t, "/api/f91/wh/transfer", "from", "main", "to", wh, "items", new JArr(U.O("productId", p, "qty", 11))), "yeterli stok yok");
+            // two lines of one product are checked together against the source stock
+            Refused(P(e, t, "/api/f91/wh/transfer", "from", "main", "to", wh, "items", new JArr(U.O("productId", p, "qty", 6), U.O("productId", p, "qty", 6))), "yeterli stok yok");
+            Assert.Equal(10.0, Stock(e, p));
             JObj f91 = Ok(P(e, t, "/api/f91/wh/transfer", "from", "main", "to", wh, "items", new JArr(U.O("productId", p, "qty", 4)))).Obj("f91");
             Assert.Equal(4.0, f91.Obj("whStock").Obj(wh).Num(p));
             Assert.Equal(6.0, Stock(e, p));
