@@ -266,6 +266,9 @@ public class SaleTests
 
             Assert.Equal(403L, e.Api("POST", "/api/sale/return", U.O("saleId", sid), t).Int("_status"));
             Assert.Contains("ürün ve adet", ret(0).Str("error"));
+            // two lines for one item share the cap
+            Assert.Contains("en fazla 1", e.Api("POST", "/api/sale/return", U.O("saleId", sid, "lines", new JArr { U.O("index", 0L, "qty", 2.0), U.O("index", 0L, "qty", 2.0) }), t, Approve).Str("error"));
+            Assert.Equal(47.0, Stock(e, pid));
             JObj r1 = Ok(ret(2)).Obj("ret");
             Assert.Equal(18.0, r1.Num("total"));
             Assert.Equal("Nakit", r1.Str("method"));
