@@ -212,6 +212,8 @@ public class BackOfficeTests
             Assert.Equal(10, sale.Num("campaignDiscount"));
             Assert.Equal(20, sale.Num("total"));
             Assert.Equal(20L, sale.Int("pointsEarned"));
+            // points on a sale already brought to zero by the discount leave it a zero-total sale
+            Assert.Contains("sıfırdan büyük", No(e, t, "/api/sale", U.O("items", new JArr(U.O("productId", pid, "qty", 1)), "payment", "Nakit", "received", 100, "customerId", cu, "discountPercent", 100, "redeemPoints", 10)));
 
             string ko = F26(e, t, "courier/save", U.O("name", "Kurye 1")).Obj("result").Str("id");
             JObj dl = F26(e, t, "delivery/save", U.O("customerId", cu, "customerName", "Ali Veli", "phone", "0555", "address", "Adres 1", "courierId", ko, "items", new JArr(U.O("productId", pid, "qty", 2)))).Obj("result");
@@ -234,6 +236,12 @@ public class BackOfficeTests
             Assert.Equal(250, Balance(banks, bk2));
             Assert.Contains("Fatura veya çek", No(e, t, "/api/f26/banktx/delete", U.O("id", f26.Arr("bankTx").Objs().First(x => x.Str("ref") == ch).Str("id"))));
             Assert.Contains("Hareketi olan hesap", No(e, t, "/api/f26/bank/delete", U.O("id", bk2)));
+            // an endorsed cheque marked bounced twice charges the supplier back once
+            string sup = Ok(e.Api("POST", "/api/supplier/save", U.O("name", "Toptancı A"), t)).Obj("supplier").Str("id");
+            string ch2 = F26(e, t, "cheque/save", U.O("kind", "cek", "direction", "alinan", "no", "124", "party", "Ali Veli", "amount", 300, "dueDate", "2030-01-10")).Obj("result").Str("id");
+            F26(e, t, "cheque/status", U.O("id", ch2, "status", "Ciro edildi", "endorseTo", sup));
+            for (int i = 0; i < 2; i++) F26(e, t, "cheque/status", U.O("id", ch2, "status", "Karşılıksız"));
+            Assert.Single(e.App.State.Arr("supplierLedger").Objs(), x => x.Str("method") == "Karşılıksız ciro");
 
             Assert.True(F26(e, t, "customer/consent", U.O("id", cu, "consent", true)).Obj("result").Bool("smsConsent"));
             JObj kiosk = F26(e, t, "kiosk/save", U.O("enabled", true)).Obj("f26").Obj("kiosk");
@@ -312,6 +320,11 @@ public class BackOfficeTests
             Assert.Equal(1L, run.Int("skipped"));
             Assert.Contains("Satır 4", Json.ToStr(run.Arr("errors")[0]));
             Assert.Equal(1250.5, e.App.State.Arr("customers").Objs().Single(c => c.Str("name") == "Ayşe Kaya").Num("balance"));
+
+            // csv suppliers imported twice: the carried balance is set, not added again
+            string scsv = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("Ad;Bakiye\nToptan A;300\n"));
+            for (int i = 0; i < 2; i++) F27(e, t, "import/run", U.O("kind", "suppliers", "fileName", "s.csv", "dataBase64", scsv, "mapping", U.O("ad", "ad", "bakiye", "bakiye")));
+            Assert.Equal(300, e.App.State.Arr("supplierLedger").Objs().Sum(x => x.Num("amount")));
         }
     }
 }
