@@ -170,6 +170,9 @@ public class CatalogTests
             Assert.Equal(0.0, rows["Veli"].Num("debt"));
             Assert.Equal(95.0, rows["Toptancı A"].Num("credit"));
             Assert.Equal(20.0, rows["Toptancı B"].Num("credit"));
+            // a bank transfer collection is not card money in the shift
+            Ok(e.Api("POST", "/api/customer/payment", U.O("id", ali.Str("id"), "amount", 7.0, "method", "Havale"), t));
+            Assert.Equal(10.0, e.App.State.Arr("cashShifts").Objs().Last().Num("cardTotal"));
             string k = Cashier(e, t);
             Assert.Contains("yönetici", Refused(e.Api("POST", "/api/k17/virman", U.O("kind", "customer", "fromId", ali.Str("id"), "toId", veli.Str("id"), "amount", 5.0), k)));
         }
@@ -223,6 +226,11 @@ public class CatalogTests
             Assert.Equal(11.5, Find(e, "products", b.Str("id")).Num("stock"));
             JObj docs = Ok(e.Api("GET", "/api/k15/stockdocs?dir=in&from=" + DateTime.Now.ToString("yyyy-MM-dd"), null, t));
             Assert.Equal("SG00002", docs.Arr("rows").Objs().Single().Str("no"));
+            // with the kept list full (3000 slips), numbering still goes on
+            JArr kept = e.App.State.Obj("k15").Arr("stockDocs");
+            for (int i = kept.Count + 1; i <= 3000; i++) kept.Add(U.O("id", U.NewId(), "no", "FC" + i.ToString("00000", U.Inv), "date", "2025-01-01T10:00:00", "dir", "out", "reason", "Fire", "lines", new JArr(), "cost", 0.0));
+            Func<string> slip = () => Ok(e.Api("POST", "/api/k15/stock", U.O("dir", "in", "reason", "Üretim", "lines", new JArr(U.O("productId", b.Str("id"), "qty", 1.0))), t)).Obj("doc").Str("no");
+            Assert.Equal(new[] { "SG03001", "SG03002" }, new[] { slip(), slip() });
             Ok(e.Api("POST", "/api/user/save", U.O("username", "kasa", "displayName", "Kasa", "role", "Kasiyer", "active", true, "password", "2", "perms", U.O("stockSlip", false)), t));
             Assert.Contains("Stok fişi", Refused(e.Api("POST", "/api/k15/stock", U.O("dir", "in", "reason", "Üretim", "lines", new JArr(U.O("productId", b.Str("id"), "qty", 1.0))), e.Login("kasa", "2"))));
         }
