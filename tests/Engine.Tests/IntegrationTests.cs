@@ -282,7 +282,7 @@ public class IntegrationTests
     public void EArchiveInvoiceFromASaleCarriesTheFiscalReceiptAndAProviderErrorIsKept()
     {
         var sent = new List<JObj>(); var marks = new List<string>();
-        bool refuse = false; string du = "";
+        bool refuse = false, bare = false; string du = "", nu = "";
         const string Iu = "6f1c2e0a-4b7d-4c1e-9a55-0d3b2f8e7a11";
         App.TestMarketTransport = (platform, method, url, body) =>
         {
@@ -291,8 +291,10 @@ public class IntegrationTests
             {
                 if (refuse) return "422|{\"Errors\":[{\"Code\":\"2012\",\"Description\":\"Seri tanımlı değil.\"}]}";
                 JObj m = Json.ParseObj(body); sent.Add(m);
+                if (bare) { bare = false; nu = m.Obj("ArchiveInvoice").Obj("InvoiceInfo").Str("UUID"); return Json.Write(U.O("UUID", nu)); }
                 return Json.Write(U.O("UUID", m.Obj("ArchiveInvoice").Obj("InvoiceInfo").Str("UUID"), "InvoiceNumber", "BLV2026" + sent.Count.ToString("000000000")));
             }
+            if (method == "GET" && nu.Length > 0 && url == "https://apitest.nilvera.com/earchive/Invoices/" + nu + "/Details") return "{\"InvoiceNumber\":\"BLV2026000000003\"}";
             if (method == "GET" && sent.Count > 0 && url == "https://apitest.nilvera.com/earchive/Invoices/" + sent[0].Obj("ArchiveInvoice").Obj("InvoiceInfo").Str("UUID") + "/html") return "<html>Fatura BLV2026000000001</html>";
             if (method == "GET" && url == "https://apitest.nilvera.com/ebill/Bills?PageSize=1&Page=1") return "{\"Content\":[],\"TotalCount\":0}";
             if (method == "POST" && url == "https://apitest.nilvera.com/ebill/Send/Model") { sent.Add(Json.ParseObj(body)); return "{\"UUID\":\"" + sent.Last().Obj("Bill").Obj("BillInfo").Str("UUID") + "\",\"BillNumber\":\"ADS2026000000001\"}"; }
@@ -327,6 +329,13 @@ public class IntegrationTests
                 JObj bill = sent.Last().Obj("Bill");
                 Assert.Equal(info.Str("UUID"), bill.Obj("BillInfo").Obj("RelatedDocument").Str("Code"));
                 Assert.Equal(20.0, bill.Arr("BillLines").Objs().Single().Num("KDVTotal"));
+
+                // a reply without a number leaves the invoice waiting; sending it again asks the provider and issues no second one
+                bare = true;
+                string bareId = Ok(Acc(e, t, "efatura/fromSale", U.O("saleId", Sale(e, t, pid, 1).Str("id"), "name", "Ali Veli", "address", "Kordon 1 Konak/İzmir"))).Obj("result").Str("invoiceId");
+                int posts = sent.Count;
+                Assert.Contains("yeniden kesilmedi", Ok(Acc(e, t, "efatura/send", U.O("id", bareId))).Str("result"));
+                Assert.Equal(posts, sent.Count);
 
                 refuse = true;
                 JObj sale2 = Sale(e, t, pid, 1);
