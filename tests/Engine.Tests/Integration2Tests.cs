@@ -72,6 +72,8 @@ public class Integration2Tests
                 Assert.Equal("86900002", o.Arr("lines").Objs().Last().Str("barcode"));
                 JObj inv = Ok(Acc(e, t, "hepsiburada/import", U.O("id", "HB-1"))).Obj("result").Obj("invoice");
                 Assert.Equal("hepsiburada", inv.Str("source")); Assert.Equal(360.0, inv.Num("total"));
+                // fetched again, the order keeps its link to the invoice made from it
+                Assert.Equal(inv.Str("id"), Ok(Acc(e, t, "hepsiburada/orders")).Obj("result").Arr("orders").Objs().Single().Str("invoiceId"));
             }
         }
         finally { App.TestMarketTransport = null; }
