@@ -115,6 +115,9 @@ public class FiscalTests : IDisposable
         JObj pair = Ok(Post("/api/okc39/device/pair", "provider", vendor, "settings", settings));
         Assert.True(pair.Arr("devices").Objs().Single().Bool("paired"));
         Assert.Equal(vendor, Ok(e.Api("GET", "/api/okc39/config", null, t)).Obj("config").Str("provider"));
+        // the administrator saves the settings as loaded: the main device keeps its pairing data
+        Ok(e.Api("POST", "/api/okc39/save", Ok(e.Api("GET", "/api/okc39/config", null, t)).Obj("config"), t));
+        Assert.Equal(Json.Write(pair.Arr("devices").Objs().Single()), Json.Write(Ok(e.Api("GET", "/api/okc39/config", null, t)).Obj("config").Arr("devices").Objs().Single()));
         Ok(Post("/api/okc39/test", "device", "1"));
         // D7: the desktop host starts the bridge in the background when the engine asks for it.
         Assert.True(e.Api("GET", "/api/okc39/host", null, null, new Dictionary<string, string> { { "X-Belrevex-Host", "test-host-secret" } }).Bool("bridge"));
