@@ -108,6 +108,34 @@ namespace Core.Tests
         }
 
         [Fact]
+        public void FailedSaveKeepsChangesForTheNextSave()
+        {
+            using (var s = Seed())
+            {
+                var st = s.Load();
+                Assert.Equal(0, s.Save(st));
+                st.Arr("products").FindByIdCi("p1").Set("price", 13.0);
+                st.Arr("sales").Add(U.O("id", "s-2", "date", Today));
+                st.Arr("sales").Add(U.O("id", "s-3", "date", Today));
+                // The second insert fails, so the whole save rolls back.
+                s.Db.Exec("CREATE TRIGGER t_stop BEFORE INSERT ON rows WHEN NEW.id='s-3' BEGIN SELECT RAISE(ABORT,'dolu'); END");
+                Assert.ThrowsAny<Exception>(() => s.Save(st));
+                s.Db.Exec("DROP TRIGGER t_stop");
+                st.Arr("products").FindByIdCi("p2").Set("price", 6.0);
+                st.Arr("sales").FindByIdCi("s-new").Set("total", 25);
+                s.Save(st);
+            }
+            using (var s = new Store(Db))
+            {
+                var st = s.Load();
+                Assert.Equal(13.0, st.Arr("products").FindByIdCi("p1").Num("price"));
+                Assert.Equal(6.0, st.Arr("products").FindByIdCi("p2").Num("price"));
+                Assert.Equal(25, st.Arr("sales").FindByIdCi("s-new").Num("total"));
+                Assert.Equal(new[] { "s-new", "s-2", "s-3" }, st.Arr("sales").Objs().Select(x => x.Str("id")));
+            }
+        }
+
+        [Fact]
         public void WindowedCollectionsLoadFromCutoff()
         {
             using (var s = Seed())
