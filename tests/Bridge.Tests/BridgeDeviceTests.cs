@@ -121,6 +121,9 @@ public class BridgeDeviceTests : IDisposable
         var s = Sale("i-1", 0);
         Assert.True("approved" == s.S("status"), s.S("message"));
         Assert.NotEqual("", s.S("fiscalNo"));
+        // Saving the same settings again with the app number left empty (it means 1) keeps the pairing.
+        Post("/api/vendor", "vendor", "inpos", "settings", MiniJson.O("serialNo", "SD0012345678", "appNo", "", "pcIp", "127.0.0.1"));
+        Assert.True(Bridge.Config.Paired);
     }
 
     [Fact]
