@@ -49,6 +49,12 @@ namespace Tools.Tests
             using (StreamReader r = new StreamReader(z.GetEntry("belvator.db").Open()))
                 Assert.Equal("db-v2", r.ReadToEnd());
             Assert.Equal(new[] { "Geri yükleme öncesi", "Tam yedek" }, Backup.List().Select(i => i.Kind).OrderBy(k => k).ToArray());
+
+            // A fresh install has no data to save first; the backup is still put back.
+            File.Delete(Path.Combine(Data, "belvator.db"));
+            File.Delete(Path.Combine(Data, "belvator_v9_data.json"));
+            Assert.Null(Backup.Restore(zip));
+            Assert.Equal("db-v1", File.ReadAllText(Path.Combine(Data, "belvator.db")));
         }
 
         [Fact]
