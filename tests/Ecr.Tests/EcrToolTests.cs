@@ -130,6 +130,12 @@ namespace Ecr.Tests
             // closing the form saves the link, which the next start reads back
             Invoke("Form1_FormClosing", null, null);
             Assert.Contains("COMMTYPE=2", File.ReadAllText(Path.Combine(dir, "CommConfig.ini")));
+            // a serial link with the server port box left empty is saved too
+            Text("txtServerPort", "");
+            C<RadioButton>("rdoIp").Checked = false;
+            C<RadioButton>("rdoSerialPort").Checked = true;
+            Invoke("Form1_FormClosing", null, null);
+            Assert.Contains("COMMTYPE=1", File.ReadAllText(Path.Combine(dir, "CommConfig.ini")));
         }
 
         [Fact]
