@@ -1,5 +1,5 @@
 /*
- * Ed25519 signature check (RFC 8032) for the signed barcode-pool manifest (App.32.cs), handed on
+ * Ed25519 signature check (RFC 8032) for the signed barcode-pool manifest (App.PatronPoleDisplayBarcodePool.cs), handed on
  * to BouncyCastle.
  */
 using Org.BouncyCastle.Crypto.Parameters;

@@ -1,6 +1,6 @@
 /*
  * The host's side of the waiter / extra-till gateway. Messages are framed as the extra-till
- * client (KasaSend37 in Engine/App.19.cs) frames them: a 4-byte big-endian length, then UTF-8
+ * client (KasaSend37 in Engine/App.ExtraTills.cs) frames them: a 4-byte big-endian length, then UTF-8
  * JSON. The certificate fingerprint is the lowercase SHA-256 hex of the raw certificate, the same
  * value the client pins. Secret makes the per-run key the host sends to the engine, and
  * PrivateAddress decides which peers may use the LAN services.

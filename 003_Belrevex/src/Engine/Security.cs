@@ -1,5 +1,5 @@
 /*
- * App.9.cs imports Belrevex.Security, and nothing in the tree declares it; the namespace is
+ * App.BankStatements.cs imports Belrevex.Security, and nothing in the tree declares it; the namespace is
  * declared here so that import resolves. It holds no types.
  */
 namespace Belrevex.Security

@@ -1,5 +1,5 @@
 /*
- * The WINTRUST_FILE_INFO and WINTRUST_DATA blocks that AuthenticodeValid (App.6.cs) marshals for
+ * The WINTRUST_FILE_INFO and WINTRUST_DATA blocks that AuthenticodeValid (App.CourierLabelsCards.cs) marshals for
  * WinVerifyTrust, laid out field for field as wintrust.h declares them.
  */
 using System;
