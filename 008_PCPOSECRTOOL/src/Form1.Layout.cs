@@ -2,8 +2,8 @@
  * First part of the designer code: creates every control and component of the form, suspends
  * layout, lays out the display box, the main tab control and the pages the later parts do not
  * lay out (communication, echo, pairing, ping, cashier login and logout, and the rest of the
- * document-opening page), then runs the later parts in order: Part2 (Form1.7.cs), Part3
- * (Form1Part3.cs), Part4 (Form1.Designer.cs) and Part5 (Form1.8.cs), which ends the layout.
+ * document-opening page), then runs the later parts in order: Part2 (Form1.DocumentLayout.cs), Part3
+ * (Form1.ReportLayout.cs), Part4 (Form1.Designer.cs) and Part5 (Form1.ControlSetup.cs), which ends the layout.
  */
 namespace PCPOSECR_TOOL
 {

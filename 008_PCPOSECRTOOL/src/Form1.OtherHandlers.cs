@@ -286,7 +286,7 @@ namespace PCPOSECR_TOOL
 
         /// <summary>
         /// Sends one report request with every field empty except those given, and prints the
-        /// reply with its soft copy, as the report handlers in Form1.3.cs do.
+        /// reply with its soft copy, as the report handlers in Form1.Commands.cs do.
         /// </summary>
         private void SendReport(int code, PAYGO_OKC.PAYGO_OKC.PrintReportReqParams req)
         {
