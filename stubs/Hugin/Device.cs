@@ -1,6 +1,6 @@
 /*
  * STAND-IN (stubs/Hugin): a Hugin fiscal register reached over the local network (PC Link, HTTPS
- * JSON), for the bridge's Hugin adapter (004 HuginAdapter.cs). No register is available here. This
+ * JSON), for the bridge's Hugin adapter (Belrevex.OkcBridge/src/HuginAdapter.cs). No register is available here. This
  * is a plain register kept in memory that listens on 127.0.0.1 with a self-signed certificate made
  * at start and answers only the /v1 paths the adapter calls: settings, status, opening, filling,
  * cancelling and resuming a document, reversing a card payment, the X and Z reports, and the TSM

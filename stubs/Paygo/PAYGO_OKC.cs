@@ -1,7 +1,7 @@
 /*
  * STAND-IN (stubs/Paygo): the PayGo register library PAYGO_OKC.dll. The maker's library (a
  * 32-bit mixed-mode DLL talking GMP-3 to the register) can't be had or loaded here, so this is a
- * plain stand-in with only the members the register tool (008) calls and those the bridge (004)
+ * plain stand-in with only the members the register tool (PCPOSECR_TOOL) calls and those the bridge (Belrevex.OkcBridge)
  * reaches by reflection: public structs with public string fields, int return codes. There is no
  * device and no port traffic: "opening" a link only checks that a port or an address is given,
  * and every command is answered by the in-memory register in BusinessLogicLayer.EcrRegister,

@@ -1,7 +1,7 @@
 /*
  * STAND-IN (stubs/Paygo): the PCPOSOKC part of the PayGo register library, built into
  * native/paygo/PAYGO_OKC.dll. The maker's library is not available here; these are plain types with
- * only the members the register tool (008) uses: message tags, link and event enums, the serial
+ * only the members the register tool (PCPOSECR_TOOL) uses: message tags, link and event enums, the serial
  * device notifier, the batch row and the hex / error-text helpers.
  */
 using System;

@@ -1,6 +1,6 @@
 /*
  * STAND-IN (stubs/Token): the Beko / Token register library IntegrationHub.dll, which the bridge's
- * Token adapter (004 TokenAdapter.cs) loads by reflection from uretici/token or from the path in
+ * Token adapter (Belrevex.OkcBridge/src/TokenAdapter.cs) loads by reflection from uretici/token or from the path in
  * BELREVEX_TOKEN_DLL. The maker's library and the USB register are not available here. This is a
  * plain register kept in memory with only the members the adapter calls: the device reports itself
  * connected once the state callback is set, the fiscal info lists its VAT sections, a basket is

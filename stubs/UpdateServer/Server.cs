@@ -1,5 +1,5 @@
 /*
- * Stand-in for the update centre the updater (006) reads. It serves, over HTTPS on 127.0.0.1:
+ * Stand-in for the update centre the updater (Belrevex.Tools/Guncelle) reads. It serves, over HTTPS on 127.0.0.1:
  *   GET /guncelleme/stable.json         the release manifest, built from the package file it is
  *                                       given, with that file's real size and SHA-256
  *   GET /guncelleme/BelvaTor_Kurulum.exe the package file itself

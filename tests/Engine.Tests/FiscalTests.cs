@@ -9,7 +9,7 @@ using Belrevex.Core;
 using Belrevex.OkcBridge;
 using Xunit;
 
-// E20 fiscal register: a logged-in engine sends its sales to the bridge program (004, started
+// E20 fiscal register: a logged-in engine sends its sales to the bridge program (Belrevex.OkcBridge, started
 // in-process as Program.Main does, in a temp data folder the engine finds through
 // BELREVEX_OKC_BRIDGE_DIR) and follows each job to its result on the sale. The bridge is one
 // static program, so these run alone, after the parallel classes.

@@ -1,5 +1,5 @@
 /*
- * One page of the tools' wizard window (Wizard in 002 kaldir.cs and 007 Wizard.cs). The page holds
+ * One page of the tools' wizard window (Wizard in Kaldir/src/kaldir.cs and Guncelle/src/Wizard.cs). The page holds
  * no controls of its own: the wizard places them on the form and lists them in Ctrls, and Go shows
  * the listed ones and then runs OnEnter. Sidebar picks the navy side panel; otherwise Title and
  * Subtitle are painted in the header.
