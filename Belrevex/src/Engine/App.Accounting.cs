@@ -105,96 +105,96 @@ namespace Belrevex.Engine
         /// </summary>
         private JObj AccPublic()
         {
-            // objA is the Acc69 store (cash boxes, employees, moves, docs, integrations). objB is
+            // acc is the Acc69 store (cash boxes, employees, moves, docs, integrations). f26 is
             // the F26 store, which holds the bank accounts.
-            JObj objA = this.Acc69();
-            JObj objB = this.InitializeF26();
+            JObj acc = this.Acc69();
+            JObj f26 = this.InitializeF26();
             // Its return value is unused. The call runs before the customer and supplier loops
             // below read state.
             this.InitializeOperationsState();
-            JArr jArr = new JArr();
-            double num = 0.0;
-            foreach (JObj item in objA.Arr("cashboxes").Objs())
+            JArr cashboxes = new JArr();
+            double cashTotal = 0.0;
+            foreach (JObj cashbox in acc.Arr("cashboxes").Objs())
             {
-                double num2 = this.AccCashBalance(objA, item.Str("id"));
-                num += num2;
+                double balance = this.AccCashBalance(acc, cashbox.Str("id"));
+                cashTotal += balance;
                 // A cash box without an "active" field is reported as active.
-                jArr.Add(U.O("id", item["id"], "name", item["name"], "opening", item.Num("opening"), "balance", num2, "active", item["active"] == null || item.Bool("active")));
+                cashboxes.Add(U.O("id", cashbox["id"], "name", cashbox["name"], "opening", cashbox.Num("opening"), "balance", balance, "active", cashbox["active"] == null || cashbox.Bool("active")));
             }
-            JArr jArr2 = new JArr();
-            double num3 = 0.0;
+            JArr banks = new JArr();
+            double bankTotal = 0.0;
             // ArrOrNew lets a store without a banks array yield an empty list instead of failing.
-            foreach (JObj item2 in objB.ArrOrNew("banks").Objs())
+            foreach (JObj bank in f26.ArrOrNew("banks").Objs())
             {
-                double num4 = this.AccBankBalance(objB, item2.Str("id"));
-                num3 += num4;
-                jArr2.Add(U.O("id", item2["id"], "name", item2["name"], "bank", item2["bank"], "iban", item2["iban"], "opening", item2.Num("opening"), "balance", num4));
+                double balance = this.AccBankBalance(f26, bank.Str("id"));
+                bankTotal += balance;
+                banks.Add(U.O("id", bank["id"], "name", bank["name"], "bank", bank["bank"], "iban", bank["iban"], "opening", bank.Num("opening"), "balance", balance));
             }
-            JArr jArr3 = new JArr();
-            double num5 = 0.0, num6 = 0.0;
+            JArr customers = new JArr();
+            double receivable = 0.0, customerCredit = 0.0;
             // Customer balances come from the stored "balance" field. A positive balance is
             // receivable and a negative one is credit held for the customer. For example, balances
             // 150, -40 and 0 give receivable 150 and customerCredit 40, and the zero adds nothing
             // to either.
-            foreach (JObj item3 in this.Arr("customers").Objs())
+            foreach (JObj customer in this.Arr("customers").Objs())
             {
-                double num7 = item3.Num("balance");
-                if (num7 > 0.0) num5 += num7; else num6 += -num7;
-                jArr3.Add(U.O("id", item3["id"], "name", item3["name"], "phone", item3["phone"], "balance", AccR(num7), "limit", item3.Num("limit")));
+                double balance = customer.Num("balance");
+                if (balance > 0.0) receivable += balance; else customerCredit += -balance;
+                customers.Add(U.O("id", customer["id"], "name", customer["name"], "phone", customer["phone"], "balance", AccR(balance), "limit", customer.Num("limit")));
             }
-            JArr jArr4 = new JArr();
-            double num8 = 0.0;
-            foreach (JObj item4 in this.Arr("suppliers").Objs())
+            JArr suppliers = new JArr();
+            double payable = 0.0;
+            foreach (JObj supplier in this.Arr("suppliers").Objs())
             {
                 // Only positive supplier balances count toward payable. A negative balance is
                 // still listed with its sign but is left out of the total.
-                double num9 = this.AccSupplierBalance(item4.Str("id"));
-                if (num9 > 0.0) num8 += num9;
-                jArr4.Add(U.O("id", item4["id"], "name", item4["name"], "phone", item4["phone"], "balance", num9));
+                double balance = this.AccSupplierBalance(supplier.Str("id"));
+                if (balance > 0.0) payable += balance;
+                suppliers.Add(U.O("id", supplier["id"], "name", supplier["name"], "phone", supplier["phone"], "balance", balance));
             }
-            JArr jArr5 = new JArr();
-            double num10 = 0.0;
-            foreach (JObj item5 in objA.Arr("employees").Objs())
+            JArr employees = new JArr();
+            double employeeOwed = 0.0;
+            foreach (JObj employee in acc.Arr("employees").Objs())
             {
-                double num11 = this.AccEmployeeBalance(objA, item5.Str("id"));
-                if (num11 > 0.0) num10 += num11;
+                double balance = this.AccEmployeeBalance(acc, employee.Str("id"));
+                if (balance > 0.0) employeeOwed += balance;
                 // The employee is deep-copied through a JSON write and parse, so setting "balance"
                 // on the copy leaves the stored employee record without that field.
-                JObj jObj = (JObj)Json.Parse(Json.Write(item5));
-                jObj.Set("balance", num11);
-                jArr5.Add(jObj);
+                JObj copy = (JObj)Json.Parse(Json.Write(employee));
+                copy.Set("balance", balance);
+                employees.Add(copy);
             }
             // The first day of the current month in invariant culture, so the profit figures run
             // from that day through AccToday.
-            string text = DateTime.Now.ToString("yyyy-MM-01", U.Inv);
-            string text2 = AccToday();
-            JObj objC = this.AccProfitLoss(text, text2);
-            JArr jArr6 = this.AccCalendar(7);
-            double num12 = 0.0, num13 = 0.0, num14 = 0.0, num15 = 0.0;
+            string monthStart = DateTime.Now.ToString("yyyy-MM-01", U.Inv);
+            string today = AccToday();
+            JObj profitLoss = this.AccProfitLoss(monthStart, today);
+            JArr calendar = this.AccCalendar(7);
+            double overdueIn = 0.0, overdueOut = 0.0, weekIn = 0.0, weekOut = 0.0;
             // Entries of kind "info" are skipped. Every other kind except "in" counts as outgoing,
             // and each amount is split between overdue and upcoming by the "overdue" flag.
-            foreach (JObj item6 in jArr6.Objs())
+            foreach (JObj entry in calendar.Objs())
             {
-                if (!(item6.Str("kind") == "info"))
+                if (!(entry.Str("kind") == "info"))
                 {
-                    bool flag = item6.Bool("overdue");
-                    if (item6.Str("kind") == "in")
+                    bool overdue = entry.Bool("overdue");
+                    if (entry.Str("kind") == "in")
                     {
-                        if (flag) num12 += item6.Num("amount");
-                        else num14 += item6.Num("amount");
+                        if (overdue) overdueIn += entry.Num("amount");
+                        else weekIn += entry.Num("amount");
                     }
-                    else if (flag) num13 += item6.Num("amount");
-                    else num15 += item6.Num("amount");
+                    else if (overdue) overdueOut += entry.Num("amount");
+                    else weekOut += entry.Num("amount");
                 }
             }
             // The newest 1500 moves, sorted by date and then by createdAt. The ordinal comparison
             // gives chronological order only as long as these strings share a fixed-width,
             // year-first format.
-            List<JObj> list = objA.Arr("moves").Objs()
+            List<JObj> moves = acc.Arr("moves").Objs()
                 .OrderByDescending(x => x.Str("date"), StringComparer.Ordinal)
                 .ThenByDescending(x => x.Str("createdAt"), StringComparer.Ordinal)
                 .Take(1500).ToList();
-            List<JObj> list2 = objA.Arr("docs").Objs()
+            List<JObj> docs = acc.Arr("docs").Objs()
                 .OrderByDescending(x => x.Str("createdAt"), StringComparer.Ordinal)
                 .Take(800).ToList();
             // Integration settings are copied with filtering. Non-object entries and keys starting
@@ -202,43 +202,43 @@ namespace Belrevex.Engine
             // is true when the value is non-empty, so a secret "k" holding any text appears as
             // "kSet": true. The bulk lists (imported, statements, shipments, links) are omitted,
             // and nested JSON values are deep-copied.
-            JObj objD = objA.ObjOrNew("integrations");
-            JObj objE = new JObj();
-            foreach (KeyValuePair<string, object> item7 in objD)
+            JObj integrations = acc.ObjOrNew("integrations");
+            JObj publicIntegrations = new JObj();
+            foreach (KeyValuePair<string, object> integration in integrations)
             {
-                if (!(item7.Value is JObj jObj2))
+                if (!(integration.Value is JObj conf))
                     continue;
-                JObj jObj3 = new JObj();
-                foreach (KeyValuePair<string, object> item8 in jObj2)
+                JObj publicConf = new JObj();
+                foreach (KeyValuePair<string, object> setting in conf)
                 {
-                    if (item8.Key.StartsWith("_", StringComparison.Ordinal))
+                    if (setting.Key.StartsWith("_", StringComparison.Ordinal))
                         continue;
-                    if (U.In(item8.Key, Secret99Keys))
-                        jObj3.Set(item8.Key + "Set", Json.ToStr(item8.Value).Length > 0);
-                    else if (!U.In(item8.Key, new[] { "imported", "statements", "shipments", "links" }))
-                        jObj3.Set(item8.Key, item8.Value is JNode ? Json.Parse(Json.Write(item8.Value)) : item8.Value);
+                    if (U.In(setting.Key, Secret99Keys))
+                        publicConf.Set(setting.Key + "Set", Json.ToStr(setting.Value).Length > 0);
+                    else if (!U.In(setting.Key, new[] { "imported", "statements", "shipments", "links" }))
+                        publicConf.Set(setting.Key, setting.Value is JNode ? Json.Parse(Json.Write(setting.Value)) : setting.Value);
                 }
-                objE.Set(item7.Key, jObj3);
+                publicIntegrations.Set(integration.Key, publicConf);
             }
             return U.O(
-                "cashboxes", jArr,
-                "banks", jArr2,
-                "customers", jArr3,
-                "suppliers", jArr4,
-                "employees", jArr5,
-                "cats", objA.Arr("cats"),
-                "recurring", objA.Arr("recurring"),
-                "accruals", new JArr(objA.Arr("accruals").Objs().OrderByDescending(x => x.Str("month"), StringComparer.Ordinal).Take(400).Cast<object>()),
-                "moves", ArrOf(list),
-                "docs", ArrOf(list2),
-                "rates", objA.Obj("rates"),
-                "integrations", objE,
+                "cashboxes", cashboxes,
+                "banks", banks,
+                "customers", customers,
+                "suppliers", suppliers,
+                "employees", employees,
+                "cats", acc.Arr("cats"),
+                "recurring", acc.Arr("recurring"),
+                "accruals", new JArr(acc.Arr("accruals").Objs().OrderByDescending(x => x.Str("month"), StringComparer.Ordinal).Take(400).Cast<object>()),
+                "moves", ArrOf(moves),
+                "docs", ArrOf(docs),
+                "rates", acc.Obj("rates"),
+                "integrations", publicIntegrations,
                 "summary", U.O(
-                    "cash", AccR(num), "bank", AccR(num3), "receivable", AccR(num5), "customerCredit", AccR(num6), "payable", AccR(num8),
-                    "employeeOwed", AccR(num10), "monthSales", objC.Num("salesGross"), "monthRevenue", objC.Num("revenue"),
-                    "monthExpenses", AccR(objC.Num("expenses") + objC.Num("salaries")), "monthNet", objC.Num("netProfit"),
-                    "overdueIn", AccR(num12), "overdueOut", AccR(num13), "weekIn", AccR(num14), "weekOut", AccR(num15)),
-                "calendar", jArr6);
+                    "cash", AccR(cashTotal), "bank", AccR(bankTotal), "receivable", AccR(receivable), "customerCredit", AccR(customerCredit), "payable", AccR(payable),
+                    "employeeOwed", AccR(employeeOwed), "monthSales", profitLoss.Num("salesGross"), "monthRevenue", profitLoss.Num("revenue"),
+                    "monthExpenses", AccR(profitLoss.Num("expenses") + profitLoss.Num("salaries")), "monthNet", profitLoss.Num("netProfit"),
+                    "overdueIn", AccR(overdueIn), "overdueOut", AccR(overdueOut), "weekIn", AccR(weekIn), "weekOut", AccR(weekOut)),
+                "calendar", calendar);
         }
 
         /// <summary>
@@ -250,8 +250,8 @@ namespace Belrevex.Engine
         /// </summary>
         private JObj InvokeAcc69(string op, JObj b, JObj user)
         {
-            JObj objA = this.Acc69();
-            string user2 = user != null ? user.Str("displayName") : "Yönetici";
+            JObj acc = this.Acc69();
+            string userName = user != null ? user.Str("displayName") : "Yönetici";
             bool isAdmin = user != null && user.Str("role") == "Yönetici";
             if (U.In(op, Acc69AdminOps) && !isAdmin)
                 throw new UserError("Bu işlem için yönetici yetkisi gereklidir.");
@@ -259,23 +259,23 @@ namespace Belrevex.Engine
             bool save = true;
             // The namespace is the text before the first '/'. "trendyol/import" gives "trendyol",
             // while "state" or a leading slash gives "" and goes straight to the switch.
-            int num = op.IndexOf('/');
-            string namespaceName = num > 0 ? op.Substring(0, num) : "";
+            int slash = op.IndexOf('/');
+            string namespaceName = slash > 0 ? op.Substring(0, slash) : "";
             if (namespaceName == "efatura")
             {
                 // A read-only readiness check that never saves. It is ready only when the provider
                 // matches the expected name under U.Eq and an apiKey is stored.
                 if (op == "efatura/ready")
                 {
-                    JObj jObj = this.MpConf("efatura");
+                    JObj efaturaConf = this.MpConf("efatura");
                     save = false;
-                    return U.O("ok", true, "result", U.O("ready", U.Eq(jObj.Str("provider"), "Nilvera") && jObj.Str("apiKey").Length > 0, "test", jObj.Bool("test")));
+                    return U.O("ok", true, "result", U.O("ready", U.Eq(efaturaConf.Str("provider"), "Nilvera") && efaturaConf.Str("apiKey").Length > 0, "test", efaturaConf.Bool("test")));
                 }
                 // These three e-document ops need admin rights on top of the Acc69AdminOps list.
                 if (!isAdmin && U.In(op, new[] { "efatura/test", "efatura/cancel", "efatura/answer" }))
                     throw new UserError("Bu işlem için yönetici yetkisi gereklidir.");
-                object result2;
-                try { result2 = this.InvokeEDoc99(op, b, user2); }
+                object eDocResult;
+                try { eDocResult = this.InvokeEDoc99(op, b, userName); }
                 catch (UserError ue)
                 {
                     if (op == "efatura/test")
@@ -290,14 +290,14 @@ namespace Belrevex.Engine
                 // These fetch-only ops return just the result and skip rebuilding the AccPublic
                 // and F26Public snapshots.
                 if (U.In(op, new[] { "efatura/incoming", "efatura/incomingXml", "efatura/incomingHtml", "efatura/html", "efatura/despatchHtml" }))
-                    return U.O("ok", true, "result", result2);
-                return U.O("ok", true, "result", result2, "acc", this.AccPublic(), "f26", this.F26Public());
+                    return U.O("ok", true, "result", eDocResult);
+                return U.O("ok", true, "result", eDocResult, "acc", this.AccPublic(), "f26", this.F26Public());
             }
             // Marketplace invoicing is matched before the general marketplace branch, so an
             // invoice error propagates without being written to lastError.
             if (U.In(namespaceName, new[] { "trendyol", "hepsiburada", "n11" }) && op == namespaceName + "/invoice")
             {
-                object invRes = this.MpInvoice99(namespaceName, b, user2);
+                object invRes = this.MpInvoice99(namespaceName, b, userName);
                 this.Save();
                 return U.O("ok", true, "result", invRes, "acc", this.AccPublic());
             }
@@ -313,7 +313,7 @@ namespace Belrevex.Engine
                     throw new UserError("Bu işlem için yönetici yetkisi gereklidir.");
                 try
                 {
-                    result = namespaceName == "trendyol" ? this.InvokeTrendyol(op, b, user2) : namespaceName == "n11" ? this.InvokeN11(op, b, user2) : namespaceName == "hepsiburada" ? this.InvokeHepsiburada(op, b, user2) : this.InvokeOnline99(namespaceName, op, b, user2);
+                    result = namespaceName == "trendyol" ? this.InvokeTrendyol(op, b, userName) : namespaceName == "n11" ? this.InvokeN11(op, b, userName) : namespaceName == "hepsiburada" ? this.InvokeHepsiburada(op, b, userName) : this.InvokeOnline99(namespaceName, op, b, userName);
                 }
                 catch (UserError err)
                 {
@@ -324,10 +324,10 @@ namespace Belrevex.Engine
                 // After a successful marketplace import with autoInvoice on, the imported id is
                 // invoiced. A failure there is appended to the message with warning=true, and the
                 // import still counts as successful.
-                if (op == namespaceName + "/import" && U.In(namespaceName, new[] { "trendyol", "hepsiburada", "n11" }) && this.MpConf(namespaceName).Bool("autoInvoice") && result is JObj alJ)
+                if (op == namespaceName + "/import" && U.In(namespaceName, new[] { "trendyol", "hepsiburada", "n11" }) && this.MpConf(namespaceName).Bool("autoInvoice") && result is JObj importResult)
                 {
-                    try { alJ.Set("message", alJ.Str("message") + " " + (string)this.MpInvoice99(namespaceName, U.O("id", b.Str("id")), user2)); }
-                    catch (UserError e2) { alJ.Set("message", alJ.Str("message") + " e-Fatura / platforma yükleme yapılamadı: " + e2.Message).Set("warning", true); }
+                    try { importResult.Set("message", importResult.Str("message") + " " + (string)this.MpInvoice99(namespaceName, U.O("id", b.Str("id")), userName)); }
+                    catch (UserError invoiceError) { importResult.Set("message", importResult.Str("message") + " e-Fatura / platforma yükleme yapılamadı: " + invoiceError.Message).Set("warning", true); }
                 }
                 // Any success clears the stored error and marks the last test as passed.
                 this.MpConf(namespaceName).Set("lastError", "").Set("lastTestOk", true);
@@ -337,7 +337,7 @@ namespace Belrevex.Engine
             // A namespace's own "/save" op skips this branch and falls through to the switch.
             if (U.In(namespaceName, Int106Keys) && op != namespaceName + "/save")
             {
-                try { result = this.InvokeInt106(namespaceName, op, b, user2); }
+                try { result = this.InvokeInt106(namespaceName, op, b, userName); }
                 catch (UserError err) { this.MpConf(namespaceName).Set("lastError", err.Message).Set("lastErrorAt", U.NowIso()).Set("lastTestOk", false); this.Save(); throw; }
                 // Only market entries and explicit tests clear lastError. Other successful ops
                 // leave an earlier error in place.
@@ -349,65 +349,64 @@ namespace Belrevex.Engine
             {
                 case "state":
                     // Runs due recurring payments and saves only when at least one was applied.
-                    bool changed = this.AccRunRecurring(user2) > 0;
-                    save = changed;
+                    save = this.AccRunRecurring(userName) > 0;
                     break;
                 case "cashbox/save":
                 {
-                    JObj existing = U.B(b["id"]) ? objA.Arr("cashboxes").FindByIdCi(b.Str("id")) : null;
+                    JObj existing = U.B(b["id"]) ? acc.Arr("cashboxes").FindByIdCi(b.Str("id")) : null;
                     // The name is required and capped at 60 characters. The opening balance must
                     // lie within ±1e9 and is rounded by AccR. When editing, only name and opening
                     // are copied onto the existing record, which keeps its id and active flag.
-                    JObj jObj = U.O("id", existing != null ? existing["id"] : U.NewId(), "name", ReadRestaurantText(b["name"], 60, true), "opening", AccR(this.F26Number(b["opening"], -1000000000.0, 1000000000.0, "Açılış bakiyesi", 0.0)), "active", true);
+                    JObj cashbox = U.O("id", existing != null ? existing["id"] : U.NewId(), "name", ReadRestaurantText(b["name"], 60, true), "opening", AccR(this.F26Number(b["opening"], -1000000000.0, 1000000000.0, "Açılış bakiyesi", 0.0)), "active", true);
                     if (existing != null)
                     {
-                        existing.Set("name", jObj["name"]).Set("opening", jObj["opening"]);
+                        existing.Set("name", cashbox["name"]).Set("opening", cashbox["opening"]);
                         result = existing;
                     }
                     else
                     {
-                        objA.Arr("cashboxes").Add(jObj);
-                        result = jObj;
+                        acc.Arr("cashboxes").Add(cashbox);
+                        result = cashbox;
                     }
                     break;
                 }
                 case "cashbox/delete":
                 {
-                    string text = b.Str("id");
+                    string cashboxId = b.Str("id");
                     // A cash box referenced by any move can never be deleted. This check runs
                     // before the rule that at least one cash box must remain.
-                    if (objA.Arr("moves").Objs().Any(x => (x.Str("accountType") == "cash" && U.Eq(x.Str("accountId"), text)) || (x.Str("toType") == "cash" && U.Eq(x.Str("toId"), text))))
+                    if (acc.Arr("moves").Objs().Any(x => (x.Str("accountType") == "cash" && U.Eq(x.Str("accountId"), cashboxId)) || (x.Str("toType") == "cash" && U.Eq(x.Str("toId"), cashboxId))))
                         throw new UserError("Hareketi olan kasa silinemez.");
-                    if (objA.Arr("cashboxes").Count <= 1)
+                    if (acc.Arr("cashboxes").Count <= 1)
                         throw new UserError("En az bir kasa kalmalı.");
-                    this.RemoveById(objA.Arr("cashboxes"), text);
+                    this.RemoveById(acc.Arr("cashboxes"), cashboxId);
                     break;
                 }
                 case "move/save":
-                    result = this.AccSaveMove(b, user2);
+                    result = this.AccSaveMove(b, userName);
                     break;
                 case "move/delete":
                     this.AccDeleteMove(b.Str("id"));
                     break;
                 case "employee/save":
                 {
-                    JObj existing = U.B(b["id"]) ? objA.Arr("employees").FindByIdCi(b.Str("id")) : null;
+                    JObj existing = U.B(b["id"]) ? acc.Arr("employees").FindByIdCi(b.Str("id")) : null;
                     // payDay is limited to 0–28, defaults to 1 and is truncated by the long cast,
                     // so 15.7 becomes 15. createdAt is kept from the existing record, and Upsert
                     // puts the rebuilt object in place of it.
-                    JObj jObj = U.O("id", existing != null ? existing["id"] : U.NewId(), "name", ReadRestaurantText(b["name"], 80, true), "phone", ReadRestaurantText(b["phone"], 30, false), "position", ReadRestaurantText(b["position"], 60, false), "salary", AccR(this.F26Number(b["salary"], 0.0, 100000000.0, "Maaş", 0.0)), "payDay", (long)this.F26Number(b["payDay"], 0.0, 28.0, "Maaş günü", 1.0), "startDate", this.F26Date(b["startDate"], "İşe giriş tarihi", false), "iban", ReadRestaurantText(b["iban"], 40, false), "note", ReadRestaurantText(b["note"], 300, false), "active", b["active"] == null || b.Bool("active"), "createdAt", existing != null ? existing["createdAt"] : U.NowIso());
-                    this.Upsert(objA.Arr("employees"), jObj);
-                    result = jObj;
+                    JObj employee = U.O("id", existing != null ? existing["id"] : U.NewId(), "name", ReadRestaurantText(b["name"], 80, true), "phone", ReadRestaurantText(b["phone"], 30, false), "position", ReadRestaurantText(b["position"], 60, false), "salary", AccR(this.F26Number(b["salary"], 0.0, 100000000.0, "Maaş", 0.0)), "payDay", (long)this.F26Number(b["payDay"], 0.0, 28.0, "Maaş günü", 1.0), "startDate", this.F26Date(b["startDate"], "İşe giriş tarihi", false), "iban", ReadRestaurantText(b["iban"], 40, false), "note", ReadRestaurantText(b["note"], 300, false), "active", b["active"] == null || b.Bool("active"), "createdAt", existing != null ? existing["createdAt"] : U.NowIso());
+                    this.Upsert(acc.Arr("employees"), employee);
+                    result = employee;
                     break;
                 }
                 case "employee/delete":
                 {
-                    string text2 = b.Str("id");
+                    string employeeId = b.Str("id");
                     // An employee can be deleted only when no move names them as its employee
                     // party and no accrual refers to them.
-                    if (objA.Arr("moves").Objs().Any(x => U.Eq(x.Str("partyId"), text2) && x.Str("partyType") == "employee") || objA.Arr("accruals").Objs().Any(x => U.Eq(x.Str("employeeId"), text2)))
+                    if (acc.Arr("moves").Objs().Any(x => U.Eq(x.Str("partyId"), employeeId) && x.Str("partyType") == "employee") || acc.Arr("accruals").Objs().Any(x => U.Eq(x.Str("employeeId"), employeeId)))
                         throw new UserError("Hareketi olan personel silinemez; pasif yapın.");
-                    this.RemoveById(objA.Arr("employees"), text2);
+                    this.RemoveById(acc.Arr("employees"), employeeId);
                     break;
                 }
                 case "employee/accrue":
@@ -415,85 +414,85 @@ namespace Belrevex.Engine
                     result = U.O("count", (long)this.AccAccrue(b.Str("month")));
                     break;
                 case "accrual/delete":
-                    this.RemoveById(objA.Arr("accruals"), b.Str("id"));
+                    this.RemoveById(acc.Arr("accruals"), b.Str("id"));
                     break;
                 case "recurring/save":
                 {
-                    JObj objF26 = this.InitializeF26();
-                    JObj existing = U.B(b["id"]) ? objA.Arr("recurring").FindByIdCi(b.Str("id")) : null;
+                    JObj f26 = this.InitializeF26();
+                    JObj existing = U.B(b["id"]) ? acc.Arr("recurring").FindByIdCi(b.Str("id")) : null;
                     // The payment account is validated against both stores before the entry is
                     // built, so an invalid account leaves nothing changed.
-                    this.AccCheckAccount(objA, objF26, b.Str("accountType"), b.Str("accountId"), "Ödeme hesabı");
+                    this.AccCheckAccount(acc, f26, b.Str("accountType"), b.Str("accountId"), "Ödeme hesabı");
                     // The amount must be at least 0.01 and the day must be 1–28. A new entry gets
                     // the current month as lastMonth when startNextMonth is set, and an empty
                     // string otherwise. An edited entry keeps its stored lastMonth, and lastError
                     // is always reset.
-                    JObj jObj = U.O("id", existing != null ? existing["id"] : U.NewId(), "name", ReadRestaurantText(b["name"], 80, true), "category", ReadRestaurantText(b["category"], 60, true), "amount", AccR(OperationNumber(b["amount"], 0.01, 100000000.0, "Tutar")), "day", (long)this.F26Number(b["day"], 1.0, 28.0, "Gün", 1.0), "accountType", b.Str("accountType"), "accountId", b.Str("accountId"), "active", b["active"] == null || b.Bool("active"), "lastMonth", (existing == null) ? (b.Bool("startNextMonth") ? DateTime.Now.ToString("yyyy-MM", U.Inv) : "") : existing["lastMonth"], "lastError", "");
-                    this.Upsert(objA.Arr("recurring"), jObj);
-                    result = jObj;
+                    JObj recurringPayment = U.O("id", existing != null ? existing["id"] : U.NewId(), "name", ReadRestaurantText(b["name"], 80, true), "category", ReadRestaurantText(b["category"], 60, true), "amount", AccR(OperationNumber(b["amount"], 0.01, 100000000.0, "Tutar")), "day", (long)this.F26Number(b["day"], 1.0, 28.0, "Gün", 1.0), "accountType", b.Str("accountType"), "accountId", b.Str("accountId"), "active", b["active"] == null || b.Bool("active"), "lastMonth", (existing == null) ? (b.Bool("startNextMonth") ? DateTime.Now.ToString("yyyy-MM", U.Inv) : "") : existing["lastMonth"], "lastError", "");
+                    this.Upsert(acc.Arr("recurring"), recurringPayment);
+                    result = recurringPayment;
                     break;
                 }
                 case "recurring/delete":
-                    this.RemoveById(objA.Arr("recurring"), b.Str("id"));
+                    this.RemoveById(acc.Arr("recurring"), b.Str("id"));
                     break;
                 case "cats/save":
                 {
-                    List<object> list = new List<object>();
+                    List<object> cats = new List<object>();
                     // Each category is read as text of up to 60 characters. Empty values and
                     // duplicates under U.Eq are dropped, and the first spelling is kept. An empty
                     // result is rejected so the list is never cleared.
-                    foreach (object i in (b.Arr("cats") ?? new JArr()))
+                    foreach (object cat in (b.Arr("cats") ?? new JArr()))
                     {
-                        string text3 = ReadRestaurantText(i, 60, false);
-                        if (text3.Length > 0 && !list.Any((object c) => U.Eq(Json.ToStr(c), text3)))
-                            list.Add(text3);
+                        string category = ReadRestaurantText(cat, 60, false);
+                        if (category.Length > 0 && !cats.Any(c => U.Eq(Json.ToStr(c), category)))
+                            cats.Add(category);
                     }
-                    if (list.Count == 0)
+                    if (cats.Count == 0)
                         throw new UserError("En az bir kategori kalmalı.");
-                    objA.Set("cats", new JArr(list));
+                    acc.Set("cats", new JArr(cats));
                     break;
                 }
                 case "rates/save":
                     // Exchange rates are limited to 0–100000, default to 0 and are rounded to four
                     // places away from zero, so 32.123456 is stored as 32.1235.
-                    objA.Set("rates", U.O("USD", AccR4(this.F26Number(b["USD"], 0.0, 100000.0, "Dolar kuru", 0.0)), "EUR", AccR4(this.F26Number(b["EUR"], 0.0, 100000.0, "Euro kuru", 0.0)), "updatedAt", U.NowIso()));
+                    acc.Set("rates", U.O("USD", AccR4(this.F26Number(b["USD"], 0.0, 100000.0, "Dolar kuru", 0.0)), "EUR", AccR4(this.F26Number(b["EUR"], 0.0, 100000.0, "Euro kuru", 0.0)), "updatedAt", U.NowIso()));
                     break;
                 case "doc/save":
                 {
-                    JObj existing = U.B(b["id"]) ? objA.Arr("docs").FindByIdCi(b.Str("id")) : null;
-                    JObj jObj = this.AccBuildDoc(objA, b, existing, user2);
-                    this.Upsert(objA.Arr("docs"), jObj);
-                    result = jObj;
+                    JObj existing = U.B(b["id"]) ? acc.Arr("docs").FindByIdCi(b.Str("id")) : null;
+                    JObj doc = this.AccBuildDoc(acc, b, existing, userName);
+                    this.Upsert(acc.Arr("docs"), doc);
+                    result = doc;
                     break;
                 }
                 case "doc/status":
                 {
-                    JObj jObj = objA.Arr("docs").FindByIdCi(b.Str("id"));
-                    if (jObj == null) throw new UserError("Belge bulunamadı.");
-                    string text4 = b.Str("status");
+                    JObj doc = acc.Arr("docs").FindByIdCi(b.Str("id"));
+                    if (doc == null) throw new UserError("Belge bulunamadı.");
+                    string status = b.Str("status");
                     // The new status must be allowed for the document's kind and cannot be the
                     // invoiced status, which only conversion sets. An invoiced document is locked.
                     // Cancelling a document with stockApplied reverses its stock through
                     // AccApplyDocStock and clears the flag, so a second cancel does not reverse it
                     // again.
-                    if (!AccDocStatus[jObj.Str("kind")].Contains(text4) || text4 == "Faturalandı") throw new UserError("Bu durum seçilemez.");
-                    if (jObj.Str("status") == "Faturalandı") throw new UserError("Faturalanmış belgenin durumu değiştirilemez.");
-                    if (text4 == "İptal" && jObj.Bool("stockApplied")) { this.AccApplyDocStock(jObj, 1, "İrsaliye iptali " + jObj.Str("no")); jObj.Set("stockApplied", false); }
-                    jObj.Set("status", text4).Set("updatedAt", U.NowIso());
-                    result = jObj;
+                    if (!AccDocStatus[doc.Str("kind")].Contains(status) || status == "Faturalandı") throw new UserError("Bu durum seçilemez.");
+                    if (doc.Str("status") == "Faturalandı") throw new UserError("Faturalanmış belgenin durumu değiştirilemez.");
+                    if (status == "İptal" && doc.Bool("stockApplied")) { this.AccApplyDocStock(doc, 1, "İrsaliye iptali " + doc.Str("no")); doc.Set("stockApplied", false); }
+                    doc.Set("status", status).Set("updatedAt", U.NowIso());
+                    result = doc;
                     break;
                 }
                 case "doc/convert":
-                    result = this.AccConvertDoc(objA, b, user2);
+                    result = this.AccConvertDoc(acc, b, userName);
                     break;
                 case "doc/delete":
                 {
-                    JObj jObj = objA.Arr("docs").FindByIdCi(b.Str("id"));
-                    if (jObj == null) throw new UserError("Belge bulunamadı.");
-                    if (jObj.Str("status") == "Faturalandı") throw new UserError("Faturalanmış belge silinemez.");
+                    JObj doc = acc.Arr("docs").FindByIdCi(b.Str("id"));
+                    if (doc == null) throw new UserError("Belge bulunamadı.");
+                    if (doc.Str("status") == "Faturalandı") throw new UserError("Faturalanmış belge silinemez.");
                     // Stock that was applied is reversed before the document is removed.
-                    if (jObj.Bool("stockApplied")) this.AccApplyDocStock(jObj, 1, "İrsaliye silindi " + jObj.Str("no"));
-                    this.RemoveById(objA.Arr("docs"), jObj.Str("id"));
+                    if (doc.Bool("stockApplied")) this.AccApplyDocStock(doc, 1, "İrsaliye silindi " + doc.Str("no"));
+                    this.RemoveById(acc.Arr("docs"), doc.Str("id"));
                     break;
                 }
                 case "ledger":
@@ -504,24 +503,24 @@ namespace Belrevex.Engine
                 case "report":
                 {
                     save = false;
-                    string text5 = this.F26Date(b["from"], "Başlangıç", false);
-                    string text6 = this.F26Date(b["to"], "Bitiş", false);
-                    JArr jArr = new JArr();
-                    DateTime dateTime = DateTime.Now;
+                    string fromDate = this.F26Date(b["from"], "Başlangıç", false);
+                    string toDate = this.F26Date(b["to"], "Bitiş", false);
+                    JArr months = new JArr();
+                    DateTime now = DateTime.Now;
                     // Covers the current month and the eleven before it. Each month ends at the
                     // first of the next month minus one day, so a current month of 3 gives rows
                     // from month 4 of the previous year through month 3.
-                    DateTime firstMonth = new DateTime(dateTime.Year, dateTime.Month, 1).AddMonths(-11);
+                    DateTime firstMonth = new DateTime(now.Year, now.Month, 1).AddMonths(-11);
                     for (int monthIndex = 0; monthIndex < 12; monthIndex++)
                     {
-                        DateTime dv = firstMonth.AddMonths(monthIndex);
-                        DateTime dateTime2 = dv.AddMonths(1).AddDays(-1.0);
-                        JObj jObj = this.AccProfitLoss(dv.ToString("yyyy-MM-dd", U.Inv), dateTime2.ToString("yyyy-MM-dd", U.Inv));
-                        jArr.Add(U.O("month", dv.ToString("yyyy-MM", U.Inv), "revenue", jObj.Num("revenue"), "cogs", jObj.Num("cogs"), "expenses", AccR(jObj.Num("expenses") + jObj.Num("salaries")), "net", jObj.Num("netProfit")));
+                        DateTime monthStart = firstMonth.AddMonths(monthIndex);
+                        DateTime monthEnd = monthStart.AddMonths(1).AddDays(-1.0);
+                        JObj profitLoss = this.AccProfitLoss(monthStart.ToString("yyyy-MM-dd", U.Inv), monthEnd.ToString("yyyy-MM-dd", U.Inv));
+                        months.Add(U.O("month", monthStart.ToString("yyyy-MM", U.Inv), "revenue", profitLoss.Num("revenue"), "cogs", profitLoss.Num("cogs"), "expenses", AccR(profitLoss.Num("expenses") + profitLoss.Num("salaries")), "net", profitLoss.Num("netProfit")));
                     }
                     // Returns early without saving. The profit and loss and cash flow use the
                     // requested range, while the aging figures have no range.
-                    return U.O("ok", true, "pl", this.AccProfitLoss(text5, text6), "cash", this.AccCashFlow(text5, text6), "aging", this.AccAging(), "months", jArr);
+                    return U.O("ok", true, "pl", this.AccProfitLoss(fromDate, toDate), "cash", this.AccCashFlow(fromDate, toDate), "aging", this.AccAging(), "months", months);
                 }
                 case "calendar":
                     save = false;
@@ -530,29 +529,29 @@ namespace Belrevex.Engine
                     return U.O("ok", true, "calendar", this.AccCalendar(Math.Max(7, Math.Min(365, (int)this.F26Number(b["days"], 7.0, 365.0, "Gün", 60.0)))));
                 case "integrations/save":
                 {
-                    string key37 = b.Str("key");
+                    string integrationKey = b.Str("key");
                     // Only the listed keys and Int106Keys are accepted, and the settings object is
                     // created on first save.
-                    if (!U.In(key37, new []{"efatura","trendyol","posentegra","yemeksepeti","getir","tgo","migros","hepsiburada","n11"}) && !U.In(key37, Int106Keys)) throw new UserError("Entegrasyon geçersiz.");
-                    JObj objF = objA.ObjOrNew("integrations").ObjOrNew(key37);
-                    foreach (KeyValuePair<string, object> item in (b.Obj("values") ?? new JObj()))
+                    if (!U.In(integrationKey, new []{"efatura","trendyol","posentegra","yemeksepeti","getir","tgo","migros","hepsiburada","n11"}) && !U.In(integrationKey, Int106Keys)) throw new UserError("Entegrasyon geçersiz.");
+                    JObj conf = acc.ObjOrNew("integrations").ObjOrNew(integrationKey);
+                    foreach (KeyValuePair<string, object> entry in (b.Obj("values") ?? new JObj()))
                     {
                         // Value names must be 1–30 ASCII letters. Any other name is skipped
                         // without an error.
-                        if (!U.Match(item.Key, "^[A-Za-z]{1,30}$")) continue;
+                        if (!U.Match(entry.Key, "^[A-Za-z]{1,30}$")) continue;
                         // Booleans become "true" or "false" for the text check, and every value is
                         // capped at 300 characters.
-                        string text = ReadRestaurantText(item.Value is bool ? (bool)item.Value ? "true" : "false" : Json.ToStr(item.Value), 300, false);
+                        string valueText = ReadRestaurantText(entry.Value is bool ? (bool)entry.Value ? "true" : "false" : Json.ToStr(entry.Value), 300, false);
                         // An empty value for a secret key keeps the stored secret, so a blank form
                         // field does not erase it.
-                        if (U.In(item.Key, Secret99Keys) && text.Length == 0) continue;
+                        if (U.In(entry.Key, Secret99Keys) && valueText.Length == 0) continue;
                         // Booleans and numbers keep their JSON type. Everything else is stored as
                         // the checked text.
-                        if (item.Value is bool) objF.Set(item.Key, (bool)item.Value);
-                        else if (item.Value is double || item.Value is long) objF.Set(item.Key, Json.ToNum(item.Value));
-                        else objF.Set(item.Key, text);
+                        if (entry.Value is bool) conf.Set(entry.Key, (bool)entry.Value);
+                        else if (entry.Value is double || entry.Value is long) conf.Set(entry.Key, Json.ToNum(entry.Value));
+                        else conf.Set(entry.Key, valueText);
                     }
-                    objF.Set("updatedAt", U.NowIso());
+                    conf.Set("updatedAt", U.NowIso());
                     break;
                 }
                 default:
