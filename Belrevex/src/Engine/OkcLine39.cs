@@ -1,6 +1,6 @@
 /*
  * One sale line handed to the fiscal drivers inside OkcRequest39, as the sale flow fills it
- * (App.2.3.cs) and the drivers send it on (OkcBridgeDriver39, OkcTransport).
+ * (App.FiscalQueue.cs) and the drivers send it on (OkcBridgeDriver39, OkcHttpDriver39).
  */
 namespace Belrevex.Engine
 {
