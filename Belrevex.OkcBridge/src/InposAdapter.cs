@@ -297,11 +297,11 @@ namespace Belrevex.OkcBridge
                 {
                     // A connection is reused only when its settings are unchanged, the serial is
                     // already active or becomes active, and a quick status poll answers.
-                    if (known == key && (_active == sn || _api.SetActive(sn) == 0))
+                    if (known == key && (_active == sn || _api.SetActive(sn) == InposCodes.NoError))
                     {
                         _active = sn;
                         int ecr, sale;
-                        if (_api.EcrSaleState(TQ, out ecr, out sale) == 0)
+                        if (_api.EcrSaleState(TQ, out ecr, out sale) == InposCodes.NoError)
                         {
                             _lastOk = DateTime.Now;
                             return "";
@@ -309,14 +309,14 @@ namespace Belrevex.OkcBridge
                     }
                     // A stale or silent connection is made active only so that Close acts on it,
                     // and then it is forgotten.
-                    if (_api.SetActive(sn) == 0) _api.Close();
+                    if (_api.SetActive(sn) == InposCodes.NoError) _api.Close();
                     lock (Conns) Conns.Remove(sn);
                     if (_active == sn) _active = "";
                 }
                 // Every failure path above ends here with a fresh Initialize using the current
                 // settings.
                 int e = _api.Initialize(AppNo(c), sn, Addr(c), Port(c), (uint)Math.Max(1000, waitMs));
-                if (e != 0) return InposCodes.Error(e) + DetailText();
+                if (e != InposCodes.NoError) return InposCodes.Error(e) + DetailText();
                 // SetActive is called only when other devices are already connected.
                 if (Conns.Count > 0) _api.SetActive(sn);
                 lock (Conns) Conns[sn] = key;
@@ -354,7 +354,7 @@ namespace Belrevex.OkcBridge
                     // The active serial may have been cleared by the time the job runs.
                     if (_active.Length == 0) return 0;
                     int ecr, sale;
-                    if (_api.EcrSaleState(TQ, out ecr, out sale) == 0)
+                    if (_api.EcrSaleState(TQ, out ecr, out sale) == InposCodes.NoError)
                         _lastOk = DateTime.Now;
                     else
                     {
@@ -403,18 +403,18 @@ namespace Belrevex.OkcBridge
         {
             int ecr, sale;
             int rc = State(out ecr, out sale);
-            if (rc != 0) return InposCodes.Error(rc);
-            if (ecr == 4)
+            if (rc != InposCodes.NoError) return InposCodes.Error(rc);
+            if (ecr == InposCodes.EcrLogin)
             {
                 int login = Run(delegate { return _api.Login(T); });
-                if (login != 0)
+                if (login != InposCodes.NoError)
                     return "Cihazda kasiyer girişi yapılamadı (" + InposCodes.Error(login) + "). Cihazda kasiyer girişi yapın.";
                 Thread.Sleep(500);
                 State(out ecr, out sale);
             }
-            if ((ecr == 5 || ecr == 6) && cancelLeftover)
+            if ((ecr == InposCodes.EcrSale || ecr == InposCodes.EcrSaleWithInvoice) && cancelLeftover)
             {
-                if (Run(delegate { return _api.CancelSale(T); }) != 0)
+                if (Run(delegate { return _api.CancelSale(T); }) != InposCodes.NoError)
                     return "Cihazda yarım kalmış bir satış var ve iptal edilemedi. Cihaz ekranından satışı tamamlayın ya da iptal edin, sonra tekrar deneyin.";
                 Bridge.Log("İnpos: cihazda yarım kalan satış iptal edildi.");
                 Thread.Sleep(800);
@@ -422,8 +422,8 @@ namespace Belrevex.OkcBridge
             }
             // ReportCore recognizes this message by its "Z raporu" text and still allows the
             // report.
-            if (ecr == 9) return "Yazarkasa Z raporu bekliyor. Önce Z raporu alın.";
-            if (ecr == 1 || ecr == 7) return "";
+            if (ecr == InposCodes.EcrZRequired) return "Yazarkasa Z raporu bekliyor. Önce Z raporu alın.";
+            if (ecr == InposCodes.EcrIdle || ecr == InposCodes.EcrMainMenu) return "";
             return "Cihaz şu an " + InposCodes.Ecr(ecr) + ". Cihazı satış ekranına ya da kasiyer ana menüsüne getirip tekrar deneyin.";
         }
 
@@ -449,7 +449,7 @@ namespace Belrevex.OkcBridge
                 byte section = s;
                 InposItem it = new InposItem { name = new byte[97], section = section };
                 // A section whose read fails is left out, and the loop goes on.
-                if (Run(delegate { return _api.SectionData(T, ref it); }) == 0)
+                if (Run(delegate { return _api.SectionData(T, ref it); }) == InposCodes.NoError)
                 {
                     int rate = (int)it.multiplier;
                     // Device rates below 100 are taken as whole percent and scaled, unless they
@@ -568,10 +568,10 @@ namespace Belrevex.OkcBridge
             if (err.Length > 0) return SaleResult.Of("failed", err + ConnHelp(c));
             int ecr, sale;
             int iSt = State(out ecr, out sale);
-            if (iSt != 0) return SaleResult.Of("failed", InposCodes.Error(iSt));
+            if (iSt != InposCodes.NoError) return SaleResult.Of("failed", InposCodes.Error(iSt));
             // A paper code of 9 only adds a note; the check still reports approved.
             int paper = Run(delegate { return _api.CheckPrinterPaper(T); });
-            string note = paper == 9 ? " · KÂĞIT YOK" : "";
+            string note = paper == InposCodes.NoPaper ? " · KÂĞIT YOK" : "";
             return SaleResult.Of("approved", "İnpos M530 bağlı · sicil " + Serial(c) + " · cihaz " + InposCodes.Ecr(ecr) + note);
         }
 
@@ -592,11 +592,11 @@ namespace Belrevex.OkcBridge
             // passes in that state.
             if (rd.Length > 0 && !rd.Contains("Z raporu")) return SaleResult.Of("failed", rd);
             int paperCheck = Run(delegate { return _api.CheckPrinterPaper(T); });
-            if (paperCheck == 9) return SaleResult.Of("failed", "Yazarkasada kâğıt yok. Kâğıt takıp tekrar deneyin.");
+            if (paperCheck == InposCodes.NoPaper) return SaleResult.Of("failed", "Yazarkasada kâğıt yok. Kâğıt takıp tekrar deneyin.");
             // Success only means the device accepted the command; the printout happens on the
             // device.
             int rep = Run(delegate { return type == "X" ? _api.XReport() : _api.ZReport(); });
-            if (rep != 0) return SaleResult.Of("failed", type + " raporu alınamadı: " + InposCodes.Error(rep));
+            if (rep != InposCodes.NoError) return SaleResult.Of("failed", type + " raporu alınamadı: " + InposCodes.Error(rep));
             return SaleResult.Of("approved", type + " raporu cihaza gönderildi; cihazda yazdırılıyor.");
         }
 
@@ -617,7 +617,7 @@ namespace Belrevex.OkcBridge
             if (st.Length > 0) return SaleResult.Of("failed", st);
             // Paper is checked before StartSale, so an empty roll fails without opening a sale.
             int paperNow = Run(delegate { return _api.CheckPrinterPaper(T); });
-            if (paperNow == 9) return SaleResult.Of("failed", "Yazarkasada kâğıt yok. Kâğıt rulosunu takıp tekrar deneyin. Satış kaydedilmedi.");
+            if (paperNow == InposCodes.NoPaper) return SaleResult.Of("failed", "Yazarkasada kâğıt yok. Kâğıt rulosunu takıp tekrar deneyin. Satış kaydedilmedi.");
 
             // kalemleri çevir
             var items = new List<InposItem>();
@@ -663,13 +663,13 @@ namespace Belrevex.OkcBridge
             long cashK = Math.Max(0, paidK - cardK - mealK - K(r.Other));
             if (K(r.Other) > 0) return SaleResult.Of("failed", "Bu ödeme türü İnpos’a gönderilemiyor; nakit ya da kartla alın.");
             if (mealK > 0 && cardK > 0) return SaleResult.Of("failed", "Aynı fişte yemek kartı ve kredi kartı birlikte alınamıyor; parçalı ödemeyle ayrı fişlere bölün.");
-            int nonCash = mealK > 0 ? 2 : 0;   // 2 = yemek kartı, 0 = kredi kartı
+            int nonCash = mealK > 0 ? InposCodes.PayMeal : InposCodes.PayCard;   // 2 = yemek kartı, 0 = kredi kartı
             // From here on, a meal amount takes the card path: cardK holds the meal sum and the
             // end-sale type is 2.
             if (mealK > 0) cardK = mealK;
 
             int r1 = Run(delegate { return _api.StartSale(T); });
-            if (r1 != 0) return SaleResult.Of("failed", "Cihazda satış başlatılamadı: " + InposCodes.Error(r1) + ".");
+            if (r1 != InposCodes.NoError) return SaleResult.Of("failed", "Cihazda satış başlatılamadı: " + InposCodes.Error(r1) + ".");
             // satış açıldı — hata dönüşlerinde satış cihazda iptal edilir
             Func<string, SaleResult> abort = delegate (string why)
             {
@@ -688,15 +688,15 @@ namespace Belrevex.OkcBridge
                 // Copied to a local because a foreach variable cannot be passed by ref.
                 InposItem it = item;
                 int e = Run(delegate { return _api.AddSaleItem(T, ref it, ref tot); });
-                if (e != 0)
+                if (e != InposCodes.NoError)
                 {
                     int ecr, sale;
                     // After a failed item, the sale state tells a limit overrun (7 or 8) apart
                     // from paper (9) and from other errors.
                     State(out ecr, out sale);
-                    if (sale == 7 || sale == 8)
+                    if (sale == InposCodes.SaleLimit1 || sale == InposCodes.SaleLimit2)
                         return abort("Satış tutarı cihazdaki satış limitini aşıyor; bu satış için fatura kesilmeli.");
-                    if (e == 9) return abort("Yazarkasada kâğıt bitti.");
+                    if (e == InposCodes.NoPaper) return abort("Yazarkasada kâğıt bitti.");
                     return abort("Ürün cihaza eklenemedi (" + Inpos.Str(item.name) + "): " + InposCodes.Error(e) + ".");
                 }
                 // Cancellation is only checked between items; once payment starts, only Wait
@@ -711,7 +711,7 @@ namespace Belrevex.OkcBridge
                 InposItem disc = new InposItem { unitPrice = 0, multiplier = TQ, discountAmount = (ulong)discountK,
                                                  name = Inpos.Z("INDIRIM", 96), section = items[0].section };
                 int de = Run(delegate { return _api.AddSaleItem(T, ref disc, ref tot); });
-                if (de != 0) return abort("Fiş indirimi cihaza eklenemedi: " + InposCodes.Error(de) + ".");
+                if (de != InposCodes.NoError) return abort("Fiş indirimi cihaza eklenemedi: " + InposCodes.Error(de) + ".");
             }
             // The device's amount to pay must equal the request total; a zero from the device is
             // taken without comparison.
@@ -726,15 +726,15 @@ namespace Belrevex.OkcBridge
             // the remainder.
             if (cashK > 0 && cardK > 0)
             {
-                int rp1 = Run(delegate { return _api.AddPayment(1, (ulong)cashK); }); // 1 = nakit
+                int rp1 = Run(delegate { return _api.AddPayment(InposCodes.PayCash, (ulong)cashK); }); // 1 = nakit
                 // A paper-out leaves the sale open and the request in Pending, for Resume.
-                if (rp1 == 9) return Paper(r, "nakit ödeme alınamadı");
-                if (rp1 != 0) { lock (Pending) Pending.Remove(r.TxId); return abort("Nakit ödeme cihaza eklenemedi: " + InposCodes.Error(rp1) + "."); }
+                if (rp1 == InposCodes.NoPaper) return Paper(r, "nakit ödeme alınamadı");
+                if (rp1 != InposCodes.NoError) { lock (Pending) Pending.Remove(r.TxId); return abort("Nakit ödeme cihaza eklenemedi: " + InposCodes.Error(rp1) + "."); }
             }
             // 1 = nakit
-            int r2 = Run(delegate { return _api.EndSale(cardK > 0 ? nonCash : 1); });
-            if (r2 == 9) return Paper(r, "fiş kapatılamadı");
-            if (r2 != 0) { lock (Pending) Pending.Remove(r.TxId); return abort("Satış cihazda sonlandırılamadı: " + InposCodes.Error(r2) + "."); }
+            int r2 = Run(delegate { return _api.EndSale(cardK > 0 ? nonCash : InposCodes.PayCash); });
+            if (r2 == InposCodes.NoPaper) return Paper(r, "fiş kapatılamadı");
+            if (r2 != InposCodes.NoError) { lock (Pending) Pending.Remove(r.TxId); return abort("Satış cihazda sonlandırılamadı: " + InposCodes.Error(r2) + "."); }
 
             // Waits at least 30 s; a positive timeout on the request wins over the config's.
             return Wait(r, c, ct, cardK > 0, Math.Max(30, r.TimeoutSec > 0 ? r.TimeoutSec : c.TimeoutSec));
@@ -769,7 +769,7 @@ namespace Belrevex.OkcBridge
                 int ecr, sale; int rc;
                 // If the poll throws, including a Run timeout, that round is skipped.
                 try { rc = State(out ecr, out sale); } catch { continue; }
-                if (rc == 2 || rc == 1) // cevapsız ya da geçici
+                if (rc == InposCodes.Connection || rc == InposCodes.NotInitialized) // cevapsız ya da geçici
                 {
                     // Return codes 1 and 2 trigger a reconnect. If it fails more than 20 s into
                     // the wait, the paper-check timer starts.
@@ -777,17 +777,17 @@ namespace Belrevex.OkcBridge
                     { if (fEnd == DateTime.MinValue) fEnd = DateTime.Now; }
                     continue;
                 }
-                if (rc != 0) continue;
+                if (rc != InposCodes.NoError) continue;
                 // Logs only when the device state changes, so the log is not flooded every 700 ms.
-                if (ecr != last) { Bridge.Log("İnpos: cihaz " + InposCodes.Ecr(ecr) + (ecr == 5 ? " (satış durumu " + sale + ")" : "")); last = ecr; }
+                if (ecr != last) { Bridge.Log("İnpos: cihaz " + InposCodes.Ecr(ecr) + (ecr == InposCodes.EcrSale ? " (satış durumu " + sale + ")" : "")); last = ecr; }
                 // State 10 finishes like 1 and 7 but adds the merchant-copy hint.
-                if (ecr == 1 || ecr == 7 || ecr == 10) return Done(r, card, ecr == 10);
-                if (ecr == 13) return Declined(r, (r.Meal > 0 ? "Yemek kartı" : "Kart") + " ödemesi cihazda iptal edildi ya da onaylanmadı.");
-                if (ecr == 14 || ecr == 12 || ecr == 11) { confirmedAfter = true; printing = DateTime.MinValue; continue; }
-                if (ecr == 5)
+                if (ecr == InposCodes.EcrIdle || ecr == InposCodes.EcrMainMenu || ecr == InposCodes.EcrMerchantSlip) return Done(r, card, ecr == InposCodes.EcrMerchantSlip);
+                if (ecr == InposCodes.EcrCardCanceled) return Declined(r, (r.Meal > 0 ? "Yemek kartı" : "Kart") + " ödemesi cihazda iptal edildi ya da onaylanmadı.");
+                if (ecr == InposCodes.EcrMealSelect || ecr == InposCodes.EcrPaymentApp || ecr == InposCodes.EcrCardCheck) { confirmedAfter = true; printing = DateTime.MinValue; continue; }
+                if (ecr == InposCodes.EcrSale)
                 {
-                    if (sale == 6) { confirmedAfter = true; printing = DateTime.MinValue; }
-                    else if (sale == 1)
+                    if (sale == InposCodes.SaleWaitTx) { confirmedAfter = true; printing = DateTime.MinValue; }
+                    else if (sale == InposCodes.SaleInput)
                     {
                         if (printing == DateTime.MinValue) printing = DateTime.Now;
                         // Card: gives up 6 s after sale state 1 first appears, or on the next poll
@@ -795,18 +795,18 @@ namespace Belrevex.OkcBridge
                         // first in both cases.
                         if (card && (confirmedAfter || DateTime.Now - printing > TimeSpan.FromSeconds(6)) || !card && DateTime.Now - printing > TimeSpan.FromSeconds(8))
                         {
-                            if (Run(delegate { return _api.CheckPrinterPaper(T); }) == 9) return Paper(r, card ? "kart ödemesi sonrası" : "fiş basılırken");
+                            if (Run(delegate { return _api.CheckPrinterPaper(T); }) == InposCodes.NoPaper) return Paper(r, card ? "kart ödemesi sonrası" : "fiş basılırken");
                             if (!card) return Unknown(r, "Cihaz satışı sonlandırmadı; satış ekranında bekliyor.");
                             return Declined(r, (r.Meal > 0 ? "Yemek kartı" : "Kart") + " ödemesi onaylanmadı.");
                         }
                     }
-                    else if (sale == 15 || sale == 0)
+                    else if (sale == InposCodes.SaleFinal || sale == InposCodes.SaleIdle)
                     {
                         // Sale states 15 and 0 only lead to a paper check after 6 s; otherwise
                         // polling just goes on.
                         if (fEnd == DateTime.MinValue) fEnd = DateTime.Now;
                         if (DateTime.Now - fEnd > TimeSpan.FromSeconds(6))
-                        { if (Run(delegate { return _api.CheckPrinterPaper(T); }) == 9) return Paper(r, "fiş basılırken"); }
+                        { if (Run(delegate { return _api.CheckPrinterPaper(T); }) == InposCodes.NoPaper) return Paper(r, "fiş basılırken"); }
                     }
                 }
                 // Tries a cancel only once. If CancelSale fails, polling goes on and the sale may
@@ -814,7 +814,7 @@ namespace Belrevex.OkcBridge
                 if (ct.IsCancellationRequested && !cancelled && !confirmedAfter)
                 {
                     cancelled = true;
-                    if (Run(delegate { return _api.CancelSale(T); }) == 0)
+                    if (Run(delegate { return _api.CancelSale(T); }) == InposCodes.NoError)
                     { lock (Pending) Pending.Remove(r.TxId); return SaleResult.Of("failed", "İşlem iptal edildi; yazarkasada fiş kesilmedi. Sepet duruyor, tekrar deneyebilirsiniz."); }
                 }
             }
@@ -837,7 +837,7 @@ namespace Belrevex.OkcBridge
                 InposTotals tot = new InposTotals();
                 // A receipt amount that differs from the request total is logged and added to the
                 // message, but the result stays approved.
-                if (Run(delegate { return _api.ReceiptData(T, ref rc, ref tot); }) == 0 && tot.totalAmount > 0 && (long)tot.amountToPay != K(r.Total))
+                if (Run(delegate { return _api.ReceiptData(T, ref rc, ref tot); }) == InposCodes.NoError && tot.totalAmount > 0 && (long)tot.amountToPay != K(r.Total))
                 {
                     diff = " · cihazdaki fiş tutarı " + (tot.amountToPay / 100.0).ToString("0.00", CultureInfo.InvariantCulture);
                     Bridge.Log("İnpos: fiş " + slip + " tutarı farklı" + diff);
@@ -855,7 +855,7 @@ namespace Belrevex.OkcBridge
             // Tries to cancel the open sale; the message tells the user whether that worked.
             lock (Pending) Pending.Remove(r.TxId);
             int rc = Run(delegate { return _api.CancelSale(T); });
-            return SaleResult.Of("declined", why + (rc == 0 ? " Satış cihazda iptal edildi." : " Cihaz ekranından satışı iptal edin."));
+            return SaleResult.Of("declined", why + (rc == InposCodes.NoError ? " Satış cihazda iptal edildi." : " Cihaz ekranından satışı iptal edin."));
         }
 
         private SaleResult Unknown(SaleRequest r, string why)
@@ -891,13 +891,13 @@ namespace Belrevex.OkcBridge
             };
             string err = Connect(c, 10000);
             if (err.Length > 0) return paper(err + " Bağlantı kurulunca tekrar “Devam et”e basın.");
-            if (Run(delegate { return _api.CheckPrinterPaper(T); }) == 9)
+            if (Run(delegate { return _api.CheckPrinterPaper(T); }) == InposCodes.NoPaper)
                 return paper("Yazarkasada hâlâ kâğıt yok. Kâğıt rulosunu takıp kapağı kapatın, sonra “Devam et”e basın.");
             int ecr, sale;
             State(out ecr, out sale);
-            if (ecr == 1 || ecr == 7 || ecr == 10)
-                return Done(pending ?? new SaleRequest { TxId = txId }, pending != null && (pending.Card > 0 || pending.Meal > 0), ecr == 10);
-            if (ecr == 5 && sale == 1)
+            if (ecr == InposCodes.EcrIdle || ecr == InposCodes.EcrMainMenu || ecr == InposCodes.EcrMerchantSlip)
+                return Done(pending ?? new SaleRequest { TxId = txId }, pending != null && (pending.Card > 0 || pending.Meal > 0), ecr == InposCodes.EcrMerchantSlip);
+            if (ecr == InposCodes.EcrSale && sale == InposCodes.SaleInput)
             {
                 if (pending == null) return paper("Satışın ödeme bilgisi bulunamadı (program yeniden başlatıldı). "
                                                   + "Satışı cihaz ekranından tamamlayın ya da iptal edin.");
@@ -910,9 +910,9 @@ namespace Belrevex.OkcBridge
                 // type is 1.
                 long card = K(pending.Meal) > 0 ? K(pending.Meal) : K(pending.Card);
                 long paidCard = K(pending.Meal) > 0 ? 0 : (long)tot.creditCardPaymentAmount;
-                int end = Run(delegate { return _api.EndSale(card > paidCard ? (K(pending.Meal) > 0 ? 2 : 0) : 1); });
-                if (end == 9) return paper("Yazarkasada hâlâ kâğıt yok.");
-                if (end != 0) return paper("Satış sonlandırılamadı: " + InposCodes.Error(end) + ".");
+                int end = Run(delegate { return _api.EndSale(card > paidCard ? (K(pending.Meal) > 0 ? InposCodes.PayMeal : InposCodes.PayCard) : InposCodes.PayCash); });
+                if (end == InposCodes.NoPaper) return paper("Yazarkasada hâlâ kâğıt yok.");
+                if (end != InposCodes.NoError) return paper("Satış sonlandırılamadı: " + InposCodes.Error(end) + ".");
                 // Waits with no cancellation token, for the config timeout but at least 30 s.
                 return Wait(pending, c, CancellationToken.None, card > paidCard, Math.Max(30, c.TimeoutSec));
             }
@@ -922,8 +922,8 @@ namespace Belrevex.OkcBridge
             {
                 Thread.Sleep(800);
                 State(out ecr, out sale);
-                if (ecr == 1 || ecr == 7 || ecr == 10)
-                    return Done(pending ?? new SaleRequest { TxId = txId }, pending != null && (pending.Card > 0 || pending.Meal > 0), ecr == 10);
+                if (ecr == InposCodes.EcrIdle || ecr == InposCodes.EcrMainMenu || ecr == InposCodes.EcrMerchantSlip)
+                    return Done(pending ?? new SaleRequest { TxId = txId }, pending != null && (pending.Card > 0 || pending.Meal > 0), ecr == InposCodes.EcrMerchantSlip);
             }
             return paper("Cihaz satışı henüz tamamlamadı (cihaz " + InposCodes.Ecr(ecr) + "). Cihaz ekranını kontrol edip tekrar “Devam et”e basın.");
         }
@@ -944,12 +944,12 @@ namespace Belrevex.OkcBridge
             // "inpos:abc" gives "abc"; a docId without the prefix removes nothing.
             string tid = (docId ?? "").StartsWith("inpos:") ? docId.Substring(6) : "";
             if (tid.Length > 0) lock (Pending) Pending.Remove(tid);
-            if (rc == 0) return "";
+            if (rc == InposCodes.NoError) return "";
             int ecr, sale;
             State(out ecr, out sale);
             // A failed cancel still counts as success when the device is already back at state 1
             // or 7.
-            if (ecr == 1 || ecr == 7) return "";
+            if (ecr == InposCodes.EcrIdle || ecr == InposCodes.EcrMainMenu) return "";
             return "Cihazdaki satış iptal edilemedi (" + InposCodes.Error(rc) + "). Kart ödemesi alındıysa satış iptal edilemez; cihaz ekranından tamamlayın.";
         }
     }
