@@ -38,7 +38,7 @@ namespace Belrevex.OkcBridge
         /// while a non-card close waits or paper is missing at the end, 7 after a rejected item,
         /// and 0 when idle.
         /// </summary>
-        private int sale = 0;
+        private int sale = InposCodes.SaleIdle;
         private ulong toPay, cash, card;
         private uint items;
         private bool connected;
@@ -58,7 +58,7 @@ namespace Belrevex.OkcBridge
         /// Register state: 7 is the idle start value, StartSale accepts only 1 or 7 and sets 5, and
         /// Login moves 4 back to 7.
         /// </summary>
-        private int ecr = 7;
+        private int ecr = InposCodes.EcrMainMenu;
         private uint z = 12, slip = 40;  // son fiş numarası — belge açıkken artmaz
         private readonly HashSet<string> inited = new HashSet<string>();
         private string active = "";
@@ -98,10 +98,10 @@ namespace Belrevex.OkcBridge
             string m = Mode();
             // A declined card close reopens the sale as state 1 with ecr 5, so the register can
             // take payment again.
-            if (endCard && m == "decline") { ending = false; ecr = 5; sale = 1; return; }
+            if (endCard && m == "decline") { ending = false; ecr = InposCodes.EcrSale; sale = InposCodes.SaleInput; return; }
             // nopaper_end keeps ending true, so a later poll retries once the paper file exists.
-            if (m == "nopaper_end" && !PaperIn()) { sale = 15; return; }
-            ending = false; slip++; ecr = 7; sale = 0;
+            if (m == "nopaper_end" && !PaperIn()) { sale = InposCodes.SaleFinal; return; }
+            ending = false; slip++; ecr = InposCodes.EcrMainMenu; sale = InposCodes.SaleIdle;
             // A card close takes the remainder, for example toPay 1200 and cash 200 give card
             // 1000; a cash close keeps the card total it already had.
             ulong rest = cash > toPay ? 0 : toPay - cash;
@@ -116,20 +116,20 @@ namespace Belrevex.OkcBridge
         public int Initialize(uint t, string com, string ad, ushort p, uint to)
         {
             Log("initialize", t + "|" + com + "|" + ad + "|" + p);
-            if (Mode() == "noconn") return 2;
+            if (Mode() == "noconn") return InposCodes.Connection;
             connected = true; inited.Add(com); active = com;
             // In login mode the register starts in state 4, so StartSale returns 6 until Login
             // succeeds.
-            if (Mode() == "login") ecr = 4;
-            return 0;
+            if (Mode() == "login") ecr = InposCodes.EcrLogin;
+            return InposCodes.NoError;
         }
         public int SetActive(string p)
         {
             Log("active", p);
-            if (!inited.Contains(p)) return 1;
+            if (!inited.Contains(p)) return InposCodes.NotInitialized;
             active = p;
             try { File.WriteAllText(Path.Combine(dir, "active.txt"), p); } catch { }
-            return 0;
+            return InposCodes.NoError;
         }
         public void Close() { Log("close"); connected = false; }
 
@@ -138,29 +138,29 @@ namespace Belrevex.OkcBridge
             Tick(); ecrState = ecr;
             // The sale state is reported only while the register is in the in-sale state 5;
             // otherwise it is 0.
-            saleState = ecr == 5 ? sale : 0;
-            return connected ? 0 : 1;
+            saleState = ecr == InposCodes.EcrSale ? sale : InposCodes.SaleIdle;
+            return connected ? InposCodes.NoError : InposCodes.NotInitialized;
         }
 
         public int Login(uint t)
-        { Log("login"); if (ecr != 4) return 8; ecr = 7; return 0; }
-        public int SetCashierName(uint t, string n) { Log("cashier", n); return 0; }
+        { Log("login"); if (ecr != InposCodes.EcrLogin) return InposCodes.InvalidOperation; ecr = InposCodes.EcrMainMenu; return InposCodes.NoError; }
+        public int SetCashierName(uint t, string n) { Log("cashier", n); return InposCodes.NoError; }
 
         public int StartSale(uint t)
         {
             Log("start");
-            if (ecr != 1 && ecr != 7) return 6;
-            ecr = 5; sale = 1;
+            if (ecr != InposCodes.EcrIdle && ecr != InposCodes.EcrMainMenu) return InposCodes.InvalidEcrState;
+            ecr = InposCodes.EcrSale; sale = InposCodes.SaleInput;
             // Resets the totals for the new sale. In nopaper mode it marks paper as gone when the
             // file is missing, so EndSale later returns 9.
             toPay = cash = card = 0; items = 0; gone = Mode() == "nopaper" && !File.Exists(Path.Combine(dir, "paper"));
-            return 0;
+            return InposCodes.NoError;
         }
 
         public int AddSaleItem(uint t, ref InposItem it, ref InposTotals tt)
         {
             Log("item", Inpos.Str(it.name) + "|" + it.unitPrice + "|" + it.multiplier + "|" + it.section + "|" + it.discountAmount + "|" + it.unit);
-            if (ecr != 5) return 6;
+            if (ecr != InposCodes.EcrSale) return InposCodes.InvalidEcrState;
             // A zero unit price is a discount line, capped at the current total: toPay 500 with
             // discount 800 gives d 500 and a total of 0.
             if (it.unitPrice == 0)
@@ -176,11 +176,11 @@ namespace Belrevex.OkcBridge
                 // The rejected item leaves the total and the item count unchanged, for example
                 // 9800 + 300 exceeds 10000.
                 if (Mode() == "limit" && toPay + price > 10000)
-                { sale = 7; return 7; }
+                { sale = InposCodes.SaleLimit1; return InposCodes.InvalidSaleState; }
                 toPay += price; items++;
             }
             tt.amountToPay = toPay; tt.totalAmount = toPay; tt.itemCount = items;
-            return 0;
+            return InposCodes.NoError;
         }
 
         public int SaleState(uint t, out int s, ref InposTotals tt, ref InposReceipt r)
@@ -188,35 +188,35 @@ namespace Belrevex.OkcBridge
             Tick(); s = sale;
             tt.amountToPay = toPay; tt.cashPaymentAmount = cash; tt.creditCardPaymentAmount = card;
             r.zNo = z; r.receiptNo = slip + 1;   // belge açıkken artmaz
-            return ecr == 5 ? 0 : 6;
+            return ecr == InposCodes.EcrSale ? InposCodes.NoError : InposCodes.InvalidEcrState;
         }
 
         public int AddPayment(int type, ulong amount)
         {
             Log("payment", type + "|" + amount);
-            if (ecr != 5) return 6;
+            if (ecr != InposCodes.EcrSale) return InposCodes.InvalidEcrState;
             // Type 1 adds to cash, and every other type adds to card.
-            if (type == 1) cash += amount; else card += amount;
-            return 0;
+            if (type == InposCodes.PayCash) cash += amount; else card += amount;
+            return InposCodes.NoError;
         }
 
         public int EndSale(int type)
         {
             Log("end", type.ToString());
-            if (ecr != 5) return 6;
-            if (Mode() == "nopaper" && !PaperIn()) return 9;
+            if (ecr != InposCodes.EcrSale) return InposCodes.InvalidEcrState;
+            if (Mode() == "nopaper" && !PaperIn()) return InposCodes.NoPaper;
             if (Mode() == "nopaper_end") gone = !File.Exists(Path.Combine(dir, "paper"));
             // Types 0 and 2 are card closes; type 2 also writes the total to meal.txt.
-            ending = true; endCard = (type == 0 || type == 2);
-            if (type == 2)
+            ending = true; endCard = (type == InposCodes.PayCard || type == InposCodes.PayMeal);
+            if (type == InposCodes.PayMeal)
             {
                 File.WriteAllText(Path.Combine(dir, "meal.txt"), toPay.ToString());
             }
             // A card close completes after 1500 ms and any other close after 600 ms, measured from
             // the next Tick that passes endAt.
             endAt = DateTime.Now.AddMilliseconds(endCard ? 1500 : 600);
-            sale = endCard ? 6 : 15;
-            return 0;
+            sale = endCard ? InposCodes.SaleWaitTx : InposCodes.SaleFinal;
+            return InposCodes.NoError;
         }
 
         public int ReceiptData(uint t, ref InposReceipt r, ref InposTotals tt)
@@ -229,43 +229,43 @@ namespace Belrevex.OkcBridge
                 // bad field returns 8.
                 tt.totalAmount = tt.amountToPay = ulong.Parse(p[1]);
                 tt.cashPaymentAmount = ulong.Parse(p[2]); tt.creditCardPaymentAmount = ulong.Parse(p[3]);
-                return 0;
+                return InposCodes.NoError;
             }
-            catch { return 8; }
+            catch { return InposCodes.InvalidOperation; }
         }
 
         public int CancelSale(uint t)
         {
             Log("cancel");
-            if (ecr != 5) return 6;
-            if (ending && endCard) return 7;  // kart zaten gitti
+            if (ecr != InposCodes.EcrSale) return InposCodes.InvalidEcrState;
+            if (ending && endCard) return InposCodes.InvalidSaleState;  // kart zaten gitti
             // Cancelling drops any pending non-card close and returns to idle without advancing
             // slip.
-            ending = false; ecr = 7; sale = 0;
-            return 0;
+            ending = false; ecr = InposCodes.EcrMainMenu; sale = InposCodes.SaleIdle;
+            return InposCodes.NoError;
         }
 
         public int SectionData(uint t, ref InposItem it)
         {
             int[] price = { 0, 0, 100, 1000, 2000, 0, 0, 0, 0 };
-            if (it.section < 1 || it.section > 8) return 8;
+            if (it.section < 1 || it.section > 8) return InposCodes.InvalidOperation;
             // Sections 2 to 4 give multipliers 100, 1000 and 2000 and names such as "KDV10" for
             // section 3. Sections 1 and 5 to 8 get multiplier 0 and return 8.
             it.multiplier = (uint)price[it.section];
             it.name = Inpos.Z(price[it.section] > 0 ? ("KDV" + (price[it.section] / 100)) : "", 96);
-            return price[it.section] > 0 ? 0 : 8;
+            return price[it.section] > 0 ? InposCodes.NoError : InposCodes.InvalidOperation;
         }
 
-        public int CheckPrinterPaper(uint t) { Log("paper"); return PaperIn() ? 0 : 9; }
+        public int CheckPrinterPaper(uint t) { Log("paper"); return PaperIn() ? InposCodes.NoError : InposCodes.NoPaper; }
 
-        public int XReport() { Log("x"); return 0; }
+        public int XReport() { Log("x"); return InposCodes.NoError; }
         /// <summary>
         /// A Z report starts a new Z number and resets the slip counter to 0, so the next SaleState
         /// reports receipt 1.
         /// </summary>
-        public int ZReport() { Log("z"); z++; slip = 0; return 0; }
-        public int CurrentZ(uint t, out uint n) { n = z; return 0; }
-        public int CurrentSlipNo(uint t, out uint n) { n = slip; return 0; }
+        public int ZReport() { Log("z"); z++; slip = 0; return InposCodes.NoError; }
+        public int CurrentZ(uint t, out uint n) { n = z; return InposCodes.NoError; }
+        public int CurrentSlipNo(uint t, out uint n) { n = slip; return InposCodes.NoError; }
         public int ErrorDetail() { return 0; }
     }
 }
