@@ -428,7 +428,7 @@ namespace Belrevex.OkcBridge
             /// result is 998, which callers treat as "no answer"; a number is returned as is, other
             /// text gives 999. E.g. empty InternalErrNum and ErrRespCode "0004" → 4.
             /// </summary>
-            public int Err { get { string s = G(Rsp, "InternalErrNum"); if (s.Length == 0) s = G(Rsp, "groupDF6F.ErrRespCode"); if (s.Length == 0) return 998; int n = Num(s); return n >= 0 ? n : (s.Length > 0 ? 999 : -1); } }
+            public int Err { get { string s = G(Rsp, "InternalErrNum"); if (s.Length == 0) s = G(Rsp, "groupDF6F.ErrRespCode"); if (s.Length == 0) return PaygoCodes.NoReply; int n = Num(s); return n >= 0 ? n : (s.Length > 0 ? 999 : -1); } }
             public string Raw { get { return "kod " + (G(Rsp, "InternalErrNum").Length > 0 ? G(Rsp, "InternalErrNum") : "-") + (G(Rsp, "groupDF6F.ErrRespCode").Length > 0 ? ", GMP3 " + G(Rsp, "groupDF6F.ErrRespCode") : "") + (G(Rsp, "groupDF6F.status").Length > 0 ? ", durum " + G(Rsp, "groupDF6F.status") : ""); } }
             /// <summary>
             /// Receipt state from TranStatus, or -1 when missing; Ready, Void and the sale close
@@ -439,7 +439,7 @@ namespace Belrevex.OkcBridge
             /// Needs a good transport code and Err 0. A response without any error field yields
             /// 998, so it is never Ok.
             /// </summary>
-            public bool Ok { get { return PaygoCodes.CommOk(Rc) && Err == 0; } }
+            public bool Ok { get { return PaygoCodes.CommOk(Rc) && Err == PaygoCodes.Ok; } }
         }
 
         /// <summary>
@@ -453,7 +453,7 @@ namespace Belrevex.OkcBridge
             r.Rc = Run(delegate () { Dictionary<string, string> x; int c = _api.Call(m, a, out x); got = x; return c; }, waitMs);
             r.Rsp = got ?? new Dictionary<string, string>();
             // Hatalı ve GMP3 çağrıları arıza ayıklaması için log'a düşer
-            if (!PaygoCodes.CommOk(r.Rc) || r.Err != 0 || m.Contains("GMP3"))
+            if (!PaygoCodes.CommOk(r.Rc) || r.Err != PaygoCodes.Ok || m.Contains("GMP3"))
                 Bridge.Log("PayGo " + m + ": dönüş " + r.Rc + ", " + r.Raw + ", belge " + G(r.Rsp, "TranStatus"));
             // İç hata numarası geldiyse cihazla iletişim kurulmuştur
             if (!PaygoCodes.CommOk(r.Rc) && G(r.Rsp, "InternalErrNum").Length > 0) r.Rc = 0;
@@ -608,7 +608,7 @@ namespace Belrevex.OkcBridge
             // login leaves the original error in r and stores the login message under
             // "belrevexLogin" for DeptFor to show.
             Res r = Do(m, waitMs, a);
-            if (r.Err == 4 && m != "paygo_CashierLogin_ToDevice")
+            if (r.Err == PaygoCodes.InAdminMode && m != "paygo_CashierLogin_ToDevice")
             {
                 string lerr = Login(c);
                 if (lerr.Length == 0) r = Do(m, waitMs, a);
@@ -616,9 +616,9 @@ namespace Belrevex.OkcBridge
                 return r;
             }
             // Rapor yazdırılamıyorsa cihazın modu değiştirilip yeniden denenir
-            if (r.Err == 3 && m == "paygo_PrintReport_ToDevice")
+            if (r.Err == PaygoCodes.InSaleMode && m == "paygo_PrintReport_ToDevice")
             {
-                string mode = r.Err == 4 ? "02" : "03";
+                string mode = r.Err == PaygoCodes.InAdminMode ? "02" : "03";
                 Res md = Do("paygo_ChangeEcrMode_ToDevice", 20000, mode);
                 Bridge.Log("PayGo: cihaz " + (mode == "02" ? "satış" : "yönetici") + " moduna alındı (" + (md.Ok ? "tamam" : Why(md)) + ").");
                 if (md.Ok) r = Do(m, waitMs, a);
@@ -627,7 +627,7 @@ namespace Belrevex.OkcBridge
             // A transport failure with no device error, or codes 5 and 13, forces a reconnect and
             // repeats the call. If the reconnect fails, the original result is returned without a
             // retry.
-            if ((r.Err == 998 && !PaygoCodes.CommOk(r.Rc)) || r.Err == 5 || r.Err == 13)
+            if ((r.Err == PaygoCodes.NoReply && !PaygoCodes.CommOk(r.Rc)) || r.Err == PaygoCodes.NotEcho || r.Err == PaygoCodes.CounterOver)
             {
                 if (Open(c, true).Length > 0) return r;        // cihaz gerçekten yok → boş satış yapma
                 r = Do(m, waitMs, a);
@@ -648,7 +648,7 @@ namespace Belrevex.OkcBridge
             Res r = Do("paygo_CashierLogin_ToDevice", 15000, cashier, pwd);
             // 998 means no error field came back, so the login is repeated once as cashier "00"
             // with the same password.
-            if (!r.Ok && r.Err == 998 && cashier != "00")  // cevap yoksa kasiyer 00 denenir
+            if (!r.Ok && r.Err == PaygoCodes.NoReply && cashier != "00")  // cevap yoksa kasiyer 00 denenir
             {
                 Bridge.Log("PayGo: kasiyer " + cashier + " cevap almadı; kasiyer 00 deneniyor.");
                 cashier = "00";
@@ -656,7 +656,7 @@ namespace Belrevex.OkcBridge
             }
             Bridge.Log("PayGo: kasiyer girişi (" + cashier + ") " + (r.Ok ? "tamam" : Why(r)));
             if (r.Ok) return "";
-            if (r.Err == 203) return "Cihaz kasiyer şifresini kabul etmedi. Ayarlar › Yazarkasa POS › PayGo › Düzenle’den kasiyer no ve şifresini kontrol edin.";
+            if (r.Err == PaygoCodes.Password) return "Cihaz kasiyer şifresini kabul etmedi. Ayarlar › Yazarkasa POS › PayGo › Düzenle’den kasiyer no ve şifresini kontrol edin.";
             return "Cihazda kasiyer girişi yapılamadı (" + Why(r) + ").";
         }
 
@@ -752,20 +752,20 @@ namespace Belrevex.OkcBridge
             // logs the cashier in and pings again. Codes 12 and 2 stop with a Z-report or paper
             // message.
             Res p = Do("paygo_Ping_ToDevice", 15000);
-            if (!PaygoCodes.CommOk(p.Rc) || p.Err == 998) return "";   // cevap yoksa asıl komut denensin
-            if (p.Err == 4) { string l = Login(c); if (l.Length > 0) return l; p = Do("paygo_Ping_ToDevice", 15000); if (!PaygoCodes.CommOk(p.Rc) || p.Err == 998) return ""; }
-            if (p.Err == 12) return "Yazarkasa Z raporu bekliyor. Önce Z raporu alın.";
-            if (p.Err == 2) return "Yazarkasada kâğıt yok. Kâğıt rulosunu takıp tekrar deneyin.";
+            if (!PaygoCodes.CommOk(p.Rc) || p.Err == PaygoCodes.NoReply) return "";   // cevap yoksa asıl komut denensin
+            if (p.Err == PaygoCodes.InAdminMode) { string l = Login(c); if (l.Length > 0) return l; p = Do("paygo_Ping_ToDevice", 15000); if (!PaygoCodes.CommOk(p.Rc) || p.Err == PaygoCodes.NoReply) return ""; }
+            if (p.Err == PaygoCodes.NotClearZ) return "Yazarkasa Z raporu bekliyor. Önce Z raporu alın.";
+            if (p.Err == PaygoCodes.NoPaper) return "Yazarkasada kâğıt yok. Kâğıt rulosunu takıp tekrar deneyin.";
             // TranStatus 3 is an unfinished receipt: it is voided only when cancelLeftover is set.
             // States 4, 9 and 10 always block, since voiding could lose a payment. Reports pass
             // false, so state 3 then falls through and returns "".
-            if (p.Doc == 3 && cancelLeftover)
+            if (p.Doc == PaygoCodes.DocOpened && cancelLeftover)
             {
                 Res v = Void();
                 if (!v.Ok) return "Cihazda yarım kalmış bir fiş var ve iptal edilemedi (" + Why(v) + "). Cihaz ekranından fişi tamamlayın ya da iptal edin.";
                 Bridge.Log("PayGo: cihazda yarım kalan fiş iptal edildi.");
             }
-            else if (p.Doc == 4 || p.Doc == 9 || p.Doc == 10)
+            else if (p.Doc == PaygoCodes.DocWaitClose || p.Doc == 9 || p.Doc == 10)
                 return "Cihazda ödemesi alınmış ama kapanmamış bir fiş var. Cihaz ekranından fişi tamamlayın, sonra tekrar deneyin.";
             return "";
         }
@@ -781,7 +781,7 @@ namespace Belrevex.OkcBridge
                 "freeTextReqPrms.FreeText_Format", "01  - PRN_FONT_14", "freeTextReqPrms.FreeText_Duzen", "01 - Left Aligned",
                 "freeTextReqPrms.FreeText_Msg", "");
             Res r = Do("paygo_DoTran_ToDevice", 30000, req);
-            if (!r.Ok || r.Doc != 3) return r;
+            if (!r.Ok || r.Doc != PaygoCodes.DocOpened) return r;
             // Each use passes a fresh copy of NoText, so the shared static dictionary itself is
             // never handed to the library call.
             Res cl = Do("paygo_CloseDocument_ToDevice", 30000, new Dictionary<string, string>(NoText));
@@ -901,8 +901,8 @@ namespace Belrevex.OkcBridge
                         if (cashier.Length == 1) cashier = "0" + cashier;
                         Res r = Do("paygo_CashierLogin_ToDevice", 35000, cashier, pwd);
                         return r.Ok ? Out(true, "Kasiyer girişi tamam (kasiyer " + cashier + ").", r.Raw)
-                            : Out(false, r.Err == 203 ? "Cihaz kasiyer şifresini kabul etmedi (kasiyer " + cashier + ")."
-                                : !PaygoCodes.CommOk(r.Rc) || r.Err == 998 ? "Cihaz kasiyer girişine cevap vermedi (kasiyer " + cashier + "). Cihaz ekranında bir şey soruluyor mu?" : "Kasiyer girişi olmadı: " + PaygoCodes.Ecr(r.Err) + ".", "dönüş " + r.Rc + ", " + r.Raw);
+                            : Out(false, r.Err == PaygoCodes.Password ? "Cihaz kasiyer şifresini kabul etmedi (kasiyer " + cashier + ")."
+                                : !PaygoCodes.CommOk(r.Rc) || r.Err == PaygoCodes.NoReply ? "Cihaz kasiyer girişine cevap vermedi (kasiyer " + cashier + "). Cihaz ekranında bir şey soruluyor mu?" : "Kasiyer girişi olmadı: " + PaygoCodes.Ecr(r.Err) + ".", "dönüş " + r.Rc + ", " + r.Raw);
                     }
                     // The cache is cleared and the rates are read directly with Do. DeptFor is
                     // then called with 2000 only to refill the department cache and _vatInfo; its
@@ -921,7 +921,7 @@ namespace Belrevex.OkcBridge
                             DeptFor(c, 2000, out err);
                             return Out(true, "KDV grupları okundu: " + (_vatInfo.Length > 0 ? _vatInfo : s) + ".", s);
                         }
-                        return Out(false, r.Err == 4 ? "Cihaz KDV sorusunu reddetti (kod 4: önce kasiyer girişi gerekiyor olabilir; 2. adımı deneyin)."
+                        return Out(false, r.Err == PaygoCodes.InAdminMode ? "Cihaz KDV sorusunu reddetti (kod 4: önce kasiyer girişi gerekiyor olabilir; 2. adımı deneyin)."
                             : "KDV oranları okunamadı: " + Why(r) + ".", "dönüş " + r.Rc + ", " + r.Raw);
                     }
                     if (step == "satis")
@@ -977,9 +977,9 @@ namespace Belrevex.OkcBridge
             if (oe.Length > 0) return SaleResult.Of("failed", oe);
             // Cihaz zaten eşleşmişse echo yeter; değilse eşleştirme istenir
             Res r = Do("paygo_GMP3Echo_ToDevice", 30000);
-            if (!PaygoCodes.CommOk(r.Rc) || r.Err != 0)
+            if (!PaygoCodes.CommOk(r.Rc) || r.Err != PaygoCodes.Ok)
                 r = Do("paygo_GMP3Pair_ToDevice", 60000);
-            if (PaygoCodes.CommOk(r.Rc) && r.Err == 0)
+            if (PaygoCodes.CommOk(r.Rc) && r.Err == PaygoCodes.Ok)
             {
                 // Eşleşme anahtarının yedeğini al
                 try
@@ -992,7 +992,7 @@ namespace Belrevex.OkcBridge
             }
             if (!PaygoCodes.CommOk(r.Rc))
                 return SaleResult.Of("failed", "Eşleştirme yanıtı alınamadı (" + PaygoCodes.Comm(r.Rc) + "). Cihazda bir onay istendiyse onaylayıp tekrar deneyin.");
-            if (r.Err != 0)
+            if (r.Err != PaygoCodes.Ok)
                 return SaleResult.Of("failed", "Cihaz eşleşmedi (" + r.Raw + "). Cihazda Servis menüsü › 27. Harici Cihaz Eşleştirme › USB’yi seçip cihaz “Waiting for command” beklerken hemen Eşleştir’e basın.");
             // PairedAt uses the round-trip "o" format.
             c.Paired = true;
@@ -1030,12 +1030,12 @@ namespace Belrevex.OkcBridge
                 if (oe.Length > 0) return SaleResult.Of("failed", oe);
                 r = Do("paygo_GMP3Echo_ToDevice", 15000);
             }
-            if (!PaygoCodes.CommOk(r.Rc) || r.Err == 998)
+            if (!PaygoCodes.CommOk(r.Rc) || r.Err == PaygoCodes.NoReply)
             {
                 _openKey = "";
                 return SaleResult.Of("failed", "PayGo cevap vermedi. Cihazı kapatıp açın, USB kablosunu çıkarıp takın.");
             }
-            if (r.Err != 0)
+            if (r.Err != PaygoCodes.Ok)
                 return SaleResult.Of("failed", "PayGo eşleşmeyi tanımadı (" + r.Raw + "). Cihazda Servis menüsü › 27. Harici Cihaz Eşleştirme › USB’yi açıp Düzenle › Eşleştir’e basın.");
             return SaleResult.Of("approved", "PayGo bağlı · " + Where(c) + (c.DeviceSerial.Length > 0 ? " · sicil " + c.DeviceSerial : ""));
         }
@@ -1165,8 +1165,8 @@ namespace Belrevex.OkcBridge
                 _openKey = "";
                 return SaleResult.Of("failed", "Cihazda fiş açılamadı (" + PaygoCodes.Comm(op.Rc) + "). Fiş kesilmedi; tekrar deneyin.");
             }
-            if (op.Err == 2) return SaleResult.Of("failed", "Yazarkasada kâğıt yok. Kâğıt takıp tekrar deneyin. Satış kaydedilmedi.");
-            if (op.Err != 0) return SaleResult.Of("failed", "Cihazda fiş açılamadı: " + PaygoCodes.Ecr(op.Err) + ".");
+            if (op.Err == PaygoCodes.NoPaper) return SaleResult.Of("failed", "Yazarkasada kâğıt yok. Kâğıt takıp tekrar deneyin. Satış kaydedilmedi.");
+            if (op.Err != PaygoCodes.Ok) return SaleResult.Of("failed", "Cihazda fiş açılamadı: " + PaygoCodes.Ecr(op.Err) + ".");
             // The receipt number here may be replaced by the batch response below.
             string zNo = G(op.Rsp, "ZNum");
             string receiptNo = G(op.Rsp, "ReceiptNum");
@@ -1184,8 +1184,8 @@ namespace Belrevex.OkcBridge
             Res br = Do("paygo_DoBatchTran_ToDevice", 60000,
                 D("BatchItemCnt", count.ToString(CultureInfo.InvariantCulture), "strBatchTranItems", items.ToString()));
             if (!PaygoCodes.CommOk(br.Rc)) return fail("Ürünler cihaza gönderilemedi (" + PaygoCodes.Comm(br.Rc) + ").");
-            if (br.Err == 2) return fail("Yazarkasada kâğıt bitti.");
-            if (br.Err != 0) return fail("Ürünler cihaza eklenemedi: " + PaygoCodes.Ecr(br.Err) + ".");
+            if (br.Err == PaygoCodes.NoPaper) return fail("Yazarkasada kâğıt bitti.");
+            if (br.Err != PaygoCodes.Ok) return fail("Ürünler cihaza eklenemedi: " + PaygoCodes.Ecr(br.Err) + ".");
             if (G(br.Rsp, "ReceiptNum").Length > 0) receiptNo = G(br.Rsp, "ReceiptNum");
             // Cancellation is checked only here, after the items and before any payment is
             // attempted.
@@ -1205,14 +1205,14 @@ namespace Belrevex.OkcBridge
                 // may have been charged.
                 if (!PaygoCodes.CommOk(kp.Rc))
                     return SaleResult.Of("unknown", "Kart ödemesi sırasında cihazdan yanıt alınamadı (" + PaygoCodes.Comm(kp.Rc) + "). Cihaz ekranından ödemenin alınıp alınmadığını kontrol edin.");
-                if (kp.Err == 998)
+                if (kp.Err == PaygoCodes.NoReply)
                     return SaleResult.Of("unknown", "Kart ödemesinin sonucu cihazdan alınamadı. Cihaz ekranından ödemenin alınıp alınmadığını kontrol edin.");
                 // Declined when the device reports an error or the remaining amount still equals
                 // the total, e.g. RemainAmount "15000" with total 15000. The receipt is voided and
                 // the status changed from failed to declined.
-                if (kp.Err != 0 || Amount(G(kp.Rsp, "RemainAmount")) == total)
+                if (kp.Err != PaygoCodes.Ok || Amount(G(kp.Rsp, "RemainAmount")) == total)
                 {
-                    SaleResult declined = fail("Kart ödemesi alınamadı: " + (kp.Err != 0 ? PaygoCodes.Ecr(kp.Err) : "onaylanmadı") + ".");
+                    SaleResult declined = fail("Kart ödemesi alınamadı: " + (kp.Err != PaygoCodes.Ok ? PaygoCodes.Ecr(kp.Err) : "onaylanmadı") + ".");
                     declined.Status = "declined";
                     return declined;
                 }
@@ -1231,9 +1231,9 @@ namespace Belrevex.OkcBridge
                 // 998 or a transport failure gives "unknown". After a card payment nothing is
                 // voided, so the charged card is not reversed on the receipt. Only a plain device
                 // error on a cash-only sale voids the receipt.
-                if (!PaygoCodes.CommOk(np.Rc) || np.Err != 0)
+                if (!PaygoCodes.CommOk(np.Rc) || np.Err != PaygoCodes.Ok)
                 {
-                    if (np.Err == 998)
+                    if (np.Err == PaygoCodes.NoReply)
                         return SaleResult.Of("unknown", "Nakit ödemenin sonucu cihazdan alınamadı. Cihazdan fişin durumunu kontrol edin.");
                     if (card > 0)
                         return SaleResult.Of("unknown", "Kart ödemesi alındı ama nakit kısmı cihaza eklenemedi (" + Why(np) + "). Fişi cihaz ekranından nakitle tamamlayın.");
@@ -1249,9 +1249,9 @@ namespace Belrevex.OkcBridge
             // TranStatus of 1 is accepted as success even when an error code came back.
             if (!PaygoCodes.CommOk(cl.Rc))
                 return SaleResult.Of("unknown", "Fiş kapatılırken cihazdan yanıt alınamadı (" + PaygoCodes.Comm(cl.Rc) + "). Cihazdan fişin kesilip kesilmediğini kontrol edin.");
-            if (cl.Err == 998 && cl.Doc != 1)
+            if (cl.Err == PaygoCodes.NoReply && cl.Doc != PaygoCodes.DocClosed)
                 return SaleResult.Of("unknown", "Fiş kapanışının sonucu cihazdan alınamadı. Cihazdan fişin kesilip kesilmediğini kontrol edin.");
-            if (cl.Err != 0 && cl.Doc != 1)
+            if (cl.Err != PaygoCodes.Ok && cl.Doc != PaygoCodes.DocClosed)
                 return SaleResult.Of("unknown", "Ödeme alındı ama fiş kapatılamadı (" + PaygoCodes.Ecr(cl.Err) + "). Cihaz ekranından fişi tamamlayın.");
 
             // Positive numbers are padded to four digits ("37" → "0037"); anything else is
