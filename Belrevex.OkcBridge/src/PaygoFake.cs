@@ -57,7 +57,7 @@ namespace Belrevex.OkcBridge
         /// Echoed as TranStatus in every Rsp: 1 after close, 3 while a receipt is open, 4 once
         /// payments cover the total, and 2 after an AA transaction.
         /// </summary>
-        private int doc = 1;
+        private int doc = PaygoCodes.DocClosed;
 
         public PaygoFake(string dir)
         {
@@ -118,7 +118,7 @@ namespace Belrevex.OkcBridge
         public int Call(string m, object[] a, out Dictionary<string, string> rsp)
         {
             var mode = Mode;
-            rsp = Rsp(0);
+            rsp = Rsp(PaygoCodes.Ok);
 
             // Configuration calls are only logged; Substring(6) strips the "paygo_" prefix,
             // leaving for example "SetLogStatus".
@@ -136,7 +136,7 @@ namespace Belrevex.OkcBridge
                 // "COM5".
                 if (mode == "noport" || (mode == "com5" && A(a, 0) != "COM5"))
                     return -8; // bağlantı yok
-                open = true; rsp = Rsp(0);
+                open = true; rsp = Rsp(PaygoCodes.Ok);
                 return 0;
             }
             if (m == "paygo_OpenCommEx_ToDevice")
@@ -184,11 +184,11 @@ namespace Belrevex.OkcBridge
                 if (!open) return -6;
                 // Fires only while idle (doc 1): it fakes an open receipt with 1000 unpaid, which
                 // CloseDocument refuses until an AA transaction clears it.
-                if (mode == "leftover" && doc == 1) { doc = 3; total = 1000; paid = 0; } // kesilmemiş fiş
+                if (mode == "leftover" && doc == PaygoCodes.DocClosed) { doc = PaygoCodes.DocOpened; total = 1000; paid = 0; } // kesilmemiş fiş
                 // Until login or ChangeEcrMode "02" sets saleMode, ping fails with return 61 and
                 // error 4.
-                if (mode == "admin" && !saleMode) { rsp = Rsp(4); return 61; } // ECR modu
-                rsp = Rsp(0, "FiscalId", "PG0012345678", "ZNum", z.ToString("0000"),
+                if (mode == "admin" && !saleMode) { rsp = Rsp(PaygoCodes.InAdminMode); return 61; } // ECR modu
+                rsp = Rsp(PaygoCodes.Ok, "FiscalId", "PG0012345678", "ZNum", z.ToString("0000"),
                              "ReceiptNum", receipt.ToString("0000"));
                 return 0;
             }
@@ -198,8 +198,8 @@ namespace Belrevex.OkcBridge
                 // Password 1234 works for any cashier, and 0000 works only for cashier 00; a wrong
                 // login returns 0 with error 203 in rsp.
                 if (A(a, 1) == "1234" || (A(a, 0) == "00" && A(a, 1) == "0000"))
-                { saleMode = true; adminMode = true; rsp = Rsp(0); }
-                else rsp = Rsp(203);
+                { saleMode = true; adminMode = true; rsp = Rsp(PaygoCodes.Ok); }
+                else rsp = Rsp(PaygoCodes.Password);
                 return 0;
             }
             if (m == "paygo_ChangeEcrMode_ToDevice")
@@ -211,13 +211,13 @@ namespace Belrevex.OkcBridge
             }
             if (m == "paygo_GetVatRates_ToDevice")
             {
-                if (mode == "admin" && !saleMode) { rsp = Rsp(4); return 61; }
+                if (mode == "admin" && !saleMode) { rsp = Rsp(PaygoCodes.InAdminMode); return 61; }
                 if (mode == "vatadmin" && !adminMode) { rsp = Rsp(4); return 61; }
                 // vat10only swaps in a different fixed rate string.
                 var vats = mode != "vat10only"
                     ? "00010010002000000000000000000000"
                     : "00000010000000000000000000000000";
-                rsp = Rsp(0,
+                rsp = Rsp(PaygoCodes.Ok,
                     "VatRates", vats);
                 Log("vat", "");
                 return 0;
@@ -226,7 +226,7 @@ namespace Belrevex.OkcBridge
             {
                 // Gives the placeholder "fake" unless the deplist scenario asks for a five-line
                 // department list.
-                rsp = Rsp(0, "DepartmentInfo",
+                rsp = Rsp(PaygoCodes.Ok, "DepartmentInfo",
                     mode != "deplist"
                         ? "fake"
                         : "1. T.GIDA 15,00 %1\n2. TEKEL 1,15 %20\n3. ELEKTRONİK 4,32 %0\n4. MANAV 26,72 %10\n5. KASAP 5,21 %-1\n");
@@ -235,12 +235,12 @@ namespace Belrevex.OkcBridge
             if (m == "paygo_OpenDocument_ToDevice")
             {
                 // Fails before any state changes, so the receipt counter does not advance.
-                if (mode == "nopaper") { rsp = Rsp(2); return 0; }
+                if (mode == "nopaper") { rsp = Rsp(PaygoCodes.NoPaper); return 0; }
                 // For example, the first call reports ReceiptNum 0042 and ReceiptUniqueNumber U42.
-                receipt++; doc = 3; total = 0; paid = 0;
+                receipt++; doc = PaygoCodes.DocOpened; total = 0; paid = 0;
                 // Only the lengths of the date and time are logged.
                 Log("opendoc", $"{F(a,"DocumentType")}|{F(a,"TranDate").Length}|{F(a,"TranTime").Length}");
-                rsp = Rsp(0, "ZNum", z.ToString("0000"), "ReceiptNum", receipt.ToString("0000"),
+                rsp = Rsp(PaygoCodes.Ok, "ZNum", z.ToString("0000"), "ReceiptNum", receipt.ToString("0000"),
                               "ReceiptUniqueNumber", "U" + receipt);
                 return 0;
             }
@@ -251,7 +251,7 @@ namespace Belrevex.OkcBridge
                 // Items are split on '\r', and only pieces containing ProType count; a count
                 // mismatch returns error 1 before anything is added to the total.
                 var stor = items.Split('\r').Where(x => x.Contains("ProType:")).ToList();
-                if (stor.Count != n) { rsp = Rsp(1); return 0; }
+                if (stor.Count != n) { rsp = Rsp(PaygoCodes.Fail); return 0; }
                 foreach (var it in stor)
                 {
                     // Fields within an item are split on '\n': the key comes before the first
@@ -275,14 +275,14 @@ namespace Belrevex.OkcBridge
                     // isim hex olarak geliyor, UTF-8 çözülüyor
                     Log("item", $"{tp}|{kv["DepId"]}|{kv["Quantity"]}|{kv["UnitPrice"]}|{Encoding.UTF8.GetString(b)}|{kv["Amount"]}|{kv["Barcode"]}");
                 }
-                rsp = Rsp(0, "ReceiptNum", receipt.ToString("0000"));
+                rsp = Rsp(PaygoCodes.Ok, "ReceiptNum", receipt.ToString("0000"));
                 return 0;
             }
             if (m == "paygo_GetReceiptTotal_ToDevice")
             {
                 // Amount is zero-padded to 12 digits, while RemainAmount is unpadded and goes
                 // negative on overpayment, e.g. total 375 and paid 500 give -125.
-                rsp = Rsp(0, "Amount", total.ToString("000000000000"),
+                rsp = Rsp(PaygoCodes.Ok, "Amount", total.ToString("000000000000"),
                               "RemainAmount", $"{total - paid}");
                 return 0;
             }
@@ -294,13 +294,13 @@ namespace Belrevex.OkcBridge
                 Log("pay", $"{pty.Substring(0, 2)}|{paid2}");
                 // The card failure scenarios never add to paid. A timeout returns -4 with the
                 // default success rsp, and noreply returns an empty dictionary.
-                if (pty.StartsWith("02") && mode == "decline") { rsp = Rsp(1, "RemainAmount", $"{total - paid}"); return 0; }
+                if (pty.StartsWith("02") && mode == "decline") { rsp = Rsp(PaygoCodes.Fail, "RemainAmount", $"{total - paid}"); return 0; }
                 if (pty.StartsWith("02") && mode == "timeout-pay") return -4;
                 if (pty.StartsWith("02") && mode == "noreply-pay") { rsp = new Dictionary<string, string>(); return 0; }
                 paid += paid2;
                 // With total 0, any payment moves the receipt to doc 4.
-                if (paid >= total) doc = 4;
-                rsp = Rsp(0, "RemainAmount", $"{total - paid}",
+                if (paid >= total) doc = PaygoCodes.DocWaitClose;
+                rsp = Rsp(PaygoCodes.Ok, "RemainAmount", $"{total - paid}",
                     "PaymentName", pty.StartsWith("02") ? "KREDI KARTI" : "NAKIT",
                     "AcquirerId", pty.StartsWith("02") ? "0062" : "");
                 return 0;
@@ -309,7 +309,7 @@ namespace Belrevex.OkcBridge
             {
                 Log("tran", F(a, "ProcessType").Substring(0, 2));
                 // An AA process type zeroes the total, which clears a leftover receipt.
-                if (F(a, "ProcessType").StartsWith("AA")) { doc = 2; total = 0; }
+                if (F(a, "ProcessType").StartsWith("AA")) { doc = PaygoCodes.DocVoided; total = 0; }
                 return 0;
             }
             if (m == "paygo_CloseDocument_ToDevice")
@@ -317,9 +317,9 @@ namespace Belrevex.OkcBridge
                 Log("closedoc", "");
                 // Refused only while doc is 3 with a positive total; once payments reach the
                 // total, doc becomes 4 and the receipt closes.
-                if (doc == 3 && total > 0) { rsp = Rsp(6); return 0; } // ödenmemiş fiş kapanmaz
-                doc = 1;
-                rsp = Rsp(0);
+                if (doc == PaygoCodes.DocOpened && total > 0) { rsp = Rsp(PaygoCodes.RemainAmount); return 0; } // ödenmemiş fiş kapanmaz
+                doc = PaygoCodes.DocClosed;
+                rsp = Rsp(PaygoCodes.Ok);
                 return 0;
             }
             if (m == "paygo_PrintReport_ToDevice")
