@@ -43,7 +43,7 @@ namespace Belrevex.OkcBridge
         // Hugin özel ayarları.
         public string HgMode = "local";      // "local" | "gateway"
         public string HgHost = "";           // yerel mod: cihaz adresi
-        public int HgPort = 4443;
+        public int HgPort = HuginAdapter.DefaultPort;
         public string HgVkn = "";            // SoftwareId
         public string HgHw = "";             // HardwareId
         public string HgGateway = "";        // gateway modu: adres
@@ -89,7 +89,7 @@ namespace Belrevex.OkcBridge
                 string pcIp = MiniJson.S(s, "pcIp").Trim();
                 // Ports outside 1–65535 or missing fall back to 59000; for example, 70000 becomes
                 // 59000.
-                int port = MiniJson.N(s, "port") > 0 && MiniJson.N(s, "port") < 65536 ? (int)MiniJson.N(s, "port") : 59000;
+                int port = MiniJson.N(s, "port") > 0 && MiniJson.N(s, "port") < 65536 ? (int)MiniJson.N(s, "port") : InposAdapter.DefaultPort;
                 // The serial is upper-cased before the comparison, so entering "ab12" when "AB12"
                 // is stored does not unpair the device.
                 if (serial != DeviceSerial || appNo != AppNo || port != PairPort || pcIp != PcIp) { Paired = false; PairedAt = ""; }
@@ -107,11 +107,11 @@ namespace Belrevex.OkcBridge
                 if (conn != "lan" && conn != "wifi") conn = "usb";
                 string comPort = MiniJson.S(s, "comPort").Trim().ToUpperInvariant();
                 string host = MiniJson.S(s, "host").Trim();
-                int port = MiniJson.N(s, "port") > 0 && MiniJson.N(s, "port") < 65536 ? (int)MiniJson.N(s, "port") : 41200;
+                int port = MiniJson.N(s, "port") > 0 && MiniJson.N(s, "port") < 65536 ? (int)MiniJson.N(s, "port") : PaygoAdapter.DefaultPort;
                 // With USB the host is cleared and the port fixed at 41200 before the change
                 // check, so only the connection type can unpair. The COM port never takes part in
                 // that check.
-                if (conn == "usb") { host = ""; port = 41200; }
+                if (conn == "usb") { host = ""; port = PaygoAdapter.DefaultPort; }
                 else comPort = "";
                 if (conn != Connection || host != DeviceIp || port != PairPort) { Paired = false; PairedAt = ""; }
                 Connection = conn;
@@ -137,7 +137,7 @@ namespace Belrevex.OkcBridge
                 string serial = MiniJson.S(s, "serialNo").Trim().ToUpperInvariant();
                 // Unlike the other branches, there is no upper bound here; any positive number is
                 // accepted, and 0 or a missing value gives 4443.
-                int port = MiniJson.N(s, "port") > 0 ? (int)MiniJson.N(s, "port") : 4443;
+                int port = MiniJson.N(s, "port") > 0 ? (int)MiniJson.N(s, "port") : HuginAdapter.DefaultPort;
                 // Local mode compares host and port, while gateway mode compares the gateway URL
                 // and serial. A software ID change or a mode switch counts in both modes.
                 bool changed = mode != HgMode || softwareId != HgVkn
@@ -225,7 +225,7 @@ namespace Belrevex.OkcBridge
                 // becomes 4443, the same as in Apply.
                 c.HgMode = MiniJson.S(hg, "mode") == "gateway" ? "gateway" : "local";
                 c.HgHost = MiniJson.S(hg, "host");
-                c.HgPort = MiniJson.N(hg, "port") > 0 ? (int)MiniJson.N(hg, "port") : 4443;
+                c.HgPort = MiniJson.N(hg, "port") > 0 ? (int)MiniJson.N(hg, "port") : HuginAdapter.DefaultPort;
                 c.HgVkn = MiniJson.S(hg, "softwareId");
                 c.HgHw = MiniJson.S(hg, "hardwareId");
                 c.HgGateway = MiniJson.S(hg, "gatewayUrl");

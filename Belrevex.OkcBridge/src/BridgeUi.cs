@@ -331,7 +331,7 @@ namespace Belrevex.OkcBridge {
                 // The port keeps the stored value when it is positive and otherwise uses 4443; the
                 // other values are trimmed text from the boxes.
                 var p = MiniJson.O("mode", cMode.SelectedIndex == 1 ? "gateway" : "local", "host", tHost.Text.Trim(),
-                    "port", (double)(c.HgPort > 0 ? c.HgPort : 4443), "softwareId", tVkn.Text.Trim(),
+                    "port", (double)(c.HgPort > 0 ? c.HgPort : HuginAdapter.DefaultPort), "softwareId", tVkn.Text.Trim(),
                     "gatewayUrl", tGw.Text.Trim(), "tsmToken", tTsm.Text.Trim(), "serialNo", tSerial.Text.Trim());
                 c.Apply(p);
             }
