@@ -64,7 +64,7 @@ namespace Belrevex.Engine {
           bool gw = conn == "4g";
           // A missing, zero or negative port becomes 4443, so only the upper bound still needs
           // checking.
-          int port = U.I(body["port"]) > 0 ? U.I(body["port"]) : 4443;
+          int port = U.I(body["port"]) > 0 ? U.I(body["port"]) : HuginApi79.DefaultPort;
           if (port > 65535) throw new UserError("Port 1–65535 olmalı.");
           JObj okState = OkcState39;
           string device = OkcResolveNewId(body.Str("device"));

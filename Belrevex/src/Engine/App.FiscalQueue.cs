@@ -55,7 +55,7 @@ namespace Belrevex.Engine {
                 Provider = prov,
                 Connection = okc.Str("connection").Length > 0 ? okc.Str("connection") : "tcp",
                 Host = isHugin ? hugin.Str("host") : okc.Str("host"),
-                Port = isHugin ? (U.I(hugin["port"]) > 0 ? U.I(hugin["port"]) : 4443) : U.I(okc["port"]),
+                Port = isHugin ? (U.I(hugin["port"]) > 0 ? U.I(hugin["port"]) : HuginApi79.DefaultPort) : U.I(okc["port"]),
                 ComPort = okc.Str("comPort"),
                 Baud = U.I(okc["baud"]) > 0 ? U.I(okc["baud"]) : 9600,
                 Endpoint = okc.Str("endpoint").Length > 0 ? okc.Str("endpoint") : "/api/sale",

@@ -413,7 +413,7 @@ namespace Belrevex.Engine
             c.HuginMode = hg.Str("mode") == "gateway" ? "gateway" : "local";
             c.GatewayUrl = hg.Str("gatewayUrl"); c.TsmToken = hg.Str("tsmToken"); c.Merchant = hg.Str("merchantHeader");
             c.Host = c.Provider == "hugin" ? hg.Str("host") : "";
-            c.Port = c.Provider == "hugin" ? (U.I(hg["port"]) > 0 ? U.I(hg["port"]) : 4443) : 0;
+            c.Port = c.Provider == "hugin" ? (U.I(hg["port"]) > 0 ? U.I(hg["port"]) : HuginApi79.DefaultPort) : 0;
             return c;
         }
         /// Ana cihaz satışa hazır mı.
