@@ -542,7 +542,7 @@ namespace Belrevex.Desktop
         {
             // Tells the engine the fingerprint, addresses, listening state, last error and port;
             // phase is starting, ready, error or off.
-            Local("api/waiter/host", Json.Write(U.O("fingerprint", fp, "addresses", addresses, "listening", gateway != null, "error", networkError, "port", 48750, "phase", phase)));
+            Local("api/waiter/host", Json.Write(U.O("fingerprint", fp, "addresses", addresses, "listening", gateway != null, "error", networkError, "port", PatronBuglePort, "phase", phase)));
         }
         private void LogNetwork(string text)
         {
