@@ -450,10 +450,10 @@ public sealed partial class App : IDisposable {
         for (int i = 0; i < partCount; i++) {
             double amount = ((i == partCount - 1) ? F26Money(total - allocated) : partAmount);
             allocated = F26Money(allocated + amount);
-            // When the interval equals KeepDaily, parts fall on the same day of each following
+            // When the interval is 30 days, parts fall on the same day of each following
             // month; otherwise part i is due intervalDays×i days after the first date, so the
             // first part is due on the first date.
-            DateTime due = ((intervalDays != KeepDaily) ? firstDue.AddDays(intervalDays * i) : firstDue.AddMonths(i));
+            DateTime due = ((intervalDays != 30) ? firstDue.AddDays(intervalDays * i) : firstDue.AddMonths(i));
             parts.Add(U.O(new object[] { "no", (long)(i + 1), "due", due.ToString("yyyy-MM-dd", U.Inv), "amount", amount, "paid", false, "paidAt", "", "method", "" }));
         }
 

@@ -351,7 +351,7 @@ namespace Belrevex.Engine
                         // Without a customerId, a new customer is built from the request text and
                         // appended to customers before the card is checked.
                         string nm = ReadRestaurantText(b["name"], 80, true);
-                        c = U.O("id", U.NewId(), "name", nm, "phone", ReadRestaurantText(b["phone"], KeepDaily, false), "note", ReadRestaurantText(b["note"], 200, false), "balance", 0.0, "wholesale", false, "defaultPriceLevel", 1L);
+                        c = U.O("id", U.NewId(), "name", nm, "phone", ReadRestaurantText(b["phone"], 30, false), "note", ReadRestaurantText(b["note"], 200, false), "balance", 0.0, "wholesale", false, "defaultPriceLevel", 1L);
                         Arr("customers").Add(c);
                     }
                     JObj usedBy = FindF27Card(cardNo);

@@ -30,7 +30,7 @@ public sealed partial class App
     /// UserError naming label. Redirects are not followed, so a 3xx is returned as its own status.
     /// </summary>
     private MpBin MpHttpBin(string platform, string label, string method, string url,
-        IDictionary<string, string> headers, byte[] body, string contentType, int timeoutMs = PwIter36)
+        IDictionary<string, string> headers, byte[] body, string contentType, int timeoutMs = 60000)
     {
         var r = new MpBin { Status = 200 };
         if (TestMarketTransport != null)
@@ -109,7 +109,7 @@ public sealed partial class App
         var r = MpHttpBin("nilvera", "Nilvera", "GET", NvDocPath(e) +
             e.Str("uuid") + "/pdf", new Dictionary<string, string>
             { { "Authorization", "Bearer " + NvConf().Str("apiKey") }, { "Accept", "application/pdf" } }, null, null,
-            PwIter36);
+            60000);
         // If NvJson returns instead of throwing on an error status, the header checks below still
         // reject a body that is not a PDF.
         if (r.Status >= 400) NvJson(new MpResponse { Status = r.Status, Text = r.Text });
@@ -147,7 +147,7 @@ public sealed partial class App
         if (code.Length == 0) code = AutoLicenseCode(machine);
         var upResp = MpHttp("belrevex", "Belrevex Lisans Merkezi", "POST", QrWebServer() + "/api/fatura/upload",
             null, Json.Write(O("machine", machine, "code", code, "number", number, "pdf", Convert.ToBase64String(pdf))),
-            "application/json; charset=utf-8", PwIter36);
+            "application/json; charset=utf-8", 60000);
         var res = MpJson("Belrevex Lisans Merkezi", upResp, "Lisans doğrulanamadı.") as JObj ?? new JObj();
         var path = res.Str("path");
         // Any path not starting with /fatura/, including an empty one, stops the upload before any

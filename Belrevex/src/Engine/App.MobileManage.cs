@@ -121,7 +121,7 @@ namespace Belrevex.Engine {
             if (p == null && Regex.IsMatch(code, "\\A[0-9]{8,14}\\z")) p = products.Objs().FirstOrDefault(x => U.B(x["barcode"]) && x.Str("barcode").TrimStart('0') == code.TrimStart('0'));
             if (p == null) {
                 string q = code.ToLower(U.Tr);
-                var matches = new JArr(products.Objs().Where(x => x.Str("name").ToLower(U.Tr).Contains(q)).Take(KeepDaily).Select(x => U.O("id", x.Str("id"), "name", x.Str("name"), "barcode", x.Str("barcode"), "unit", x.Str("unit"), "salePrice", x.Num("salePrice"))));
+                var matches = new JArr(products.Objs().Where(x => x.Str("name").ToLower(U.Tr).Contains(q)).Take(30).Select(x => U.O("id", x.Str("id"), "name", x.Str("name"), "barcode", x.Str("barcode"), "unit", x.Str("unit"), "salePrice", x.Num("salePrice"))));
                 return U.O("ok", true, "found", false, "code", code, "matches", matches);
             }
             JObj r = U.O("ok", true, "found", true, "code", code, "name", p.Str("name"), "barcode", p.Str("barcode"), "category", p.Str("category"), "unit", p.Str("unit"), "salePrice", p.Num("salePrice"), "salePrice2", p.Num("salePrice2"), "salePrice3", p.Num("salePrice3"), "vat", p.Num("vat"), "weight", weight, "amount", weight > 0 ? Math.Round(weight * p.Num("salePrice"), 2) : 0, "image", "");
@@ -239,7 +239,7 @@ namespace Belrevex.Engine {
             if (!MobilePerm94(user, "stock") && !MobilePerm94(user, "stockIn") && !MobilePerm94(user, "stockOut") && !MobilePerm94(user, "stockCount")) throw new UserError("Stok görme yetkiniz yok.");
             string id = b.Str("id");
             var m = Arr("stockMovements").Objs().Where(x => U.Eq(x.Str("productId"), id)).ToList();
-            if (m.Count > KeepDaily) m = m.GetRange(m.Count - KeepDaily, KeepDaily);
+            if (m.Count > 30) m = m.GetRange(m.Count - 30, 30);
             m.Reverse();
             return U.O("ok", true, "movements", new JArr(m.Select(x => U.O("date", x.Str("date"), "quantity", x.Num("quantity"), "type", x.Str("type"), "reason", x.Str("reason"), "stockAfter", x["stockAfter"]))));
         }

@@ -201,9 +201,9 @@ namespace Belrevex.Engine
                 // itself.
                 var orders = Arr((list as JObj ?? new JObj()).Obj("payload") ?? list, "Orders");
                 var outp = new JArr();
-                // KeepDaily caps the order count, because each order costs one more orderItems
+                // The order count is capped at 30, because each order costs one more orderItems
                 // request.
-                foreach (var o in orders.Objs().Take(KeepDaily))
+                foreach (var o in orders.Objs().Take(30))
                 {
                     var id = G(o, "AmazonOrderId"); if (id.Length == 0) continue;
                     var lr = AmzCall(t, "GET", "/orders/v0/orders/" + Uri.EscapeDataString(id) + "/orderItems", null) as JObj;

@@ -183,7 +183,7 @@ namespace Belrevex.Engine
                 "CurrencyCode","TRY","ExchangeRate",1L,"RelatedDocument",related,"ValidityPeriod",U.O("StartDate",start.ToString("yyyy-MM-dd'T'HH:mm:ss",CultureInfo.InvariantCulture),"EndDate",issue.ToString("yyyy-MM-dd'T'HH:mm:ss",CultureInfo.InvariantCulture))),
                 "CompanyInfo",null,
                 "CustomerInfo",U.O("TaxNumber",AnonTaxNo99,"Name","Nihai Tüketici","Country","Türkiye"),
-                "SellerInfo",U.O("User",Clip98(sale.Str("cashierName").Length>0?sale.Str("cashierName"):uname,60),"TableNo",Clip98(loc2.Str("tableName"),KeepDaily)),
+                "SellerInfo",U.O("User",Clip98(sale.Str("cashierName").Length>0?sale.Str("cashierName"):uname,60),"TableNo",Clip98(loc2.Str("tableName"),30)),
                 "BillLines",lines,
                 "Notes",new JArr(new object[]{"BelvaTor fiş "+sale.Str("receiptNo")}));
             if(c.Str("templateUuid").Length>0)((JObj)bill["BillInfo"]).Set("TemplateUUID",c.Str("templateUuid"));
