@@ -708,7 +708,7 @@ namespace Belrevex.OkcBridge
             {
                 // A zero-price item with multiplier 1000 (one unit on the thousandths scale)
                 // carrying the whole receipt discount.
-                InposItem disc = new InposItem { unitPrice = 0, multiplier = TQ, discountAmount = (ulong)discountK,
+                InposItem disc = new InposItem { unitPrice = 0, multiplier = 1000, discountAmount = (ulong)discountK,
                                                  name = Inpos.Z("INDIRIM", 96), section = items[0].section };
                 int de = Run(delegate { return _api.AddSaleItem(T, ref disc, ref tot); });
                 if (de != InposCodes.NoError) return abort("Fiş indirimi cihaza eklenemedi: " + InposCodes.Error(de) + ".");
