@@ -46,6 +46,9 @@ public class CatalogTests
             // A card edit that changes stock writes the difference as a movement.
             Ok(e.Api("POST", "/api/product/save", U.O("id", milk.Str("id"), "name", "Süt", "stock", 8.0, "salePrice", 21.0), t));
             Assert.Equal(3.0, e.App.State.Arr("stockMovements").Objs().Last().Num("quantity"));
+            // An edit that leaves the prices out keeps them.
+            Ok(e.Api("POST", "/api/product/save", U.O("id", milk.Str("id"), "name", "Süt"), t));
+            Assert.Equal(21.0, Find(e, "products", milk.Str("id")).Num("salePrice"));
 
             string code = Ok(e.Api("POST", "/api/product/barcode", U.O("kind", "normal"), t)).Str("barcode");
             Assert.Matches("^2[0-9]{7}$", code);

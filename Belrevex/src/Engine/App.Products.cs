@@ -62,8 +62,8 @@ public sealed partial class App
         K15ProductUnits(body, product);
         K17ProductFields(body, product);
         K19ProductFields(body, product);
-        product.Set("purchasePrice", U.D(body["purchasePrice"])).Set("salePrice", U.D(body["salePrice"]))
-            .Set("salePrice2", U.D(body["salePrice2"])).Set("salePrice3", U.D(body["salePrice3"]));
+        foreach (string key in new[] { "purchasePrice", "salePrice", "salePrice2", "salePrice3" })
+            if (body[key] != null) product.Set(key, U.D(body[key]));
         double stockDelta = Math.Round(product.Num("stock") - oldStock, 3);
         if (stockDelta != 0) AddStockMovement(product.Str("id"), stockDelta, "Düzeltme", "Ürün kartından stok düzeltmesi", "");
         try
